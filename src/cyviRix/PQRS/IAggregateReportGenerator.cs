@@ -1,0 +1,13 @@
+using System;
+
+namespace cyviRix.PQRS
+{
+    interface IAggregateReportGenerator
+    {
+        /// <summary>
+        /// Builds one report that covers every patient in the given document batch.
+        /// </summary>
+        string GenerateDocument(Guid documentBatchUid);
+        void Dispose();
+    }
+}
