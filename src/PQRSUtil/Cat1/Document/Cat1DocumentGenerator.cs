@@ -10,7 +10,6 @@ namespace PQRSUtil.Cat1.Document
     using global::FrameworkBO.Util.Cat1Config;
     using global::PQRSUtil.Cat1.Utility;
     using Hint;
-    using Util;
     using System.Text;
     using System.Collections.Generic;
     using System.Xml.Linq;

@@ -193,7 +193,7 @@ namespace PQRSUtil.Cat1.Document
                 var childElement = XmlElementBuilder.CreateParent(xmlParameters.FieldMapping.Name.LocalName, "Component");
                 xmlParameters.Current.Add(childElement);
 
-                this.WalkFieldMappingChildren(entityObject, boParameters, xmlParameters, businessObjectName);
+                this.WalkFieldMappingChildren(entityObject, boParameters, xmlParameters, businessObjectName, null, childElement);
             }
         }
 

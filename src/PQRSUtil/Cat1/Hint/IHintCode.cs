@@ -1,4 +1,5 @@
 using Neo.Framework;
+using Neo.Core;
 using System.Collections.Generic;
 
 namespace PQRSUtil.Cat1.Hint

@@ -1,0 +1,122 @@
+// The host's part: loads the configuration and the given data files into the stand-in database, runs one
+// job through the project's own entry point and prints the result.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using cyviRix.Prm.BusinessObject;
+using FrameworkBO.Util.Cat1Config;
+using Neo.Core;
+using Neo.Database;
+using PQRSUtil.Cat1;
+
+namespace Example
+{
+    public static class Program
+    {
+        private static readonly List<(string Name, string Arguments, Func<Run, string> Job)> Commands = new List<(string, string, Func<Run, string>)>
+        {
+            ("cat1", "RULE_MEASURE_NAME PATIENT_UID START END --hint HINT_FILE [--cda-section CDA_SECTION_UID] [--errors-as-html]", Cat1),
+        };
+
+        public static int Main(string[] args)
+        {
+            var files = args.TakeWhile(a => a.EndsWith(".xml", StringComparison.OrdinalIgnoreCase)).ToList();
+            var rest = args.Skip(files.Count).ToList();
+            string save = null;
+            if (rest.Count > 1 && rest[0] == "--save")
+            {
+                save = rest[1];
+                rest = rest.Skip(2).ToList();
+            }
+            var command = rest.Count == 0 ? default : Commands.FirstOrDefault(c => c.Name == rest[0]);
+            if (command.Job == null)
+            {
+                Console.WriteLine("Example.exe DATA.xml [DATA2.xml ...] [--save OUT.xml] COMMAND ARGS...");
+                foreach (var c in Commands) Console.WriteLine("  " + c.Name + " " + c.Arguments);
+                return rest.Count == 0 ? 0 : 2;
+            }
+
+            var store = DataStore.Current;
+            foreach (var file in Directory.GetFiles(ConfigFolder(), "*.xml").OrderBy(f => f)) store.Load(file);
+            foreach (var file in files) store.Load(file);
+            try
+            {
+                Console.WriteLine(command.Job(new Run(store, rest.Skip(1).ToList())));
+                return 0;
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine("Error: " + cyviRix.Framework.Exceptions.ErrorMessage.FullErrorMessage(e));
+                return 1;
+            }
+            finally
+            {
+                if (save != null) store.Save(save);
+            }
+        }
+
+        private static string ConfigFolder()
+        {
+            for (var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); dir != null; dir = dir.Parent)
+                if (Directory.Exists(Path.Combine(dir.FullName, "src", "Config"))) return Path.Combine(dir.FullName, "src", "Config");
+            throw new DirectoryNotFoundException("src/Config not found above " + AppDomain.CurrentDomain.BaseDirectory);
+        }
+
+        private static string Cat1(Run run)
+        {
+            var rule = new ListRuleMeasureFactory(run.Context).FindFirst("Name = {0}", run.Positional(0));
+            if (rule == null) return "No ListRuleMeasure named " + run.Positional(0);
+            var arguments = new Cat1DocumentCreationArguments(rule.RuleMeasureUid, "CCD", true, false)
+            {
+                PatientUid = run.Guid(1),
+                StartDate = DateTime.Parse(run.Positional(2)),
+                EndDate = DateTime.Parse(run.Positional(3)),
+                CdaSectionUid = run.Option("--cda-section") == null ? Guid.Empty : new Guid(run.Option("--cda-section"))
+            };
+            var hint = File.ReadAllText(run.Option("--hint"));
+            var document = new Cat1DocumentCreator(run.Flag("--errors-as-html")).GenerateCat1Document(run.Context, arguments, hint);
+            return string.IsNullOrEmpty(document.Errors) ? document.Document : document.Errors;
+        }
+
+        /// <summary>One command's arguments and its object context.</summary>
+        private class Run
+        {
+            private readonly List<string> arguments;
+
+            public Run(DataStore store, List<string> arguments)
+            {
+                this.arguments = arguments;
+                Store = store;
+                Context = new ObjectContext(store);
+            }
+
+            public DataStore Store { get; }
+            public ObjectContext Context { get; }
+
+            public string Option(string name)
+            {
+                var index = arguments.IndexOf(name);
+                return index >= 0 && index + 1 < arguments.Count ? arguments[index + 1] : null;
+            }
+
+            public bool Flag(string name) => arguments.Contains(name);
+
+            public string Positional(int index)
+            {
+                var positional = new List<string>();
+                for (var i = 0; i < arguments.Count; i++)
+                {
+                    if (arguments[i].StartsWith("--")) { if (i + 1 < arguments.Count && !arguments[i + 1].StartsWith("--") && !IsFlag(arguments[i])) i++; continue; }
+                    positional.Add(arguments[i]);
+                }
+                if (index >= positional.Count) throw new ArgumentException("Missing argument " + (index + 1));
+                return positional[index];
+            }
+
+            public Guid Guid(int index) => new Guid(Positional(index));
+
+            private static bool IsFlag(string name) => name == "--errors-as-html" || name == "--xml";
+        }
+    }
+}

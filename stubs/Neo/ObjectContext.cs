@@ -1,0 +1,246 @@
+// Stand-in for the host ORM's (Neo) object context: each context materialises its own entity objects from
+// the store's rows and writes changed, new and deleted objects back on SaveChanges.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using Neo.Database;
+
+namespace Neo.Core
+{
+    public enum SortDirection { Ascending, Descending }
+
+    [Flags]
+    public enum GetObjectsRules { Default = 0, KeepExisting = 1, LoadFromStore = 2, LazyLoadChild = 4, LoadChild = 8, All = 15 }
+
+    public class PropertyComparer : IComparer, IComparer<object>
+    {
+        public PropertyComparer(string propertyPath, SortDirection direction = SortDirection.Ascending)
+        {
+            var parts = propertyPath.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            PropertyPath = parts[0];
+            Direction = parts.Length > 1 && parts[1].StartsWith("desc", StringComparison.OrdinalIgnoreCase) ? SortDirection.Descending : direction;
+        }
+
+        public string PropertyPath { get; }
+        public SortDirection Direction { get; }
+
+        public int Compare(object x, object y)
+        {
+            var a = Qualifier.Comparable(((IEntityObject)x).GetPropertyPath(PropertyPath, false));
+            var b = Qualifier.Comparable(((IEntityObject)y).GetPropertyPath(PropertyPath, false));
+            var result = a == null ? (b == null ? 0 : -1) : b == null ? 1 : ((IComparable)a).CompareTo(b);
+            return Direction == SortDirection.Descending ? -result : result;
+        }
+    }
+
+    public class FetchSpecification
+    {
+        public FetchSpecification(IEntityMap entityMap) { EntityMap = entityMap; }
+        public FetchSpecification(Type type) : this(EntityMapFactory.Map(type)) { }
+
+        public IEntityMap EntityMap { get; }
+        public Qualifier Qualifier { get; set; }
+        public PropertyComparer[] SortOrderings { get; set; }
+        public string[] Spans { get; set; }
+        public int FetchLimit { get; set; } = -1;
+    }
+
+    public class FetchSpecification<T> : FetchSpecification where T : EntityObject
+    {
+        private readonly ObjectContext context;
+
+        public FetchSpecification(ObjectContext context) : base(typeof(T)) { this.context = context; }
+
+        public T GetObject() => GetObjects().FirstOrDefault();
+        public IEntityObjectList<T> GetObjects() => context.GetObjects<T>(this);
+    }
+
+    public class ObjectTable
+    {
+        private readonly ObjectContext context;
+        internal ObjectTable(ObjectContext context) { this.context = context; }
+
+        /// <summary>The objects of a table already in this context.</summary>
+        public IList<IEntityObject> GetObjects(string tableName) =>
+            context.Local(EntityMapFactory.Map(tableName).TableName).Cast<IEntityObject>().ToList();
+    }
+
+    public class ObjectContext : IDisposable
+    {
+        [Flags]
+        public enum LoadRules { Default = 0, Object = 1, BusinessObject = 2, KeepExisting = 4, LazyLoadChild = 8, LoadChild = 16, DoSecurity = 32, ByUidField = 64, LoadByUid = 128 }
+
+        private readonly Dictionary<string, Dictionary<object, EntityObject>> objects = new Dictionary<string, Dictionary<object, EntityObject>>();
+        private readonly HashSet<string> loadedTables = new HashSet<string>();
+
+        public ObjectContext(DataStore store) { Store = store; }
+
+        public static EntityMapFactory EntityMapFactory { get; } = new EntityMapFactory();
+
+        public DataStore Store { get; }
+        public ObjectTable ObjectTable => new ObjectTable(this);
+        public Hashtable ExtendedProperties { get; } = new Hashtable();
+
+        public ObjectContext CreateSiblingContext() => new ObjectContext(Store);
+
+        public void Dispose() { }
+
+        internal IEnumerable<EntityObject> Local(string table)
+        {
+            lock (objects) return objects.TryGetValue(table, out var map) ? map.Values.Where(o => !o.Deleted).ToList() : new List<EntityObject>();
+        }
+
+        internal void Register(EntityObject entity)
+        {
+            entity.Context = this;
+            lock (objects)
+            {
+                if (!objects.TryGetValue(entity.Map.TableName, out var map)) objects[entity.Map.TableName] = map = new Dictionary<object, EntityObject>();
+                map[entity.Key] = entity;
+            }
+        }
+
+        private EntityObject Attach(EntityMap map, Dictionary<string, object> row)
+        {
+            lock (objects)
+            {
+                var key = row[map.PrimaryKeyColumns[0]];
+                if (objects.TryGetValue(map.TableName, out var table) && table.TryGetValue(key, out var existing)) return existing;
+                var entity = EntityObject.Materialise(map.EntityType, row, this);
+                Register(entity);
+                return entity;
+            }
+        }
+
+        public T GetObjectFromTable<T>(object key, LoadRules rules = LoadRules.Default) where T : EntityObject => (T)GetObjectFromTable(typeof(T), key);
+
+        public EntityObject GetObjectFromTable(Type type, object key)
+        {
+            var map = EntityMapFactory.Map(type);
+            key = DataStore.ConvertTo(key, map.Column(map.PrimaryKeyColumns[0]).PropertyType);
+            if (key == null) return null;
+            lock (objects)
+                if (objects.TryGetValue(map.TableName, out var table) && table.TryGetValue(key, out var existing))
+                    return existing.Deleted ? null : existing;
+            Dictionary<string, object> row;
+            lock (Store.SyncRoot) row = Store.Table(map.TableName).FirstOrDefault(r => Equals(r.TryGetValue(map.PrimaryKeyColumns[0], out var k) ? k : null, key));
+            return row == null ? null : Attach(map, row);
+        }
+
+        public IEntityObjectList<T> GetObjects<T>(FetchSpecification fs, bool distinct = false, GetObjectsRules rules = GetObjectsRules.Default, int max = -1) where T : EntityObject =>
+            (IEntityObjectList<T>)GetObjects(fs, distinct, rules, max);
+
+        /// <summary>The matching rows of the store, each as this context's object, sorted; spans are loaded too.</summary>
+        public IList GetObjects(FetchSpecification fs, bool distinct = false, GetObjectsRules rules = GetObjectsRules.Default, int max = -1)
+        {
+            var map = EntityMapFactory.Map(fs.EntityMap.EntityType);
+            if (loadedTables.Contains(map.TableName)) return GetLocalObjects(fs);
+            var key = map.PrimaryKeyColumns[0];
+            var scratch = new ObjectContext(Store);
+            List<Dictionary<string, object>> rows;
+            lock (Store.SyncRoot) rows = Store.Table(map.TableName).ToList();
+            Dictionary<object, EntityObject> local;
+            lock (objects) local = objects.TryGetValue(map.TableName, out var t) ? new Dictionary<object, EntityObject>(t) : new Dictionary<object, EntityObject>();
+            bool Matches(EntityObject o) => fs.Qualifier == null || fs.Qualifier.Evaluate(o);
+            var found = new List<EntityObject>();
+            foreach (var row in rows)
+            {
+                if (local.TryGetValue(row[key], out var existing))
+                {
+                    if (!existing.Deleted && Matches(existing)) found.Add(existing);
+                    local.Remove(row[key]);
+                }
+                else if (Matches(EntityObject.Materialise(map.EntityType, row, scratch))) found.Add(Attach(map, row));
+            }
+            found.AddRange(local.Values.Where(o => !o.Deleted && Matches(o)));
+            foreach (var span in fs.Spans ?? new string[0])
+                foreach (var entity in found) entity.GetPropertyPath(span, false);
+            return Sorted(map, found, fs, max);
+        }
+
+        /// <summary>The matching objects already in this context.</summary>
+        public IList GetLocalObjects(FetchSpecification fs)
+        {
+            var map = EntityMapFactory.Map(fs.EntityMap.EntityType);
+            return Sorted(map, Local(map.TableName).Where(o => fs.Qualifier == null || fs.Qualifier.Evaluate(o)).ToList(), fs, -1);
+        }
+
+        private static IList Sorted(EntityMap map, List<EntityObject> found, FetchSpecification fs, int max)
+        {
+            IEnumerable<EntityObject> result = found;
+            if (fs.SortOrderings != null && fs.SortOrderings.Length > 0)
+            {
+                IOrderedEnumerable<EntityObject> ordered = result.OrderBy(x => x, fs.SortOrderings[0]);
+                foreach (var comparer in fs.SortOrderings.Skip(1)) ordered = ordered.ThenBy(x => x, comparer);
+                result = ordered;
+            }
+            if (max > 0) result = result.Take(max);
+            if (fs.FetchLimit > 0) result = result.Take(fs.FetchLimit);
+            var list = (IList)Activator.CreateInstance(typeof(EntityObjectList<>).MakeGenericType(map.EntityType));
+            foreach (var entity in result) list.Add(entity);
+            return list;
+        }
+
+        /// <summary>From now on queries of this table are answered from the objects already in the context.</summary>
+        public void MarkAsLoaded(Type type) { lock (objects) loadedTables.Add(EntityMapFactory.Map(type).TableName); }
+
+        public void UnMarkAsLoaded(Type type) { lock (objects) loadedTables.Remove(EntityMapFactory.Map(type).TableName); }
+
+        public int SaveChanges() => SaveChanges(false, 0);
+
+        public int SaveChanges(bool force, int timeout)
+        {
+            var changed = 0;
+            lock (Store.SyncRoot)
+                lock (objects)
+                    foreach (var table in objects.ToList())
+                    {
+                        var rows = Store.Table(table.Key);
+                        foreach (var entity in table.Value.Values.ToList())
+                        {
+                            var keyColumn = entity.Map.PrimaryKeyColumns[0];
+                            var index = rows.FindIndex(r => Equals(r.TryGetValue(keyColumn, out var k) ? k : null, entity.Key));
+                            if (entity.Deleted)
+                            {
+                                if (index >= 0) rows.RemoveAt(index);
+                                table.Value.Remove(entity.Key);
+                                changed++;
+                                continue;
+                            }
+                            if (entity.Original != null && entity.Row.Count == entity.Original.Count && entity.Row.All(c => entity.Original.TryGetValue(c.Key, out var o) && Equals(o, c.Value)))
+                                continue;
+                            if (index >= 0) rows[index] = new Dictionary<string, object>(entity.Row);
+                            else rows.Add(new Dictionary<string, object>(entity.Row));
+                            entity.Original = new Dictionary<string, object>(entity.Row);
+                            changed++;
+                        }
+                    }
+            return changed;
+        }
+    }
+
+    /// <summary>Base of the XxxFactory classes: finds objects of one table in a context.</summary>
+    public class EntityFactory<T> where T : EntityObject
+    {
+        public EntityFactory(ObjectContext context) { Context = context; }
+
+        public ObjectContext Context { get; }
+
+        public T FindObject(object key) => Context.GetObjectFromTable<T>(key);
+
+        public IEntityObjectList<T> Find(string qualifierFormat, params object[] parameters) =>
+            Context.GetObjects<T>(new FetchSpecification(typeof(T)) { Qualifier = Qualifier.Format(qualifierFormat, parameters) });
+
+        public T FindFirst(string qualifierFormat, params object[] parameters) => Find(qualifierFormat, parameters).FirstOrDefault();
+
+        public T FindUnique(string qualifierFormat, params object[] parameters)
+        {
+            var found = Find(qualifierFormat, parameters);
+            if (found.Count > 1) throw new InvalidOperationException("More than one " + typeof(T).Name + " matches " + qualifierFormat);
+            return found.FirstOrDefault();
+        }
+
+        public IEntityObjectList<T> FindAllObjects() => Context.GetObjects<T>(new FetchSpecification(typeof(T)));
+    }
+}
