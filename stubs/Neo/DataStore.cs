@@ -11,7 +11,7 @@ using Neo.Core;
 
 namespace Neo.Database
 {
-    public class DataStore
+    public partial class DataStore
     {
         private static readonly Dictionary<string, Func<DataStore, Dictionary<string, object>, object>> procedures =
             new Dictionary<string, Func<DataStore, Dictionary<string, object>, object>>(StringComparer.OrdinalIgnoreCase);

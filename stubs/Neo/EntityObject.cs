@@ -44,7 +44,7 @@ namespace Neo.Core
         public string Column { get; }
     }
 
-    public abstract class EntityObject : IEntityObject
+    public abstract partial class EntityObject : IEntityObject
     {
         internal Dictionary<string, object> Row = new Dictionary<string, object>();
         internal Dictionary<string, object> Original;

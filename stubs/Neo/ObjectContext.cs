@@ -66,7 +66,7 @@ namespace Neo.Core
             context.Local(EntityMapFactory.Map(tableName).TableName).Cast<IEntityObject>().ToList();
     }
 
-    public class ObjectContext : IDisposable
+    public partial class ObjectContext : IDisposable
     {
         [Flags]
         public enum LoadRules { Default = 0, Object = 1, BusinessObject = 2, KeepExisting = 4, LazyLoadChild = 8, LoadChild = 16, DoSecurity = 32, ByUidField = 64, LoadByUid = 128 }
@@ -221,7 +221,7 @@ namespace Neo.Core
     }
 
     /// <summary>Base of the XxxFactory classes: finds objects of one table in a context.</summary>
-    public class EntityFactory<T> where T : EntityObject
+    public partial class EntityFactory<T> where T : EntityObject
     {
         public EntityFactory(ObjectContext context) { Context = context; }
 
