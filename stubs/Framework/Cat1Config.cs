@@ -23,8 +23,8 @@ namespace FrameworkBO.Util.Cat1Config
         public Guid RuleMeasureUid { get; set; }
         public string Purpose { get; set; }
         public Guid PatientUid { get; set; }
-        public NeoDate StartDate { get; set; }
-        public NeoDate EndDate { get; set; }
+        public NeoDate StartDate { get; set; } = new NeoDate();
+        public NeoDate EndDate { get; set; } = new NeoDate();
         public Guid UserUid { get; set; }
         public Guid VisitUid { get; set; }
         public Guid CarePlanUid { get; set; }

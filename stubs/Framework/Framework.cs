@@ -47,6 +47,7 @@ namespace cyviRix.Framework.Interfaces
     public interface IDBContext
     {
         ObjectContext GetObjectContext(string name, bool readWrite = false, object options = null);
+        string ConnectString { get; }
     }
 }
 
@@ -76,6 +77,9 @@ namespace cyviRix.Framework.Context
     public class DBContext : IDBContext
     {
         public DBContext(DataStore store) { Store = store; }
+        public DBContext(string databaseServer, string database) : this(DataStore.Current) { ConnectString = "Data Source=" + databaseServer + ";Initial Catalog=" + database; }
+
+        public string ConnectString { get; } = "";
 
         public DataStore Store { get; }
 

@@ -4,10 +4,11 @@ using System;
 namespace Neo.Core
 {
     [Serializable]
-    public struct NeoDate : IComparable
+    public sealed class NeoDate : IComparable
     {
         private readonly DateTime? value;
 
+        public NeoDate() { }
         public NeoDate(DateTime value) { this.value = value; }
 
         public static NeoDate Today => new NeoDate(DateTime.Today);
@@ -20,18 +21,22 @@ namespace Neo.Core
         public override string ToString() => value.HasValue ? value.Value.ToString() : "";
         public override bool Equals(object obj) => obj is NeoDate other && other.value == value;
         public override int GetHashCode() => value.GetHashCode();
-        public int CompareTo(object obj) => Nullable.Compare(value, ((NeoDate)obj).value);
+        public int CompareTo(object obj) => Nullable.Compare(value, (obj as NeoDate)?.value);
 
         public static implicit operator NeoDate(DateTime value) => new NeoDate(value);
         public static implicit operator NeoDate(DateTime? value) => value.HasValue ? new NeoDate(value.Value) : new NeoDate();
-        public static implicit operator DateTime?(NeoDate date) => date.value;
-        public static implicit operator DateTime(NeoDate date) => date.value ?? DateTime.MinValue;
+        public static implicit operator DateTime?(NeoDate date) => date?.value;
+        public static implicit operator DateTime(NeoDate date) => date?.value ?? DateTime.MinValue;
 
-        public static bool operator ==(NeoDate a, NeoDate b) => a.value == b.value;
-        public static bool operator !=(NeoDate a, NeoDate b) => a.value != b.value;
-        public static bool operator <(NeoDate a, NeoDate b) => a.value < b.value;
-        public static bool operator >(NeoDate a, NeoDate b) => a.value > b.value;
-        public static bool operator <=(NeoDate a, NeoDate b) => a.value <= b.value;
-        public static bool operator >=(NeoDate a, NeoDate b) => a.value >= b.value;
+        public static bool operator ==(NeoDate a, NeoDate b) => a?.value == b?.value;
+        public static bool operator !=(NeoDate a, NeoDate b) => a?.value != b?.value;
+        public static bool operator <(NeoDate a, NeoDate b) => a?.value < b?.value;
+        public static bool operator >(NeoDate a, NeoDate b) => a?.value > b?.value;
+        public static bool operator <=(NeoDate a, NeoDate b) => a?.value <= b?.value;
+        public static bool operator >=(NeoDate a, NeoDate b) => a?.value >= b?.value;
+        public static bool operator <(DateTime a, NeoDate b) => a < b?.value;
+        public static bool operator >(DateTime a, NeoDate b) => a > b?.value;
+        public static bool operator <=(DateTime a, NeoDate b) => a <= b?.value;
+        public static bool operator >=(DateTime a, NeoDate b) => a >= b?.value;
     }
 }

@@ -11,7 +11,7 @@ namespace Neo.Core
     public enum SortDirection { Ascending, Descending }
 
     [Flags]
-    public enum GetObjectsRules { Default = 0, KeepExisting = 1, LoadFromStore = 2, LazyLoadChild = 4, LoadChild = 8, All = 15 }
+    public enum GetObjectsRules { Default = 0, None = 0, KeepExisting = 1, LoadFromStore = 2, FromDatabase = 2, LazyLoadChild = 4, LoadChild = 8, All = 15, RegisteredCollection = 16 }
 
     public class PropertyComparer : IComparer, IComparer<object>
     {
@@ -69,7 +69,7 @@ namespace Neo.Core
     public partial class ObjectContext : IDisposable
     {
         [Flags]
-        public enum LoadRules { Default = 0, Object = 1, BusinessObject = 2, KeepExisting = 4, LazyLoadChild = 8, LoadChild = 16, DoSecurity = 32, ByUidField = 64, LoadByUid = 128 }
+        public enum LoadRules { Default = 0, None = 0, Object = 1, BusinessObject = 2, KeepExisting = 4, LazyLoadChild = 8, LoadChild = 16, DoSecurity = 32, ByUidField = 64, LoadByUid = 128, FromDatabase = 256 }
 
         private readonly Dictionary<string, Dictionary<object, EntityObject>> objects = new Dictionary<string, Dictionary<object, EntityObject>>();
         private readonly HashSet<string> loadedTables = new HashSet<string>();
@@ -132,7 +132,7 @@ namespace Neo.Core
             (IEntityObjectList<T>)GetObjects(fs, distinct, rules, max);
 
         /// <summary>The matching rows of the store, each as this context's object, sorted; spans are loaded too.</summary>
-        public IList GetObjects(FetchSpecification fs, bool distinct = false, GetObjectsRules rules = GetObjectsRules.Default, int max = -1)
+        public IList GetObjects(FetchSpecification fs, bool distinct = false, GetObjectsRules relationshipDepth = GetObjectsRules.Default, int maxObjectCount = -1)
         {
             var map = EntityMapFactory.Map(fs.EntityMap.EntityType);
             if (loadedTables.Contains(map.TableName)) return GetLocalObjects(fs);
@@ -156,7 +156,7 @@ namespace Neo.Core
             found.AddRange(local.Values.Where(o => !o.Deleted && Matches(o)));
             foreach (var span in fs.Spans ?? new string[0])
                 foreach (var entity in found) entity.GetPropertyPath(span, false);
-            return Sorted(map, found, fs, max);
+            return Sorted(map, found, fs, maxObjectCount);
         }
 
         /// <summary>The matching objects already in this context.</summary>

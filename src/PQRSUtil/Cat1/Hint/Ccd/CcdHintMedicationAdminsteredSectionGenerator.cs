@@ -2,7 +2,7 @@ using System.Xml.Linq;
 using cyviRix.Prm.BusinessObject;
 using Neo.Core;
 using Neo.Core.Qualifiers;
-using PQRSUtil.Cat1.Utility.CdaSections;
+using static PQRSUtil.Cat1.Utility.CdaSections;
 
 namespace PQRSUtil.Cat1.Hint.Ccd
 {

@@ -1,6 +1,7 @@
 using cyviRix.FrameworkBO.Util;
 using cyviRix.Prm.BusinessObject;
 using Neo.Core;
+using Qualifiers = Neo.Core.Qualifiers;
 using System;
 using System.Xml.Linq;
 

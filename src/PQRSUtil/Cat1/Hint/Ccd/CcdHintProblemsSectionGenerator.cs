@@ -10,8 +10,6 @@ using Neo.Core;
 using Neo.Core.Enums;
 using Neo.Framework;
 using Neo.Framework.EntityShared;
-using PQRSUtil.Cat1.Utility.MultiThreading;
-using PQRSUtil.Cat1.Utility.LoggingManager;
 using Neo.Common.Enums;
 
 namespace PQRSUtil.Cat1.Hint.Ccd

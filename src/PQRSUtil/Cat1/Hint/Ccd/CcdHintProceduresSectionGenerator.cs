@@ -5,7 +5,6 @@ using Neo.Core;
 using Neo.Core.Qualifiers;
 using Neo.Framework;
 using cyviRix.Prm.BusinessObject;
-using PQRSUtil.Cds;
 
 namespace PQRSUtil.Cat1.Hint.Ccd
 {

@@ -4,7 +4,7 @@ using System.Xml.Linq;
 using cyviRix.Prm.BusinessObject;
 using Neo.Core;
 using Neo.Framework;
-using PQRSUtil.Cat1.Utility.CdaSections;
+using static PQRSUtil.Cat1.Utility.CdaSections;
 
 namespace PQRSUtil.Cat1.Hint.Ccd
 {
@@ -155,15 +155,15 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                 {
                     includeOrder = false;
                 }
-                var triggerCodeInfo = TriggerCodeIdentifier.TryGetTriggerCode(value, objectContext);
-                if (triggerCodeInfo.Found)
+                var triggerCodeInfo3 = TriggerCodeIdentifier.TryGetTriggerCode(value, objectContext);
+                if (triggerCodeInfo3.Found)
                 {
                     //Store the trigger code values for future use
-                    ovXml.SetAttributeValue("containsTriggerCode", triggerCodeInfo.Code);
-                    ovXml.SetAttributeValue("triggerCodeSystemName", triggerCodeInfo.CodeSystemName);
-                    ovXml.SetAttributeValue("triggerCodeSystem", triggerCodeInfo.CodeSystemOid);
-                    ovXml.SetAttributeValue("triggerCodeValueSet", triggerCodeInfo.ResourceId);
-                    ovXml.SetAttributeValue("triggerCodeValueSetVersion", triggerCodeInfo.Version);
+                    ovXml.SetAttributeValue("containsTriggerCode", triggerCodeInfo3.Code);
+                    ovXml.SetAttributeValue("triggerCodeSystemName", triggerCodeInfo3.CodeSystemName);
+                    ovXml.SetAttributeValue("triggerCodeSystem", triggerCodeInfo3.CodeSystemOid);
+                    ovXml.SetAttributeValue("triggerCodeValueSet", triggerCodeInfo3.ResourceId);
+                    ovXml.SetAttributeValue("triggerCodeValueSetVersion", triggerCodeInfo3.Version);
                 }
             }
             if (!includeOrder)

@@ -159,19 +159,19 @@ namespace PQRSUtil.Cat1.Hint.Ccd
 
             // Keeps medications not tied to a visit, and visit-linked ones whose visit has no type
             // or a type other than private or struck-out.
-            op.BeginGroupCondition(); //AND
+            op.BeginGroupCondition(DynamicQualifier.ConjunctorType.Or); //OR
                 op.AppendCondition(RelPatientMedication.Key.RelVisitMedicationUid, null);
-                op.BeginGroupCondition(DynamicQualifier.ConjunctorType.Or);
-                    op.AppendCondition(RelPatientMedication.Key.RelVisitMedicationUid, DynamicQualifier.ComparisonType.NotEquals, null); //OR BEGIN
-                    op.BeginGroupCondition(); //AND
+                op.BeginGroupCondition(DynamicQualifier.ConjunctorType.And);
+                    op.AppendCondition(RelPatientMedication.Key.RelVisitMedicationUid, DynamicQualifier.ComparisonType.NotEquals, null); //AND BEGIN
+                    op.BeginGroupCondition(DynamicQualifier.ConjunctorType.Or); //OR
                         op.AppendCondition(RelPatientMedication.Key.RelVisitMedication + "." + RelVisitMedication.Key.Visit + "." + Visit.Key.VisitTypeUid, null);
-                        op.BeginGroupCondition(DynamicQualifier.ConjunctorType.Or);
+                        op.BeginGroupCondition(DynamicQualifier.ConjunctorType.And);
                             op.AppendCondition(RelPatientMedication.Key.RelVisitMedication + "." + RelVisitMedication.Key.Visit + "." + Visit.Key.VisitTypeUid, DynamicQualifier.ComparisonType.NotEquals, SystemGuid.VisitType_Private);
                             op.AppendCondition(RelPatientMedication.Key.RelVisitMedication + "." + RelVisitMedication.Key.Visit + "." + Visit.Key.VisitTypeUid, DynamicQualifier.ComparisonType.NotEquals, SystemGuid.VisitType_StrikeOut);
                         op.EndGroupCondition();
-                    op.EndGroupCondition(); //AND END
-                op.EndGroupCondition(); //OR END
-            op.EndGroupCondition(); //AND END
+                    op.EndGroupCondition(); //OR END
+                op.EndGroupCondition(); //AND END
+            op.EndGroupCondition(); //OR END
 
             // With an end date, a medication qualifies only if it was active by that date and did
             // not become inactive on or before it; a null inactive date means still active.

@@ -10,8 +10,7 @@ using cyviRix.Framework.Exceptions;
 using cyviRix.Prm.BusinessObject.ListTableItems;
 using cyviRix.Prm.BusinessObject.NonEntityObjects.ProblemDiagnosis;
 using cyviRix.Prm.BusinessObject.NonEntityObjects.PatientHistory;
-using PQRSUtil.Cat1.Constants;
-using PQRSUtil.Cat1.Utility.CdaSections;
+using static PQRSUtil.Cat1.Utility.CdaSections;
 
 namespace PQRSUtil.Cat1.Hint.Ccd
 {

@@ -5,7 +5,7 @@ using System.Xml.Linq;
 using Neo.Core;
 using cyviRix.Prm.BusinessObject;
 using Neo.Framework;
-using PQRSUtil.Cat1.Utility.CdaSections;
+using static PQRSUtil.Cat1.Utility.CdaSections;
 
 namespace PQRSUtil.Cat1.Hint.Ccd
 {

@@ -5,9 +5,7 @@ using Neo.Core;
 
 using cyviRix.Prm.BusinessObject;
 
-using PQRSUtil.Cat1.Utility.CdaSections;
-using PQRSUtil.Cat1.Hint.CcdPx;
-using PQRSUtil.Utility;
+using static PQRSUtil.Cat1.Utility.CdaSections;
 
 namespace PQRSUtil.Cat1.Hint.Ccd
 {

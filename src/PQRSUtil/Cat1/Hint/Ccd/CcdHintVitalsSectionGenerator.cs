@@ -6,8 +6,7 @@ using log4net;
 
 using cyviRix.Prm.BusinessObject;
 
-using PQRSUtil.Cat1.Utility.CdaSections;
-using PQRSUtil.Cat1.Hint.CcdPx;
+using static PQRSUtil.Cat1.Utility.CdaSections;
 
 namespace PQRSUtil.Cat1.Hint.Ccd
 {
