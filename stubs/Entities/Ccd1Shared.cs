@@ -15,8 +15,10 @@ namespace cyviRix.Prm.BusinessObject
         public string State { get => Get<string>(); set => Set(value); }
         public string Zip { get => Get<string>(); set => Set(value); }
 
-        public string FullAddressSingleLine =>
+        public string FullAddress =>
             string.Join(", ", new[] { Address1, Address2, City, ((State ?? "") + " " + (Zip ?? "")).Trim() }.Where(p => !string.IsNullOrWhiteSpace(p)));
+
+        public string FullAddressSingleLine => FullAddress;
     }
 
     public partial class AddressHistory : EntityObject

@@ -35,7 +35,6 @@ namespace cyviRix.Prm.BusinessObject
         public string MiddleName { get => Get<string>(); set => Set(value); }
         public DateTime? Birthdate { get => Get<DateTime?>(); set => Set(value); }
         public string Gender { get => Get<string>(); set => Set(value); }
-        public string Phone1 { get => Get<string>(); set => Set(value); }
         public string FullName => (FirstName + " " + LastName).Trim();
     }
 

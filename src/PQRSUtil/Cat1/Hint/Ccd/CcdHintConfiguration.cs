@@ -164,9 +164,9 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             }
             // The grouping reads as: visit type is null, or it differs from each of the excluded
             // types. A null type is matched explicitly so that untyped visits are still included.
-            dq.BeginGroupCondition(DynamicQualifier.ConjunctorType.And);
-            dq.AppendCondition("VisitTypeUid", null);
             dq.BeginGroupCondition(DynamicQualifier.ConjunctorType.Or);
+            dq.AppendCondition("VisitTypeUid", null);
+            dq.BeginGroupCondition(DynamicQualifier.ConjunctorType.And);
             {
                 dq.AppendCondition("VisitTypeUid", DynamicQualifier.ComparisonType.NotEqual, SystemGuid.VisitType_Refill);
                 dq.AppendCondition("VisitTypeUid", DynamicQualifier.ComparisonType.NotEqual, SystemGuid.VisitType_StrikeOut); // case #8299 [2]
@@ -272,16 +272,16 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             FetchSpecification<PatientHistory> fsp = new FetchSpecification<PatientHistory>(ObjectContext);
             DynamicQualifier dq = new DynamicQualifier();
             dq.AppendCondition("PatientUid", PatientUid);
-            dq.BeginGroupCondition(DynamicQualifier.ConjunctorType.And);
+            dq.BeginGroupCondition(DynamicQualifier.ConjunctorType.Or);
             {
                 dq.AppendCondition("VisitUid", null);
-                dq.BeginGroupCondition(DynamicQualifier.ConjunctorType.Or);
+                dq.BeginGroupCondition(DynamicQualifier.ConjunctorType.And);
                 {
                     dq.AppendCondition("VisitUid", DynamicQualifier.ComparisonType.NotEqual, null);
-                    dq.BeginGroupCondition(DynamicQualifier.ConjunctorType.And);
+                    dq.BeginGroupCondition(DynamicQualifier.ConjunctorType.Or);
                     {
                         dq.AppendCondition("Visit.VisitTypeUid", null);
-                        dq.BeginGroupCondition(DynamicQualifier.ConjunctorType.Or);
+                        dq.BeginGroupCondition(DynamicQualifier.ConjunctorType.And);
                         {
                             dq.AppendCondition("Visit.VisitTypeUid", DynamicQualifier.ComparisonType.NotEqual,
                                                SystemGuid.VisitType_Private);
@@ -336,16 +336,16 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             FetchSpecification<ObservationOrder> fsp = new FetchSpecification<ObservationOrder>(ObjectContext);
             DynamicQualifier dq = new DynamicQualifier();
             dq.AppendCondition("PatientUid", PatientUid);
-            dq.BeginGroupCondition(DynamicQualifier.ConjunctorType.And);
+            dq.BeginGroupCondition(DynamicQualifier.ConjunctorType.Or);
             {
                 dq.AppendCondition("VisitUid", null);
-                dq.BeginGroupCondition(DynamicQualifier.ConjunctorType.Or);
+                dq.BeginGroupCondition(DynamicQualifier.ConjunctorType.And);
                 {
                     dq.AppendCondition("VisitUid", DynamicQualifier.ComparisonType.NotEqual, null);
-                    dq.BeginGroupCondition(DynamicQualifier.ConjunctorType.And);
+                    dq.BeginGroupCondition(DynamicQualifier.ConjunctorType.Or);
                     {
                         dq.AppendCondition("Visit.VisitTypeUid", null);
-                        dq.BeginGroupCondition(DynamicQualifier.ConjunctorType.Or);
+                        dq.BeginGroupCondition(DynamicQualifier.ConjunctorType.And);
                         {
                             dq.AppendCondition("Visit.VisitTypeUid", DynamicQualifier.ComparisonType.NotEqual,
                                                SystemGuid.VisitType_Private);

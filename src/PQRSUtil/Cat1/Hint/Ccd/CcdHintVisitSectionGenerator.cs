@@ -5,8 +5,6 @@ using Neo.Core;
 
 using cyviRix.Prm.BusinessObject;
 
-using PQRSUtil.Cat1.Hint.CcdPx;
-using PQRSUtil.Utility;
 
 namespace PQRSUtil.Cat1.Hint.Ccd
 {

@@ -1,0 +1,89 @@
+// Stand-in for the host's services that the CCD header sections call: the care plan service and its DTOs,
+// unloading a type from an object context for a while, and the host namespaces that the sections import
+// without using any of their members (one empty type each, so that the imports resolve).
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using AppService.Core.Models.CarePlan;
+using cyviRix.FrameworkBO.Interfaces.CarePlan;
+using cyviRix.Prm.BusinessObject;
+using Neo.Core;
+
+namespace AppService.Core.Models.CarePlan
+{
+    public class CareTeamMemberDto
+    {
+        public Guid PersonUid { get; set; }
+    }
+
+    public class CarePlanDto
+    {
+        public Guid PatientCarePlanUid { get; set; }
+        public string Name { get; set; }
+        public List<CareTeamMemberDto> CareTeamMembers { get; set; } = new List<CareTeamMemberDto>();
+    }
+}
+
+namespace cyviRix.FrameworkBO.Interfaces.CarePlan
+{
+    public interface ICarePlanService
+    {
+        CarePlanDto GetCarePlan(ObjectContext objectContext, Guid patientUid, Guid carePlanUid, object options = null);
+    }
+}
+
+namespace cyviRix.FrameworkBO.CarePlan
+{
+    /// <summary>A patient's care plan (PatientCP_CarePlan) with the persons of its team (PatientCP_CareTeam).</summary>
+    public class CarePlanService : ICarePlanService
+    {
+        public CarePlanDto GetCarePlan(ObjectContext objectContext, Guid patientUid, Guid carePlanUid, object options = null)
+        {
+            var plan = new PatientCP_CarePlanFactory(objectContext).FindFirst("PatientUid = {0} AND PatientCP_CarePlanUid = {1}", patientUid, carePlanUid);
+            if (plan == null) return null;
+            var team = new PatientCP_CareTeamFactory(objectContext).Find("PatientCP_CarePlanUid", carePlanUid);
+            return new CarePlanDto
+            {
+                PatientCarePlanUid = plan.PatientCP_CarePlanUid,
+                Name = plan.Name,
+                CareTeamMembers = team.Where(t => t.PersonUid.HasValue).Select(t => new CareTeamMemberDto { PersonUid = t.PersonUid.Value }).ToList()
+            };
+        }
+    }
+}
+
+namespace Neo.Core.Util
+{
+    /// <summary>While it lives, queries of the type read the store even if the context had it marked as loaded.</summary>
+    public class ObjectContextUnloadType : IDisposable
+    {
+        private readonly ObjectContext objectContext;
+        private readonly Type type;
+        private readonly bool wasLoaded;
+
+        public ObjectContextUnloadType(ObjectContext objectContext, Type type)
+        {
+            this.objectContext = objectContext;
+            this.type = type;
+            wasLoaded = objectContext.IsMarkedAsLoaded(type);
+            objectContext.UnMarkAsLoaded(type);
+        }
+
+        public void Dispose()
+        {
+            if (wasLoaded) objectContext.MarkAsLoaded(type);
+        }
+    }
+}
+
+namespace cyviRix.Framework.Utility { public static class StringExtensions { } }
+namespace cyviRix.Framework.PersistentObjects { public static class HostNamespace { } }
+namespace cyviRix.Framework.BusinessObject.Interface.Person.Patient { public static class HostNamespace { } }
+namespace cyviRix.Framework.BusinessObject.Person.Visit { public static class HostNamespace { } }
+namespace cyviRix.Framework.BusinessObject.Qrda { public static class HostNamespace { } }
+namespace cyviRix.Framework.BusinessObject.Task.MedApp { public static class HostNamespace { } }
+namespace cyviRix.Fwk.BusinessObject.MedApp { public static class HostNamespace { } }
+namespace cyviRix.Fwk.BusinessObject.Task { public static class HostNamespace { } }
+namespace cyviRix.Fwk.Interface.Billing { public static class HostNamespace { } }
+namespace Framework.BusinessObject.Venue { public static class HostNamespace { } }
+namespace Neo.ApplicationFramework.Interfaces { public static class HostNamespace { } }

@@ -1,0 +1,33 @@
+// Stand-in for the host ORM's (Neo) object context and factories: objects from a stored query, whether a
+// table is marked as loaded, and a factory's first object of a fetch specification.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Neo.Core
+{
+    public partial class ObjectContext
+    {
+        /// <summary>Runs a stored query given as name/value pairs ("@name", value, ...); its rows become this context's objects.</summary>
+        public IList GetObjects(string procedureName, params object[] namesAndValues)
+        {
+            var arguments = new Dictionary<string, object>();
+            for (var i = 0; i + 1 < namesAndValues.Length; i += 2) arguments[(string)namesAndValues[i]] = namesAndValues[i + 1];
+            var rows = (IList)Store.Run(procedureName, arguments);
+            var list = (IList)Activator.CreateInstance(rows.GetType());
+            foreach (EntityObject row in rows) list.Add(Attach(row.Map, row.Row));
+            return list;
+        }
+
+        internal bool IsMarkedAsLoaded(Type type)
+        {
+            lock (objects) return loadedTables.Contains(EntityMapFactory.Map(type).TableName);
+        }
+    }
+
+    public partial class EntityFactory<T>
+    {
+        public T FindFirst(FetchSpecification fetchSpecification) => Context.GetObjects<T>(fetchSpecification).FirstOrDefault();
+    }
+}
