@@ -4,6 +4,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using cyviRix.Framework.Context;
+using cyviRix.Framework.Service;
+using cyviRix.PQRS.ClientUtil;
 using cyviRix.Prm.BusinessObject;
 using FrameworkBO.Util.Cat1Config;
 using Neo.Core;
@@ -16,7 +19,16 @@ namespace Example
     {
         private static readonly List<(string Name, string Arguments, Func<Run, string> Job)> Commands = new List<(string, string, Func<Run, string>)>
         {
-            ("cat1", "RULE_MEASURE_NAME PATIENT_UID START END --hint HINT_FILE [--cda-section CDA_SECTION_UID] [--errors-as-html]", Cat1),
+            ("cat1", "RULE_MEASURE_NAME PATIENT_UID START END [--hint HINT_FILE [--errors-as-html]] [--cda-section CDA_SECTION_UID] [--visit UID] [--care-plan UID] [--attachment-group UID]", Cat1),
+            ("running", "BATCH_UID", r => PQRSClientUtil.FindRunningService(r.Client, r.Guid(0)).ToString()),
+            ("stop", "BATCH_UID", r => PQRSClientUtil.StopBatch(r.Client, r.Guid(0)).ToString()),
+            ("clear", "BATCH_UID", r => PQRSClientUtil.ClearBatch(r.Client, r.Guid(0)).ToString()),
+            ("clear-individual", "BATCH_UID", r => { PQRSClientUtil.ClearIndividual(r.Client, r.Guid(0)); return "done"; }),
+            ("clear-errors", "BATCH_UID", r => PQRSClientUtil.ClearBatchErrors(r.Client, r.Guid(0)).ToString()),
+            ("delete", "BATCH_UID", r => PQRSClientUtil.DeleteBatch(r.Client, r.Guid(0)).ToString()),
+            ("rename", "BATCH_UID NEW_NAME", r => PQRSClientUtil.RenameBatch(r.Context, r.Guid(0), r.Positional(1)).ToString()),
+            ("export-summary", "BATCH_UID FILE", r => PQRSClientUtil.ExportSummaryReport(r.Context, r.Guid(0), r.Positional(1), out var error) ? "exported" : error),
+            ("export-patients", "BATCH_UID FILE.zip", r => PQRSClientUtil.ExportPatientReports(r.Context, r.Guid(0), r.Positional(1)) + " patient reports exported"),
         };
 
         public static int Main(string[] args)
@@ -42,7 +54,9 @@ namespace Example
             foreach (var file in files) store.Load(file);
             try
             {
-                Console.WriteLine(command.Job(new Run(store, rest.Skip(1).ToList())));
+                var result = command.Job(new Run(store, rest.Skip(1).ToList()));
+                ServiceTaskManager.WaitAll();
+                Console.WriteLine(result);
                 return 0;
             }
             catch (Exception e)
@@ -67,15 +81,24 @@ namespace Example
         {
             var rule = new ListRuleMeasureFactory(run.Context).FindFirst("Name = {0}", run.Positional(0));
             if (rule == null) return "No ListRuleMeasure named " + run.Positional(0);
-            var arguments = new Cat1DocumentCreationArguments(rule.RuleMeasureUid, "CCD", true, false)
+            Cat1GeneratedDocument document;
+            if (run.Option("--hint") == null)
             {
-                PatientUid = run.Guid(1),
-                StartDate = DateTime.Parse(run.Positional(2)),
-                EndDate = DateTime.Parse(run.Positional(3)),
-                CdaSectionUid = run.Option("--cda-section") == null ? Guid.Empty : new Guid(run.Option("--cda-section"))
-            };
-            var hint = File.ReadAllText(run.Option("--hint"));
-            var document = new Cat1DocumentCreator(run.Flag("--errors-as-html")).GenerateCat1Document(run.Context, arguments, hint);
+                var cdaSection = run.Option("--cda-section") == null ? new ListCDASection() : new ListCDASectionFactory(run.Context).FindObject(new Guid(run.Option("--cda-section")));
+                document = PQRSClientUtil.CreateCat1Document(run.Client, "CCD", cdaSection, run.Guid(1), run.OptionGuid("--visit"), rule.RuleMeasureUid,
+                    run.OptionGuid("--care-plan"), run.OptionGuid("--attachment-group"), DateTime.Parse(run.Positional(2)), DateTime.Parse(run.Positional(3)));
+            }
+            else
+            {
+                var arguments = new Cat1DocumentCreationArguments(rule.RuleMeasureUid, "CCD", true, false)
+                {
+                    PatientUid = run.Guid(1),
+                    StartDate = DateTime.Parse(run.Positional(2)),
+                    EndDate = DateTime.Parse(run.Positional(3)),
+                    CdaSectionUid = run.OptionGuid("--cda-section")
+                };
+                document = new Cat1DocumentCreator(run.Flag("--errors-as-html")).GenerateCat1Document(run.Context, arguments, File.ReadAllText(run.Option("--hint")));
+            }
             return string.IsNullOrEmpty(document.Errors) ? document.Document : document.Errors;
         }
 
@@ -89,7 +112,11 @@ namespace Example
                 this.arguments = arguments;
                 Store = store;
                 Context = new ObjectContext(store);
+                Client = new ClientRuntimeContext(new ApplicationServer(new DBContext(store)));
             }
+
+            /// <summary>The EHR client's runtime context, talking to the stand-in server on the same store.</summary>
+            public IClientRuntimeContext Client { get; }
 
             public DataStore Store { get; }
             public ObjectContext Context { get; }
@@ -101,6 +128,8 @@ namespace Example
             }
 
             public bool Flag(string name) => arguments.Contains(name);
+
+            public Guid OptionGuid(string name) => Option(name) == null ? System.Guid.Empty : new Guid(Option(name));
 
             public string Positional(int index)
             {

@@ -85,3 +85,8 @@ namespace cyviRix.Prm.BusinessObject
 
     public partial class DocumentBatchPatientFactory : EntityFactory<DocumentBatchPatient> { public DocumentBatchPatientFactory(ObjectContext context) : base(context) { } }
 }
+
+namespace cyviRix.Prm.BusinessObject
+{
+    public partial class ListCDASectionFactory : EntityFactory<ListCDASection> { public ListCDASectionFactory(ObjectContext context) : base(context) { } }
+}

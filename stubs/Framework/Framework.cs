@@ -30,6 +30,8 @@ namespace cyviRix.Framework.Exceptions
             for (var current = e; current != null; current = current.InnerException) text.AppendLine(current.Message);
             return text.ToString().TrimEnd();
         }
+
+        public static string FullExceptionAndStack(Exception e) => FullErrorMessage(e) + Environment.NewLine + e.StackTrace;
     }
 }
 
@@ -44,7 +46,7 @@ namespace cyviRix.Framework.Interfaces
         void Publish<T>(T message) where T : IEventMessage;
     }
 
-    public interface IDBContext
+    public interface IDBContext : IContext
     {
         ObjectContext GetObjectContext(string name, bool readWrite = false, object options = null);
     }
@@ -173,12 +175,30 @@ namespace Framework.Activation
     public static class TypeResolver
     {
         /// <summary>Creates an instance of the type named by an assembly-qualified name (internal types too).</summary>
-        public static object CreateInstance(string assemblyQualifiedName, params object[] arguments)
+        public static object CreateInstance(string assemblyQualifiedName, params object[] arguments) =>
+            Activator.CreateInstance(Resolve(assemblyQualifiedName), BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, arguments, null);
+
+        public static Type Resolve(string assemblyQualifiedName)
         {
             var type = Type.GetType(assemblyQualifiedName.Trim(), false)
                        ?? AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(assemblyQualifiedName.Split(',')[0].Trim(), false)).FirstOrDefault(t => t != null);
-            if (type == null) throw new TypeLoadException("Unable to load type " + assemblyQualifiedName);
-            return Activator.CreateInstance(type, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, arguments, null);
+            return type ?? throw new TypeLoadException("Unable to load type " + assemblyQualifiedName);
         }
+    }
+}
+
+namespace cyviRix.Framework.Util.Logging
+{
+    public static class MyLogger
+    {
+        public static log4net.ILog MyLog { get; } = log4net.LogManager.GetLogger("PQRSUtil");
+    }
+}
+
+namespace Neo.Core.Util
+{
+    public static class ObjectHelper
+    {
+        public static object ConvertType(object value, Type type) => DataStore.ConvertTo(value, type);
     }
 }

@@ -10,8 +10,8 @@ namespace Neo.Core.Qualifiers
     {
         public enum ComparisonType
         {
-            Equal, NotEqual, NotEquals, Not, IsNot, IsNotNull,
-            Greater, GreaterThan, GreaterEqual, GreaterThanEquals, GreaterThanEqualsTo, GreaterThanOrEqual, GreaterThanOrEqualTo, GreaterThanOrEquals,
+            Equal, NotEqual, NotEquals, Not_Equal, Not, IsNot, IsNotNull,
+            Greater, GreaterThan, Greater_Than, GreaterEqual, GreaterThanEquals, GreaterThanEqualsTo, GreaterThanOrEqual, GreaterThanOrEqualTo, GreaterThanOrEquals,
             Lower, LessThan, LesserThan, LessEqual, LessThanEquals, LessThanEqualsTo, LessThanOrEqual, LessThanOrEqualTo, LessThanOrEquals, LesserThanOrEqual
         }
 
@@ -75,8 +75,8 @@ namespace Neo.Core.Qualifiers
             switch (comparison)
             {
                 case ComparisonType.Equal: return "=";
-                case ComparisonType.NotEqual: case ComparisonType.NotEquals: case ComparisonType.Not: case ComparisonType.IsNot: case ComparisonType.IsNotNull: return "!=";
-                case ComparisonType.Greater: case ComparisonType.GreaterThan: return ">";
+                case ComparisonType.NotEqual: case ComparisonType.NotEquals: case ComparisonType.Not_Equal: case ComparisonType.Not: case ComparisonType.IsNot: case ComparisonType.IsNotNull: return "!=";
+                case ComparisonType.Greater: case ComparisonType.GreaterThan: case ComparisonType.Greater_Than: return ">";
                 case ComparisonType.Lower: case ComparisonType.LessThan: case ComparisonType.LesserThan: return "<";
                 case ComparisonType.GreaterEqual: case ComparisonType.GreaterThanEquals: case ComparisonType.GreaterThanEqualsTo: case ComparisonType.GreaterThanOrEqual:
                 case ComparisonType.GreaterThanOrEqualTo: case ComparisonType.GreaterThanOrEquals: return ">=";

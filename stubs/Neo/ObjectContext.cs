@@ -62,14 +62,14 @@ namespace Neo.Core
         internal ObjectTable(ObjectContext context) { this.context = context; }
 
         /// <summary>The objects of a table already in this context.</summary>
-        public IList<IEntityObject> GetObjects(string tableName) =>
-            context.Local(EntityMapFactory.Map(tableName).TableName).Cast<IEntityObject>().ToList();
+        public IEntityObjectList<IEntityObject> GetObjects(string tableName) =>
+            new EntityObjectList<IEntityObject>(context.Local(EntityMapFactory.Map(tableName).TableName));
     }
 
     public partial class ObjectContext : IDisposable
     {
         [Flags]
-        public enum LoadRules { Default = 0, Object = 1, BusinessObject = 2, KeepExisting = 4, LazyLoadChild = 8, LoadChild = 16, DoSecurity = 32, ByUidField = 64, LoadByUid = 128 }
+        public enum LoadRules { Default = 0, Object = 1, BusinessObject = 2, KeepExisting = 4, LazyLoadChild = 8, LoadChild = 16, DoSecurity = 32, ByUidField = 64, LoadByUid = 128, NoFlags = 0, EntireObject = 256 }
 
         private readonly Dictionary<string, Dictionary<object, EntityObject>> objects = new Dictionary<string, Dictionary<object, EntityObject>>();
         private readonly HashSet<string> loadedTables = new HashSet<string>();
@@ -157,6 +157,16 @@ namespace Neo.Core
             foreach (var span in fs.Spans ?? new string[0])
                 foreach (var entity in found) entity.GetPropertyPath(span, false);
             return Sorted(map, found, fs, max);
+        }
+
+        public T GetObject<T>(FetchSpecification fs) where T : EntityObject => GetObjects<T>(fs).FirstOrDefault();
+
+        /// <summary>Loads the matching rows afresh from the store, replacing this context's objects of them.</summary>
+        public IList ReplaceObjects(FetchSpecification fs)
+        {
+            var map = EntityMapFactory.Map(fs.EntityMap.EntityType);
+            lock (objects) objects.Remove(map.TableName);
+            return GetObjects(fs);
         }
 
         /// <summary>The matching objects already in this context.</summary>

@@ -2,7 +2,7 @@ using System;
 
 namespace cyviRix.PQRS
 {
-    interface IAggregateReportGenerator
+    interface IAggregateReportGenerator : IDisposable
     {
         /// <summary>
         /// Builds one report that covers every patient in the given document batch.

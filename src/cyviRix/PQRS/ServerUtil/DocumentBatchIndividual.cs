@@ -5,7 +5,7 @@ using cyviRix.Framework.Interfaces;
 using cyviRix.Framework.Service;
 using cyviRix.Framework.Util.Logging;
 using cyviRix.Framework.Xml;
-using cyviRix.PQRSUtil.Cat1.Service;
+using PQRSUtil.Cat1.Service;
 using cyviRix.Prm.BusinessObject;
 using log4net;
 using Neo.Core;
@@ -52,7 +52,7 @@ namespace cyviRix.PQRS.ServerUtil
         //--------------------------------
         #endregion Data Members
 
-        public void ClearBatchErrors(IDBContext dbContext, Guid documentBatchUid)
+        public bool ClearBatchErrors(IDBContext dbContext, Guid documentBatchUid)
         {
             using (ObjectContext objectContext = dbContext.GetObjectContext("DocumentBatchServerUtil.ClearBatchErrors", true))
             {
@@ -60,6 +60,7 @@ namespace cyviRix.PQRS.ServerUtil
                 command.AddParameter("@documentBatchUid", documentBatchUid);
                 objectContext.ExecuteNonQuery(command);
             }
+            return true;
         }
 
         //--------------------------------
