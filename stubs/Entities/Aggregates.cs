@@ -3,6 +3,7 @@
 using System;
 using System.Linq;
 using Neo.Core;
+using Neo.Database;
 
 namespace cyviRix.Prm.BusinessObject
 {
@@ -26,7 +27,22 @@ namespace cyviRix.Prm.BusinessObject
         public Guid CQMUid { get => Get<Guid>(); set => Set(value); }
         public string ExternalID { get => Get<string>(); set => Set(value); }
         public string Name { get => Get<string>(); set => Set(value); }
-        public string BatchType { get => Get<string>(); set => Set(value); }
+
+        public static void RegisterProcedures()
+        {
+            foreach (var program in new[] { "PQRS", "HEDIS", "CQM" })
+            {
+                DataStore.RegisterProcedure(program + "GetMeasureIDs", (store, args) => Measures(store, args, m => m.ExternalID));
+                DataStore.RegisterProcedure(program + "GetMeasureNames", (store, args) => Measures(store, args, m => m.Name));
+            }
+        }
+
+        /// <summary>The ExternalIDs (or names) of the ListCQM rows whose uids are in the CSV @MeasureUid, as CSV.</summary>
+        private static object Measures(DataStore store, System.Collections.Generic.Dictionary<string, object> args, Func<ListCQM, string> value)
+        {
+            var uids = Convert.ToString(args["MeasureUid"]).Split(',').Where(u => Guid.TryParse(u.Trim().Trim('\''), out _)).Select(u => Guid.Parse(u.Trim().Trim('\''))).ToList();
+            return string.Join(",", store.Rows<ListCQM>().Where(m => uids.Contains(m.CQMUid)).Select(value));
+        }
     }
 
     public partial class ListCQMFactory : EntityFactory<ListCQM> { public ListCQMFactory(ObjectContext context) : base(context) { } }
