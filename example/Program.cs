@@ -7,10 +7,12 @@ using System.Linq;
 using cyviRix.Framework.Context;
 using cyviRix.Framework.Service;
 using cyviRix.PQRS.ClientUtil;
+using cyviRix.PQRS.ServerUtil;
 using cyviRix.Prm.BusinessObject;
 using FrameworkBO.Util.Cat1Config;
 using Neo.Core;
 using Neo.Database;
+using PQRSUtil;
 using PQRSUtil.Cat1;
 
 namespace Example
@@ -29,6 +31,10 @@ namespace Example
             ("rename", "BATCH_UID NEW_NAME", r => PQRSClientUtil.RenameBatch(r.Context, r.Guid(0), r.Positional(1)).ToString()),
             ("export-summary", "BATCH_UID FILE", r => PQRSClientUtil.ExportSummaryReport(r.Context, r.Guid(0), r.Positional(1), out var error) ? "exported" : error),
             ("export-patients", "BATCH_UID FILE.zip", r => PQRSClientUtil.ExportPatientReports(r.Context, r.Guid(0), r.Positional(1)) + " patient reports exported"),
+            ("patient-reports", "BATCH_UID", PatientReports),
+            ("patient-html", "BATCH_PATIENT_UID [--xml]", r => new DocumentBatchIndividual().GetIndividualHtml(r.Client.Server.DBContext, r.Guid(0), r.Flag("--xml"))),
+            ("batch-status", "BATCH_UID", BatchStatus),
+            ("patient-list", "BATCH_UID RULE_NUMBER TITLE SUBTITLE POPULATION INSTANCE SUBHEADING ANSICODE DISPLAY_ERRORS", PatientList),
         };
 
         public static int Main(string[] args)
@@ -100,6 +106,32 @@ namespace Example
                 document = new Cat1DocumentCreator(run.Flag("--errors-as-html")).GenerateCat1Document(run.Context, arguments, File.ReadAllText(run.Option("--hint")));
             }
             return string.IsNullOrEmpty(document.Errors) ? document.Document : document.Errors;
+        }
+
+        private static string PatientReports(Run run)
+        {
+            PQRSClientUtil.GeneratePatientReports(run.Client, run.Guid(0));
+            ServiceTaskManager.WaitAll();
+            var patients = new DocumentBatchPatientFactory(new ObjectContext(run.Store)).Find("DocumentBatchUid = {0}", run.Guid(0));
+            return string.Join(Environment.NewLine, patients.Select(p => string.Format("{0} {1} {2}: {3}", p.DocumentBatchPatientUid, p.FirstName, p.LastName,
+                !string.IsNullOrEmpty(p.Error) ? "error: " + p.Error : p.PatientReportXml != null ? "report (" + p.PatientReportXml.Length + " characters)" : "no report")));
+        }
+
+        private static string BatchStatus(Run run)
+        {
+            using (var model = new DocumentBatchAggregateModel(run.Client.Server.DBContext, run.Guid(0)))
+                return string.Join(Environment.NewLine, "Rule number: " + model.Aggregate_RuleNumber, "Started: " + model.Aggregate_StartDateTime,
+                    "Duration: " + model.Aggregate_Duration, "Error: " + model.Aggregate_Error, "Status: " + model.Status, "App server: " + model.AppServer, "Running: " + model.Running);
+        }
+
+        private static string PatientList(Run run)
+        {
+            using (var model = new DocumentBatchIndividualModel(run.Client.Server.DBContext, run.Guid(0), int.Parse(run.Positional(1)), int.Parse(run.Positional(2)),
+                int.Parse(run.Positional(3)), int.Parse(run.Positional(4)), run.Positional(5), run.Positional(6), run.Positional(7), run.Positional(8)))
+                return string.Join(Environment.NewLine, new[] { "Rule: " + model.RuleNumber + " " + model.CMSRuleNumber + " " + model.RuleDescription, "Period start: " + model.PeriodStartDate.ToString("yyyy-MM-dd"),
+                    "Population: " + model.Population, "Denominator: " + model.Denominator, "Numerator: " + model.Numerator, "Denominator exclusions: " + model.DenominatorExclusions,
+                    "Denominator exceptions: " + model.DenominatorExceptions, "Numerator exclusions: " + model.NumeratorExclusions, "Sub title: " + model.SubTitle + " " + model.SubHeading }
+                    .Concat(model.Patients.Select(p => string.Format("  {0} ({1}) {2}", p.PatientName, p.PatientUid, p.PatientReportStatus))));
         }
 
         /// <summary>One command's arguments and its object context.</summary>

@@ -138,7 +138,7 @@ namespace cyviRix.Prm.BusinessObject
         public string PayerName { get => Get<string>(); set => Set(value); }
         public string PayerID { get => Get<string>(); set => Set(value); }
         public string Zip { get => Get<string>(); set => Set(value); }
-        public string RuleNumber { get => Get<string>(); set => Set(value); }
+        public int RuleNumber { get => Get<int>(); set => Set(value); }
         public int PopulationNumber { get => Get<int>(); set => Set(value); }
         public int StratumNumber { get => Get<int>(); set => Set(value); }
         public int NumeratorNumber { get => Get<int>(); set => Set(value); }

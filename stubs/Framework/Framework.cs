@@ -200,5 +200,8 @@ namespace Neo.Core.Util
     public static class ObjectHelper
     {
         public static object ConvertType(object value, Type type) => DataStore.ConvertTo(value, type);
+
+        /// <summary>Text as a value of T; empty text gives T's default.</summary>
+        public static T ConvertType<T>(this string value) => (T)(DataStore.ConvertTo(value, typeof(T)) ?? default(T));
     }
 }

@@ -42,7 +42,7 @@ namespace Neo.Database
         }
 
         /// <summary>The rows of an entity's table as entity objects of no context, for procedures to read.</summary>
-        public List<T> Rows<T>() where T : EntityObject => Table(typeof(T).Name).Select(r => (T)EntityObject.Materialise(typeof(T), r, null)).ToList();
+        public List<T> Rows<T>() where T : EntityObject => Table(EntityMapFactory.Map(typeof(T)).TableName).Select(r => (T)EntityObject.Materialise(typeof(T), r, null)).ToList();
 
         public void Load(string file) => Load(XDocument.Load(file));
 

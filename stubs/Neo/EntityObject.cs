@@ -44,6 +44,14 @@ namespace Neo.Core
         public string Column { get; }
     }
 
+    /// <summary>A host view: an entity whose rows are those of another table.</summary>
+    [AttributeUsage(AttributeTargets.Class)]
+    public class ViewOfAttribute : Attribute
+    {
+        public ViewOfAttribute(string table) { Table = table; }
+        public string Table { get; }
+    }
+
     public abstract partial class EntityObject : IEntityObject
     {
         internal Dictionary<string, object> Row = new Dictionary<string, object>();
@@ -169,17 +177,19 @@ namespace Neo.Core
         internal EntityMap(Type type)
         {
             EntityType = type;
-            TableName = type.Name;
+            EntityName = type.Name;
+            TableName = type.GetCustomAttribute<ViewOfAttribute>(true)?.Table ?? type.Name;
             var properties = type.GetProperties(BindingFlags.Public | BindingFlags.Instance);
             columns = properties
                 .Where(p => p.CanWrite && p.GetSetMethod() != null && IsScalar(p.PropertyType))
                 .Where(p => !(p.Name.EndsWith("Null") && properties.Any(o => o.Name == p.Name.Substring(0, p.Name.Length - 4))))
                 .GroupBy(p => p.Name).ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
-            var key = type.GetCustomAttribute<PrimaryKeyAttribute>(true)?.Column ?? TableName + "Uid";
+            var key = type.GetCustomAttribute<PrimaryKeyAttribute>(true)?.Column ?? EntityName + "Uid";
             PrimaryKeyColumns = new[] { key };
         }
 
         public string TableName { get; }
+        public string EntityName { get; }
         public Type EntityType { get; }
         public string[] PrimaryKeyColumns { get; }
 

@@ -63,7 +63,7 @@ namespace Neo.Core
 
         /// <summary>The objects of a table already in this context.</summary>
         public IEntityObjectList<IEntityObject> GetObjects(string tableName) =>
-            new EntityObjectList<IEntityObject>(context.Local(EntityMapFactory.Map(tableName).TableName));
+            new EntityObjectList<IEntityObject>(context.Local(EntityMapFactory.Map(tableName).EntityName));
     }
 
     public partial class ObjectContext : IDisposable
@@ -96,7 +96,7 @@ namespace Neo.Core
             entity.Context = this;
             lock (objects)
             {
-                if (!objects.TryGetValue(entity.Map.TableName, out var map)) objects[entity.Map.TableName] = map = new Dictionary<object, EntityObject>();
+                if (!objects.TryGetValue(entity.Map.EntityName, out var map)) objects[entity.Map.EntityName] = map = new Dictionary<object, EntityObject>();
                 map[entity.Key] = entity;
             }
         }
@@ -106,7 +106,7 @@ namespace Neo.Core
             lock (objects)
             {
                 var key = row[map.PrimaryKeyColumns[0]];
-                if (objects.TryGetValue(map.TableName, out var table) && table.TryGetValue(key, out var existing)) return existing;
+                if (objects.TryGetValue(map.EntityName, out var table) && table.TryGetValue(key, out var existing)) return existing;
                 var entity = EntityObject.Materialise(map.EntityType, row, this);
                 Register(entity);
                 return entity;
@@ -121,7 +121,7 @@ namespace Neo.Core
             key = DataStore.ConvertTo(key, map.Column(map.PrimaryKeyColumns[0]).PropertyType);
             if (key == null) return null;
             lock (objects)
-                if (objects.TryGetValue(map.TableName, out var table) && table.TryGetValue(key, out var existing))
+                if (objects.TryGetValue(map.EntityName, out var table) && table.TryGetValue(key, out var existing))
                     return existing.Deleted ? null : existing;
             Dictionary<string, object> row;
             lock (Store.SyncRoot) row = Store.Table(map.TableName).FirstOrDefault(r => Equals(r.TryGetValue(map.PrimaryKeyColumns[0], out var k) ? k : null, key));
@@ -135,13 +135,13 @@ namespace Neo.Core
         public IList GetObjects(FetchSpecification fs, bool distinct = false, GetObjectsRules rules = GetObjectsRules.Default, int max = -1)
         {
             var map = EntityMapFactory.Map(fs.EntityMap.EntityType);
-            if (loadedTables.Contains(map.TableName)) return GetLocalObjects(fs);
+            if (loadedTables.Contains(map.EntityName)) return GetLocalObjects(fs);
             var key = map.PrimaryKeyColumns[0];
             var scratch = new ObjectContext(Store);
             List<Dictionary<string, object>> rows;
             lock (Store.SyncRoot) rows = Store.Table(map.TableName).ToList();
             Dictionary<object, EntityObject> local;
-            lock (objects) local = objects.TryGetValue(map.TableName, out var t) ? new Dictionary<object, EntityObject>(t) : new Dictionary<object, EntityObject>();
+            lock (objects) local = objects.TryGetValue(map.EntityName, out var t) ? new Dictionary<object, EntityObject>(t) : new Dictionary<object, EntityObject>();
             bool Matches(EntityObject o) => fs.Qualifier == null || fs.Qualifier.Evaluate(o);
             var found = new List<EntityObject>();
             foreach (var row in rows)
@@ -165,7 +165,7 @@ namespace Neo.Core
         public IList ReplaceObjects(FetchSpecification fs)
         {
             var map = EntityMapFactory.Map(fs.EntityMap.EntityType);
-            lock (objects) objects.Remove(map.TableName);
+            lock (objects) objects.Remove(map.EntityName);
             return GetObjects(fs);
         }
 
@@ -173,7 +173,7 @@ namespace Neo.Core
         public IList GetLocalObjects(FetchSpecification fs)
         {
             var map = EntityMapFactory.Map(fs.EntityMap.EntityType);
-            return Sorted(map, Local(map.TableName).Where(o => fs.Qualifier == null || fs.Qualifier.Evaluate(o)).ToList(), fs, -1);
+            return Sorted(map, Local(map.EntityName).Where(o => fs.Qualifier == null || fs.Qualifier.Evaluate(o)).ToList(), fs, -1);
         }
 
         private static IList Sorted(EntityMap map, List<EntityObject> found, FetchSpecification fs, int max)
@@ -193,9 +193,9 @@ namespace Neo.Core
         }
 
         /// <summary>From now on queries of this table are answered from the objects already in the context.</summary>
-        public void MarkAsLoaded(Type type) { lock (objects) loadedTables.Add(EntityMapFactory.Map(type).TableName); }
+        public void MarkAsLoaded(Type type) { lock (objects) loadedTables.Add(EntityMapFactory.Map(type).EntityName); }
 
-        public void UnMarkAsLoaded(Type type) { lock (objects) loadedTables.Remove(EntityMapFactory.Map(type).TableName); }
+        public void UnMarkAsLoaded(Type type) { lock (objects) loadedTables.Remove(EntityMapFactory.Map(type).EntityName); }
 
         public int SaveChanges() => SaveChanges(false, 0);
 
@@ -206,7 +206,8 @@ namespace Neo.Core
                 lock (objects)
                     foreach (var table in objects.ToList())
                     {
-                        var rows = Store.Table(table.Key);
+                        if (table.Value.Count == 0) continue;
+                        var rows = Store.Table(table.Value.Values.First().Map.TableName);
                         foreach (var entity in table.Value.Values.ToList())
                         {
                             var keyColumn = entity.Map.PrimaryKeyColumns[0];
