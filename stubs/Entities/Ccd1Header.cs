@@ -171,23 +171,16 @@ namespace cyviRix.Prm.BusinessObject
         public string Name { get => Get<string>(); set => Set(value); }
     }
 
-    public partial class PracticeSettings : EntityObject
+    public partial class PracticeSettings
     {
-        public Guid PracticeSettingsUid { get => Get<Guid>(); set => Set(value); }
         public Guid? MainAddressUid { get => Get<Guid?>(); set => Set(value); }
         public Address MainAddress => Parent<Address>();
     }
 
-    public partial class PracticeSettingsFactory : EntityFactory<PracticeSettings> { public PracticeSettingsFactory(ObjectContext context) : base(context) { } }
-
-    public partial class ListProductParameter : EntityObject
+    public partial class ListProductParameter
     {
-        public Guid ListProductParameterUid { get => Get<Guid>(); set => Set(value); }
-        public string ParameterName { get => Get<string>(); set => Set(value); }
         public string StringValue { get => Get<string>(); set => Set(value); }
     }
-
-    public partial class ListProductParameterFactory : EntityFactory<ListProductParameter> { public ListProductParameterFactory(ObjectContext context) : base(context) { } }
 
     /// <summary>A user's access grant to a patient's chart (its presence makes the chart confidential).</summary>
     public partial class ChartAccess : EntityObject
@@ -275,8 +268,8 @@ namespace cyviRix.Prm.BusinessObject
         {
             DataStore.RegisterProcedure("LoadCCDAPatientInsurance", (store, args) =>
             {
-                var accountUid = (Guid)DataStore.ConvertTo(args["@accountUid"], typeof(Guid));
-                var date = (DateTime?)DataStore.ConvertTo(args["@date"], typeof(DateTime?));
+                var accountUid = (Guid)DataStore.ConvertTo(args["accountUid"], typeof(Guid));
+                var date = (DateTime?)DataStore.ConvertTo(args["date"], typeof(DateTime?));
                 var plans = store.Rows<InsurancePlan>();
                 var rows = store.Rows<PersonInsurancePlan>()
                     .Where(p => p.AccountUid == accountUid)

@@ -50,14 +50,10 @@ namespace cyviRix.Prm.BusinessObject
         public string Name { get => Get<string>(); set => Set(value); }
     }
 
-    public partial class Provider : EntityObject
+    public partial class Provider
     {
-        public Guid ProviderUid { get => Get<Guid>(); set => Set(value); }
-        public Guid PersonUid { get => Get<Guid>(); set => Set(value); }
-        public string NPI { get => Get<string>(); set => Set(value); }
         public Guid? SpecialtyUid { get => Get<Guid?>(); set => Set(value); }
         public Guid? DefaultProviderCareTypeUid { get => Get<Guid?>(); set => Set(value); }
-        public Person Person => Parent<Person>();
         public Specialty Specialty => Parent<Specialty>();
         public ProviderCareType DefaultProviderCareType => Parent<ProviderCareType>();
     }
@@ -70,12 +66,10 @@ namespace cyviRix.Prm.BusinessObject
     }
 
     /// <summary>A site or financial center's code in the claim format.</summary>
-    public partial class ClaimFormatValue : EntityObject
+    public partial class ClaimFormatValue
     {
-        public Guid ClaimFormatValueUid { get => Get<Guid>(); set => Set(value); }
         public Guid? ServiceSiteUid { get => Get<Guid?>(); set => Set(value); }
         public Guid? FinancialCenterUid { get => Get<Guid?>(); set => Set(value); }
-        public string Value { get => Get<string>(); set => Set(value); }
     }
 
     public partial class ServiceSite : EntityObject

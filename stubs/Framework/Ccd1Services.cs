@@ -77,13 +77,13 @@ namespace Neo.Core.Util
 }
 
 namespace cyviRix.Framework.Utility { public static class StringExtensions { } }
-namespace cyviRix.Framework.PersistentObjects { public static class HostNamespace { } }
-namespace cyviRix.Framework.BusinessObject.Interface.Person.Patient { public static class HostNamespace { } }
-namespace cyviRix.Framework.BusinessObject.Person.Visit { public static class HostNamespace { } }
-namespace cyviRix.Framework.BusinessObject.Qrda { public static class HostNamespace { } }
-namespace cyviRix.Framework.BusinessObject.Task.MedApp { public static class HostNamespace { } }
-namespace cyviRix.Fwk.BusinessObject.MedApp { public static class HostNamespace { } }
-namespace cyviRix.Fwk.BusinessObject.Task { public static class HostNamespace { } }
-namespace cyviRix.Fwk.Interface.Billing { public static class HostNamespace { } }
-namespace Framework.BusinessObject.Venue { public static class HostNamespace { } }
-namespace Neo.ApplicationFramework.Interfaces { public static class HostNamespace { } }
+namespace cyviRix.Framework.PersistentObjects { internal static class Namespace { } }
+namespace cyviRix.Framework.BusinessObject.Interface.Person.Patient { internal static class Namespace { } }
+namespace cyviRix.Framework.BusinessObject.Person.Visit { internal static class Namespace { } }
+namespace cyviRix.Framework.BusinessObject.Qrda { internal static class Namespace { } }
+namespace cyviRix.Framework.BusinessObject.Task.MedApp { internal static class Namespace { } }
+namespace cyviRix.Fwk.BusinessObject.MedApp { internal static class Namespace { } }
+namespace cyviRix.Fwk.BusinessObject.Task { internal static class Namespace { } }
+namespace cyviRix.Fwk.Interface.Billing { internal static class Namespace { } }
+namespace Framework.BusinessObject.Venue { internal static class Namespace { } }
+namespace Neo.ApplicationFramework.Interfaces { internal static class Namespace { } }

@@ -2,8 +2,8 @@
 // table is marked as loaded, and a factory's first object of a fetch specification.
 using System;
 using System.Collections;
-using System.Collections.Generic;
 using System.Linq;
+using Neo.Database;
 
 namespace Neo.Core
 {
@@ -12,9 +12,7 @@ namespace Neo.Core
         /// <summary>Runs a stored query given as name/value pairs ("@name", value, ...); its rows become this context's objects.</summary>
         public IList GetObjects(string procedureName, params object[] namesAndValues)
         {
-            var arguments = new Dictionary<string, object>();
-            for (var i = 0; i + 1 < namesAndValues.Length; i += 2) arguments[(string)namesAndValues[i]] = namesAndValues[i + 1];
-            var rows = (IList)Store.Run(procedureName, arguments);
+            var rows = (IList)Store.Run(procedureName, DataStore.Arguments(namesAndValues));
             var list = (IList)Activator.CreateInstance(rows.GetType());
             foreach (EntityObject row in rows) list.Add(Attach(row.Map, row.Row));
             return list;
