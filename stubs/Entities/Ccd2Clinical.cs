@@ -34,10 +34,7 @@ namespace cyviRix.Prm.BusinessObject
 
     public partial class Person
     {
-        public Guid? Address1Uid { get => Get<Guid?>(); set => Set(value); }
         public Guid BirthGenderUid { get => Get<Guid>(); set => Set(value); }
-        public string Suffix { get => Get<string>(); set => Set(value); }
-        public Address Address1 => Parent<Address>();
         public ListGender BirthGender => Parent<ListGender>();
     }
 
@@ -49,31 +46,20 @@ namespace cyviRix.Prm.BusinessObject
         public string ANSICode { get => Get<string>(); set => Set(value); }
     }
 
-    /// <summary>Person.Gender and Person.Phone1 are text columns; the code reads them as the host's gender and phone objects.</summary>
-    public static class PersonTextColumnExtensions
+    /// <summary>Person.Gender is a text column; the code reads it as the host's gender object (Name, ANSICode).</summary>
+    public static class PersonGenderExtensions
     {
         extension(string text)
         {
-            public string PhoneNumber => text;
             public string ANSICode => DataStore.Current.Rows<ListGender>().FirstOrDefault(g => string.Equals(g.Name, text, StringComparison.OrdinalIgnoreCase))?.ANSICode;
             public string Name => text;
         }
     }
 
-    public partial class Provider : EntityObject
-    {
-        public Guid ProviderUid { get => Get<Guid>(); set => Set(value); }
-        public Guid PersonUid { get => Get<Guid>(); set => Set(value); }
-        public string NPI { get => Get<string>(); set => Set(value); }
-        public Person Person => Parent<Person>();
-    }
-
     public partial class Visit
     {
         public Guid? PatientCaseUid { get => Get<Guid?>(); set => Set(value); }
-        public Provider Provider => Parent<Provider>();
         public PatientCase PatientCase => Parent<PatientCase>();
-        public IEntityObjectList<VisitProcedure> VisitProcedureVisit => Children<VisitProcedure>();
         public IEntityObjectList<ObservationValue> ObservationValueVisit => Children<ObservationValue>();
         public IEntityObjectList<RelVisitMedication> RelVisitMedicationVisit => Children<RelVisitMedication>();
 
@@ -90,9 +76,6 @@ namespace cyviRix.Prm.BusinessObject
     public partial class VisitDiagnosis
     {
         public string DpnXml { get => Get<string>(); set => Set(value); }
-        public bool IsDelete { get => Get<bool>(); set => Set(value); }
-        public long SnomedCTConceptId { get => Get<long>(); set => Set(value); }
-        public long? SnomedCTConceptIdNull { get => Get<long?>("SnomedCTConceptId"); set => Set(value); }
     }
 
     // ---- coded lists ----
@@ -180,7 +163,7 @@ namespace cyviRix.Prm.BusinessObject
         /// <summary>GetRxNormValue(@questionUid): the RxNorm code of a drug question.</summary>
         public static void RegisterProcedures() =>
             DataStore.RegisterProcedure("GetRxNormValue", (store, args) =>
-                store.Rows<Question>().FirstOrDefault(q => q.QuestionUid == new Guid((string)args["@questionUid"]))?.RxNormCode);
+                store.Rows<Question>().FirstOrDefault(q => q.QuestionUid == new Guid((string)args["questionUid"]))?.RxNormCode);
     }
 
     public partial class Answer : EntityObject
@@ -289,10 +272,8 @@ namespace cyviRix.Prm.BusinessObject
             });
     }
 
-    /// <summary>A care plan of a patient (read by the trigger-code look-up).</summary>
-    public partial class PatientCP_CarePlan : EntityObject
+    public partial class PatientCP_CarePlan
     {
-        public Guid PatientCP_CarePlanUid { get => Get<Guid>(); set => Set(value); }
         public Guid CP_CarePlanUid { get => Get<Guid>(); set => Set(value); }
         public CP_CarePlan CP_CarePlan => Parent<CP_CarePlan>();
     }
@@ -341,40 +322,24 @@ namespace cyviRix.Prm.BusinessObject
         public string Modifier { get => Get<string>(); set => Set(value); }
     }
 
-    public partial class VisitProcedure : EntityObject
+    public partial class VisitProcedure
     {
-        public Guid VisitProcedureUid { get => Get<Guid>(); set => Set(value); }
-        public Guid VisitUid { get => Get<Guid>(); set => Set(value); }
         public Guid? ProcedureUid { get => Get<Guid?>(); set => Set(value); }
-        public string Name { get => Get<string>(); set => Set(value); }
-        public string Code { get => Get<string>(); set => Set(value); }
         public string DpnXml { get => Get<string>(); set => Set(value); }
-        public int DisplayOrder { get => Get<int>(); set => Set(value); }
-        public bool IsDelete { get => Get<bool>(); set => Set(value); }
         public bool IsPerformed { get => Get<bool>(); set => Set(value); }
-        public bool IsEM { get => Get<bool>(); set => Set(value); }
         public Guid? ProcedureModifier1Uid { get => Get<Guid?>(); set => Set(value); }
         public Guid? ProcedureModifier2Uid { get => Get<Guid?>(); set => Set(value); }
         public Guid? ProcedureModifier3Uid { get => Get<Guid?>(); set => Set(value); }
         public Guid? ProcedureModifier4Uid { get => Get<Guid?>(); set => Set(value); }
-        public Visit Visit => Parent<Visit>();
         public Procedure Procedure => Parent<Procedure>();
         public ProcedureModifier ProcedureModifier1 => Parent<ProcedureModifier>();
         public ProcedureModifier ProcedureModifier2 => Parent<ProcedureModifier>();
         public ProcedureModifier ProcedureModifier3 => Parent<ProcedureModifier>();
         public ProcedureModifier ProcedureModifier4 => Parent<ProcedureModifier>();
-        public IEntityObjectList<VisitProcedureDiagnosis> VisitProcedureDiagnosisVisitProcedure => Children<VisitProcedureDiagnosis>();
 
         /// <summary>The modifiers set in the four slots.</summary>
         public List<ProcedureModifier> ProcedureModifierList =>
             new[] { ProcedureModifier1, ProcedureModifier2, ProcedureModifier3, ProcedureModifier4 }.Where(m => m != null).ToList();
-    }
-
-    public partial class VisitProcedureDiagnosis : EntityObject
-    {
-        public Guid VisitProcedureDiagnosisUid { get => Get<Guid>(); set => Set(value); }
-        public Guid VisitProcedureUid { get => Get<Guid>(); set => Set(value); }
-        public Guid VisitDiagnosisUid { get => Get<Guid>(); set => Set(value); }
     }
 
     /// <summary>The DPN (structured note) path names recorded for a visit procedure.</summary>
@@ -440,7 +405,9 @@ namespace cyviRix.Prm.BusinessObject
         public Guid LaboratoryUid { get => Get<Guid>(); set => Set(value); }
         public string Name { get => Get<string>(); set => Set(value); }
         public string OID { get => Get<string>(); set => Set(value); }
-        public string Phone1 { get => Get<string>(); set => Set(value); }
+        /// <summary>The stored number of column Phone1 (columns match without case); Phone1 is the phone object over it.</summary>
+        public string PHONE1 { get => Get<string>(); set => Set(value); }
+        public Phone Phone1 => PHONE1 == null ? null : new Phone { PhoneNumber = PHONE1 };
         public string LabDirector { get => Get<string>(); set => Set(value); }
         public Guid? Address1Uid { get => Get<Guid?>(); set => Set(value); }
         public Address Address1 => Parent<Address>();
@@ -557,21 +524,6 @@ namespace cyviRix.Prm.BusinessObject
 
     // ---- immunizations ----
 
-    public partial class ListCVXCode : EntityObject
-    {
-        public Guid ListCVXCodeUid { get => Get<Guid>(); set => Set(value); }
-        public string Name { get => Get<string>(); set => Set(value); }
-        public string CVXShortDesc { get => Get<string>(); set => Set(value); }
-    }
-
-    public partial class ListVaccineType : EntityObject
-    {
-        public Guid ListVaccineTypeUid { get => Get<Guid>(); set => Set(value); }
-        public string Name { get => Get<string>(); set => Set(value); }
-        public Guid CVXCodeUid { get => Get<Guid>(); set => Set(value); }
-        public ListCVXCode CVXCode => Parent<ListCVXCode>(foreignKey: "CVXCodeUid");
-    }
-
     public partial class ListImmunizationStatus : EntityObject
     {
         public Guid ListImmunizationStatusUid { get => Get<Guid>(); set => Set(value); }
@@ -593,7 +545,7 @@ namespace cyviRix.Prm.BusinessObject
         public DateTime? InactiveDate { get => Get<DateTime?>(); set => Set(value); }
         public Visit Visit => Parent<Visit>();
         public VisitProcedure VisitProcedure => Parent<VisitProcedure>();
-        public ListVaccineType TypeofVaccine => Parent<ListVaccineType>(foreignKey: "TypeofVaccineUid");
+        public ListTypeofVaccine TypeofVaccine => Parent<ListTypeofVaccine>(foreignKey: "TypeofVaccineUid");
         public ListImmunizationStatus ImmzCompletion => Parent<ListImmunizationStatus>(foreignKey: "ImmzCompletionUid");
         public ListImmunizationStatus ImmzRefusal => Parent<ListImmunizationStatus>(foreignKey: "ImmzRefusalUid");
         public string TypeofVaccineName => TypeofVaccine?.Name;
@@ -763,14 +715,6 @@ namespace cyviRix.Prm.BusinessObject
         public Guid ListIndustryUid { get => Get<Guid>(); set => Set(value); }
         public string Name { get => Get<string>(); set => Set(value); }
         public string IndustryCode { get => Get<string>(); set => Set(value); }
-    }
-
-    public partial class Corporation : EntityObject
-    {
-        public Guid CorporationUid { get => Get<Guid>(); set => Set(value); }
-        public string Name { get => Get<string>(); set => Set(value); }
-        public Guid? AddressUid { get => Get<Guid?>(); set => Set(value); }
-        public Address Address => Parent<Address>();
     }
 
     public partial class Employer : EntityObject

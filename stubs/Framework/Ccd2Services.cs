@@ -1,5 +1,5 @@
 // Stand-in for the host's services that the clinical CCD sections call: the current problem list, the
-// sorted medication list, the weight-for-length percentile, and the user and command objects they take.
+// sorted medication list, the weight-for-length percentile, and the user object they take.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -153,19 +153,5 @@ namespace cyviRix.Framework.Context
     public class CurrentUserDto
     {
         public Guid UserUid { get; set; }
-    }
-}
-
-namespace Neo.Database
-{
-    /// <summary>A stored procedure call: its name and its parameters, run by ObjectContext.ExecuteScalar.</summary>
-    public class DbObjectContextCommand
-    {
-        public DbObjectContextCommand(string name) { Name = name; }
-
-        public string Name { get; }
-        public Dictionary<string, object> Parameters { get; } = new Dictionary<string, object>();
-
-        public void AddParameter(string name, object value) => Parameters[name] = value;
     }
 }
