@@ -89,13 +89,13 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             tempQuery.AppendCondition("PatientUid", hintConfiguration.PatientUid);
 
             tempQuery.AppendCondition("PatientUid", hintConfiguration.PatientUid);
-            tempQuery.BeginGroupCondition(DynamicQualifier.ConjunctorType.And);
+            tempQuery.BeginGroupCondition(DynamicQualifier.ConjunctorType.Or);
             tempQuery.AppendCondition("VisitUid", null);
-            tempQuery.BeginGroupCondition(DynamicQualifier.ConjunctorType.Or);
-            tempQuery.AppendCondition("VisitUid", DynamicQualifier.ComparisonType.NotEqual, null);
             tempQuery.BeginGroupCondition(DynamicQualifier.ConjunctorType.And);
-            tempQuery.AppendCondition("Visit.VisitTypeUid", null);
+            tempQuery.AppendCondition("VisitUid", DynamicQualifier.ComparisonType.NotEqual, null);
             tempQuery.BeginGroupCondition(DynamicQualifier.ConjunctorType.Or);
+            tempQuery.AppendCondition("Visit.VisitTypeUid", null);
+            tempQuery.BeginGroupCondition(DynamicQualifier.ConjunctorType.And);
             tempQuery.AppendCondition("Visit.VisitTypeUid", DynamicQualifier.ComparisonType.NotEqual, SystemGuid.VisitType_Private);
             tempQuery.AppendCondition("Visit.VisitTypeUid", DynamicQualifier.ComparisonType.NotEqual, SystemGuid.VisitType_StrikeOut);
             tempQuery.EndGroupCondition();
@@ -107,7 +107,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             if (hintConfiguration.EndDate.HasValue)
             {
                 tempQuery.AppendCondition("AdministeredDateTime", DynamicQualifier.ComparisonType.LessEqual, hintConfiguration.EndDate);
-                tempQuery.BeginGroupCondition(DynamicQualifier.ConjunctorType.And);
+                tempQuery.BeginGroupCondition(DynamicQualifier.ConjunctorType.Or);
                 tempQuery.AppendCondition("InactiveDate", DynamicQualifier.ComparisonType.GreaterEqual, hintConfiguration.EndDate);
                 tempQuery.AppendCondition("InactiveDate", null);
                 tempQuery.EndGroupCondition();

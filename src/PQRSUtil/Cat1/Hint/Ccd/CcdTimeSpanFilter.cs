@@ -33,11 +33,11 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                     DynamicQualifier dq = new DynamicQualifier();
 
                     dq.AppendCondition("PatientUid", hintConfiguration.PatientUid);
-                    dq.BeginGroupCondition(DynamicQualifier.ConjunctorType.And);
-                    // Keeps visits whose type is null or is none of refill, strike-out and
-                    // private, all inside an And group with the patient condition.
-                    dq.AppendCondition("VisitTypeUid", null);
                     dq.BeginGroupCondition(DynamicQualifier.ConjunctorType.Or);
+                    // Keeps visits whose type is null or is none of refill, strike-out and
+                    // private, the group joined with And to the patient condition.
+                    dq.AppendCondition("VisitTypeUid", null);
+                    dq.BeginGroupCondition(DynamicQualifier.ConjunctorType.And);
                     dq.AppendCondition("VisitTypeUid", DynamicQualifier.ComparisonType.Not, SystemGuid.VisitType_Refill);
                     dq.AppendCondition("VisitTypeUid", DynamicQualifier.ComparisonType.Not, SystemGuid.VisitType_StrikeOut);
                     dq.AppendCondition("VisitTypeUid", DynamicQualifier.ComparisonType.Not, SystemGuid.VisitType_Private);
