@@ -36,7 +36,7 @@ namespace Tests
   <VisitDiagnosis VisitDiagnosisUid='#311' VisitUid='#301' Name='Type 2 diabetes' Code9='250.00' Code10='E11.9' />
   <Question QuestionUid='#401' Name='Penicillin' RxNormCode='7980' />
   <Question QuestionUid='#402' Name='Sulfamethoxazole' RxNormCode='10180' />
-  <Answer AnswerUid='#411' Name='Hives' />
+  <Answer AnswerUid='#411' />
   <RelQuestionAnswerSnomed AnswerUid='#411' AnswerSnomedConceptID='247472004' />
   <PatientHistory PatientHistoryUid='#421' PatientUid='#100' HistoryGroupUid='00000000-0000-0000-0002-000000000001' Name='Drug allergies' ActiveDate='2024-02-01' OriginCreateTime='2024-02-01' />
   <PatientHistoryDetail PatientHistoryUid='#421' QuestionUid='#401' QuestionName='Penicillin' AnswerUid='#411' AnswerName='Hives' />
@@ -91,7 +91,7 @@ namespace Tests
   <PatientFamilyHistoryDisease PatientFamilyHistoryUid='#b11' DiseaseUid='#501' AgeAtOnsetDate='1995-01-01' />
   <PatientFamilyHistory PatientFamilyHistoryUid='#b12' PatientUid='#100' HxRelationshipUid='#b02' ActiveDate='2020-01-05' RecordDateTime='2020-01-05' InactiveDate='2023-01-01' DisplayOrder='2' />
   <Question QuestionUid='00000000-0000-0000-0003-000000000001' Name='Tobacco use' SnomedConceptID='229819007' />
-  <Answer AnswerUid='#c01' Name='Never smoker' />
+  <Answer AnswerUid='#c01' />
   <RelQuestionAnswerSnomed AnswerUid='#c01' AnswerSnomedConceptID='266919005' />
   <PatientHistory PatientHistoryUid='#c11' PatientUid='#100' HistoryGroupUid='00000000-0000-0000-0002-000000000006' Name='Tobacco use' QuestionDisplayOrder='1' ActiveDate='2024-03-05' OriginCreateTime='2024-03-05' />
   <PatientHistoryDetail PatientHistoryUid='#c11' QuestionUid='00000000-0000-0000-0003-000000000001' QuestionName='Tobacco use' AnswerUid='#c01' AnswerName='Never smoker' RecordDateTime='2024-03-05' />

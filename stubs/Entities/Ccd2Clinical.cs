@@ -169,7 +169,6 @@ namespace cyviRix.Prm.BusinessObject
     public partial class Answer : EntityObject
     {
         public Guid AnswerUid { get => Get<Guid>(); set => Set(value); }
-        public string Name { get => Get<string>(); set => Set(value); }
         public string ExternalID { get => Get<string>(); set => Set(value); }
         public IEntityObjectList<RelQuestionAnswerSnomed> RelQuestionAnswerSnomedAnswer => Children<RelQuestionAnswerSnomed>();
     }
@@ -558,8 +557,6 @@ namespace cyviRix.Prm.BusinessObject
         public Guid MedicationSIGUid { get => Get<Guid>(); set => Set(value); }
         public string Name { get => Get<string>(); set => Set(value); }
         public string RXNORMCode { get => Get<string>(); set => Set(value); }
-        public Guid? ProviderUid { get => Get<Guid?>(); set => Set(value); }
-        public Provider Provider => Parent<Provider>();
         public IEntityObjectList<SIGDetail> SIGDetailMedicationSIG => Children<SIGDetail>();
         public IEntityObjectList<RelMedicationDiagnosis> RelMedicationDiagnosisMedicationSIG => Children<RelMedicationDiagnosis>();
 

@@ -124,11 +124,7 @@ namespace cyviRix.FrameworkBO.Util
             var name = groupBy == "Status" ? (active ? "Active" : "Inactive") : groupBy == "Maintenance" ? (medication.IsMaintenance ? "Maintenance" : "Other") : "All";
             var list = drugGroup.First(g => g.Name == name).patientMedicationList;
             list.Add(medication);
-            IOrderedEnumerable<RelPatientMedication> sorted = list.OrderBy(m => 0);
-            foreach (var path in sortPaths) sorted = sorted.ThenBy(m => m, Comparer<RelPatientMedication>.Create((a, b) => new PropertyComparer(path).Compare(a, b)));
-            var ordered = sorted.ToList();
-            list.Clear();
-            list.AddRange(ordered);
+            list.Sort((a, b) => sortPaths.Select(path => new PropertyComparer(path).Compare(a, b)).FirstOrDefault(order => order != 0));
         }
     }
 }
@@ -152,6 +148,5 @@ namespace cyviRix.Framework.Context
     /// <summary>The signed-in user as the host's services take it.</summary>
     public class CurrentUserDto
     {
-        public Guid UserUid { get; set; }
     }
 }
