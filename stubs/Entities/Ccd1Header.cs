@@ -258,7 +258,6 @@ namespace cyviRix.Prm.BusinessObject
     public partial class ViewAccountPersonInsurancePlan : EntityObject
     {
         public Guid PersonInsurancePlanUid { get => Get<Guid>(); set => Set(value); }
-        public Guid AccountUid { get => Get<Guid>(); set => Set(value); }
         public string PayerPlanName { get => Get<string>(); set => Set(value); }
         public PersonInsurancePlan PersonInsurancePlan => Parent<PersonInsurancePlan>();
 
@@ -278,7 +277,6 @@ namespace cyviRix.Prm.BusinessObject
                     .Select(p => (ViewAccountPersonInsurancePlan)Materialise(typeof(ViewAccountPersonInsurancePlan), new Dictionary<string, object>
                     {
                         ["PersonInsurancePlanUid"] = p.PersonInsurancePlanUid,
-                        ["AccountUid"] = p.AccountUid,
                         ["PayerPlanName"] = plans.FirstOrDefault(i => i.InsurancePlanUid == p.InsurancePlanUid)?.Name
                     }, null));
                 return new EntityObjectList<ViewAccountPersonInsurancePlan>(rows);

@@ -18,8 +18,6 @@ namespace AppService.Core.Models.CarePlan
 
     public class CarePlanDto
     {
-        public Guid PatientCarePlanUid { get; set; }
-        public string Name { get; set; }
         public List<CareTeamMemberDto> CareTeamMembers { get; set; } = new List<CareTeamMemberDto>();
     }
 }
@@ -44,8 +42,6 @@ namespace cyviRix.FrameworkBO.CarePlan
             var team = new PatientCP_CareTeamFactory(objectContext).Find("PatientCP_CarePlanUid", carePlanUid);
             return new CarePlanDto
             {
-                PatientCarePlanUid = plan.PatientCP_CarePlanUid,
-                Name = plan.Name,
                 CareTeamMembers = team.Where(t => t.PersonUid.HasValue).Select(t => new CareTeamMemberDto { PersonUid = t.PersonUid.Value }).ToList()
             };
         }
