@@ -2,11 +2,13 @@
 // job through the project's own entry point and prints the result.
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using cyviRix.Framework.Context;
 using cyviRix.Framework.Service;
 using cyviRix.PQRS.ClientUtil;
+using cyviRix.PQRS.ServerUtil;
 using cyviRix.Prm.BusinessObject;
 using FrameworkBO.Util.Cat1Config;
 using Neo.Core;
@@ -20,6 +22,10 @@ namespace Example
         private static readonly List<(string Name, string Arguments, Func<Run, string> Job)> Commands = new List<(string, string, Func<Run, string>)>
         {
             ("cat1", "RULE_MEASURE_NAME PATIENT_UID START END [--hint HINT_FILE [--errors-as-html]] [--cda-section CDA_SECTION_UID] [--visit UID] [--care-plan UID] [--attachment-group UID]", Cat1),
+            ("aggregate", "BATCH_TYPE NAME=VALUE...", Aggregate),
+            ("aggregate-sync", "BATCH_TYPE NAME=VALUE...", r => PQRSClientUtil.GenerateAggregate(r.Positional(0), r.Client, r.Parameters(), out var html, out var name) + Environment.NewLine + name + Environment.NewLine + html),
+            ("summary", "BATCH_UID [--xml]", r => (r.Flag("--xml") ? new DocumentBatchAggregate().GetAggregateHmtl(r.Client.Server.DBContext, null, r.Guid(0), true) : PQRSClientUtil.GetAggregateHmtl(r.Client, r.Guid(0))) ?? "No summary yet"),
+            ("link", "LINK_CONTENTS QUERY_STRING", r => PQRSClientUtil.HandleHyperlinkClicked(r.Client, r.Positional(0), r.Positional(1), out var html) ? html : "Link not handled"),
             ("running", "BATCH_UID", r => PQRSClientUtil.FindRunningService(r.Client, r.Guid(0)).ToString()),
             ("stop", "BATCH_UID", r => PQRSClientUtil.StopBatch(r.Client, r.Guid(0)).ToString()),
             ("clear", "BATCH_UID", r => PQRSClientUtil.ClearBatch(r.Client, r.Guid(0)).ToString()),
@@ -102,6 +108,14 @@ namespace Example
             return string.IsNullOrEmpty(document.Errors) ? document.Document : document.Errors;
         }
 
+        /// <summary>A new aggregate batch generated in the background; its uid and summary HTML, or its error.</summary>
+        private static string Aggregate(Run run)
+        {
+            var uid = PQRSClientUtil.GenerateAggregateAsync(run.Context, run.Positional(0), run.Client, run.Parameters());
+            ServiceTaskManager.WaitAll();
+            return uid + Environment.NewLine + (PQRSClientUtil.GetAggregateHmtl(run.Client, uid) ?? new DocumentBatchFactory(new ObjectContext(run.Store)).FindObject(uid).Aggregate_Error);
+        }
+
         /// <summary>One command's arguments and its object context.</summary>
         private class Run
         {
@@ -144,6 +158,15 @@ namespace Example
             }
 
             public Guid Guid(int index) => new Guid(Positional(index));
+
+            /// <summary>The NAME=VALUE arguments.</summary>
+            public NameValueCollection Parameters()
+            {
+                var parameters = new NameValueCollection();
+                foreach (var argument in arguments.Where(a => !a.StartsWith("--") && a.Contains("=")))
+                    parameters[argument.Substring(0, argument.IndexOf('='))] = argument.Substring(argument.IndexOf('=') + 1);
+                return parameters;
+            }
 
             private static bool IsFlag(string name) => name == "--errors-as-html" || name == "--xml";
         }

@@ -57,6 +57,8 @@ namespace Neo.Core.Qualifiers
 
         public void AppendInCondition(string path, IEnumerable<object> values) => AppendMultipleOrCondition(path, ComparisonType.Equal, values?.ToArray());
 
+        public void AppendInCondition(string path, IEnumerable<System.Guid> values) => AppendInCondition(path, values?.Cast<object>());
+
         public void AppendMultipleOrCondition(string path, ComparisonType comparison, System.Array values)
         {
             if (values == null) return;

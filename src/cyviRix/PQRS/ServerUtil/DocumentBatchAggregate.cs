@@ -154,6 +154,36 @@ namespace cyviRix.PQRS.ServerUtil
         }
 
         /// <summary>
+        /// Creates a batch of the given type as the client's GenerateAggregateAsync does and generates its
+        /// aggregate at once. Returns the batch uid (empty when generation failed), the summary HTML (or the
+        /// stored error) and the batch name.
+        /// </summary>
+        public object[] GenerateAggregate(IDBContext dbContext, System.Collections.Specialized.NameValueCollection parameters, string batchType)
+        {
+            DocumentBatch documentBatch;
+            using (ObjectContext oc = dbContext.GetObjectContext("GenerateAggregate", true))
+            {
+                documentBatch = DocumentBatch.Create(oc, batchType, parameters);
+                documentBatch.Description = documentBatch.DefaultDescription(parameters["Provider"], parameters["Measure"]);
+                documentBatch.SummaryReportExportFilename = documentBatch.DefaultSummaryReportExportFilename(parameters["Provider"]);
+                documentBatch.PatientReportBatchExportFilename = documentBatch.DefaultPatientReportBatchExportFilename(parameters["Provider"]);
+                oc.SaveChanges();
+            }
+            this.Init(dbContext, documentBatch.DocumentBatchUid);
+            this.GenerateAggregateExistingAsync(dbContext, documentBatch.DocumentBatchUid);
+
+            string html = this.GetAggregateHmtl(dbContext, null, documentBatch.DocumentBatchUid, false);
+            if (html == null)
+            {
+                using (ObjectContext oc = dbContext.GetObjectContext("GenerateAggregate", true))
+                {
+                    return new object[] { Guid.Empty, oc.GetObjectFromTable<DocumentBatch>(documentBatch.DocumentBatchUid).Aggregate_Error, documentBatch.Description };
+                }
+            }
+            return new object[] { documentBatch.DocumentBatchUid, html, documentBatch.Description };
+        }
+
+        /// <summary>
         /// Works on this.DocumentBatchUid, which Init sets. Init must be called first.
         /// </summary>
         protected void GenerateAggregateExistingAsync(IDBContext dbContext, Guid documentBatchUid)

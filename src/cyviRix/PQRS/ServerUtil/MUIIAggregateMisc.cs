@@ -933,7 +933,7 @@ namespace cyviRix.PQRS.ServerUtil
                         result = getSNOMEDCode(value);
                         break;
 
-                    case "##CVXCode##":
+                    case "##CVXCODE##":
                         // When no vaccine of that name is found, the result is "".
                         ListTypeofVaccine objVaccine = (ListTypeofVaccine)(new ListTypeofVaccineFactory(objectContext).FindFirst("Name={0}", value));
                         if (objVaccine == null)
