@@ -1,0 +1,132 @@
+using System;
+using System.Collections.Specialized;
+using System.Linq;
+using System.Xml.Linq;
+using cyviRix.Framework.Context;
+using cyviRix.Framework.Service;
+using cyviRix.PQRS.ClientUtil;
+using cyviRix.PQRS.ServerUtil;
+using cyviRix.Prm.BusinessObject;
+using Neo.Core;
+using Neo.Database;
+using Xunit;
+
+namespace Tests
+{
+    public class AggregateTests
+    {
+        private const string Provider = "b0000000-0000-0000-0000-000000000001";
+        private const string Pqrs = "StartDate=2024-01-01 EndDate=2024-12-31 MeasureUid=6a2c1d20-0000-4000-8000-000000000001 ProviderUid=" + Provider + " Provider=Hopper";
+        private static readonly Guid StoredBatch = new Guid("55555555-0000-0000-0000-000000000044");
+
+        /// <summary>Patient 1 in the numerator, 2 in the denominator only, 3 excluded, 4 in the initial population only, 5 seen before the period.</summary>
+        private static string Rows(string extra = "") =>
+            "<PracticeSettings Name='Lakeside' /><ClaimFormatValue Name='GroupTIN' Value='361234567' />" +
+            $"<Person PersonUid='{Provider}' FirstName='Grace' LastName='Hopper' /><Provider PersonUid='{Provider}' NPI='1234567893' />" +
+            string.Concat(new[] { "Ann", "Bob", "Cy", "Di", "Ed" }.Select((name, i) =>
+                $"<Person PersonUid='c0000000-0000-0000-0000-00000000000{i}' FirstName='{name}' LastName='Lee' /><Patient PatientUid='d0000000-0000-0000-0000-00000000000{i}' PersonUid='c0000000-0000-0000-0000-00000000000{i}' />")) +
+            string.Concat(new[] { "236", "165", "1001" }.SelectMany(rule => new[] { "InDenominator='1' InNumerator='1'", "InDenominator='1'", "InDenominator='1' InExclusion='1'", "", "InDenominator='1' InNumerator='1'" }.Select((flags, i) =>
+                $"<PatientMeasure RuleNumber='{rule}' PatientUid='d0000000-0000-0000-0000-00000000000{i}' ProviderUid='{Provider}' EncounterDate='{(i == 4 ? 2023 : 2024)}-03-01' PopulationNumber='1' NumeratorNumber='1' {flags} />"))) + extra;
+
+        private static NameValueCollection Parameters(string text)
+        {
+            var parameters = new NameValueCollection();
+            foreach (var pair in text.Split(' ')) parameters[pair.Split('=')[0]] = pair.Split('=')[1];
+            return parameters;
+        }
+
+        private static DocumentBatch Batch(DataStore store, Guid uid) => new DocumentBatchFactory(new ObjectContext(store)).FindObject(uid);
+
+        private static Guid Generate(DataStore store, string batchType, string parameters)
+        {
+            var uid = PQRSClientUtil.GenerateAggregateAsync(new ObjectContext(store), batchType, BatchControlTests.Client(store), Parameters(parameters));
+            ServiceTaskManager.WaitAll();
+            return uid;
+        }
+
+        [Theory]
+        [InlineData("PQRS", Pqrs, "PQRS aggregate report")]
+        [InlineData("CQM2000", "StartDate=2024-01-01 EndDate=2024-12-31 MeasureUid=6a2c1d20-0000-4000-8000-000000000003 ProviderUid=" + Provider + " CQMVersion=2024", "performance rate 50.00, decile 5")]
+        [InlineData("HEDIS", "HEDIS_StartDate=2024-01-01 HEDIS_EndDate=2024-12-31 MeasureUid=6a2c1d20-0000-4000-8000-000000000005 ProviderUid=" + Provider, "HEDIS aggregate report")]
+        public void EachGeneratorsSummaryCountsThePopulations(string batchType, string parameters, string shown)
+        {
+            var store = TestData.Store(Rows());
+            var uid = Generate(store, batchType, parameters);
+
+            var html = PQRSClientUtil.GetAggregateHmtl(BatchControlTests.Client(store), uid);
+            Assert.Contains(shown, html);
+            Assert.Contains("Title=5&amp;SubTitle=1&amp;PopulationSelector=1&amp;InstanceSelector=1&amp;SubHeading=Numerator&amp;AnsiCode=NUMER\">1</a>", html);
+            var totals = XElement.Parse(Batch(store, uid).SummaryReportXml).Descendants("Population").ToDictionary(p => (string)p.Attribute("AnsiCode"), p => (string)p.Attribute("Totals"));
+            Assert.Equal("IPOP=4 DENOM=3 NUMER=1 DENEX=1 DENEXCEP=0 PR=0.5", string.Join(" ", totals.Select(t => t.Key + "=" + t.Value)));
+            Assert.Contains("<provider npi=\"1234567893\"", Batch(store, uid).SummaryReportExportXml);
+            Assert.Contains("<setting code=\"TIN\" value=\"361234567\"", Batch(store, uid).SummaryReportExportXml);
+        }
+
+        [Fact]
+        public void OnDemandAggregateReturnsUidHtmlAndName()
+        {
+            var store = TestData.Store(Rows());
+            var client = BatchControlTests.Client(store);
+            var uid = PQRSClientUtil.GenerateAggregate("PQRS", client, Parameters(Pqrs), out var html, out var name);
+
+            Assert.Equal(Batch(store, uid).Description, name);
+            Assert.StartsWith("PQRS - Hopper", name);
+            Assert.Equal(PQRSClientUtil.GetAggregateHmtl(client, uid), html);
+            Assert.Contains("&lt;AggregateReport program=&quot;PQRS&quot;", new DocumentBatchAggregate().GetAggregateHmtl(client.Server.DBContext, null, uid, true));
+
+            uid = PQRSClientUtil.GenerateAggregate("PQRS", client, Parameters(Pqrs.Replace("000000000001 ", "000000000099 ")), out html, out name);
+            Assert.Equal(Guid.Empty, uid);
+            Assert.StartsWith("Invalid measures in ReportParametersXml", html);
+        }
+
+        [Fact]
+        public void SummaryIsNullBeforeGenerationAndAStoredErrorIsNotRegenerated()
+        {
+            var store = TestData.Store(Rows($"<DocumentBatch DocumentBatchUid='{StoredBatch}' BatchType='PQRS' Aggregate_Error='Earlier failure' ReportParametersXml='&lt;parameters&gt;&lt;StartDate&gt;2024-01-01&lt;/StartDate&gt;&lt;EndDate&gt;2024-12-31&lt;/EndDate&gt;&lt;MeasureUid&gt;6a2c1d20-0000-4000-8000-000000000001&lt;/MeasureUid&gt;&lt;ProviderUid&gt;{Provider}&lt;/ProviderUid&gt;&lt;/parameters&gt;' />"));
+            var client = BatchControlTests.Client(store);
+            Assert.Null(PQRSClientUtil.GetAggregateHmtl(client, StoredBatch));
+
+            PQRSClientUtil.GenerateAggregateAsync(client, new[] { StoredBatch });
+            ServiceTaskManager.WaitAll();
+            Assert.Equal("Earlier failure", Batch(store, StoredBatch).Aggregate_Error);
+            Assert.Null(Batch(store, StoredBatch).SummaryReportIntermediateXml);
+        }
+
+        [Fact]
+        public void LinksGoToTheSummaryThePatientsOfATotalOrAPlaceholder()
+        {
+            var store = TestData.Store(Rows());
+            var client = BatchControlTests.Client(store);
+            var uid = PQRSClientUtil.GenerateAggregate("PQRS", client, Parameters(Pqrs), out var summary, out _);
+            var query = $"DocumentBatchUid='{uid}'&RuleNumber=236&SubTitle=1&PopulationSelector=1&InstanceSelector=1&AnsiCode=NUMER&SubHeading=Numerator&Title=";
+
+            Assert.True(PQRSClientUtil.HandleHyperlinkClicked(client, "Parse.htm/GoToSummary", query, out var html));
+            Assert.Equal(summary, html);
+            Assert.True(PQRSClientUtil.HandleHyperlinkClicked(client, "Parse.htm/prmLinkTotals", query + "5", out html));
+            Assert.Contains("<td>Lee, Ann</td>", html);
+            Assert.Contains("1 patients", html);
+            Assert.True(PQRSClientUtil.HandleHyperlinkClicked(client, "Parse.htm/prmLinkTotals", query + "6", out html));
+            Assert.Contains("<td>Lee, Cy</td>", html);
+            Assert.Contains("1 patients", html);
+            Assert.True(PQRSClientUtil.HandleHyperlinkClicked(client, "Parse.htm/MeasureInfo", query, out html));
+            Assert.Contains($"href=\"Parse.htm/GoToSummary?DocumentBatchUid={uid}\"", html);
+            Assert.False(PQRSClientUtil.HandleHyperlinkClicked(client, "http://example.org/GoToSummary", query, out html));
+            Assert.Equal("", html);
+        }
+
+        [Theory]
+        [InlineData("PQRS", "EndDate=2024-12-31 MeasureUid=6a2c1d20-0000-4000-8000-000000000001", "Invalid report date range in ReportParametersXml")]
+        [InlineData("HEDIS", "StartDate=2024-01-01 EndDate=2024-12-31 MeasureUid=6a2c1d20-0000-4000-8000-000000000099", "Invalid measures in ReportParametersXml")]
+        [InlineData("PQRS", "StartDate=2024-01-01 EndDate=2024-12-31 MeasureUid=6a2c1d20-0000-4000-8000-000000000001 ProviderUid=", "Fields with missing values name: Reporting provider")]
+        [InlineData("PQRS", "StartDate=2024-01-01 EndDate=2024-12-31 MeasureUid=6a2c1d20-0000-4000-8000-0000000000aa ProviderUid=" + Provider, "No configuration data was found for rule number '999'")]
+        [InlineData("CQM2000", "StartDate=2024-01-01 EndDate=2024-12-31 MeasureUid=6a2c1d20-0000-4000-8000-000000000003 ProviderUid=" + Provider, "The master MUII QRDA Aggregate configuration document does not exist")]
+        [InlineData("CQM2001", "StartDate=2024-01-01", "No aggregate report GeneratorAQN found in ListRuleMeasure for batch of type 'CQM2001'")]
+        public void AFailedAggregateStoresItsError(string batchType, string parameters, string error)
+        {
+            var store = TestData.Store(Rows("<ListCQM CQMUid='6a2c1d20-0000-4000-8000-0000000000aa' ExternalID='999' Name='Unconfigured' />"));
+            var batch = Batch(store, Generate(store, batchType, parameters));
+            Assert.StartsWith(error, batch.Aggregate_Error);
+            Assert.Null(batch.SummaryReportXml);
+        }
+    }
+}
