@@ -35,6 +35,7 @@ namespace Example
             ("patient-html", "BATCH_PATIENT_UID [--xml]", r => new DocumentBatchIndividual().GetIndividualHtml(r.Client.Server.DBContext, r.Guid(0), r.Flag("--xml"))),
             ("batch-status", "BATCH_UID", BatchStatus),
             ("patient-list", "BATCH_UID RULE_NUMBER TITLE SUBTITLE POPULATION INSTANCE SUBHEADING ANSICODE DISPLAY_ERRORS", PatientList),
+            ("patient-report", "PQRS|MUII PATIENT_UID START END MEASURE_IDS PROVIDER_UIDS", PatientReport),
         };
 
         public static int Main(string[] args)
@@ -132,6 +133,17 @@ namespace Example
                     "Population: " + model.Population, "Denominator: " + model.Denominator, "Numerator: " + model.Numerator, "Denominator exclusions: " + model.DenominatorExclusions,
                     "Denominator exceptions: " + model.DenominatorExceptions, "Numerator exclusions: " + model.NumeratorExclusions, "Sub title: " + model.SubTitle + " " + model.SubHeading }
                     .Concat(model.Patients.Select(p => string.Format("  {0} ({1}) {2}", p.PatientName, p.PatientUid, p.PatientReportStatus))));
+        }
+
+        private static string PatientReport(Run run)
+        {
+            DateTime start = DateTime.Parse(run.Positional(2)), end = DateTime.Parse(run.Positional(3));
+            switch (run.Positional(0))
+            {
+                case "PQRS": return new PQRSPatientMisc().GenerateIntermediatePatientReportXml(run.Guid(1), start, end, run.Positional(4), run.Positional(5));
+                case "MUII": return new MUIIPatientMisc().GenerateIntermediatePatientReportXml(run.Guid(1), start, end, run.Positional(4), run.Positional(5));
+                default: return "The kind is PQRS or MUII";
+            }
         }
 
         /// <summary>One command's arguments and its object context.</summary>

@@ -67,7 +67,7 @@ namespace cyviRix.PQRS.ServerUtil
             PatientFactory facpatient = new PatientFactory(objectContext);
             Patient patient = facpatient.FindUnique("PersonUid = {0}", patientUid);
 
-            string content = "";
+            string content = GetFieldMapping(objectContext, "CQM2000");
 
             _fieldMapping.LoadXml(content);
 
@@ -1107,7 +1107,7 @@ namespace cyviRix.PQRS.ServerUtil
                     case "##SNOMED##":
                         retValue = getSNOMEDCode(value);
                         break;
-                    case "##CVXCode##":
+                    case "##CVXCODE##":
                         ListTypeofVaccine vaccine = new ListTypeofVaccineFactory(objectContext).
                             FindFirst("Name={0}", value);
                         if (vaccine != null)
