@@ -108,10 +108,8 @@ namespace cyviRix.Prm.BusinessObject
         public string Name { get => Get<string>(); set => Set(value); }
     }
 
-    public partial class ListUserDefinedData : EntityObject
+    public partial class ListUserDefinedData
     {
-        public Guid ListUserDefinedDataUid { get => Get<Guid>(); set => Set(value); }
-        public string Name { get => Get<string>(); set => Set(value); }
         public string ExternalID { get => Get<string>(); set => Set(value); }
     }
 
@@ -182,16 +180,11 @@ namespace cyviRix.Prm.BusinessObject
         public LOINC LOINC => Parent<LOINC>();
     }
 
-    public partial class PatientHistoryDetail : EntityObject
+    public partial class PatientHistoryDetail
     {
-        public Guid PatientHistoryDetailUid { get => Get<Guid>(); set => Set(value); }
-        public Guid PatientHistoryUid { get => Get<Guid>(); set => Set(value); }
-        public Guid QuestionUid { get => Get<Guid>(); set => Set(value); }
-        public Guid AnswerUid { get => Get<Guid>(); set => Set(value); }
         public string QuestionName { get => Get<string>(); set => Set(value); }
         public string AnswerName { get => Get<string>(); set => Set(value); }
         public DateTime? RecordDateTime { get => Get<DateTime?>(); set => Set(value); }
-        public PatientHistory PatientHistory => Parent<PatientHistory>();
         public Question Question => Parent<Question>();
         public Answer Answer => Parent<Answer>();
 
@@ -207,24 +200,16 @@ namespace cyviRix.Prm.BusinessObject
         public string Name { get => Get<string>(); set => Set(value); }
     }
 
-    public partial class PatientProblemDiagnosisHistory : EntityObject
+    public partial class PatientProblemDiagnosisHistory
     {
-        public Guid PatientProblemDiagnosisHistoryUid { get => Get<Guid>(); set => Set(value); }
-        public Guid PatientUid { get => Get<Guid>(); set => Set(value); }
-        public Guid? VisitUid { get => Get<Guid?>(); set => Set(value); }
         public Guid ProviderUid { get => Get<Guid>(); set => Set(value); }
         public Guid ProblemStatusUid { get => Get<Guid>(); set => Set(value); }
         public Guid? DiseaseUid { get => Get<Guid?>(); set => Set(value); }
-        public string Name { get => Get<string>(); set => Set(value); }
-        public string Code9 { get => Get<string>(); set => Set(value); }
-        public string Code10 { get => Get<string>(); set => Set(value); }
         public long SnomedCTConceptId { get => Get<long>(); set => Set(value); }
         public long? SnomedCTConceptIdNull { get => Get<long?>("SnomedCTConceptId"); set => Set(value); }
         public bool IsDelete { get => Get<bool>(); set => Set(value); }
         public bool IsCurrentHistoryRow { get => Get<bool>(); set => Set(value); }
         public DateTime? ActiveDate { get => Get<DateTime?>(); set => Set(value); }
-        public DateTime? InactiveDate { get => Get<DateTime?>(); set => Set(value); }
-        public Visit Visit => Parent<Visit>();
         public ProblemStatus ProblemStatus => Parent<ProblemStatus>();
         public Disease Disease => Parent<Disease>();
 
@@ -325,7 +310,6 @@ namespace cyviRix.Prm.BusinessObject
     {
         public Guid? ProcedureUid { get => Get<Guid?>(); set => Set(value); }
         public string DpnXml { get => Get<string>(); set => Set(value); }
-        public bool IsPerformed { get => Get<bool>(); set => Set(value); }
         public Guid? ProcedureModifier1Uid { get => Get<Guid?>(); set => Set(value); }
         public Guid? ProcedureModifier2Uid { get => Get<Guid?>(); set => Set(value); }
         public Guid? ProcedureModifier3Uid { get => Get<Guid?>(); set => Set(value); }
@@ -415,11 +399,9 @@ namespace cyviRix.Prm.BusinessObject
     public partial class ObservationOrder
     {
         public Guid? ResultingVisitUid { get => Get<Guid?>(); set => Set(value); }
-        public Guid? ObservationUid { get => Get<Guid?>(); set => Set(value); }
         public Guid? LaboratoryUid { get => Get<Guid?>(); set => Set(value); }
         public Guid VisitProcedureUid { get => Get<Guid>(); set => Set(value); }
         public DateTime? OrderDateTime { get => Get<DateTime?>(); set => Set(value); }
-        public DateTime? ResultDateTime { get => Get<DateTime?>(); set => Set(value); }
         public DateTime? PerformDate { get => Get<DateTime?>(); set => Set(value); }
         public DateTime? PerformDateTime { get => Get<DateTime?>(); set => Set(value); }
         public Observation Observation => Parent<Observation>();
@@ -434,25 +416,14 @@ namespace cyviRix.Prm.BusinessObject
 
     public partial class ObservationOrderFactory : EntityFactory<ObservationOrder> { public ObservationOrderFactory(ObjectContext context) : base(context) { } }
 
-    public abstract partial class ObservationValueBase : EntityObject
+    public partial class ObservationValue
     {
-        public string ObservationValue { get => Get<string>(); set => Set(value); }
-    }
-
-    public partial class ObservationValue : ObservationValueBase
-    {
-        public Guid ObservationValueUid { get => Get<Guid>(); set => Set(value); }
-        public Guid ObservationOrderUid { get => Get<Guid>(); set => Set(value); }
-        public Guid? VisitUid { get => Get<Guid?>(); set => Set(value); }
-        public Guid ObservationItemUid { get => Get<Guid>(); set => Set(value); }
-        public string Name { get => Get<string>(); set => Set(value); }
         public int DisplayOrder { get => Get<int>(); set => Set(value); }
         public bool IsVitals { get => Get<bool>(); set => Set(value); }
         public double MetricValue1 { get => Get<double>(); set => Set(value); }
         public double? MetricValue1Null { get => Get<double?>("MetricValue1"); set => Set(value); }
         public double MetricValue2 { get => Get<double>(); set => Set(value); }
         public double? MetricValue2Null { get => Get<double?>("MetricValue2"); set => Set(value); }
-        public ObservationOrder ObservationOrder => Parent<ObservationOrder>();
         public ObservationItem ObservationItem => Parent<ObservationItem>();
 
         /// <summary>The percentile of this value for the patient's sex and age in months, from the
@@ -464,7 +435,7 @@ namespace cyviRix.Prm.BusinessObject
             if (person?.Birthdate == null || !MetricValue1Null.HasValue) return null;
             var date = order.ResultDate ?? order.Visit.VisitDate;
             var months = (date.Year - person.Birthdate.Value.Year) * 12 + date.Month - person.Birthdate.Value.Month;
-            return VitalPercentileReference.Percentile(ObservationItemUid, person.Gender, months, MetricValue1);
+            return VitalPercentileReference.Percentile(ObservationItemUid ?? Guid.Empty, person.Gender, months, MetricValue1);
         }
     }
 
@@ -500,10 +471,8 @@ namespace cyviRix.Prm.BusinessObject
         }
     }
 
-    public partial class PatientCase : EntityObject
+    public partial class PatientCase
     {
-        public Guid PatientCaseUid { get => Get<Guid>(); set => Set(value); }
-        public Guid PatientUid { get => Get<Guid>(); set => Set(value); }
         public Guid? CaseTypeUid { get => Get<Guid?>(); set => Set(value); }
         public string Name { get => Get<string>(); set => Set(value); }
         public DateTime? StartDate { get => Get<DateTime?>(); set => Set(value); }
@@ -511,14 +480,10 @@ namespace cyviRix.Prm.BusinessObject
         public IEntityObjectList<PatientCaseModuleData> PatientCaseModuleDataPatientCase => Children<PatientCaseModuleData>();
     }
 
-    public partial class PatientCaseModuleData : EntityObject
+    public partial class PatientCaseModuleData
     {
-        public Guid PatientCaseModuleDataUid { get => Get<Guid>(); set => Set(value); }
-        public Guid PatientCaseUid { get => Get<Guid>(); set => Set(value); }
-        public string Name { get => Get<string>(); set => Set(value); }
         public string ModuleData { get => Get<string>(); set => Set(value); }
         public DateTime? LastModifiedDate { get => Get<DateTime?>(); set => Set(value); }
-        public PatientCase PatientCase => Parent<PatientCase>();
     }
 
     // ---- immunizations ----
@@ -529,22 +494,16 @@ namespace cyviRix.Prm.BusinessObject
         public string Name { get => Get<string>(); set => Set(value); }
     }
 
-    public partial class ImmunizationHistory : EntityObject
+    public partial class ImmunizationHistory
     {
-        public Guid ImmunizationHistoryUid { get => Get<Guid>(); set => Set(value); }
-        public Guid PatientUid { get => Get<Guid>(); set => Set(value); }
         public Guid? VisitUid { get => Get<Guid?>(); set => Set(value); }
         public Guid VisitProcedureUid { get => Get<Guid>(); set => Set(value); }
-        public string VaccineName { get => Get<string>(); set => Set(value); }
-        public Guid TypeofVaccineUid { get => Get<Guid>(); set => Set(value); }
         public Guid? ImmzCompletionUid { get => Get<Guid?>(); set => Set(value); }
         public Guid? ImmzRefusalUid { get => Get<Guid?>(); set => Set(value); }
-        public bool IsDelete { get => Get<bool>(); set => Set(value); }
         public DateTime? AdministeredDateTime { get => Get<DateTime?>(); set => Set(value); }
         public DateTime? InactiveDate { get => Get<DateTime?>(); set => Set(value); }
         public Visit Visit => Parent<Visit>();
         public VisitProcedure VisitProcedure => Parent<VisitProcedure>();
-        public ListTypeofVaccine TypeofVaccine => Parent<ListTypeofVaccine>(foreignKey: "TypeofVaccineUid");
         public ListImmunizationStatus ImmzCompletion => Parent<ListImmunizationStatus>(foreignKey: "ImmzCompletionUid");
         public ListImmunizationStatus ImmzRefusal => Parent<ListImmunizationStatus>(foreignKey: "ImmzRefusalUid");
         public string TypeofVaccineName => TypeofVaccine?.Name;
@@ -552,11 +511,8 @@ namespace cyviRix.Prm.BusinessObject
 
     // ---- medications ----
 
-    public partial class MedicationSIG : EntityObject
+    public partial class MedicationSIG
     {
-        public Guid MedicationSIGUid { get => Get<Guid>(); set => Set(value); }
-        public string Name { get => Get<string>(); set => Set(value); }
-        public string RXNORMCode { get => Get<string>(); set => Set(value); }
         public IEntityObjectList<SIGDetail> SIGDetailMedicationSIG => Children<SIGDetail>();
         public IEntityObjectList<RelMedicationDiagnosis> RelMedicationDiagnosisMedicationSIG => Children<RelMedicationDiagnosis>();
 
@@ -566,10 +522,8 @@ namespace cyviRix.Prm.BusinessObject
         }
     }
 
-    public partial class SIGDetail : EntityObject
+    public partial class SIGDetail
     {
-        public Guid SIGDetailUid { get => Get<Guid>(); set => Set(value); }
-        public Guid MedicationSIGUid { get => Get<Guid>(); set => Set(value); }
         public string Direction { get => Get<string>(); set => Set(value); }
 
         public new static class Key
@@ -587,17 +541,13 @@ namespace cyviRix.Prm.BusinessObject
         public string Code10 { get => Get<string>(); set => Set(value); }
     }
 
-    public partial class eRxOutbound : EntityObject
+    public partial class eRxOutbound
     {
-        public Guid eRxOutboundUid { get => Get<Guid>(); set => Set(value); }
-        public Guid RelVisitMedicationUid { get => Get<Guid>(); set => Set(value); }
         public string eRxVendorName { get => Get<string>(); set => Set(value); }
     }
 
-    public partial class RelVisitMedication : EntityObject
+    public partial class RelVisitMedication
     {
-        public Guid RelVisitMedicationUid { get => Get<Guid>(); set => Set(value); }
-        public Guid VisitUid { get => Get<Guid>(); set => Set(value); }
         public Guid MedicationSIGUid { get => Get<Guid>(); set => Set(value); }
         public bool IsDelete { get => Get<bool>(); set => Set(value); }
         public DateTime? AdministeredDate { get => Get<DateTime?>(); set => Set(value); }
@@ -614,16 +564,11 @@ namespace cyviRix.Prm.BusinessObject
         }
     }
 
-    public partial class RelPatientMedication : EntityObject
+    public partial class RelPatientMedication
     {
-        public Guid RelPatientMedicationUid { get => Get<Guid>(); set => Set(value); }
-        public Guid PatientUid { get => Get<Guid>(); set => Set(value); }
-        public Guid MedicationSIGUid { get => Get<Guid>(); set => Set(value); }
-        public Guid? RelVisitMedicationUid { get => Get<Guid?>(); set => Set(value); }
         public bool IsMaintenance { get => Get<bool>(); set => Set(value); }
         public DateTime? ActiveDate { get => Get<DateTime?>(); set => Set(value); }
         public DateTime? InactiveDate { get => Get<DateTime?>(); set => Set(value); }
-        public MedicationSIG MedicationSIG => Parent<MedicationSIG>();
         public RelVisitMedication RelVisitMedication => Parent<RelVisitMedication>();
 
         public new static class Key

@@ -1,6 +1,6 @@
 // Stand-in for the host's services that the CCD header sections call: the care plan service and its DTOs,
-// unloading a type from an object context for a while, and the host namespaces that the sections import
-// without using any of their members (one empty type each, so that the imports resolve).
+// and the host namespaces that the sections import without using any of their members (one empty type
+// each, so that the imports resolve).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -18,8 +18,6 @@ namespace AppService.Core.Models.CarePlan
 
     public class CarePlanDto
     {
-        public Guid PatientCarePlanUid { get; set; }
-        public string Name { get; set; }
         public List<CareTeamMemberDto> CareTeamMembers { get; set; } = new List<CareTeamMemberDto>();
     }
 }
@@ -44,39 +42,14 @@ namespace cyviRix.FrameworkBO.CarePlan
             var team = new PatientCP_CareTeamFactory(objectContext).Find("PatientCP_CarePlanUid", carePlanUid);
             return new CarePlanDto
             {
-                PatientCarePlanUid = plan.PatientCP_CarePlanUid,
-                Name = plan.Name,
                 CareTeamMembers = team.Where(t => t.PersonUid.HasValue).Select(t => new CareTeamMemberDto { PersonUid = t.PersonUid.Value }).ToList()
             };
         }
     }
 }
 
-namespace Neo.Core.Util
-{
-    /// <summary>While it lives, queries of the type read the store even if the context had it marked as loaded.</summary>
-    public class ObjectContextUnloadType : IDisposable
-    {
-        private readonly ObjectContext objectContext;
-        private readonly Type type;
-        private readonly bool wasLoaded;
-
-        public ObjectContextUnloadType(ObjectContext objectContext, Type type)
-        {
-            this.objectContext = objectContext;
-            this.type = type;
-            wasLoaded = objectContext.IsMarkedAsLoaded(type);
-            objectContext.UnMarkAsLoaded(type);
-        }
-
-        public void Dispose()
-        {
-            if (wasLoaded) objectContext.MarkAsLoaded(type);
-        }
-    }
-}
-
 namespace cyviRix.Framework.Utility { public static class StringExtensions { } }
+namespace Neo.Core.Util { internal static class Namespace { } }
 namespace cyviRix.Framework.PersistentObjects { internal static class Namespace { } }
 namespace cyviRix.Framework.BusinessObject.Interface.Person.Patient { internal static class Namespace { } }
 namespace cyviRix.Framework.BusinessObject.Person.Visit { internal static class Namespace { } }

@@ -1,5 +1,5 @@
-// Stand-in for the host ORM's (Neo) object context and factories: objects from a stored query, whether a
-// table is marked as loaded, and a factory's first object of a fetch specification.
+// Stand-in for the host ORM's (Neo) object context and factories: objects from a stored query and a
+// factory's first object of a fetch specification.
 using System;
 using System.Collections;
 using System.Linq;
@@ -16,11 +16,6 @@ namespace Neo.Core
             var list = (IList)Activator.CreateInstance(rows.GetType());
             foreach (EntityObject row in rows) list.Add(Attach(row.Map, row.Row));
             return list;
-        }
-
-        internal bool IsMarkedAsLoaded(Type type)
-        {
-            lock (objects) return loadedTables.Contains(EntityMapFactory.Map(type).TableName);
         }
     }
 
