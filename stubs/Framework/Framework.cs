@@ -49,6 +49,7 @@ namespace cyviRix.Framework.Interfaces
     public interface IDBContext : IContext
     {
         ObjectContext GetObjectContext(string name, bool readWrite = false, object options = null);
+        string ConnectString { get; }
     }
 }
 
@@ -78,6 +79,11 @@ namespace cyviRix.Framework.Context
     public class DBContext : IDBContext
     {
         public DBContext(DataStore store) { Store = store; }
+
+        /// <summary>A context on the server's store, by the server and database names.</summary>
+        public DBContext(string databaseServer, string database) : this(DataStore.Current) { ConnectString = "Data Source=" + databaseServer + ";Initial Catalog=" + database + ";Integrated Security=True"; }
+
+        public string ConnectString { get; }
 
         public DataStore Store { get; }
 

@@ -25,7 +25,7 @@ namespace Neo.Core
         string[] PrimaryKeyColumns { get; }
     }
 
-    public interface IEntityObjectList<T> : IList<T>, IList
+    public interface IEntityObjectList<T> : IList<T>, IList, IEntityObjectList
     {
         new int Count { get; }
         new T this[int index] { get; set; }

@@ -69,7 +69,7 @@ namespace Neo.Core
     public partial class ObjectContext : IDisposable
     {
         [Flags]
-        public enum LoadRules { Default = 0, Object = 1, BusinessObject = 2, KeepExisting = 4, LazyLoadChild = 8, LoadChild = 16, DoSecurity = 32, ByUidField = 64, LoadByUid = 128, NoFlags = 0, EntireObject = 256 }
+        public enum LoadRules { Default = 0, Object = 1, BusinessObject = 2, KeepExisting = 4, LazyLoadChild = 8, LoadChild = 16, DoSecurity = 32, ByUidField = 64, LoadByUid = 128, NoFlags = 0, EntireObject = 256, All = 511 }
 
         private readonly Dictionary<string, Dictionary<object, EntityObject>> objects = new Dictionary<string, Dictionary<object, EntityObject>>();
         private readonly HashSet<string> loadedTables = new HashSet<string>();

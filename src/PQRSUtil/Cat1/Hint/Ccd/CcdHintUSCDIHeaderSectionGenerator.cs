@@ -441,7 +441,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                 }
             }
 
-            if (patient.Person.PersonContactContactPerson != null)
+            if (patient.Person.PersonContactPerson != null)
             {
                 // Contacts are written oldest-modified first. DisplayOrder is copied from the
                 // stored contact, not renumbered here.

@@ -64,12 +64,12 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             this.eNotes = new XElement("Notes");
 
             IEntityObjectList<Visit> visits;
-            Utility.CdaSections.Filter component = hintConfiguration.GetCdaSectionFilter("Vital");
+            Utility.CdaSections.Filter component = hintConfiguration.GetCdaSectionFilter("Notes");
 
             if (component != null && component.FilterUid != Guid.Empty)
             {
-                // Visits are narrowed by the section filter stored under the "Vital" name. With no
-                // filter, or an empty FilterUid, all of the patient's visits are used.
+                // Visits are narrowed by the Notes section filter. With no filter, or an empty
+                // FilterUid, all of the patient's visits are used.
                 visits = GetFilteredVisits(hintConfiguration, component);
             }
             else

@@ -1,7 +1,6 @@
 using System;
 using Neo.Core;
 
-using PQRSUtil.Utility;
 
 using cyviRix.Framework.Util;
 using cyviRix.Prm.BusinessObject;

@@ -1,0 +1,309 @@
+// Stand-in for the host's business objects (cyviRix.Prm.BusinessObject) of the plan of care: referrals and
+// the patient's providers, visit procedures and their orders, education forms, appointments, plan
+// diagnoses, planned medications, persistent problem notes; the eRSD trigger codes; fixed system uids.
+using System;
+using System.Linq;
+using Neo.Core;
+
+namespace cyviRix.Prm.BusinessObject
+{
+    public static partial class SystemGuid
+    {
+        public static readonly Guid ProcedureCodeType_CarePlan = new Guid("00000000-0000-0000-0003-000000000001");
+        public static readonly Guid ProcedureCodeType_Referral = new Guid("00000000-0000-0000-0003-000000000002");
+        public static readonly Guid AttachmentTypeLabResults = new Guid("00000000-0000-0000-0003-000000000011");
+        public static readonly Guid AttachmentTypePathologyResults = new Guid("00000000-0000-0000-0003-000000000012");
+        public static readonly Guid AttachmentTypeRadiologyResults = new Guid("00000000-0000-0000-0003-000000000013");
+    }
+
+    public partial class Person
+    {
+        public Guid? Address1Uid { get => Get<Guid?>(); set => Set(value); }
+        public Address Address1 => Parent<Address>();
+        public UserPRM UserPRMPerson => Children<UserPRM>().FirstOrDefault();
+    }
+
+    public partial class Visit
+    {
+        public Guid ClinicalNoteTypeUid { get => Get<Guid>(); set => Set(value); }
+        public Provider Provider => Parent<Provider>();
+        public Provider RenderingProvider => Parent<Provider>(foreignKey: "RenderingProviderUid");
+        public ListClinicalNoteType ClinicalNoteType => Parent<ListClinicalNoteType>(foreignKey: "ClinicalNoteTypeUid");
+        public IEntityObjectList<VisitProcedure> VisitProcedureVisit => Children<VisitProcedure>();
+        public IEntityObjectList<VisitEduForm> VisitEduFormVisit => Children<VisitEduForm>();
+        public IEntityObjectList<VisitPlanDiagnosis> VisitPlanDiagnosisVisit => Children<VisitPlanDiagnosis>();
+        public IEntityObjectList<RelVisitMedication> RelVisitMedicationVisit => Children<RelVisitMedication>();
+        public IEntityObjectList<ObservationOrder> ObservationOrderVisit => Children<ObservationOrder>();
+    }
+
+    public partial class VisitDiagnosis
+    {
+        public bool IsDelete { get => Get<bool>(); set => Set(value); }
+        public string DpnXml { get => Get<string>(); set => Set(value); }
+        public long SnomedCTConceptId { get => Get<long>(); set => Set(value); }
+        public long? SnomedCTConceptIdNull { get => Get<long?>("SnomedCTConceptId"); set => Set(value); }
+    }
+
+    public partial class ObservationOrder
+    {
+        public Guid? VisitProcedureUid { get => Get<Guid?>(); set => Set(value); }
+        public Guid ObservationUid { get => Get<Guid>(); set => Set(value); }
+        public int ResultStatusID { get => Get<int>(); set => Set(value); }
+        public int? ResultStatusIDNull { get => Get<int?>("ResultStatusID"); set => Set(value); }
+        public Guid AttachmentTypeUid { get => Get<Guid>(); set => Set(value); }
+        public string Notes { get => Get<string>(); set => Set(value); }
+        public VisitProcedure VisitProcedure => Parent<VisitProcedure>();
+        public Observation Observation => Parent<Observation>();
+    }
+
+    /// <summary>The orderable test of an observation order.</summary>
+    public partial class Observation : EntityObject
+    {
+        public Guid ObservationUid { get => Get<Guid>(); set => Set(value); }
+        public string Name { get => Get<string>(); set => Set(value); }
+        public Guid LOINCUid { get => Get<Guid>(); set => Set(value); }
+        public LOINC LOINC => Parent<LOINC>();
+    }
+
+    public partial class PatientProblemDiagnosisHistory
+    {
+        public Guid DiseaseUid { get => Get<Guid>(); set => Set(value); }
+        public Disease Disease => Parent<Disease>();
+    }
+
+    public partial class Disease : EntityObject
+    {
+        public Guid DiseaseUid { get => Get<Guid>(); set => Set(value); }
+        public string SnomedConceptID { get => Get<string>(); set => Set(value); }
+    }
+
+    /// <summary>The current note a patient keeps on a problem (PPDHGroupingUid: the problem's uid).</summary>
+    public partial class PatientPersistentNoteHistory : EntityObject
+    {
+        public Guid PatientPersistentNoteHistoryUid { get => Get<Guid>(); set => Set(value); }
+        public Guid PatientUid { get => Get<Guid>(); set => Set(value); }
+        public Guid PPDHGroupingUid { get => Get<Guid>(); set => Set(value); }
+        public bool IsCurrentHistoryRow { get => Get<bool>(); set => Set(value); }
+        public string NotesHTML { get => Get<string>(); set => Set(value); }
+    }
+
+    public partial class PatientProviderRelationship : EntityObject
+    {
+        public Guid PatientProviderRelationshipUid { get => Get<Guid>(); set => Set(value); }
+        public Guid PatientUid { get => Get<Guid>(); set => Set(value); }
+        public Guid ProviderUid { get => Get<Guid>(); set => Set(value); }
+        public Guid MedicalServicesProviderUid { get => Get<Guid>(); set => Set(value); }
+        public Guid ProviderCareTypeUid { get => Get<Guid>(); set => Set(value); }
+        public Provider Provider => Parent<Provider>();
+        public MedicalServicesProvider MedicalServicesProvider => Parent<MedicalServicesProvider>();
+        public ProviderCareType ProviderCareType => Parent<ProviderCareType>();
+    }
+
+    public partial class MedicalServicesProvider : EntityObject
+    {
+        public Guid MedicalServicesProviderUid { get => Get<Guid>(); set => Set(value); }
+        public Guid CorporationUid { get => Get<Guid>(); set => Set(value); }
+        public Corporation Corporation => Parent<Corporation>();
+    }
+
+    public partial class Corporation : EntityObject
+    {
+        public Guid CorporationUid { get => Get<Guid>(); set => Set(value); }
+        public string Name { get => Get<string>(); set => Set(value); }
+    }
+
+    public partial class ProviderCareType : EntityObject
+    {
+        public Guid ProviderCareTypeUid { get => Get<Guid>(); set => Set(value); }
+        public string Name { get => Get<string>(); set => Set(value); }
+    }
+
+    /// <summary>A referral of the patient to a provider, a medical services provider or a care type.</summary>
+    public partial class PatientReferral : EntityObject
+    {
+        public Guid PatientReferralUid { get => Get<Guid>(); set => Set(value); }
+        public Guid PatientProviderRelationshipUid { get => Get<Guid>(); set => Set(value); }
+        public Guid? VisitProcedureUid { get => Get<Guid?>(); set => Set(value); }
+        public Guid? ReferredToProviderAddressUid { get => Get<Guid?>(); set => Set(value); }
+        public PatientProviderRelationship PatientProviderRelationship => Parent<PatientProviderRelationship>();
+        public Address ReferredToProviderAddress => Parent<Address>(foreignKey: "ReferredToProviderAddressUid");
+    }
+
+    public partial class ProcedureCodeType : EntityObject
+    {
+        public Guid ProcedureCodeTypeUid { get => Get<Guid>(); set => Set(value); }
+        public string Name { get => Get<string>(); set => Set(value); }
+    }
+
+    public partial class Procedure : EntityObject
+    {
+        public Guid ProcedureUid { get => Get<Guid>(); set => Set(value); }
+        public Guid ProcedureCodeTypeUid { get => Get<Guid>(); set => Set(value); }
+        public string SnomedConceptID { get => Get<string>(); set => Set(value); }
+        public string SnomedConceptID2 { get => Get<string>(); set => Set(value); }
+        public Guid LOINCUid { get => Get<Guid>(); set => Set(value); }
+        public ProcedureCodeType ProcedureCodeType => Parent<ProcedureCodeType>();
+        public LOINC LOINC => Parent<LOINC>();
+    }
+
+    /// <summary>A procedure ordered or done in a visit; its rendering provider falls back to the visit's.</summary>
+    public partial class VisitProcedure : EntityObject
+    {
+        public Guid VisitProcedureUid { get => Get<Guid>(); set => Set(value); }
+        public Guid VisitUid { get => Get<Guid>(); set => Set(value); }
+        public Guid ProcedureUid { get => Get<Guid>(); set => Set(value); }
+        public Guid? RenderingProviderUid { get => Get<Guid?>(); set => Set(value); }
+        public string Name { get => Get<string>(); set => Set(value); }
+        public string Code { get => Get<string>(); set => Set(value); }
+        public bool IsDelete { get => Get<bool>(); set => Set(value); }
+        public bool IsPerformed { get => Get<bool>(); set => Set(value); }
+        public Visit Visit => Parent<Visit>();
+        public Procedure Procedure => Parent<Procedure>();
+        public Provider RenderingProvider => Parent<Provider>(foreignKey: "RenderingProviderUid");
+        public IEntityObjectList<PatientReferral> PatientReferralVisitProcedure => Children<PatientReferral>();
+        public IEntityObjectList<ObservationOrder> ObservationOrderVisitProcedure => Children<ObservationOrder>();
+        public Address CoalescedRenderingProviderAddress => (RenderingProvider ?? Visit?.RenderingProvider)?.Person?.Address1;
+    }
+
+    [PrimaryKey("EduFormUid")]
+    public partial class ListEduForm : EntityObject
+    {
+        public Guid EduFormUid { get => Get<Guid>(); set => Set(value); }
+        public string Name { get => Get<string>(); set => Set(value); }
+    }
+
+    [PrimaryKey("ReportUid")]
+    public partial class ListReport : EntityObject
+    {
+        public Guid ReportUid { get => Get<Guid>(); set => Set(value); }
+        public string Name { get => Get<string>(); set => Set(value); }
+    }
+
+    /// <summary>Education material handed out in a visit: a form, a report or a medication leaflet.</summary>
+    public partial class VisitEduForm : EntityObject
+    {
+        public Guid VisitEduFormUid { get => Get<Guid>(); set => Set(value); }
+        public Guid VisitUid { get => Get<Guid>(); set => Set(value); }
+        public string Name { get => Get<string>(); set => Set(value); }
+        public bool IsDelete { get => Get<bool>(); set => Set(value); }
+        public Guid EduFormUid { get => Get<Guid>(); set => Set(value); }
+        public Guid ReportUid { get => Get<Guid>(); set => Set(value); }
+        public Guid MedicationSIGUid { get => Get<Guid>(); set => Set(value); }
+        public Visit Visit => Parent<Visit>();
+        public ListEduForm EduForm => Parent<ListEduForm>();
+        public ListReport Report => Parent<ListReport>();
+        public MedicationSIG MedicationSIG => Parent<MedicationSIG>();
+    }
+
+    public partial class Appointment : EntityObject
+    {
+        public Guid AppointmentUid { get => Get<Guid>(); set => Set(value); }
+        public Guid PatientUid { get => Get<Guid>(); set => Set(value); }
+        public Guid? ProviderUid { get => Get<Guid?>(); set => Set(value); }
+        public DateTime StartDateTime { get => Get<DateTime>(); set => Set(value); }
+        public Provider Provider => Parent<Provider>();
+    }
+
+    /// <summary>A plan entry of a visit; DataXML holds the plan tree (Node elements with Level, Name, Notes).</summary>
+    public partial class VisitPlanDiagnosis : EntityObject
+    {
+        public Guid VisitPlanDiagnosisUid { get => Get<Guid>(); set => Set(value); }
+        public Guid VisitUid { get => Get<Guid>(); set => Set(value); }
+        public Guid VisitDiagnosisUid { get => Get<Guid>(); set => Set(value); }
+        public bool IsDelete { get => Get<bool>(); set => Set(value); }
+        public bool Exclude { get => Get<bool>(); set => Set(value); }
+        public string DataXML { get => Get<string>(); set => Set(value); }
+        public Visit Visit => Parent<Visit>();
+        public VisitDiagnosis VisitDiagnosis => Parent<VisitDiagnosis>();
+    }
+
+    public partial class MedicationSIG : EntityObject
+    {
+        public Guid MedicationSIGUid { get => Get<Guid>(); set => Set(value); }
+        public string Name { get => Get<string>(); set => Set(value); }
+        public string RXNORMCode { get => Get<string>(); set => Set(value); }
+        public IEntityObjectList<SIGDetail> SIGDetailMedicationSIG => Children<SIGDetail>();
+    }
+
+    public partial class SIGDetail : EntityObject
+    {
+        public Guid SIGDetailUid { get => Get<Guid>(); set => Set(value); }
+        public Guid MedicationSIGUid { get => Get<Guid>(); set => Set(value); }
+        public string Direction { get => Get<string>(); set => Set(value); }
+        public DateTime? ItemStartDate { get => Get<DateTime?>(); set => Set(value); }
+    }
+
+    public partial class RelVisitMedication : EntityObject
+    {
+        public Guid RelVisitMedicationUid { get => Get<Guid>(); set => Set(value); }
+        public Guid VisitUid { get => Get<Guid>(); set => Set(value); }
+        public Guid MedicationSIGUid { get => Get<Guid>(); set => Set(value); }
+        public bool IsDelete { get => Get<bool>(); set => Set(value); }
+        public MedicationSIG MedicationSIG => Parent<MedicationSIG>();
+    }
+
+    public partial class RelMedicationDiagnosis : EntityObject
+    {
+        public Guid RelMedicationDiagnosisUid { get => Get<Guid>(); set => Set(value); }
+        public Guid MedicationSIGUid { get => Get<Guid>(); set => Set(value); }
+        public string CodeDescription { get => Get<string>(); set => Set(value); }
+        public string Code9 { get => Get<string>(); set => Set(value); }
+        public string Code10 { get => Get<string>(); set => Set(value); }
+    }
+
+    /// <summary>The eRSD trigger codes; Notes holds JSON with ResourceId and TriggerCodes[].Version.</summary>
+    public partial class eRSDTriggerCodes : EntityObject
+    {
+        public Guid eRSDTriggerCodesUid { get => Get<Guid>(); set => Set(value); }
+        public string Code { get => Get<string>(); set => Set(value); }
+        public DateTime? LastModifiedDate { get => Get<DateTime?>(); set => Set(value); }
+        public string Notes { get => Get<string>(); set => Set(value); }
+    }
+
+    public partial class eRSDTriggerCodesFactory : EntityFactory<eRSDTriggerCodes> { public eRSDTriggerCodesFactory(ObjectContext context) : base(context) { } }
+
+    // The other records whose codes can be eRSD trigger codes.
+    public partial class RelPatientMedication : EntityObject
+    {
+        public Guid RelPatientMedicationUid { get => Get<Guid>(); set => Set(value); }
+        public Guid MedicationSIGUid { get => Get<Guid>(); set => Set(value); }
+        public MedicationSIG MedicationSIG => Parent<MedicationSIG>();
+    }
+
+    public partial class ImmunizationHistory : EntityObject
+    {
+        public Guid ImmunizationHistoryUid { get => Get<Guid>(); set => Set(value); }
+        public Guid TypeofVaccineUid { get => Get<Guid>(); set => Set(value); }
+        public Vaccine TypeofVaccine => Parent<Vaccine>();
+    }
+
+    public partial class Vaccine : EntityObject
+    {
+        public Guid VaccineUid { get => Get<Guid>(); set => Set(value); }
+        public Guid CVXCodeUid { get => Get<Guid>(); set => Set(value); }
+        public CVXCode CVXCode => Parent<CVXCode>();
+    }
+
+    public partial class CVXCode : EntityObject
+    {
+        public Guid CVXCodeUid { get => Get<Guid>(); set => Set(value); }
+        public string Name { get => Get<string>(); set => Set(value); }
+    }
+
+    public partial class PatientProcedureHistory : EntityObject
+    {
+        public Guid PatientProcedureHistoryUid { get => Get<Guid>(); set => Set(value); }
+        public Guid? ProcedureUid { get => Get<Guid?>(); set => Set(value); }
+        public Guid? ProcedureHistoryTermUid { get => Get<Guid?>(); set => Set(value); }
+        public Procedure Procedure => Parent<Procedure>();
+        public ProcedureHistoryTerm ProcedureHistoryTerm => Parent<ProcedureHistoryTerm>();
+    }
+
+    public partial class ProcedureHistoryTerm : EntityObject
+    {
+        public Guid ProcedureHistoryTermUid { get => Get<Guid>(); set => Set(value); }
+        public string SnomedConceptID { get => Get<string>(); set => Set(value); }
+        public Guid LOINCUid { get => Get<Guid>(); set => Set(value); }
+        public LOINC LOINC => Parent<LOINC>();
+    }
+}
