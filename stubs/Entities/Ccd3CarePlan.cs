@@ -209,7 +209,7 @@ namespace cyviRix.FrameworkBO.CarePlan
         /// <summary>The patient's care plans that are not deleted.</summary>
         public CarePlanListDto GetCarePlanList(ObjectContext objectContext, Guid patientUid, object options = null) => new CarePlanListDto
         {
-            CarePlans = new PatientCP_CarePlanFactory(objectContext).Find("PatientUid = {0} AND IsDelete = false", patientUid)
+            CarePlans = new PatientCP_CarePlanFactory(objectContext).Find("PatientUid = {0}", patientUid).Where(p => !p.IsDelete)
                 .Select(p => new CarePlanListItemDto { PatientCarePlanUid = p.PatientCP_CarePlanUid, Name = p.Name }).ToList()
         };
 
@@ -241,18 +241,18 @@ namespace cyviRix.FrameworkBO.CarePlan
             };
         }
 
-        /// <summary>The patient's recorded values of one observation item, oldest first.</summary>
+        /// <summary>The patient's recorded values of one observation item, oldest first; text members are "" when the record has none.</summary>
         public IEnumerable<PatientObservationValueDto> GetRecordedPatientObservationHistory(ObjectContext objectContext, Guid patientUid, Guid observationItemUid, object options) =>
             Values(objectContext, patientUid, observationItemUid).Select(v => new PatientObservationValueDto
             {
                 ObservationItemUid = v.ObservationItemUid,
                 ObservationOrderUid = v.ObservationOrderUid,
-                Name = v.Name ?? v.ObservationItem?.Name,
+                Name = v.Name ?? v.ObservationItem?.Name ?? "",
                 PerformDate = v.ObservationOrder.PerformDateTime,
-                Value = v.ObservationValue,
-                Value1 = v.MetricValue1Null?.ToString(),
-                Value2 = v.MetricValue2Null?.ToString(),
-                UnitOfMeasure = v.ObservationItem?.UnitOfMeasure,
+                Value = v.ObservationValue ?? "",
+                Value1 = v.MetricValue1Null?.ToString() ?? "",
+                Value2 = v.MetricValue2Null?.ToString() ?? "",
+                UnitOfMeasure = v.ObservationItem?.UnitOfMeasure ?? "",
                 IsBloodPressure = v.ObservationItem?.IsBloodPressure ?? false
             }).ToList();
 
