@@ -76,8 +76,8 @@ namespace cyviRix.Prm.BusinessObject
         public bool IsDelete { get => Get<bool>(); set => Set(value); }
         public int Author { get => Get<int>(); set => Set(value); }
         public Guid? ObservationItemUid { get => Get<Guid?>(); set => Set(value); }
-        public string PatientPriority { get => Get<string>(); set => Set(value); }
-        public string ProviderPriority { get => Get<string>(); set => Set(value); }
+        public int PatientPriority { get => Get<int>(); set => Set(value); }
+        public int ProviderPriority { get => Get<int>(); set => Set(value); }
         public string RelatedHealthConcernUids { get => Get<string>(); set => Set(value); }
     }
 
