@@ -12,17 +12,12 @@ using Neo.Core;
 namespace cyviRix.Prm.BusinessObject
 {
     /// <summary>A care plan of a patient, made from a CP_CarePlan template.</summary>
-    public partial class PatientCP_CarePlan : EntityObject
+    public partial class PatientCP_CarePlan
     {
-        public Guid PatientCP_CarePlanUid { get => Get<Guid>(); set => Set(value); }
-        public Guid PatientUid { get => Get<Guid>(); set => Set(value); }
         public Guid CP_CarePlanUid { get => Get<Guid>(); set => Set(value); }
-        public string Name { get => Get<string>(); set => Set(value); }
         public bool IsDelete { get => Get<bool>(); set => Set(value); }
         public CP_CarePlan CP_CarePlan => Parent<CP_CarePlan>();
     }
-
-    public partial class PatientCP_CarePlanFactory : EntityFactory<PatientCP_CarePlan> { public PatientCP_CarePlanFactory(ObjectContext context) : base(context) { } }
 
     /// <summary>A care plan template, coded by a SNOMED description or a LOINC code.</summary>
     public partial class CP_CarePlan : EntityObject
@@ -47,14 +42,6 @@ namespace cyviRix.Prm.BusinessObject
     {
         public Guid LOINCUid { get => Get<Guid>(); set => Set(value); }
         public string Name { get => Get<string>(); set => Set(value); }
-    }
-
-    public partial class PatientCP_CareTeamMember : EntityObject
-    {
-        public Guid PatientCP_CareTeamMemberUid { get => Get<Guid>(); set => Set(value); }
-        public Guid PatientCP_CarePlanUid { get => Get<Guid>(); set => Set(value); }
-        public Guid PersonUid { get => Get<Guid>(); set => Set(value); }
-        public Person Person => Parent<Person>();
     }
 
     /// <summary>A goal of a care plan. Author: 1 care team, 2 patient, 3 both.</summary>
@@ -196,7 +183,7 @@ namespace cyviRix.FrameworkBO.Interfaces.CarePlan
 {
     public interface ICarePlanService
     {
-        CarePlanDto GetCarePlan(ObjectContext objectContext, Guid patientUid, Guid patientCarePlanUid);
+        CarePlanDto GetCarePlan(ObjectContext objectContext, Guid patientUid, Guid patientCarePlanUid, object options = null);
         CarePlanListDto GetCarePlanList(ObjectContext objectContext, Guid patientUid, object options = null);
         IEnumerable<PatientObservationValueDto> GetRecordedPatientObservationHistory(ObjectContext objectContext, Guid patientUid, Guid observationItemUid, object options);
     }
@@ -213,8 +200,8 @@ namespace cyviRix.FrameworkBO.CarePlan
                 .Select(p => new CarePlanListItemDto { PatientCarePlanUid = p.PatientCP_CarePlanUid, Name = p.Name }).ToList()
         };
 
-        /// <summary>One care plan of the patient with its goals, concerns, interventions (deleted ones flagged) and care team; null when the patient has no such plan.</summary>
-        public CarePlanDto GetCarePlan(ObjectContext objectContext, Guid patientUid, Guid patientCarePlanUid)
+        /// <summary>One care plan of the patient with its goals, concerns, interventions (deleted ones flagged) and the persons of its team; null when the patient has no such plan.</summary>
+        public CarePlanDto GetCarePlan(ObjectContext objectContext, Guid patientUid, Guid patientCarePlanUid, object options = null)
         {
             var plan = new PatientCP_CarePlanFactory(objectContext).FindFirst("PatientCP_CarePlanUid = {0} AND PatientUid = {1}", patientCarePlanUid, patientUid);
             if (plan == null) return null;
@@ -224,8 +211,8 @@ namespace cyviRix.FrameworkBO.CarePlan
             {
                 PatientCarePlanUid = plan.PatientCP_CarePlanUid,
                 Name = plan.Name,
-                CareTeamMembers = Rows<PatientCP_CareTeamMember>().Where(m => m.Person != null)
-                    .Select(m => new CareTeamMemberDto { PersonUid = m.PersonUid, FirstName = m.Person.FirstName, LastName = m.Person.LastName }).ToList(),
+                CareTeamMembers = Rows<PatientCP_CareTeam>().Where(m => m.PersonUid.HasValue)
+                    .Select(m => new CareTeamMemberDto { PersonUid = m.PersonUid.Value, FirstName = m.Person?.FirstName, LastName = m.Person?.LastName }).ToList(),
                 Goals = Rows<PatientCP_GoalHistory>().Select(g => Goal(objectContext, g)).ToList(),
                 HealthConcerns = Rows<PatientCP_HealthConcernHistory>().Select(c => HealthConcern(objectContext, patientUid, c)).ToList(),
                 Interventions = Rows<PatientCP_InterventionHistory>().Select(i => new InterventionDto

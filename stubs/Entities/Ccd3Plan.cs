@@ -18,18 +18,14 @@ namespace cyviRix.Prm.BusinessObject
 
     public partial class Person
     {
-        public Guid? Address1Uid { get => Get<Guid?>(); set => Set(value); }
-        public Address Address1 => Parent<Address>();
         public UserPRM UserPRMPerson => Children<UserPRM>().FirstOrDefault();
     }
 
     public partial class Visit
     {
         public Guid ClinicalNoteTypeUid { get => Get<Guid>(); set => Set(value); }
-        public Provider Provider => Parent<Provider>();
         public Provider RenderingProvider => Parent<Provider>(foreignKey: "RenderingProviderUid");
         public ListClinicalNoteType ClinicalNoteType => Parent<ListClinicalNoteType>(foreignKey: "ClinicalNoteTypeUid");
-        public IEntityObjectList<VisitProcedure> VisitProcedureVisit => Children<VisitProcedure>();
         public IEntityObjectList<VisitEduForm> VisitEduFormVisit => Children<VisitEduForm>();
         public IEntityObjectList<VisitPlanDiagnosis> VisitPlanDiagnosisVisit => Children<VisitPlanDiagnosis>();
         public IEntityObjectList<RelVisitMedication> RelVisitMedicationVisit => Children<RelVisitMedication>();
@@ -38,10 +34,7 @@ namespace cyviRix.Prm.BusinessObject
 
     public partial class VisitDiagnosis
     {
-        public bool IsDelete { get => Get<bool>(); set => Set(value); }
         public string DpnXml { get => Get<string>(); set => Set(value); }
-        public long SnomedCTConceptId { get => Get<long>(); set => Set(value); }
-        public long? SnomedCTConceptIdNull { get => Get<long?>("SnomedCTConceptId"); set => Set(value); }
     }
 
     public partial class ObservationOrder
@@ -106,18 +99,6 @@ namespace cyviRix.Prm.BusinessObject
         public Corporation Corporation => Parent<Corporation>();
     }
 
-    public partial class Corporation : EntityObject
-    {
-        public Guid CorporationUid { get => Get<Guid>(); set => Set(value); }
-        public string Name { get => Get<string>(); set => Set(value); }
-    }
-
-    public partial class ProviderCareType : EntityObject
-    {
-        public Guid ProviderCareTypeUid { get => Get<Guid>(); set => Set(value); }
-        public string Name { get => Get<string>(); set => Set(value); }
-    }
-
     /// <summary>A referral of the patient to a provider, a medical services provider or a care type.</summary>
     public partial class PatientReferral : EntityObject
     {
@@ -147,17 +128,11 @@ namespace cyviRix.Prm.BusinessObject
     }
 
     /// <summary>A procedure ordered or done in a visit; its rendering provider falls back to the visit's.</summary>
-    public partial class VisitProcedure : EntityObject
+    public partial class VisitProcedure
     {
-        public Guid VisitProcedureUid { get => Get<Guid>(); set => Set(value); }
-        public Guid VisitUid { get => Get<Guid>(); set => Set(value); }
         public Guid ProcedureUid { get => Get<Guid>(); set => Set(value); }
         public Guid? RenderingProviderUid { get => Get<Guid?>(); set => Set(value); }
-        public string Name { get => Get<string>(); set => Set(value); }
-        public string Code { get => Get<string>(); set => Set(value); }
-        public bool IsDelete { get => Get<bool>(); set => Set(value); }
         public bool IsPerformed { get => Get<bool>(); set => Set(value); }
-        public Visit Visit => Parent<Visit>();
         public Procedure Procedure => Parent<Procedure>();
         public Provider RenderingProvider => Parent<Provider>(foreignKey: "RenderingProviderUid");
         public IEntityObjectList<PatientReferral> PatientReferralVisitProcedure => Children<PatientReferral>();
@@ -195,12 +170,10 @@ namespace cyviRix.Prm.BusinessObject
         public MedicationSIG MedicationSIG => Parent<MedicationSIG>();
     }
 
-    public partial class Appointment : EntityObject
+    public partial class Appointment
     {
-        public Guid AppointmentUid { get => Get<Guid>(); set => Set(value); }
         public Guid PatientUid { get => Get<Guid>(); set => Set(value); }
         public Guid? ProviderUid { get => Get<Guid?>(); set => Set(value); }
-        public DateTime StartDateTime { get => Get<DateTime>(); set => Set(value); }
         public Provider Provider => Parent<Provider>();
     }
 

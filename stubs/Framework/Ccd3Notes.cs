@@ -96,11 +96,9 @@ namespace FrameworkBO.FormattingTemplates
     }
 }
 
-namespace FrameworkBO.GuidelineFunctionEngine { internal class NamespaceMarker { } }
+namespace FrameworkBO.GuidelineFunctionEngine { internal static class Namespace { } }
 
-namespace Neo.ApplicationFramework.Interfaces { internal class NamespaceMarker { } }
-
-namespace Neo.ApplicationFramework.Common { internal class NamespaceMarker { } }
+namespace Neo.ApplicationFramework.Common { internal static class Namespace { } }
 
 namespace cyviRix.FrameworkBO.USCDI
 {

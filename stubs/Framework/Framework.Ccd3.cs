@@ -10,6 +10,6 @@ namespace AppService.Frameworks.Core.Extensions
     }
 }
 
-namespace cyviRix.Framework.Managers { internal class NamespaceMarker { } }
+namespace cyviRix.Framework.Managers { internal static class Namespace { } }
 
-namespace cyviRix.Prm.BusinessObject.UnitOfWork { internal class NamespaceMarker { } }
+namespace cyviRix.Prm.BusinessObject.UnitOfWork { internal static class Namespace { } }

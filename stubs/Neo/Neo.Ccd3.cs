@@ -20,8 +20,8 @@ namespace Neo.Framework
     public class WorkflowResult { }
 }
 
-namespace Neo.Workflow { internal class NamespaceMarker { } }
+namespace Neo.Workflow { internal static class Namespace { } }
 
-namespace Neo.Cca.ObjectContext { internal class NamespaceMarker { } }
+namespace Neo.Cca.ObjectContext { internal static class Namespace { } }
 
-namespace Neo.Data { internal class NamespaceMarker { } }
+namespace Neo.Data { internal static class Namespace { } }
