@@ -40,6 +40,7 @@ namespace Example
             ("patient-html", "BATCH_PATIENT_UID [--xml]", r => new DocumentBatchIndividual().GetIndividualHtml(r.Client.Server.DBContext, r.Guid(0), r.Flag("--xml"))),
             ("batch-status", "BATCH_UID", BatchStatus),
             ("patient-list", "BATCH_UID RULE_NUMBER TITLE SUBTITLE POPULATION INSTANCE SUBHEADING ANSICODE DISPLAY_ERRORS", PatientList),
+            ("patient-report", "PQRS|MUII PATIENT_UID START END MEASURE_IDS PROVIDER_UIDS", PatientReport),
         };
 
         public static int Main(string[] args)
@@ -145,6 +146,17 @@ namespace Example
             var uid = PQRSClientUtil.GenerateAggregateAsync(run.Context, run.Positional(0), run.Client, run.Parameters());
             ServiceTaskManager.WaitAll();
             return uid + Environment.NewLine + (PQRSClientUtil.GetAggregateHmtl(run.Client, uid) ?? new DocumentBatchFactory(new ObjectContext(run.Store)).FindObject(uid).Aggregate_Error);
+        }
+
+        private static string PatientReport(Run run)
+        {
+            DateTime start = DateTime.Parse(run.Positional(2)), end = DateTime.Parse(run.Positional(3));
+            switch (run.Positional(0))
+            {
+                case "PQRS": return new PQRSPatientMisc().GenerateIntermediatePatientReportXml(run.Guid(1), start, end, run.Positional(4), run.Positional(5));
+                case "MUII": return new MUIIPatientMisc().GenerateIntermediatePatientReportXml(run.Guid(1), start, end, run.Positional(4), run.Positional(5));
+                default: return "The kind is PQRS or MUII";
+            }
         }
 
         /// <summary>One command's arguments and its object context.</summary>

@@ -150,23 +150,6 @@ namespace cyviRix.Prm.BusinessObject
             date >= (DateTime)DataStore.ConvertTo(args["StartDate"], typeof(DateTime)) && date <= (DateTime)DataStore.ConvertTo(args["EndDate"], typeof(DateTime));
     }
 
-    /// <summary>A medication SIG written for a patient at a visit.</summary>
-    public partial class MedicationSig : EntityObject
-    {
-        public Guid MedicationSigUid { get => Get<Guid>(); set => Set(value); }
-        public Guid PatientUid { get => Get<Guid>(); set => Set(value); }
-        public Guid VisitUid { get => Get<Guid>(); set => Set(value); }
-        public DateTime Date { get => Get<DateTime>(); set => Set(value); }
-
-        public static void RegisterProcedures()
-        {
-            DataStore.RegisterProcedure("GetSIGCount", (store, args) => store.Rows<MedicationSig>()
-                .Count(s => s.PatientUid == (Guid)DataStore.ConvertTo(args["patientuid"], typeof(Guid)) && SmokingCessation.InPeriod(s.Date, args)));
-            DataStore.RegisterProcedure("GetVisitSIGCount", (store, args) => store.Rows<MedicationSig>()
-                .Count(s => s.VisitUid == (Guid)DataStore.ConvertTo(args["visituid"], typeof(Guid))));
-        }
-    }
-
     /// <summary>The host's measure engine result: one patient's place in one measure population, at a visit of a provider (PersonUid).</summary>
     public partial class PatientMeasure : EntityObject
     {

@@ -106,13 +106,8 @@ namespace cyviRix.Prm.BusinessObject
         public string RelatedGoalUids { get => Get<string>(); set => Set(value); }
     }
 
-    public partial class PatientProblemDiagnosisHistory : EntityObject
+    public partial class PatientProblemDiagnosisHistory
     {
-        public Guid PatientProblemDiagnosisHistoryUid { get => Get<Guid>(); set => Set(value); }
-        public Guid PatientUid { get => Get<Guid>(); set => Set(value); }
-        public string Name { get => Get<string>(); set => Set(value); }
-        public string Code9 { get => Get<string>(); set => Set(value); }
-        public string Code10 { get => Get<string>(); set => Set(value); }
         public DateTime? ActiveDate { get => Get<DateTime?>(); set => Set(value); }
         public bool IsCurrentHistoryRow { get => Get<bool>(); set => Set(value); }
     }
@@ -122,13 +117,10 @@ namespace cyviRix.Prm.BusinessObject
         public Guid HistoryGroupUid { get => Get<Guid>(); set => Set(value); }
     }
 
-    public partial class PatientHistoryDetail : EntityObject
+    public partial class PatientHistoryDetail
     {
-        public Guid PatientHistoryDetailUid { get => Get<Guid>(); set => Set(value); }
-        public Guid PatientHistoryUid { get => Get<Guid>(); set => Set(value); }
         public string QuestionName { get => Get<string>(); set => Set(value); }
         public string AnswerName { get => Get<string>(); set => Set(value); }
-        public PatientHistory PatientHistory => Parent<PatientHistory>();
     }
 
     [PrimaryKey("HistoryGroupUid")]
@@ -150,23 +142,13 @@ namespace cyviRix.Prm.BusinessObject
         public LOINC LOINC => Parent<LOINC>();
     }
 
-    public abstract partial class ObservationValueBase : EntityObject
+    public partial class ObservationValue
     {
-        public string ObservationValue { get => Get<string>(); set => Set(value); }
-    }
-
-    public partial class ObservationValue : ObservationValueBase
-    {
-        public Guid ObservationValueUid { get => Get<Guid>(); set => Set(value); }
-        public Guid ObservationOrderUid { get => Get<Guid>(); set => Set(value); }
-        public Guid ObservationItemUid { get => Get<Guid>(); set => Set(value); }
-        public string Name { get => Get<string>(); set => Set(value); }
         public decimal MetricValue1 { get => Get<decimal>(); set => Set(value); }
         public decimal? MetricValue1Null { get => Get<decimal?>("MetricValue1"); set => Set(value); }
         public decimal MetricValue2 { get => Get<decimal>(); set => Set(value); }
         public decimal? MetricValue2Null { get => Get<decimal?>("MetricValue2"); set => Set(value); }
         public string Notes { get => Get<string>(); set => Set(value); }
-        public ObservationOrder ObservationOrder => Parent<ObservationOrder>();
         public ObservationItem ObservationItem => Parent<ObservationItem>();
     }
 
@@ -232,8 +214,8 @@ namespace cyviRix.FrameworkBO.CarePlan
         public IEnumerable<PatientObservationValueDto> GetRecordedPatientObservationHistory(ObjectContext objectContext, Guid patientUid, Guid observationItemUid, object options) =>
             Values(objectContext, patientUid, observationItemUid).Select(v => new PatientObservationValueDto
             {
-                ObservationItemUid = v.ObservationItemUid,
-                ObservationOrderUid = v.ObservationOrderUid,
+                ObservationItemUid = v.ObservationItemUid.GetValueOrDefault(),
+                ObservationOrderUid = v.ObservationOrderUid.GetValueOrDefault(),
                 Name = v.Name ?? v.ObservationItem?.Name ?? "",
                 PerformDate = v.ObservationOrder.PerformDateTime,
                 Value = v.ObservationValue ?? "",

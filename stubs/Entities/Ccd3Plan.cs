@@ -40,9 +40,7 @@ namespace cyviRix.Prm.BusinessObject
     public partial class ObservationOrder
     {
         public Guid? VisitProcedureUid { get => Get<Guid?>(); set => Set(value); }
-        public Guid ObservationUid { get => Get<Guid>(); set => Set(value); }
-        public int ResultStatusID { get => Get<int>(); set => Set(value); }
-        public int? ResultStatusIDNull { get => Get<int?>("ResultStatusID"); set => Set(value); }
+        public short? ResultStatusIDNull { get => Get<short?>("ResultStatusID"); set => Set(value); }
         public Guid AttachmentTypeUid { get => Get<Guid>(); set => Set(value); }
         public string Notes { get => Get<string>(); set => Set(value); }
         public VisitProcedure VisitProcedure => Parent<VisitProcedure>();
@@ -132,7 +130,6 @@ namespace cyviRix.Prm.BusinessObject
     {
         public Guid ProcedureUid { get => Get<Guid>(); set => Set(value); }
         public Guid? RenderingProviderUid { get => Get<Guid?>(); set => Set(value); }
-        public bool IsPerformed { get => Get<bool>(); set => Set(value); }
         public Procedure Procedure => Parent<Procedure>();
         public Provider RenderingProvider => Parent<Provider>(foreignKey: "RenderingProviderUid");
         public IEntityObjectList<PatientReferral> PatientReferralVisitProcedure => Children<PatientReferral>();
@@ -155,16 +152,12 @@ namespace cyviRix.Prm.BusinessObject
     }
 
     /// <summary>Education material handed out in a visit: a form, a report or a medication leaflet.</summary>
-    public partial class VisitEduForm : EntityObject
+    public partial class VisitEduForm
     {
-        public Guid VisitEduFormUid { get => Get<Guid>(); set => Set(value); }
-        public Guid VisitUid { get => Get<Guid>(); set => Set(value); }
         public string Name { get => Get<string>(); set => Set(value); }
-        public bool IsDelete { get => Get<bool>(); set => Set(value); }
         public Guid EduFormUid { get => Get<Guid>(); set => Set(value); }
         public Guid ReportUid { get => Get<Guid>(); set => Set(value); }
         public Guid MedicationSIGUid { get => Get<Guid>(); set => Set(value); }
-        public Visit Visit => Parent<Visit>();
         public ListEduForm EduForm => Parent<ListEduForm>();
         public ListReport Report => Parent<ListReport>();
         public MedicationSIG MedicationSIG => Parent<MedicationSIG>();
@@ -190,26 +183,18 @@ namespace cyviRix.Prm.BusinessObject
         public VisitDiagnosis VisitDiagnosis => Parent<VisitDiagnosis>();
     }
 
-    public partial class MedicationSIG : EntityObject
+    public partial class MedicationSIG
     {
-        public Guid MedicationSIGUid { get => Get<Guid>(); set => Set(value); }
-        public string Name { get => Get<string>(); set => Set(value); }
-        public string RXNORMCode { get => Get<string>(); set => Set(value); }
         public IEntityObjectList<SIGDetail> SIGDetailMedicationSIG => Children<SIGDetail>();
     }
 
-    public partial class SIGDetail : EntityObject
+    public partial class SIGDetail
     {
-        public Guid SIGDetailUid { get => Get<Guid>(); set => Set(value); }
-        public Guid MedicationSIGUid { get => Get<Guid>(); set => Set(value); }
         public string Direction { get => Get<string>(); set => Set(value); }
-        public DateTime? ItemStartDate { get => Get<DateTime?>(); set => Set(value); }
     }
 
-    public partial class RelVisitMedication : EntityObject
+    public partial class RelVisitMedication
     {
-        public Guid RelVisitMedicationUid { get => Get<Guid>(); set => Set(value); }
-        public Guid VisitUid { get => Get<Guid>(); set => Set(value); }
         public Guid MedicationSIGUid { get => Get<Guid>(); set => Set(value); }
         public bool IsDelete { get => Get<bool>(); set => Set(value); }
         public MedicationSIG MedicationSIG => Parent<MedicationSIG>();
@@ -235,34 +220,7 @@ namespace cyviRix.Prm.BusinessObject
 
     public partial class eRSDTriggerCodesFactory : EntityFactory<eRSDTriggerCodes> { public eRSDTriggerCodesFactory(ObjectContext context) : base(context) { } }
 
-    // The other records whose codes can be eRSD trigger codes.
-    public partial class RelPatientMedication : EntityObject
-    {
-        public Guid RelPatientMedicationUid { get => Get<Guid>(); set => Set(value); }
-        public Guid MedicationSIGUid { get => Get<Guid>(); set => Set(value); }
-        public MedicationSIG MedicationSIG => Parent<MedicationSIG>();
-    }
-
-    public partial class ImmunizationHistory : EntityObject
-    {
-        public Guid ImmunizationHistoryUid { get => Get<Guid>(); set => Set(value); }
-        public Guid TypeofVaccineUid { get => Get<Guid>(); set => Set(value); }
-        public Vaccine TypeofVaccine => Parent<Vaccine>();
-    }
-
-    public partial class Vaccine : EntityObject
-    {
-        public Guid VaccineUid { get => Get<Guid>(); set => Set(value); }
-        public Guid CVXCodeUid { get => Get<Guid>(); set => Set(value); }
-        public CVXCode CVXCode => Parent<CVXCode>();
-    }
-
-    public partial class CVXCode : EntityObject
-    {
-        public Guid CVXCodeUid { get => Get<Guid>(); set => Set(value); }
-        public string Name { get => Get<string>(); set => Set(value); }
-    }
-
+    // The procedure history, whose codes can be eRSD trigger codes.
     public partial class PatientProcedureHistory : EntityObject
     {
         public Guid PatientProcedureHistoryUid { get => Get<Guid>(); set => Set(value); }

@@ -23,5 +23,3 @@ namespace Neo.Framework
 namespace Neo.Workflow { internal static class Namespace { } }
 
 namespace Neo.Cca.ObjectContext { internal static class Namespace { } }
-
-namespace Neo.Data { internal static class Namespace { } }
