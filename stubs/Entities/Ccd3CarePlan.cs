@@ -23,7 +23,6 @@ namespace cyviRix.Prm.BusinessObject
     public partial class CP_CarePlan : EntityObject
     {
         public Guid CP_CarePlanUid { get => Get<Guid>(); set => Set(value); }
-        public string Name { get => Get<string>(); set => Set(value); }
         public Guid DescriptionUid { get => Get<Guid>(); set => Set(value); }
         public Guid LOINCUid { get => Get<Guid>(); set => Set(value); }
         public SnomedDescription Description => Parent<SnomedDescription>();
@@ -35,7 +34,6 @@ namespace cyviRix.Prm.BusinessObject
     {
         public Guid DescriptionUid { get => Get<Guid>(); set => Set(value); }
         public long conceptId { get => Get<long>(); set => Set(value); }
-        public string Term { get => Get<string>(); set => Set(value); }
     }
 
     public partial class LOINC : EntityObject
@@ -179,7 +177,7 @@ namespace cyviRix.FrameworkBO.CarePlan
         public CarePlanListDto GetCarePlanList(ObjectContext objectContext, Guid patientUid, object options = null) => new CarePlanListDto
         {
             CarePlans = new PatientCP_CarePlanFactory(objectContext).Find("PatientUid = {0}", patientUid).Where(p => !p.IsDelete)
-                .Select(p => new CarePlanListItemDto { PatientCarePlanUid = p.PatientCP_CarePlanUid, Name = p.Name }).ToList()
+                .Select(p => new CarePlanListItemDto { PatientCarePlanUid = p.PatientCP_CarePlanUid }).ToList()
         };
 
         /// <summary>One care plan of the patient with its goals, concerns, interventions (deleted ones flagged) and the persons of its team; null when the patient has no such plan.</summary>
@@ -191,8 +189,6 @@ namespace cyviRix.FrameworkBO.CarePlan
             IEnumerable<T> Rows<T>() where T : EntityObject => objectContext.GetObjects<T>(new FetchSpecification(typeof(T)) { Qualifier = ofPlan });
             return new CarePlanDto
             {
-                PatientCarePlanUid = plan.PatientCP_CarePlanUid,
-                Name = plan.Name,
                 CareTeamMembers = Rows<PatientCP_CareTeam>().Where(m => m.PersonUid.HasValue)
                     .Select(m => new CareTeamMemberDto { PersonUid = m.PersonUid.Value, FirstName = m.Person?.FirstName, LastName = m.Person?.LastName }).ToList(),
                 Goals = Rows<PatientCP_GoalHistory>().Select(g => Goal(objectContext, g)).ToList(),
@@ -264,7 +260,6 @@ namespace cyviRix.FrameworkBO.CarePlan
         private static HealthConcernDto HealthConcern(ObjectContext objectContext, Guid patientUid, PatientCP_HealthConcernHistory c) => new HealthConcernDto
         {
             PatientHealthConcernsHistoryUid = c.PatientCP_HealthConcernHistoryUid,
-            GroupingUid = Grouping(c.GroupingUid, c.PatientCP_HealthConcernHistoryUid),
             Concern = c.Concern,
             ActiveDate = c.ActiveDate,
             Inactive = c.Inactive,
@@ -316,13 +311,10 @@ namespace AppService.Core.Models.CarePlan
     public class CarePlanListItemDto
     {
         public Guid PatientCarePlanUid { get; set; }
-        public string Name { get; set; }
     }
 
     public class CarePlanDto
     {
-        public Guid PatientCarePlanUid { get; set; }
-        public string Name { get; set; }
         public List<GoalDto> Goals { get; set; }
         public List<HealthConcernDto> HealthConcerns { get; set; }
         public List<InterventionDto> Interventions { get; set; }
@@ -384,7 +376,6 @@ namespace AppService.Core.Models.CarePlan
     public class HealthConcernDto
     {
         public Guid PatientHealthConcernsHistoryUid { get; set; }
-        public Guid GroupingUid { get; set; }
         public string Concern { get; set; }
         public DateTime? ActiveDate { get; set; }
         public bool Inactive { get; set; }

@@ -51,7 +51,6 @@ namespace cyviRix.Prm.BusinessObject
     public partial class Observation : EntityObject
     {
         public Guid ObservationUid { get => Get<Guid>(); set => Set(value); }
-        public string Name { get => Get<string>(); set => Set(value); }
         public Guid LOINCUid { get => Get<Guid>(); set => Set(value); }
         public LOINC LOINC => Parent<LOINC>();
     }

@@ -62,7 +62,6 @@ namespace cyviRix.Prm.BusinessObject
     public partial class ListFormattingTemplate : EntityObject
     {
         public Guid FormattingTemplateUid { get => Get<Guid>(); set => Set(value); }
-        public string Name { get => Get<string>(); set => Set(value); }
         public string TemplateText { get => Get<string>(); set => Set(value); }
     }
 
@@ -89,9 +88,7 @@ namespace FrameworkBO.FormattingTemplates
     {
         public class TemplateParameters
         {
-            public TemplateParameters(ListCustomNotePrint.CustomNoteParameters customNoteParameters) { CustomNoteParameters = customNoteParameters; }
-
-            public ListCustomNotePrint.CustomNoteParameters CustomNoteParameters { get; }
+            public TemplateParameters(ListCustomNotePrint.CustomNoteParameters customNoteParameters) { }
         }
     }
 }
