@@ -29,13 +29,16 @@ namespace Tests
   <Account PersonUid='a1000000-0000-0000-0000-000000000001' IsMain='true' AccountResponsiblePartyUid='f4000000-0000-0000-0000-000000000001' />
   <ViewProvider ProviderUid='b1000000-0000-0000-0000-000000000001' NPI='1234567893' FirstName='Elena' LastName='Rivera' />
   <ViewProvider ProviderUid='b1000000-0000-0000-0000-000000000002' NPI='1588667638' FirstName='Wei' LastName='Chen' />
+  <Person PersonUid='b1000000-0000-0000-0000-000000000001' FirstName='Elena' LastName='Rivera' /><Provider ProviderUid='b1000000-0000-0000-0000-000000000001' PersonUid='b1000000-0000-0000-0000-000000000001' />
+  <Person PersonUid='b1000000-0000-0000-0000-000000000002' FirstName='Wei' LastName='Chen' /><Provider ProviderUid='b1000000-0000-0000-0000-000000000002' PersonUid='b1000000-0000-0000-0000-000000000002' />
   <Visit VisitUid='d1000000-0000-0000-0000-000000000001' PatientUid='a1000000-0000-0000-0000-000000000001' VisitDate='2024-03-05' IsCompleted='true' ProviderUid='b1000000-0000-0000-0000-000000000001' />
   <Visit VisitUid='d1000000-0000-0000-0000-000000000002' PatientUid='a1000000-0000-0000-0000-000000000001' VisitDate='2024-06-10' IsCompleted='true' CompletedDate='2024-06-10T11:05:00' ProviderUid='b1000000-0000-0000-0000-000000000002' VisitTypeUid='e3000000-0000-0000-0000-000000000001' />
   <Visit VisitUid='d1000000-0000-0000-0000-000000000003' PatientUid='a1000000-0000-0000-0000-000000000001' VisitDate='2024-08-01' IsCompleted='true' ProviderUid='b1000000-0000-0000-0000-000000000002' VisitTypeUid='00000000-0000-0000-0001-000000000003' />
   <VisitDiagnosis VisitDiagnosisUid='d2000000-0000-0000-0000-000000000001' VisitUid='d1000000-0000-0000-0000-000000000001' Name='Type 2 diabetes mellitus' Code10='E11.9' />
-  <VisitProcedure VisitProcedureUid='d3000000-0000-0000-0000-000000000001' VisitUid='d1000000-0000-0000-0000-000000000001' Name='Office visit, moderate' Code='99214' IsEM='true' />
-  <VisitProcedure VisitUid='d1000000-0000-0000-0000-000000000002' Name='Office visit, low' Code='99213' IsEM='true' />
-  <VisitProcedure VisitUid='d1000000-0000-0000-0000-000000000002' Name='Hemoglobin A1c' Code='83036' />
+  <Procedure ProcedureUid='d4000000-0000-0000-0000-000000000001' />
+  <VisitProcedure VisitProcedureUid='d3000000-0000-0000-0000-000000000001' ProcedureUid='d4000000-0000-0000-0000-000000000001' VisitUid='d1000000-0000-0000-0000-000000000001' Name='Office visit, moderate' Code='99214' IsEM='true' />
+  <VisitProcedure ProcedureUid='d4000000-0000-0000-0000-000000000001' VisitUid='d1000000-0000-0000-0000-000000000002' Name='Office visit, low' Code='99213' IsEM='true' />
+  <VisitProcedure ProcedureUid='d4000000-0000-0000-0000-000000000001' VisitUid='d1000000-0000-0000-0000-000000000002' Name='Hemoglobin A1c' Code='83036' />
   <VisitProcedureDiagnosis VisitProcedureUid='d3000000-0000-0000-0000-000000000001' VisitDiagnosisUid='d2000000-0000-0000-0000-000000000001' />
   <ListTimespan ListTimespanUid='e6000000-0000-0000-0000-000000000001'><DataXml>&lt;Timespan StartDate='2024-01-01' EndDate='2024-04-30' /&gt;</DataXml></ListTimespan>
   <ListCDASection CDASectionUid='e7000000-0000-0000-0000-000000000001'><SectionsIncluded>&lt;x&gt;&lt;section name='Payer' include='true' displayOrder='1' /&gt;

@@ -33,9 +33,6 @@ namespace cyviRix.Prm.BusinessObject
         public int DisplayOrder { get => Get<int>(); set => Set(value); }
     }
 
-    public partial class VisitDiagnosis
-    {
-    }
 
     public partial class ObservationOrder
     {

@@ -79,6 +79,8 @@ namespace cyviRix.Framework.Context
     public class DBContext : IDBContext
     {
         public DBContext(DataStore store) { Store = store; }
+
+        /// <summary>A context on the server's store, by the server and database names.</summary>
         public DBContext(string databaseServer, string database) : this(DataStore.Current) { ConnectString = "Data Source=" + databaseServer + ";Initial Catalog=" + database; }
 
         public string ConnectString { get; } = "";
