@@ -63,7 +63,7 @@ namespace Tests
         public void ValueFormattersFormatTheFields()
         {
             var document = Generate(@"<date Field='!2024-03-05 14:30' Format='##DATE_ONLY##' /><time Field='!2024-03-05 14:30' Format='##DATETIME_WITHHIPHEN##' />
-                <phone Field='Person.Phone1' Format='##PHONE##' /><height Field='!180' Format='##HEIGHT_ENGLISH_UNIT##' /><weight Field='!70' Format='##WEIGHT_ENGLISH_UNIT##' />
+                <phone Field='Person.Phone1.PhoneNumber' Format='##PHONE##' /><height Field='!180' Format='##HEIGHT_ENGLISH_UNIT##' /><weight Field='!70' Format='##WEIGHT_ENGLISH_UNIT##' />
                 <pregnant Field='!' Field1='!2099-01-01' Field2='!' Format='##PREGNANCY##' /><delivered Field='!' Field1='!' Field2='!2000-01-01' Format='##PREGNANCY##' />
                 <between Field='!2000-01-01' Field1='!2001-01-01' Format='##DATEBETWEEN##' /><ssn Field='!123-45-6789' Format='##SSN##' />
                 <note Field='!{\rtf1\ansi Plain {\b bold} text}' Format='##RTFTOTXT##' />");
@@ -90,11 +90,12 @@ namespace Tests
         [Fact]
         public void CodeSystemLookupUsesTheMappingOrItsDefaultRow()
         {
-            var female = Generate("<gender Field='Person.Gender' codeSystem='2.16.840.1.113883.5.1' />").Descendants("patient").Single();
+            var female = Generate("<gender Field='Person.Gender.Name' codeSystem='2.16.840.1.113883.5.1' />").Descendants("patient").Single();
             Assert.Equal("F", (string)female.Element("gender"));
             Assert.Equal("Female", (string)female.Element("genderDisplayName"));
 
-            var rows = TestData.Patient.Replace("Gender='Female'", "Gender='Other'") + Rule("<gender Field='Person.Gender' codeSystem='2.16.840.1.113883.5.1' />");
+            var rows = TestData.Patient.Replace("GenderUid='9e0a0000-0000-4000-8000-000000000001'", "GenderUid='9e0a0000-0000-4000-8000-0000000000aa'")
+                + "<ListGender ListGenderUid='9e0a0000-0000-4000-8000-0000000000aa' Name='Other' ANSICode='O' />" + Rule("<gender Field='Person.Gender.Name' codeSystem='2.16.840.1.113883.5.1' />");
             var other = XElement.Parse(new Cat1DocumentCreator().GenerateCat1Document(TestData.Context(rows), Arguments(TestRule), TestData.Hint).Document);
             Assert.Equal("UN", (string)other.Descendants("gender").Single());
         }

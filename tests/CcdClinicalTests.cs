@@ -26,9 +26,11 @@ namespace Tests
   <ListGender ListGenderUid='#1' Name='Female' ANSICode='F' />
   <Address AddressUid='#a1' Address1='12 N Main St' Address2='Apt 4' City='Springfield' State='IL' Zip='62701' />
   <Address AddressUid='#a2' Address1='500 E Oak Ave' City='Springfield' State='IL' Zip='62702' />
-  <Person PersonUid='#100' FirstName='Ann' LastName='Lee' Birthdate='1970-02-01' Gender='Female' Phone1='5551234567' Address1Uid='#a1' BirthGenderUid='#1' />
+  <Person PersonUid='#100' FirstName='Ann' LastName='Lee' Birthdate='1970-02-01' GenderUid='9e0a0000-0000-4000-8000-000000000001' Phone1Uid='#f1' Address1Uid='#a1' BirthGenderUid='#1' />
   <Patient PatientUid='#100' PersonUid='#100' />
-  <Person PersonUid='#200' FirstName='Rita' LastName='Cole' Phone1='5559876543' Address1Uid='#a2' />
+  <Person PersonUid='#200' FirstName='Rita' LastName='Cole' Phone1Uid='#f2' Address1Uid='#a2' />
+  <Phone PhoneUid='#f1' PhoneNumber='5551234567' />
+  <Phone PhoneUid='#f2' PhoneNumber='5559876543' />
   <Provider ProviderUid='#201' PersonUid='#200' NPI='1234567893' />
   <ViewProvider ProviderUid='#201' FirstName='Rita' LastName='Cole' NPI='1234567893' Address1Uid='#a2' />
   <Visit VisitUid='#301' PatientUid='#100' VisitDate='2024-03-05' IsCompleted='true' ProviderUid='#201' />

@@ -23,7 +23,7 @@ namespace Tests
         // A patient (person and patient share their uid, as in the host) with two visits, a private one and a sections configuration.
         private const string Rows = @"
   <PracticeSettings PracticeSettingsUid='e1000000-0000-0000-0000-000000000001' />
-  <Person PersonUid='a1000000-0000-0000-0000-000000000001' FirstName='Maria' LastName='Lopez' Birthdate='1961-07-14' Gender='Female' />
+  <Person PersonUid='a1000000-0000-0000-0000-000000000001' FirstName='Maria' LastName='Lopez' Birthdate='1961-07-14' GenderUid='9e0a0000-0000-4000-8000-000000000001' />
   <Patient PatientUid='a1000000-0000-0000-0000-000000000001' PersonUid='a1000000-0000-0000-0000-000000000001' />
   <AccountResponsibleParty AccountResponsiblePartyUid='f4000000-0000-0000-0000-000000000001' PersonUid='a1000000-0000-0000-0000-000000000001' />
   <Account PersonUid='a1000000-0000-0000-0000-000000000001' IsMain='true' AccountResponsiblePartyUid='f4000000-0000-0000-0000-000000000001' />

@@ -12,7 +12,7 @@ namespace Tests
 
         /// <summary>Ann Lee (person and patient share one uid, as in the host) with records in 2024 and in 2022, and rows the load leaves out.</summary>
         private const string Rows = @"
-  <Person PersonUid='aaaa0000-0000-0000-0000-000000000001' FirstName='Ann' LastName='Lee' Birthdate='1970-02-01' Gender='Female' MainAccountUid='aaaa0000-0000-0000-0000-0000000000a1' />
+  <Person PersonUid='aaaa0000-0000-0000-0000-000000000001' FirstName='Ann' LastName='Lee' Birthdate='1970-02-01' GenderUid='9e0a0000-0000-4000-8000-000000000001' MainAccountUid='aaaa0000-0000-0000-0000-0000000000a1' />
   <Patient PatientUid='aaaa0000-0000-0000-0000-000000000001' PersonUid='aaaa0000-0000-0000-0000-000000000001' />
   <Account AccountUid='aaaa0000-0000-0000-0000-0000000000a1' /><AccountPeriod AccountUid='aaaa0000-0000-0000-0000-0000000000a1' />
   <Visit VisitUid='cccc0000-0000-0000-0000-000000000001' PatientUid='aaaa0000-0000-0000-0000-000000000001' VisitDate='2024-03-05' IsCompleted='true' />

@@ -18,7 +18,7 @@ namespace Tests
         private static readonly Guid AnnRow = new Guid("66666666-0000-0000-0000-000000000011");
 
         private static string Batch(string type = "PQRS") => $@"
-  <Person PersonUid='11111111-0000-0000-0000-000000000002' LastName='Ray' Birthdate='1980-05-05' Gender='Male' />
+  <Person PersonUid='11111111-0000-0000-0000-000000000002' LastName='Ray' Birthdate='1980-05-05' GenderUid='9e0a0000-0000-4000-8000-000000000002' />
   <Patient PatientUid='22222222-0000-0000-0000-000000000002' PersonUid='11111111-0000-0000-0000-000000000002' />
   <ListCQM CQMUid='88888888-0000-0000-0000-000000000001' ExternalID='1' Name='Diabetes' />
   <DocumentBatch DocumentBatchUid='55555555-0000-0000-0000-000000000002' BatchType='{type}' Aggregate_StartDateTime='2024-04-01T10:00:00' Aggregate_Duration='125'

@@ -20,7 +20,8 @@ namespace Tests
         public static readonly Guid PqrsRule = new Guid("6a2c1d10-0000-4000-8000-000000000001");
 
         public const string Patient = @"
-  <Person PersonUid='11111111-0000-0000-0000-000000000001' FirstName='Ann' LastName='Lee' Birthdate='1970-02-01' Gender='Female' Phone1='5551234567' />
+  <Person PersonUid='11111111-0000-0000-0000-000000000001' FirstName='Ann' LastName='Lee' Birthdate='1970-02-01' GenderUid='9e0a0000-0000-4000-8000-000000000001' Phone1Uid='11111111-0000-0000-0000-0000000000f1' />
+  <Phone PhoneUid='11111111-0000-0000-0000-0000000000f1' PhoneNumber='5551234567' />
   <Patient PatientUid='22222222-0000-0000-0000-000000000001' PersonUid='11111111-0000-0000-0000-000000000001' />
   <Visit VisitUid='33333333-0000-0000-0000-000000000001' PatientUid='22222222-0000-0000-0000-000000000001' VisitDate='2024-03-05' IsCompleted='true' />
   <Visit VisitUid='33333333-0000-0000-0000-000000000002' PatientUid='22222222-0000-0000-0000-000000000001' VisitDate='2024-06-10' IsCompleted='true' />

@@ -23,22 +23,11 @@ namespace cyviRix.Prm.BusinessObject
         public bool Inactive { get => Get<bool>(); set => Set(value); }
     }
 
-    public partial class PQRS_InterfaceDataMapping
-    {
-        public bool IsDefault { get => Get<bool>(); set => Set(value); }
-    }
-
-    public partial class MU2_InterfaceDataMapping : EntityObject
+    public partial class MU2_InterfaceDataMapping : CodeMapping
     {
         public Guid MU2_InterfaceDataMappingUid { get => Get<Guid>(); set => Set(value); }
-        public string Rootid { get => Get<string>(); set => Set(value); }
-        public string Name { get => Get<string>(); set => Set(value); }
         public string QRDASection { get => Get<string>(); set => Set(value); }
         public string DisplayOrder { get => Get<string>(); set => Set(value); }
-        public string PRMCode { get => Get<string>(); set => Set(value); }
-        public string CCDCode { get => Get<string>(); set => Set(value); }
-        public string CCDPrintName { get => Get<string>(); set => Set(value); }
-        public bool IsDefault { get => Get<bool>(); set => Set(value); }
     }
 
     public partial class MU2_InterfaceDataMappingFactory : EntityFactory<MU2_InterfaceDataMapping> { public MU2_InterfaceDataMappingFactory(ObjectContext context) : base(context) { } }

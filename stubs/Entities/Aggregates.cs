@@ -79,17 +79,12 @@ namespace cyviRix.Prm.BusinessObject
         public string Value { get => Get<string>(); set => Set(value); }
     }
 
-    public partial class PQRS_InterfaceDataMapping : EntityObject
+    public partial class PQRS_InterfaceDataMapping : CodeMapping
     {
         public Guid PQRS_InterfaceDataMappingUid { get => Get<Guid>(); set => Set(value); }
-        public string Rootid { get => Get<string>(); set => Set(value); }
-        public string Name { get => Get<string>(); set => Set(value); }
         public string QRDASection { get => Get<string>(); set => Set(value); }
         public string ExternalID { get => Get<string>(); set => Set(value); }
         public string DisplayOrder { get => Get<string>(); set => Set(value); }
-        public string PRMCode { get => Get<string>(); set => Set(value); }
-        public string CCDCode { get => Get<string>(); set => Set(value); }
-        public string CCDPrintName { get => Get<string>(); set => Set(value); }
     }
 
     public partial class PQRS_InterfaceDataMappingFactory : EntityFactory<PQRS_InterfaceDataMapping> { public PQRS_InterfaceDataMappingFactory(ObjectContext context) : base(context) { } }

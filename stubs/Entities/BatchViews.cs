@@ -11,21 +11,8 @@ namespace cyviRix.Prm.BusinessObject
 {
     [ViewOf("DocumentBatch")]
     [PrimaryKey("DocumentBatchUid")]
-    public partial class ViewFindDocumentBatch : EntityObject
+    public partial class ViewFindDocumentBatch : DocumentBatch
     {
-        public Guid DocumentBatchUid { get => Get<Guid>(); set => Set(value); }
-        public string BatchType { get => Get<string>(); set => Set(value); }
-        public string ReportParametersXml { get => Get<string>(); set => Set(value); }
-        public string Aggregate_Error { get => Get<string>(); set => Set(value); }
-        public string Aggregate_RuleNumber { get => Get<string>(); set => Set(value); }
-        public DateTime Aggregate_StartDateTime { get => Get<DateTime>(); set => Set(value); }
-        public int Aggregate_PatientNumber { get => Get<int>(); set => Set(value); }
-        public int? Aggregate_PatientNumberNull { get => Get<int?>("Aggregate_PatientNumber"); set => Set(value); }
-        public int Aggregate_TotalPatientNumber { get => Get<int>(); set => Set(value); }
-        public int? Aggregate_TotalPatientNumberNull { get => Get<int?>("Aggregate_TotalPatientNumber"); set => Set(value); }
-        public int Aggregate_Duration { get => Get<int>(); set => Set(value); }
-        public int? Aggregate_DurationNull { get => Get<int?>("Aggregate_Duration"); set => Set(value); }
-
         /// <summary>The StartDate of the batch's report parameters.</summary>
         public NeoDate PeriodStartDate => (DateTime?)XElement.Parse(ReportParametersXml ?? "<parameters />").Element("StartDate");
     }

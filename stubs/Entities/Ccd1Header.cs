@@ -16,18 +16,18 @@ namespace cyviRix.Prm.BusinessObject
         public static readonly Guid AttachmentTypeAdvancedDirective = new Guid("00000000-0000-0000-0003-000000000001");
     }
 
-    /// <summary>A phone number as the host's phone object shows it.</summary>
-    public class Phone
+    /// <summary>A phone number and its type.</summary>
+    public partial class Phone : EntityObject
     {
-        public string PhoneNumber { get; set; }
-        public string PhoneType { get; set; }
+        public Guid PhoneUid { get => Get<Guid>(); set => Set(value); }
+        public string PhoneNumber { get => Get<string>(); set => Set(value); }
+        public string PhoneType { get => Get<string>(); set => Set(value); }
     }
 
     public partial class Person
     {
-        /// <summary>The stored number of column Phone1 (columns match without case); Phone1 is the phone object over it.</summary>
-        public string PHONE1 { get => Get<string>(); set => Set(value); }
-        public Phone Phone1 => PHONE1 == null ? null : new Phone { PhoneNumber = PHONE1 };
+        public Guid? Phone1Uid { get => Get<Guid?>(); set => Set(value); }
+        public Phone Phone1 => Parent<Phone>();
         public string Prefix { get => Get<string>(); set => Set(value); }
         public string Suffix { get => Get<string>(); set => Set(value); }
         public string Email1 { get => Get<string>(); set => Set(value); }
@@ -116,9 +116,8 @@ namespace cyviRix.Prm.BusinessObject
         public Guid CorporationUid { get => Get<Guid>(); set => Set(value); }
         public string Name { get => Get<string>(); set => Set(value); }
         public Guid? AddressUid { get => Get<Guid?>(); set => Set(value); }
-        /// <summary>The stored number of column Phone1 (columns match without case); Phone1 is the phone object over it.</summary>
-        public string PHONE1 { get => Get<string>(); set => Set(value); }
-        public Phone Phone1 => PHONE1 == null ? null : new Phone { PhoneNumber = PHONE1 };
+        public Guid? Phone1Uid { get => Get<Guid?>(); set => Set(value); }
+        public Phone Phone1 => Parent<Phone>();
         public string Email1 { get => Get<string>(); set => Set(value); }
         public Address Address => Parent<Address>();
     }

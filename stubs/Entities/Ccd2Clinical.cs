@@ -38,22 +38,12 @@ namespace cyviRix.Prm.BusinessObject
         public ListGender BirthGender => Parent<ListGender>();
     }
 
-    /// <summary>A gender with its ANSI code; a person's Gender text names one by Name.</summary>
+    /// <summary>A gender with its ANSI code.</summary>
     public partial class ListGender : EntityObject
     {
         public Guid ListGenderUid { get => Get<Guid>(); set => Set(value); }
         public string Name { get => Get<string>(); set => Set(value); }
         public string ANSICode { get => Get<string>(); set => Set(value); }
-    }
-
-    /// <summary>Person.Gender is a text column; the code reads it as the host's gender object (Name, ANSICode).</summary>
-    public static class PersonGenderExtensions
-    {
-        extension(string text)
-        {
-            public string ANSICode => DataStore.Current.Rows<ListGender>().FirstOrDefault(g => string.Equals(g.Name, text, StringComparison.OrdinalIgnoreCase))?.ANSICode;
-            public string Name => text;
-        }
     }
 
     public partial class Visit
@@ -388,9 +378,8 @@ namespace cyviRix.Prm.BusinessObject
         public Guid LaboratoryUid { get => Get<Guid>(); set => Set(value); }
         public string Name { get => Get<string>(); set => Set(value); }
         public string OID { get => Get<string>(); set => Set(value); }
-        /// <summary>The stored number of column Phone1 (columns match without case); Phone1 is the phone object over it.</summary>
-        public string PHONE1 { get => Get<string>(); set => Set(value); }
-        public Phone Phone1 => PHONE1 == null ? null : new Phone { PhoneNumber = PHONE1 };
+        public Guid? Phone1Uid { get => Get<Guid?>(); set => Set(value); }
+        public Phone Phone1 => Parent<Phone>();
         public string LabDirector { get => Get<string>(); set => Set(value); }
         public Guid? Address1Uid { get => Get<Guid?>(); set => Set(value); }
         public Address Address1 => Parent<Address>();
@@ -435,7 +424,7 @@ namespace cyviRix.Prm.BusinessObject
             if (person?.Birthdate == null || !MetricValue1Null.HasValue) return null;
             var date = order.ResultDate ?? order.Visit.VisitDate;
             var months = (date.Year - person.Birthdate.Value.Year) * 12 + date.Month - person.Birthdate.Value.Month;
-            return VitalPercentileReference.Percentile(ObservationItemUid ?? Guid.Empty, person.Gender, months, MetricValue1);
+            return VitalPercentileReference.Percentile(ObservationItemUid ?? Guid.Empty, person.Gender?.Name, months, MetricValue1);
         }
     }
 

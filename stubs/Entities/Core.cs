@@ -34,7 +34,8 @@ namespace cyviRix.Prm.BusinessObject
         public string LastName { get => Get<string>(); set => Set(value); }
         public string MiddleName { get => Get<string>(); set => Set(value); }
         public DateTime? Birthdate { get => Get<DateTime?>(); set => Set(value); }
-        public string Gender { get => Get<string>(); set => Set(value); }
+        public Guid? GenderUid { get => Get<Guid?>(); set => Set(value); }
+        public ListGender Gender => Parent<ListGender>();
         public string FullName => (FirstName + " " + LastName).Trim();
     }
 
@@ -56,15 +57,20 @@ namespace cyviRix.Prm.BusinessObject
         public string SectionsIncluded { get => Get<string>(); set => Set(value); }
     }
 
-    public partial class InterfaceDataMapping : EntityObject
+    /// <summary>The columns of the code mapping tables: a code of the practice (PRMCode) in a code system (Rootid).</summary>
+    public abstract class CodeMapping : EntityObject
     {
-        public Guid InterfaceDataMappingUid { get => Get<Guid>(); set => Set(value); }
         public string Rootid { get => Get<string>(); set => Set(value); }
         public string Name { get => Get<string>(); set => Set(value); }
         public string PRMCode { get => Get<string>(); set => Set(value); }
         public bool IsDefault { get => Get<bool>(); set => Set(value); }
         public string CCDCode { get => Get<string>(); set => Set(value); }
         public string CCDPrintName { get => Get<string>(); set => Set(value); }
+    }
+
+    public partial class InterfaceDataMapping : CodeMapping
+    {
+        public Guid InterfaceDataMappingUid { get => Get<Guid>(); set => Set(value); }
     }
 
     public partial class InterfaceDataMappingFactory : EntityFactory<InterfaceDataMapping> { public InterfaceDataMappingFactory(ObjectContext context) : base(context) { } }

@@ -186,7 +186,7 @@ namespace cyviRix.Prm.BusinessObject
         public int DisplayOrder { get => Get<int>(); set => Set(value); }
     }
 
-    public partial class MU2_InterfaceDataMapping : EntityObject
+    public partial class MU2_InterfaceDataMapping
     {
         public string TopicIndicator { get => Get<string>(); set => Set(value); }
     }

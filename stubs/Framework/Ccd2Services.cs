@@ -138,7 +138,7 @@ namespace cyviRix.Prm.BusinessObject
         {
             var person = height.ObservationOrder?.Visit?.Patient?.Person;
             if (weight == null || person == null || !height.MetricValue1Null.HasValue || !weight.MetricValue1Null.HasValue) return -1;
-            return VitalPercentileReference.Percentile(SystemGuid.Vital_Weight_For_Length, person.Gender, height.MetricValue1, weight.MetricValue1) ?? -1;
+            return VitalPercentileReference.Percentile(SystemGuid.Vital_Weight_For_Length, person.Gender?.Name, height.MetricValue1, weight.MetricValue1) ?? -1;
         }
     }
 }
