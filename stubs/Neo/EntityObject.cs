@@ -32,6 +32,7 @@ namespace Neo.Core
         new void Clear();
         new void RemoveAt(int index);
         void Sort(string propertyPath, SortDirection direction);
+        void Sort(PropertyComparer comparer);
         IEntityObjectList<T> Find(string qualifierFormat, params object[] parameters);
         T FindFirst(string qualifierFormat, params object[] parameters);
     }
@@ -160,6 +161,8 @@ namespace Neo.Core
             Clear();
             AddRange(sorted);
         }
+
+        public void Sort(PropertyComparer comparer) => Sort(comparer.PropertyPath, comparer.Direction);
 
         public IEntityObjectList<T> Find(string qualifierFormat, params object[] parameters)
         {

@@ -18,6 +18,8 @@ namespace Neo.Core
 
         public NeoDate AddDays(double days) => value.HasValue ? new NeoDate(value.Value.AddDays(days)) : this;
         public string ToString(string format) => value.HasValue ? value.Value.ToString(format) : "";
+        public string ToShortDateString() => value.HasValue ? value.Value.ToShortDateString() : "";
+        public TimeSpan Subtract(DateTime other) => (DateTime)this - other;
         public override string ToString() => value.HasValue ? value.Value.ToString() : "";
         public override bool Equals(object obj) => obj is NeoDate other && other.value == value;
         public override int GetHashCode() => value.GetHashCode();

@@ -1,5 +1,5 @@
 // Stand-in for the host ORM's (Neo) object context members that the clinical CCD sections use: named entity
-// queries, the entity's deleted state, sorting of lists, and NeoDate's date members.
+// queries, the entity's deleted state, and the date of NeoDate's value.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -23,14 +23,6 @@ namespace Neo.Core
 
     public static class Ccd2CoreExtensions
     {
-        public static IEntityObjectList<T> GetObjects<T>(this FetchSpecification<T> fs, bool distinct) where T : EntityObject => fs.GetObjects();
-
-        public static void Sort<T>(this IEntityObjectList<T> list, PropertyComparer comparer) => list.Sort(comparer.PropertyPath, comparer.Direction);
-
-        public static string ToShortDateString(this NeoDate date) => date.HasValue ? date.Value.ToShortDateString() : "";
-
-        public static TimeSpan Subtract(this NeoDate date, DateTime other) => (DateTime)date - other;
-
         /// <summary>NeoDate.Value read as the host's date value, whose DateTime is the date itself.</summary>
         extension<T>(T value) where T : struct, IComparable<DateTime>
         {

@@ -54,6 +54,7 @@ namespace Neo.Core
 
         public T GetObject() => GetObjects().FirstOrDefault();
         public IEntityObjectList<T> GetObjects() => context.GetObjects<T>(this);
+        public IEntityObjectList<T> GetObjects(bool distinct) => GetObjects();
     }
 
     public class ObjectTable
