@@ -68,9 +68,11 @@ namespace Tests
         [Fact]
         public void IndividualHtmlShowsTheStoredReport()
         {
-            var store = TestData.Store(Batch().Replace("LastName='Lee' ReportDetailXml", "PatientReportXml='&lt;Report&gt;Ann&lt;/Report&gt;' ReportDetailXml"));
-            var html = new DocumentBatchIndividual().GetIndividualHtml(new DBContext(store), AnnRow, true);
-            Assert.Equal("<html><body><pre>&lt;Report&gt;Ann&lt;/Report&gt;</pre></body></html>", html);
+            var report = "&lt;ClinicalDocument xmlns=&quot;urn:hl7-org:v3&quot;&gt;&lt;title&gt;Report of Ann&lt;/title&gt;&lt;/ClinicalDocument&gt;";
+            var store = TestData.Store(Batch().Replace("LastName='Lee' ReportDetailXml", "PatientReportXml='" + report + "' ReportDetailXml"));
+            Assert.Contains("<h2>Report of Ann</h2>", new DocumentBatchIndividual().GetIndividualHtml(new DBContext(store), AnnRow, false));
+            Assert.Equal("<html><body><pre>&lt;ClinicalDocument xmlns=&quot;urn:hl7-org:v3&quot;&gt;\n  &lt;title&gt;Report of Ann&lt;/title&gt;\n&lt;/ClinicalDocument&gt;</pre></body></html>",
+                new DocumentBatchIndividual().GetIndividualHtml(new DBContext(store), AnnRow, true).Replace("\r", ""));
             Assert.Throws<cyviRix.Framework.Exceptions.DeveloperException>(() => new DocumentBatchIndividual().GetIndividualHtml(new DBContext(store), new Guid("66666666-0000-0000-0000-000000000012"), true));
         }
 
