@@ -179,6 +179,7 @@ namespace cyviRix.Prm.BusinessObject
         /// </summary>
         private static DataTable Aggregate(DataStore store, Dictionary<string, object> args, string program)
         {
+            var started = DateTime.Now;
             var batchUid = (Guid)DataStore.ConvertTo(args["DocumentBatchUid"], typeof(Guid));
             var measureUids = Uids(args["MeasureUid"]);
             var measures = store.Rows<ListCQM>().Where(m => measureUids.Contains(m.CQMUid)).OrderBy(m => m.ExternalID).ToList();
@@ -203,6 +204,13 @@ namespace cyviRix.Prm.BusinessObject
                     table.Rows.Add(measure.ExternalID, "8", "1", "PR", "PerformanceRate", "PerformanceRate", eligible == 0 ? "0" : (Count(2) / (decimal)eligible).ToString("0.####", CultureInfo.InvariantCulture),
                         population.Key.PopulationNumber, population.Key.NumeratorNumber, measure.Name, program);
                 }
+
+            // The batch's progress: all its patients counted, the last rule, and how long it took.
+            var batch = store.Table(nameof(DocumentBatch)).First(r => Equals(r["DocumentBatchUid"], batchUid));
+            batch["Aggregate_StartDateTime"] = started;
+            batch["Aggregate_TotalPatientNumber"] = batch["Aggregate_PatientNumber"] = rows.Select(v => v.PatientUid).Distinct().Count();
+            batch["Aggregate_RuleNumber"] = measures.LastOrDefault()?.ExternalID;
+            batch["Aggregate_Duration"] = (int)(DateTime.Now - started).TotalSeconds;
             return table;
         }
 
@@ -230,7 +238,7 @@ namespace cyviRix.Prm.BusinessObject
                     store.Table(nameof(ViewDocumentBatchPatientMeasure)).Add(new Dictionary<string, object>
                     {
                         ["DocumentBatchPatientMeasureUid"] = Guid.NewGuid(), ["DocumentBatchUid"] = batchUid, ["DocumentBatchPatientUid"] = batchPatientUid,
-                        ["PatientUid"] = patient.Key, ["PatientFirstName"] = person?.FirstName, ["PatientLastName"] = person?.LastName, ["GenderName"] = person?.Gender,
+                        ["PatientUid"] = patient.Key, ["PatientFirstName"] = person?.FirstName, ["PatientLastName"] = person?.LastName, ["GenderName"] = store.Rows<ListGender>().FirstOrDefault(g => g.ListGenderUid == person?.GenderUid)?.Name,
                         ["RuleNumber"] = result.RuleNumber, ["PopulationNumber"] = result.PopulationNumber, ["StratumNumber"] = result.StratumNumber,
                         ["NumeratorNumber"] = result.NumeratorNumber, ["InNumerator"] = result.InNumerator, ["InDenominator"] = result.InDenominator,
                         ["InException"] = result.InException, ["InExclusion"] = result.InExclusion

@@ -55,7 +55,11 @@ namespace Neo.Database
                 foreach (var attribute in element.Attributes()) row[map.Column(attribute.Name.LocalName).Name] = map.Parse(attribute.Name.LocalName, attribute.Value);
                 foreach (var child in element.Elements()) row[map.Column(child.Name.LocalName).Name] = map.Parse(child.Name.LocalName, child.Value);
                 var key = map.PrimaryKeyColumns[0];
-                if (!row.ContainsKey(key) && map.Column(key).PropertyType == typeof(Guid)) row[key] = Guid.NewGuid();
+                // A row without its key gets one made from its text, so loading the same file again (or a
+                // file written by Save) replaces the row instead of adding it twice.
+                if (!row.ContainsKey(key) && map.Column(key).PropertyType == typeof(Guid))
+                    using (var md5 = System.Security.Cryptography.MD5.Create())
+                        row[key] = new Guid(md5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(element.ToString(SaveOptions.DisableFormatting))));
                 lock (SyncRoot)
                 {
                     var rows = Table(map.TableName);

@@ -220,10 +220,16 @@ namespace Neo.Core
                                 changed++;
                                 continue;
                             }
-                            if (entity.Original != null && entity.Row.Count == entity.Original.Count && entity.Row.All(c => entity.Original.TryGetValue(c.Key, out var o) && Equals(o, c.Value)))
+                            // Like an SQL update, only the columns changed in this context are written.
+                            var columns = entity.Row.Where(c => entity.Original == null || !entity.Original.TryGetValue(c.Key, out var o) || !Equals(o, c.Value)).ToList();
+                            if (columns.Count == 0 && entity.Original != null)
                                 continue;
-                            if (index >= 0) rows[index] = new Dictionary<string, object>(entity.Row);
-                            else rows.Add(new Dictionary<string, object>(entity.Row));
+                            if (index < 0 || entity.Original == null) rows.Add(new Dictionary<string, object>(entity.Row));
+                            else
+                            {
+                                var row = rows[index] = new Dictionary<string, object>(rows[index]);
+                                foreach (var column in columns) row[column.Key] = column.Value;
+                            }
                             entity.Original = new Dictionary<string, object>(entity.Row);
                             changed++;
                         }
