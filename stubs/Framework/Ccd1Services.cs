@@ -2,7 +2,6 @@
 // (one empty type each, so that the imports resolve). The care plan service they call is in
 // Entities/Ccd3CarePlan.cs.
 namespace cyviRix.Framework.Utility { public static class StringExtensions { } }
-namespace Neo.Core.Util { internal static class Namespace { } }
 namespace cyviRix.Framework.PersistentObjects { internal static class Namespace { } }
 namespace cyviRix.Framework.BusinessObject.Interface.Person.Patient { internal static class Namespace { } }
 namespace cyviRix.Framework.BusinessObject.Person.Visit { internal static class Namespace { } }
