@@ -144,9 +144,15 @@ namespace cyviRix.Prm.BusinessObject
         public DocumentBatchPatient DocumentBatchPatient => Parent<DocumentBatchPatient>();
 
         /// <summary>Computed by the view from the batch patient's row: its error, or whether it has a report.</summary>
-        public string PatientReportStatus =>
-            DocumentBatchPatient == null || (string.IsNullOrEmpty(DocumentBatchPatient.Error) && string.IsNullOrEmpty(DocumentBatchPatient.PatientReportXml)) ? "Not Generated"
-            : !string.IsNullOrEmpty(DocumentBatchPatient.Error) ? DocumentBatchPatient.Error : "Generated Successfully";
+        public string PatientReportStatus
+        {
+            get
+            {
+                var patient = DocumentBatchPatient;
+                if (!string.IsNullOrEmpty(patient?.Error)) return patient.Error;
+                return string.IsNullOrEmpty(patient?.PatientReportXml) ? "Not Generated" : "Generated Successfully";
+            }
+        }
     }
 
     public partial class ViewDocumentBatchPatientMeasureFactory : EntityFactory<ViewDocumentBatchPatientMeasure> { public ViewDocumentBatchPatientMeasureFactory(ObjectContext context) : base(context) { } }
