@@ -69,7 +69,7 @@ namespace Tests
         }
 
         /// <summary>The entries of the section with this title.</summary>
-        private static string Section(string document, string title) =>
+        internal static string Section(string document, string title) =>
             Regex.Match(document, "<hl7:title>" + title + "</hl7:title>(.*?)</hl7:section>", RegexOptions.Singleline).Groups[1].Value;
 
         [Fact]

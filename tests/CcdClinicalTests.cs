@@ -91,6 +91,7 @@ namespace Tests
   <HxRelationship HxRelationshipUid='#b02' Name='Father' SnomedConceptID='66839005' />
   <PatientFamilyHistory PatientFamilyHistoryUid='#b11' PatientUid='#100' HxRelationshipUid='#b01' BirthDate='1945-01-01' ActiveDate='2024-01-05' RecordDateTime='2024-01-05' DisplayOrder='1' />
   <PatientFamilyHistoryDisease PatientFamilyHistoryUid='#b11' DiseaseUid='#501' AgeAtOnsetDate='1995-01-01' />
+  <PatientCase PatientCaseUid='#b21' PatientUid='#100' CaseTypeUid='00000000-0000-0000-0005-000000000001' Name='Pregnancy 2024' StartDate='2024-02-01' />
   <PatientFamilyHistory PatientFamilyHistoryUid='#b12' PatientUid='#100' HxRelationshipUid='#b02' ActiveDate='2020-01-05' RecordDateTime='2020-01-05' InactiveDate='2023-01-01' DisplayOrder='2' />
   <Question QuestionUid='00000000-0000-0000-0003-000000000001' Name='Tobacco use' SnomedConceptID='229819007' />
   <Answer AnswerUid='#c01' />
@@ -127,8 +128,12 @@ namespace Tests
             foreach (var text in new[] { "Allergies and Intolerances", "<hl7:name>Penicillin</hl7:name>", "displayName=\"Hives\"", "Diabetes mellitus type 2", "COVID-19",
                          "Colonoscopy", "Spirometry", "<hl7:text>HbA1c</hl7:text>", "<hl7:value value=\"7.2 %\" />", "<hl7:text>BMI</hl7:text>", "Flu shot", "code=\"141\"",
                          "Metformin 500 mg tablet", "Take 1 tablet by mouth twice daily", "Ceftriaxone 250 mg injection", "Cardiac pacemaker",
-                         "<hl7:text>Mother</hl7:text>", "Never smoker", "Registered nurse" })
+                         "Never smoker", "Registered nurse" })
                 Assert.Contains(text, document);
+            var familyHistory = CcdCarePlanTests.Section(document, "Family History");
+            Assert.Contains("<hl7:text>Mother</hl7:text>", familyHistory);
+            Assert.Contains("<hl7:text>Diabetes mellitus type 2</hl7:text>", familyHistory);
+            Assert.Matches("<hl7:text>Pregnancy 2024</hl7:text>\\s*<hl7:effectiveTime value=\"20240201\" />", CcdCarePlanTests.Section(document, "Results"));
         }
 
         [Theory]

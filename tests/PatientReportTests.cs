@@ -113,6 +113,7 @@ namespace Tests
             Assert.Equal("Bob", Patients(7));
             Assert.Equal("Ann", Patients(4, 2, "Female"));
             Assert.Equal("Bob", Patients(4, 6, "-"));
+            Assert.Equal("Bob", Patients(4, 6, "NA"));
 
             var model = new DocumentBatchIndividualModel(new DBContext(store), BatchUid, 1, 5, 1, 1, "1", "NA", "NA", "0");
             Assert.Equal("CMS122", model.CMSRuleNumber);

@@ -81,7 +81,7 @@ namespace PQRSUtil
 
             // these tasks can run in parallel - need separate contexts
             var doLoad = Task.Run(() =>
-                LoadBusinessObject(ruleNumber, title, subTitle, subHeading, this.instanceSelector.ConvertType<int>(), populationSelector, displayPatientErrors.ConvertType<bool>())
+                LoadBusinessObject(ruleNumber, title, subTitle, this.subHeading, this.instanceSelector.ConvertType<int>(), populationSelector, displayPatientErrors.ConvertType<bool>())
             );
             // LoadRuleDescription uses its own sibling context because both tasks run at once and
             // the shared context is used by LoadBusinessObject.

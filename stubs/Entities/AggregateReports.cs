@@ -114,13 +114,14 @@ namespace cyviRix.Prm.BusinessObject
             Register("GetSNOMEDValue", "icd9", "SNOMED");
             Register("GetDiseaseDiagnosisCode", "AnswerUid", "DiseaseCode");
             Register("GetDiseaseDiagnosisDesc", "AnswerUid", "DiseaseDescription");
-            Register("GetRxNormValue", "mnid", "RxNorm");
             Register("GetNdc", "FDB_MEDID", "NDC");
         }
 
         private static void Register(string procedure, string parameter, string kind) =>
-            DataStore.RegisterProcedure(procedure, (store, args) => store.Rows<CodeLookup>()
-                .FirstOrDefault(c => c.Kind == kind && string.Equals(c.Value, Convert.ToString(args[parameter]), StringComparison.OrdinalIgnoreCase))?.Code);
+            DataStore.RegisterProcedure(procedure, (store, args) => Find(store, kind, args[parameter]));
+
+        internal static string Find(DataStore store, string kind, object value) => store.Rows<CodeLookup>()
+            .FirstOrDefault(c => c.Kind == kind && string.Equals(c.Value, Convert.ToString(value), StringComparison.OrdinalIgnoreCase))?.Code;
     }
 
     /// <summary>A smoking cessation medication or counselling printed for a patient.</summary>

@@ -148,10 +148,12 @@ namespace cyviRix.Prm.BusinessObject
         public Guid? LOINCUid { get => Get<Guid?>(); set => Set(value); }
         public LOINC LOINC => Parent<LOINC>();
 
-        /// <summary>GetRxNormValue(@questionUid): the RxNorm code of a drug question.</summary>
+        /// <summary>GetRxNormValue: the RxNorm code of a drug question (@questionUid, the allergy sections) or of a
+        /// medication (@mnid, the Format look-ups: the RxNorm code table).</summary>
         public static void RegisterProcedures() =>
-            DataStore.RegisterProcedure("GetRxNormValue", (store, args) =>
-                store.Rows<Question>().FirstOrDefault(q => q.QuestionUid == new Guid((string)args["questionUid"]))?.RxNormCode);
+            DataStore.RegisterProcedure("GetRxNormValue", (store, args) => args.TryGetValue("questionUid", out var question)
+                ? store.Rows<Question>().FirstOrDefault(q => q.QuestionUid == new Guid((string)question))?.RxNormCode
+                : CodeLookup.Find(store, "RxNorm", args["mnid"]));
     }
 
     public partial class Answer : EntityObject

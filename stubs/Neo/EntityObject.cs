@@ -77,7 +77,10 @@ namespace Neo.Core
         {
             var entity = (EntityObject)Activator.CreateInstance(type, true);
             entity.Row = new Dictionary<string, object>(row);
-            entity.Original = new Dictionary<string, object>(row);
+            // A bool column that the row leaves out is false, as a NOT NULL column of the host database is.
+            foreach (var column in EntityMapFactory.Map(type).Columns.Where(c => c.PropertyType == typeof(bool) && (!entity.Row.TryGetValue(c.Name, out var value) || value == null)))
+                entity.Row[column.Name] = false;
+            entity.Original = new Dictionary<string, object>(entity.Row);
             entity.Context = context;
             return entity;
         }
@@ -197,6 +200,8 @@ namespace Neo.Core
         public string[] PrimaryKeyColumns { get; }
 
         public bool HasColumn(string name) => columns.ContainsKey(name);
+
+        public IEnumerable<PropertyInfo> Columns => columns.Values;
 
         public PropertyInfo Column(string name)
         {

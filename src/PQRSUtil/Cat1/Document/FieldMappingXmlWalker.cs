@@ -174,8 +174,8 @@ namespace PQRSUtil.Cat1.Document
 
         /// <summary>
         /// Repeats over objects already loaded in the object context, filtered by Condition and
-        /// ordered by Sort. The hint and output parent are left to WalkFieldMappingChildren
-        /// defaults.
+        /// ordered by Sort. The hint is left to the WalkFieldMappingChildren default; each object's
+        /// children are written into its repeated element.
         /// </summary>
         private void RepeatOnBusinessObject(XmlWalkerBusinessObjectParameters boParameters, XmlWalkerXmlParameters xmlParameters)
         {

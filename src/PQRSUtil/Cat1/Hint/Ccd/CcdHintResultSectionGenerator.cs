@@ -42,7 +42,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                 }
             }
 
-            CreatePregnancyCase(hintConfiguration.ObjectContext, hintConfiguration.PatientUid);
+            CreatePregnancyCase(hintConfiguration.ObjectContext, hintConfiguration.PatientUid, resultSection);
 
             return resultSection;
         }
@@ -173,7 +173,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             return null;
         }
 
-        private void CreatePregnancyCase(ObjectContext objectContext, Guid patientUid)
+        private void CreatePregnancyCase(ObjectContext objectContext, Guid patientUid, XElement resultSection)
         {
             // With no patient there is nothing to query, so it returns at once.
             if (patientUid == Guid.Empty)
@@ -195,6 +195,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                 caseXElement.SetAttributeValue("Uid", pregnancyCase.PatientCaseUid);
                 caseXElement.SetAttributeValue("Name", pregnancyCase.Name);
                 caseXElement.SetAttributeValue("date", pregnancyCase.StartDate);
+                resultSection.Add(caseXElement);
             }
         }
 
