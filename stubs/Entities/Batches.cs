@@ -33,7 +33,6 @@ namespace cyviRix.Prm.BusinessObject
         public int? Aggregate_DurationNull { get => Get<int?>("Aggregate_Duration"); set => Set(value); }
         public DateTime Individual_StartDateTime { get => Get<DateTime>(); set => Set(value); }
         public DateTime? Individual_StartDateTimeNull { get => Get<DateTime?>("Individual_StartDateTime"); set => Set(value); }
-        public IEntityObjectList<DocumentBatchPatient> DocumentBatchPatientDocumentBatch => Children<DocumentBatchPatient>();
 
         /// <summary>A new batch of a type whose ReportParametersXml holds one element per parameter.</summary>
         public static DocumentBatch Create(ObjectContext context, string batchType, NameValueCollection parameters)

@@ -93,9 +93,6 @@ namespace FrameworkBO.FormattingTemplates
     }
 }
 
-namespace FrameworkBO.GuidelineFunctionEngine { internal static class Namespace { } }
-
-
 namespace cyviRix.FrameworkBO.USCDI
 {
     public enum USCDI_NoteType { ProgessNote, CareCoordination, Consultation, History, Procedure, Progress, Plan, Transfer }

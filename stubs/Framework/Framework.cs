@@ -146,12 +146,10 @@ namespace cyviRix.Framework.Xml
     /// <summary>Transforms XML text with an XSLT 1.0 stylesheet.</summary>
     public class XmlInMemoryTransformer
     {
-        private readonly string xmlNamespace;
         private readonly string xslt;
 
         public XmlInMemoryTransformer(string xmlNamespace, string xslt)
         {
-            this.xmlNamespace = xmlNamespace;
             this.xslt = xslt;
         }
 
@@ -209,5 +207,13 @@ namespace Neo.Core.Util
 
         /// <summary>Text as a value of T; empty text gives T's default.</summary>
         public static T ConvertType<T>(this string value) => (T)(DataStore.ConvertTo(value, typeof(T)) ?? default(T));
+    }
+}
+
+namespace AppService.Frameworks.Core.Extensions
+{
+    public static class StringExtensions
+    {
+        public static Guid ToGuid(this string text) => new Guid(text);
     }
 }

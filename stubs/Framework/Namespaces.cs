@@ -1,4 +1,44 @@
-// Stand-in for two host namespaces that the project imports and uses nothing from (a namespace exists only
-// through a type in it).
-namespace Neo.Core.CodeDom { internal static class Namespace { } }
+// Stand-in for the host namespaces that the project imports and uses nothing from (a namespace exists only
+// through a type in it), and two host types that the project names only in a using alias.
+namespace cyviRix.Framework.BusinessObject.Interface.Person.Patient { internal static class Namespace { } }
+namespace cyviRix.Framework.BusinessObject.Person.Visit { internal static class Namespace { } }
+namespace cyviRix.Framework.BusinessObject.Qrda { internal static class Namespace { } }
+namespace cyviRix.Framework.BusinessObject.Task.MedApp { internal static class Namespace { } }
+namespace cyviRix.Framework.Context.Appointment { internal static class Namespace { } }
+namespace cyviRix.Framework.Context.ClinicalData { internal static class Namespace { } }
+namespace cyviRix.Framework.Managers { internal static class Namespace { } }
+namespace cyviRix.Framework.Model.Fixed.CodedColumns { internal static class Namespace { } }
+namespace cyviRix.Framework.Permission { internal static class Namespace { } }
+namespace cyviRix.Framework.PersistentObjects { internal static class Namespace { } }
 namespace cyviRix.Framework.reports { internal static class Namespace { } }
+namespace cyviRix.Framework.Session { internal static class Namespace { } }
+namespace cyviRix.Framework.Utility { public static class StringExtensions { } }
+namespace cyviRix.Fwk.BusinessObject.MedApp { internal static class Namespace { } }
+namespace cyviRix.Fwk.BusinessObject.Task { internal static class Namespace { } }
+namespace cyviRix.Fwk.Interface.Billing { internal static class Namespace { } }
+namespace cyviRix.Prm.BusinessObject.ClinicalData { internal static class Namespace { } }
+namespace cyviRix.Prm.BusinessObject.ListTableItems { internal static class Namespace { } }
+namespace cyviRix.Prm.BusinessObject.UnitOfWork { internal static class Namespace { } }
+namespace cyviRix.Prm.Helper { internal static class Namespace { } }
+namespace cyviRix.Prm.Helper.Security { internal static class Namespace { } }
+namespace cyviRix.Prm.Helper.UtilityObjects.Account { internal static class Namespace { } }
+namespace Framework.BusinessObject.Venue { internal static class Namespace { } }
+namespace FrameworkBO.GuidelineFunctionEngine { internal static class Namespace { } }
+namespace Neo.ApplicationFramework.Common { internal static class Namespace { } }
+namespace Neo.ApplicationFramework.Interfaces { internal static class Namespace { } }
+namespace Neo.Cca.ObjectContext { internal static class Namespace { } }
+namespace Neo.Common.Enums { internal static class Namespace { } }
+namespace Neo.Common.XmlWriters { internal static class Namespace { } }
+namespace Neo.Core.BusinessFramework { internal static class Namespace { } }
+namespace Neo.Core.CodeDom { internal static class Namespace { } }
+namespace Neo.Core.Enums { internal static class Namespace { } }
+namespace Neo.Data { internal static class Namespace { } }
+namespace Neo.Data.Attributes { internal static class Namespace { } }
+namespace Neo.Extension { internal static class Namespace { } }
+namespace Neo.Framework { public class WorkflowResult { } }
+namespace Neo.Framework.Core { internal static class Namespace { } }
+namespace Neo.Framework.EntityShared { internal static class Namespace { } }
+namespace Neo.Framework.Fixed.CodedColumns { internal static class Namespace { } }
+namespace Neo.Logging { internal static class Namespace { } }
+namespace Neo.Workflow { internal static class Namespace { } }
+namespace Neo.Xml { internal static class Namespace { } }

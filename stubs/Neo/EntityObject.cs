@@ -25,6 +25,14 @@ namespace Neo.Core
         string[] PrimaryKeyColumns { get; }
     }
 
+    /// <summary>An entity list without its element type.</summary>
+    public interface IEntityObjectList : IList { }
+
+    public interface IGeneralObject
+    {
+        object GetPropertyPath(string path, bool throwOnError = true);
+    }
+
     public interface IEntityObjectList<T> : IList<T>, IList, IEntityObjectList
     {
         new int Count { get; }
@@ -53,7 +61,7 @@ namespace Neo.Core
         public string Table { get; }
     }
 
-    public abstract partial class EntityObject : IEntityObject
+    public abstract partial class EntityObject : IEntityObject, IGeneralObject
     {
         internal Dictionary<string, object> Row = new Dictionary<string, object>();
         internal Dictionary<string, object> Original;
@@ -62,6 +70,10 @@ namespace Neo.Core
         public ObjectContext Context { get; internal set; }
         internal EntityMap Map => EntityMapFactory.Map(GetType());
         internal object Key => Row.TryGetValue(Map.PrimaryKeyColumns[0], out var key) ? key : null;
+        public IEntityMap EntityMap => Map;
+
+        /// <summary>Deleted in this context and not yet saved.</summary>
+        public bool IsDeleted => Deleted;
 
         /// <summary>Creates a new object in a context; it is inserted on SaveChanges.</summary>
         public static T Create<T>(ObjectContext context) where T : EntityObject, new()
@@ -259,8 +271,6 @@ namespace Neo.Core
         internal static EntityMap Map(string name) => Map(EntityType(name));
 
         public IEntityMap GetMap(string name) => Map(name);
-
-        public IEntityMap GetMap(Type type) => Map(type);
 
         public IEntityObjectList<T> CreateEntityList<T>() => new EntityObjectList<T>();
     }

@@ -12,7 +12,6 @@ namespace Neo.Core
         public NeoDate(DateTime value) { this.value = value; }
 
         public static NeoDate Today => new NeoDate(DateTime.Today);
-        public static NeoDate Now => new NeoDate(DateTime.Now);
         public bool HasValue => value.HasValue;
         public DateTime Value => value.Value;
 
@@ -40,5 +39,14 @@ namespace Neo.Core
         public static bool operator >(DateTime a, NeoDate b) => a > b?.value;
         public static bool operator <=(DateTime a, NeoDate b) => a <= b?.value;
         public static bool operator >=(DateTime a, NeoDate b) => a >= b?.value;
+    }
+
+    public static class NeoDateExtensions
+    {
+        /// <summary>NeoDate.Value read as the host's date value, whose DateTime is the date itself.</summary>
+        extension<T>(T value) where T : struct, IComparable<DateTime>
+        {
+            public DateTime DateTime => (DateTime)(object)value;
+        }
     }
 }

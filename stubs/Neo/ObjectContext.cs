@@ -43,7 +43,6 @@ namespace Neo.Core
         public Qualifier Qualifier { get; set; }
         public PropertyComparer[] SortOrderings { get; set; }
         public string[] Spans { get; set; }
-        public int FetchLimit { get; set; } = -1;
     }
 
     public class FetchSpecification<T> : FetchSpecification where T : EntityObject
@@ -67,7 +66,12 @@ namespace Neo.Core
             new EntityObjectList<IEntityObject>(context.Local(EntityMapFactory.Map(tableName).EntityName));
     }
 
-    public partial class ObjectContext : IDisposable
+    public interface IObjectStore
+    {
+        ObjectTable ObjectTable { get; }
+    }
+
+    public partial class ObjectContext : IDisposable, IObjectStore
     {
         [Flags]
         public enum LoadRules { Default = 0, Object = 1, BusinessObject = 2, KeepExisting = 4, LazyLoadChild = 8, LoadChild = 16, DoSecurity = 32, ByUidField = 64, LoadByUid = 128, NoFlags = 0, EntireObject = 256, LoadFromTableOrDatabase = 512, All = 1023, None = 0, FromDatabase = 1024 }
@@ -187,7 +191,6 @@ namespace Neo.Core
                 result = ordered;
             }
             if (max > 0) result = result.Take(max);
-            if (fs.FetchLimit > 0) result = result.Take(fs.FetchLimit);
             var list = (IList)Activator.CreateInstance(typeof(EntityObjectList<>).MakeGenericType(map.EntityType));
             foreach (var entity in result) list.Add(entity);
             return list;
@@ -199,6 +202,8 @@ namespace Neo.Core
         public void UnMarkAsLoaded(Type type) { lock (objects) loadedTables.Remove(EntityMapFactory.Map(type).EntityName); }
 
         public int SaveChanges() => SaveChanges(false, 0);
+
+        public int SaveChanges(bool force, int timeout, object beforeSave, object afterSave) => SaveChanges(force, timeout);
 
         public int SaveChanges(bool force, int timeout)
         {
@@ -252,6 +257,8 @@ namespace Neo.Core
 
         public T FindFirst(string qualifierFormat, params object[] parameters) => Find(qualifierFormat, parameters).FirstOrDefault();
 
+        public T FindFirst(FetchSpecification fetchSpecification) => Context.GetObjects<T>(fetchSpecification).FirstOrDefault();
+
         public T FindUnique(string qualifierFormat, params object[] parameters)
         {
             var found = Find(qualifierFormat, parameters);
@@ -260,5 +267,21 @@ namespace Neo.Core
         }
 
         public IEntityObjectList<T> FindAllObjects() => Context.GetObjects<T>(new FetchSpecification(typeof(T)));
+    }
+
+    /// <summary>While it lives, queries of the type are answered from the store again, not from the objects already loaded.</summary>
+    public class ObjectContextUnloadType : IDisposable
+    {
+        private readonly ObjectContext context;
+        private readonly Type type;
+
+        public ObjectContextUnloadType(ObjectContext context, Type type)
+        {
+            this.context = context;
+            this.type = type;
+            context.UnMarkAsLoaded(type);
+        }
+
+        public void Dispose() => context.MarkAsLoaded(type);
     }
 }
