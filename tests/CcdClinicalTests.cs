@@ -157,6 +157,14 @@ namespace Tests
         }
 
         [Fact]
+        public void BloodPressureShowsBothValues()
+        {
+            var document = Create("USCDI", "<ObservationValue ObservationOrderUid='#712' VisitUid='#302' Name='Blood pressure' MetricValue1='138' MetricValue2='86' IsVitals='true' DisplayOrder='4' />");
+
+            Assert.Contains("<hl7:text>Blood pressure</hl7:text>\n                  <hl7:value value=\"138\" />\n                  <hl7:value value=\"86\" />", document.Document.Replace("\r", ""));
+        }
+
+        [Fact]
         public void TriggerCodeIsMarkedAndOrdersOfVitalsOnlyAreDropped()
         {
             var document = Create("CCDA");

@@ -43,13 +43,14 @@ namespace Tests
   <ListTimespan ListTimespanUid='e6000000-0000-0000-0000-000000000001'><DataXml>&lt;Timespan StartDate='2024-01-01' EndDate='2024-04-30' /&gt;</DataXml></ListTimespan>
   <ListCDASection CDASectionUid='e7000000-0000-0000-0000-000000000001'><SectionsIncluded>&lt;x&gt;&lt;section name='Payer' include='true' displayOrder='1' /&gt;
     &lt;section name='Encounters' include='true' displayOrder='2' filterUid='e6000000-0000-0000-0000-000000000001' /&gt;&lt;section name='Visits' include='true' displayOrder='3' /&gt;
-    &lt;section name='Instructions' include='false' displayOrder='4' /&gt;&lt;/x&gt;</SectionsIncluded></ListCDASection>";
+    &lt;section name='Instructions' include='false' displayOrder='4' /&gt;&lt;section name='Immunizations' include='false' displayOrder='5' /&gt;&lt;section name='Goals' include='false' displayOrder='6' /&gt;&lt;/x&gt;</SectionsIncluded></ListCDASection>";
 
-        private static XDocument Document(Guid rule, Guid visit = default, Guid cdaSection = default, Guid user = default, string rows = Rows)
+        private static XDocument Document(Guid rule, Guid visit = default, Guid cdaSection = default, Guid user = default, string rows = Rows, Guid attachmentGroup = default)
         {
             var arguments = new Cat1DocumentCreationArguments(rule, "CCD", true, true)
             {
-                PatientUid = Patient, StartDate = new DateTime(2024, 1, 1), EndDate = new DateTime(2024, 12, 31), VisitUid = visit, CdaSectionUid = cdaSection, UserUid = user
+                PatientUid = Patient, StartDate = new DateTime(2024, 1, 1), EndDate = new DateTime(2024, 12, 31), VisitUid = visit, CdaSectionUid = cdaSection, UserUid = user,
+                RelAttachmentGroupUid = attachmentGroup
             };
             var document = new Cat1DocumentCreatorUsingIdbContext().GenerateCat1Document(new DBContext(TestData.Store(rows)), arguments, null);
             return XDocument.Parse(document.Document);
@@ -102,7 +103,20 @@ namespace Tests
         public void CdaSectionConfigurationLeavesOutAndOrdersTheSections()
         {
             Assert.Equal(new[] { "Payers", "Encounters", "Visits" }, Titles(Document(CcdaRule, cdaSection: CdaSection)));
+            Assert.Equal(new[] { "Payers", "Encounters", "Visits" }, Titles(Document(UscdiRule, cdaSection: CdaSection)));
             Assert.Equal(new[] { "Visits", "Encounters", "Reason for Visit" }, Titles(Document(CcdaRule)).Take(3));
+        }
+
+        [Fact]
+        public void UscdiDocumentForAnAttachmentGroupShowsItsVersionAndTheDocumentItReplaces()
+        {
+            Guid stored = Guid.NewGuid(), current = Guid.NewGuid();
+            var document = Document(UscdiRule, visit: Visit2, attachmentGroup: current,
+                rows: Rows + $"<RelAttachmentGroup RelAttachmentGroupUid='{stored}' PersonUid='{Patient}' VisitUid='{Visit2}' LastModifiedDate='2024-06-10' />");
+
+            Assert.Equal(current.ToString(), (string)document.Root.Element(Hl7 + "id").Attribute("root"));
+            Assert.Equal("2", (string)document.Root.Element(Hl7 + "versionNumber").Attribute("value"));
+            Assert.Equal(stored.ToString(), (string)document.Root.Element(Hl7 + "relatedDocument").Descendants(Hl7 + "id").Single().Attribute("root"));
         }
 
         [Fact]
