@@ -2,6 +2,8 @@ using System;
 using System.Linq;
 using System.Xml.Linq;
 using cyviRix.Framework.Exceptions;
+using cyviRix.Framework.Xml;
+using cyviRix.Prm.BusinessObject;
 using FrameworkBO.Util.Cat1Config;
 using PQRSUtil.Cat1;
 using Xunit;
@@ -30,10 +32,23 @@ namespace Tests
         private static XElement Generate(string leaves) =>
             XElement.Parse(new Cat1DocumentCreator().GenerateCat1Document(TestData.Context(TestData.Patient + Rule(leaves)), Arguments(TestRule), TestData.Hint).Document);
 
+        /// <summary>A problem, a medication, a result and an immunization of the patient, and the hint entries naming them.</summary>
+        private const string Records = @"
+  <PatientProblemDiagnosisHistory PatientProblemDiagnosisHistoryUid='77777777-0000-0000-0000-000000000001' PatientUid='22222222-0000-0000-0000-000000000001' Name='Essential hypertension' Code9='401.9' />
+  <MedicationSIG MedicationSIGUid='77777777-0000-0000-0000-000000000002' Name='Amlodipine 5 mg tablet' RXNORMCode='197361' />
+  <RelPatientMedication RelPatientMedicationUid='77777777-0000-0000-0000-000000000003' PatientUid='22222222-0000-0000-0000-000000000001' MedicationSIGUid='77777777-0000-0000-0000-000000000002' />
+  <ObservationOrder ObservationOrderUid='77777777-0000-0000-0000-000000000004' PatientUid='22222222-0000-0000-0000-000000000001' ResultDate='2024-06-11' />
+  <ObservationValue ObservationValueUid='77777777-0000-0000-0000-000000000005' ObservationOrderUid='77777777-0000-0000-0000-000000000004' Name='Potassium' ObservationValue='4.1 mmol/L' />
+  <ImmunizationHistory ImmunizationHistoryUid='77777777-0000-0000-0000-000000000006' PatientUid='22222222-0000-0000-0000-000000000001' VaccineName='Fluzone Quadrivalent' />";
+
+        private const string RecordsHint = "<PatientProblemDiagnosisHistory Uid='77777777-0000-0000-0000-000000000001' /><RelPatientMedication Uid='77777777-0000-0000-0000-000000000003' />"
+            + "<ObservationValue Uid='77777777-0000-0000-0000-000000000005' /><ImmunizationHistory Uid='77777777-0000-0000-0000-000000000006' /></Hint>";
+
         [Fact]
         public void PqrsDocumentHoldsTheHintsBusinessObjects()
         {
-            var document = new Cat1DocumentCreator().GenerateCat1Document(TestData.Context(), Arguments(TestData.PqrsRule), TestData.Hint);
+            var context = TestData.Context(TestData.Patient + Records);
+            var document = new Cat1DocumentCreator().GenerateCat1Document(context, Arguments(TestData.PqrsRule), TestData.Hint.Replace("</Hint>", RecordsHint));
 
             Assert.True(string.IsNullOrEmpty(document.Errors));
             Assert.Contains("<hl7:given>Ann</hl7:given>", document.Document);
@@ -41,6 +56,11 @@ namespace Tests
             Assert.Contains("<hl7:effectiveTime value=\"20240610\" />", document.Document);
             Assert.Contains("<hl7:value code=\"I10\" displayName=\"Hypertension\" />", document.Document);
             Assert.Contains("<diagnosis Type=\"Component\">", document.IntermediateXml);
+            foreach (var text in new[] { "<hl7:value code=\"401.9\" displayName=\"Essential hypertension\" />", "<hl7:text>Amlodipine 5 mg tablet</hl7:text>", "<hl7:code code=\"197361\"",
+                         "<hl7:text>Potassium</hl7:text>", "<hl7:value value=\"4.1 mmol/L\" />", "<hl7:text>Fluzone Quadrivalent</hl7:text>" })
+                Assert.Contains(text, document.Document);
+            var html = XmlTransform.Transform(document.Document, new ListRuleMeasureFactory(context).FindObject(TestData.PqrsRule).Cat1_XSL);
+            foreach (var text in new[] { "<h3>Problems</h3>", "<td>Amlodipine 5 mg tablet</td>", "<td>4.1 mmol/L</td>", "<td>Fluzone Quadrivalent</td>" }) Assert.Contains(text, html);
         }
 
         [Fact]
