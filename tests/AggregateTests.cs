@@ -19,12 +19,12 @@ namespace Tests
         private const string Pqrs = "StartDate=2024-01-01 EndDate=2024-12-31 MeasureUid=6a2c1d20-0000-4000-8000-000000000001 ProviderUid=" + Provider + " Provider=Hopper";
         private static readonly Guid StoredBatch = new Guid("55555555-0000-0000-0000-000000000044");
 
-        /// <summary>Patient 1 in the numerator, 2 in the denominator only, 3 excluded, 4 in the initial population only, 5 seen before the period.</summary>
+        /// <summary>Patient 1 in the numerator, 2 in the denominator only, 3 excluded, 4 in the initial population only, 5 seen before the period; women and men in turn.</summary>
         private static string Rows(string extra = "") =>
             "<PracticeSettings Name='Lakeside' /><ClaimFormatValue Name='GroupTIN' Value='361234567' />" +
             $"<Person PersonUid='{Provider}' FirstName='Grace' LastName='Hopper' /><Provider PersonUid='{Provider}' NPI='1234567893' />" +
             string.Concat(new[] { "Ann", "Bob", "Cy", "Di", "Ed" }.Select((name, i) =>
-                $"<Person PersonUid='c0000000-0000-0000-0000-00000000000{i}' FirstName='{name}' LastName='Lee' /><Patient PatientUid='d0000000-0000-0000-0000-00000000000{i}' PersonUid='c0000000-0000-0000-0000-00000000000{i}' />")) +
+                $"<Person PersonUid='c0000000-0000-0000-0000-00000000000{i}' FirstName='{name}' LastName='Lee' GenderUid='9e0a0000-0000-4000-8000-00000000000{1 + i % 2}' /><Patient PatientUid='d0000000-0000-0000-0000-00000000000{i}' PersonUid='c0000000-0000-0000-0000-00000000000{i}' />")) +
             string.Concat(new[] { "236", "165", "1001" }.SelectMany(rule => new[] { "InDenominator='1' InNumerator='1'", "InDenominator='1'", "InDenominator='1' InExclusion='1'", "", "InDenominator='1' InNumerator='1'" }.Select((flags, i) =>
                 $"<PatientMeasure RuleNumber='{rule}' PatientUid='d0000000-0000-0000-0000-00000000000{i}' ProviderUid='{Provider}' EncounterDate='{(i == 4 ? 2023 : 2024)}-03-01' PopulationNumber='1' NumeratorNumber='1' {flags} />"))) + extra;
 
@@ -56,8 +56,8 @@ namespace Tests
             var html = PQRSClientUtil.GetAggregateHmtl(BatchControlTests.Client(store), uid);
             Assert.Contains(shown, html);
             Assert.Contains("Title=5&amp;SubTitle=1&amp;PopulationSelector=1&amp;InstanceSelector=1&amp;SubHeading=Numerator&amp;AnsiCode=NUMER\">1</a>", html);
-            var totals = XElement.Parse(Batch(store, uid).SummaryReportXml).Descendants("Population").ToDictionary(p => (string)p.Attribute("AnsiCode"), p => (string)p.Attribute("Totals"));
-            Assert.Equal("IPOP=4 DENOM=3 NUMER=1 DENEX=1 DENEXCEP=0 PR=0.5", string.Join(" ", totals.Select(t => t.Key + "=" + t.Value)));
+            var totals = XElement.Parse(Batch(store, uid).SummaryReportXml).Descendants("Population").Where(p => (string)p.Attribute("SubTitle") == "1").ToDictionary(p => (string)p.Attribute("AnsiCode"), p => (string)p.Attribute("Totals"));
+            Assert.Equal("IPOP=4 DENOM=3 NUMER=1 DENEX=1 DENEXCEP=0 NUMEX=0 PR=0.5", string.Join(" ", totals.Select(t => t.Key + "=" + t.Value)));
             Assert.Contains("<provider npi=\"1234567893\"", Batch(store, uid).SummaryReportExportXml);
             Assert.Contains("<setting code=\"TIN\" value=\"361234567\"", Batch(store, uid).SummaryReportExportXml);
         }
@@ -112,6 +112,39 @@ namespace Tests
             Assert.Contains($"href=\"Parse.htm/GoToSummary?DocumentBatchUid={uid}\"", html);
             Assert.False(PQRSClientUtil.HandleHyperlinkClicked(client, "http://example.org/GoToSummary", query, out html));
             Assert.Equal("", html);
+        }
+
+        /// <summary>Races: Ann and Bob white, Cy and Di asian; payers: Ann and Di Medicare, Bob and Cy Aetna; Fay, a test patient, in the denominator.</summary>
+        private static readonly string Demographics =
+            "<Race RaceUid='e0000000-0000-0000-0000-000000000001' Name='White' ANSICode='2106-3' /><Race RaceUid='e0000000-0000-0000-0000-000000000002' Name='Asian' ANSICode='2028-9' />" +
+            "<InsurancePlan InsurancePlanUid='f0000000-0000-0000-0000-000000000000' Name='Medicare' /><InsurancePlan InsurancePlanUid='f0000000-0000-0000-0000-000000000001' Name='Aetna' />" +
+            string.Concat(Enumerable.Range(0, 4).Select(i => $"<RelPersonRace PersonUid='c0000000-0000-0000-0000-00000000000{i}' RaceUid='e0000000-0000-0000-0000-00000000000{1 + i / 2}' />" +
+                $"<Account AccountUid='a0000000-0000-0000-0000-00000000000{i}' PersonUid='c0000000-0000-0000-0000-00000000000{i}' IsMain='true' />" +
+                $"<PersonInsurancePlan AccountUid='a0000000-0000-0000-0000-00000000000{i}' InsurancePlanUid='f0000000-0000-0000-0000-00000000000{(i % 3 == 0 ? 0 : 1)}' Rank='1' />")) +
+            "<Person PersonUid='c0000000-0000-0000-0000-000000000009' FirstName='Fay' LastName='Lee' GenderUid='9e0a0000-0000-4000-8000-000000000001' />" +
+            "<Patient PatientUid='d0000000-0000-0000-0000-000000000009' PersonUid='c0000000-0000-0000-0000-000000000009' IsTestPatient='true' />" +
+            $"<PatientMeasure RuleNumber='1001' PatientUid='d0000000-0000-0000-0000-000000000009' ProviderUid='{Provider}' EncounterDate='2024-05-01' PopulationNumber='1' NumeratorNumber='1' InDenominator='1' />";
+
+        [Theory]
+        [InlineData("", "Female=2 Male=2 Asian=2 White=2 Aetna=2 Medicare=2 -=4")]
+        [InlineData(" IncludeTestPatient=true", "Female=3 Male=2 Asian=2 White=2 Aetna=2 Medicare=2 -=5")]
+        public void TheSummaryBreaksThePopulationsDownAndCountsTestPatientsOnlyWhenAsked(string include, string initialPopulation)
+        {
+            var store = TestData.Store(Rows(Demographics));
+            var client = BatchControlTests.Client(store);
+            var uid = Generate(store, "HEDIS", "StartDate=2024-01-01 EndDate=2024-12-31 MeasureUid=6a2c1d20-0000-4000-8000-000000000005 ProviderUid=" + Provider + " Provider=Hopper" + include);
+
+            var rows = XElement.Parse(Batch(store, uid).SummaryReportXml).Descendants("Population").ToList();
+            Assert.Equal(initialPopulation, string.Join(" ", rows.Where(p => (string)p.Attribute("Title") == "1" && (string)p.Attribute("SubTitle") != "1").Select(p => p.Attribute("SubHeading").Value + "=" + p.Attribute("Totals").Value)));
+            Assert.Equal("2106-3", rows.Single(p => (string)p.Attribute("Title") == "4" && (string)p.Attribute("SubHeading") == "White").Attribute("AnsiCode").Value);
+            var html = PQRSClientUtil.GetAggregateHmtl(client, uid);
+            Assert.Contains("<td>Numerator: Female (F)</td>", html);
+            var link = System.Text.RegularExpressions.Regex.Match(html, "href=\"Parse.htm/prmLinkTotals\\?([^\"]*SubTitle=5[^\"]*SubHeading=Aetna[^\"]*)\"").Groups[1].Value.Replace("&amp;", "&");
+            Assert.Contains("Title=1&", link);
+            Assert.True(PQRSClientUtil.HandleHyperlinkClicked(client, "Parse.htm/prmLinkTotals", link, out html));
+            Assert.Contains("<td>Lee, Bob</td>", html);
+            Assert.Contains("<td>Lee, Cy</td>", html);
+            Assert.Contains("2 patients", html);
         }
 
         [Theory]

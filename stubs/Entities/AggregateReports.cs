@@ -155,6 +155,7 @@ namespace cyviRix.Prm.BusinessObject
         public int InDenominator { get => Get<int>(); set => Set(value); }
         public int InException { get => Get<int>(); set => Set(value); }
         public int InExclusion { get => Get<int>(); set => Set(value); }
+        public int InNumeratorExclusion { get => Get<int>(); set => Set(value); }
 
         /// <summary>The headings counted per population: title number, heading, population code, who is in it.</summary>
         private static readonly (string Title, string Heading, string Code, Func<ViewDocumentBatchPatientMeasure, bool> In)[] Headings =
@@ -164,6 +165,17 @@ namespace cyviRix.Prm.BusinessObject
             ("5", "Numerator", "NUMER", m => m.InNumerator > 0),
             ("6", "DenominatorExclusions", "DENEX", m => m.InExclusion > 0),
             ("7", "DenominatorExceptions", "DENEXCEP", m => m.InException > 0),
+            ("8", "NumeratorExclusions", "NUMEX", m => m.InNumeratorExclusion > 0),
+        };
+
+        /// <summary>The breakdowns of each heading: subtitle number, the value (SubHeading) and its ANSI code ("NA" where there is none); no zip counts as "-".</summary>
+        private static readonly (string Subtitle, Func<ViewDocumentBatchPatientMeasure, string> Value, Func<ViewDocumentBatchPatientMeasure, string> Code)[] Breakdowns =
+        {
+            ("2", m => m.GenderName, m => m.GenderANSICode),
+            ("3", m => m.RaceName, m => m.RaceANSICode),
+            ("4", m => m.EthnicityName, m => m.EthnicityANSICode),
+            ("5", m => m.PayerName, m => null),
+            ("6", m => string.IsNullOrEmpty(m.Zip) ? "-" : m.Zip, m => null),
         };
 
         public static void RegisterProcedures()
@@ -185,7 +197,8 @@ namespace cyviRix.Prm.BusinessObject
             var measures = store.Rows<ListCQM>().Where(m => measureUids.Contains(m.CQMUid)).OrderBy(m => m.ExternalID).ToList();
             if (!store.Rows<ViewDocumentBatchPatientMeasure>().Any(v => v.DocumentBatchUid == batchUid))
                 PutPatientsIn(store, batchUid, measures.Select(m => m.ExternalID).ToList(), Uids(args["ProviderUid"]),
-                    (DateTime)DataStore.ConvertTo(args[program + "_StartDate"], typeof(DateTime)), (DateTime)DataStore.ConvertTo(args[program + "_EndDate"], typeof(DateTime)));
+                    (DateTime)DataStore.ConvertTo(args[program + "_StartDate"], typeof(DateTime)), (DateTime)DataStore.ConvertTo(args[program + "_EndDate"], typeof(DateTime)),
+                    (bool)DataStore.ConvertTo(args["includetestpatient"], typeof(bool)));
 
             var table = new DataTable();
             foreach (var column in new[] { "Rulenumber", "Title", "Subtitle", "Ansicode", "Heading", "SubHeading", "Totals", "sortorder", "NumeratorSlNo", "PQRIName", "PQRIGroup" })
@@ -201,8 +214,13 @@ namespace cyviRix.Prm.BusinessObject
                         table.Rows.Add(measure.ExternalID, heading.Title, "1", heading.Code, heading.Heading, heading.Heading, Count(Array.IndexOf(Headings, heading)),
                             population.Key.PopulationNumber, population.Key.NumeratorNumber, measure.Name, program);
                     var eligible = Count(1) - Count(3) - Count(4);
-                    table.Rows.Add(measure.ExternalID, "8", "1", "PR", "PerformanceRate", "PerformanceRate", eligible == 0 ? "0" : (Count(2) / (decimal)eligible).ToString("0.####", CultureInfo.InvariantCulture),
+                    table.Rows.Add(measure.ExternalID, "9", "1", "PR", "PerformanceRate", "PerformanceRate", eligible == 0 ? "0" : (Count(2) / (decimal)eligible).ToString("0.####", CultureInfo.InvariantCulture),
                         population.Key.PopulationNumber, population.Key.NumeratorNumber, measure.Name, program);
+                    foreach (var heading in Headings)
+                        foreach (var breakdown in Breakdowns)
+                            foreach (var value in population.Where(heading.In).Where(v => !string.IsNullOrEmpty(breakdown.Value(v))).GroupBy(breakdown.Value).OrderBy(g => g.Key))
+                                table.Rows.Add(measure.ExternalID, heading.Title, breakdown.Subtitle, breakdown.Code(value.First()) ?? "NA", heading.Heading, value.Key, value.Select(v => v.PatientUid).Distinct().Count(),
+                                    population.Key.PopulationNumber, population.Key.NumeratorNumber, measure.Name, program);
                 }
 
             // The batch's progress: all its patients counted, the last rule, and how long it took.
@@ -217,11 +235,15 @@ namespace cyviRix.Prm.BusinessObject
         private static List<Guid> Uids(object csv) =>
             Convert.ToString(csv).Split(',').Select(u => u.Trim().Trim('\'')).Where(u => Guid.TryParse(u, out _)).Select(Guid.Parse).ToList();
 
-        /// <summary>One DocumentBatchPatient per patient (its hint names the patient and the visits) and one measure view row per result.</summary>
-        private static void PutPatientsIn(DataStore store, Guid batchUid, List<string> measureIds, List<Guid> providers, DateTime start, DateTime end)
+        /// <summary>
+        /// One DocumentBatchPatient per patient (its hint names the patient and the visits) and one measure view row per result,
+        /// with the patient's demographics; test patients only when they are included.
+        /// </summary>
+        private static void PutPatientsIn(DataStore store, Guid batchUid, List<string> measureIds, List<Guid> providers, DateTime start, DateTime end, bool includeTestPatient)
         {
+            var testPatients = store.Rows<Patient>().Where(p => p.IsTestPatient && !includeTestPatient).Select(p => p.PatientUid).ToList();
             var results = store.Rows<PatientMeasure>().Where(r => measureIds.Contains(r.RuleNumber) && (providers.Count == 0 || providers.Contains(r.ProviderUid))
-                                                                  && r.EncounterDate >= start && r.EncounterDate <= end).ToList();
+                                                                  && r.EncounterDate >= start && r.EncounterDate <= end && !testPatients.Contains(r.PatientUid)).ToList();
             foreach (var patient in results.GroupBy(r => r.PatientUid))
             {
                 var personUid = store.Rows<Patient>().FirstOrDefault(p => p.PatientUid == patient.Key)?.PersonUid;
@@ -234,16 +256,63 @@ namespace cyviRix.Prm.BusinessObject
                     ["DocumentBatchPatientUid"] = batchPatientUid, ["DocumentBatchUid"] = batchUid, ["PatientUid"] = patient.Key,
                     ["FirstName"] = person?.FirstName, ["LastName"] = person?.LastName, ["ReportDetailXml"] = hint.ToString(SaveOptions.DisableFormatting)
                 });
+                var demographics = Demographics(store, person, start, end);
                 foreach (var result in patient)
-                    store.Table(nameof(ViewDocumentBatchPatientMeasure)).Add(new Dictionary<string, object>
+                    store.Table(nameof(ViewDocumentBatchPatientMeasure)).Add(new Dictionary<string, object>(demographics)
                     {
                         ["DocumentBatchPatientMeasureUid"] = Guid.NewGuid(), ["DocumentBatchUid"] = batchUid, ["DocumentBatchPatientUid"] = batchPatientUid,
-                        ["PatientUid"] = patient.Key, ["PatientFirstName"] = person?.FirstName, ["PatientLastName"] = person?.LastName, ["GenderName"] = store.Rows<ListGender>().FirstOrDefault(g => g.ListGenderUid == person?.GenderUid)?.Name,
+                        ["PatientUid"] = patient.Key, ["PatientFirstName"] = person?.FirstName, ["PatientLastName"] = person?.LastName,
                         ["RuleNumber"] = result.RuleNumber, ["PopulationNumber"] = result.PopulationNumber, ["StratumNumber"] = result.StratumNumber,
                         ["NumeratorNumber"] = result.NumeratorNumber, ["InNumerator"] = result.InNumerator, ["InDenominator"] = result.InDenominator,
-                        ["InException"] = result.InException, ["InExclusion"] = result.InExclusion
+                        ["InException"] = result.InException, ["InExclusion"] = result.InExclusion, ["InNumeratorExclusion"] = result.InNumeratorExclusion
                     });
             }
         }
+
+        /// <summary>
+        /// The view's demographic columns: the person's gender, first race and ethnicity (by display order), the zip of its first
+        /// address, and as payer the first-ranked plan on its main account in force in the period (with its electronic payer id).
+        /// </summary>
+        private static Dictionary<string, object> Demographics(DataStore store, Person person, DateTime start, DateTime end)
+        {
+            var gender = store.Rows<ListGender>().FirstOrDefault(g => g.ListGenderUid == person?.GenderUid);
+            var race = store.Rows<Race>().FirstOrDefault(r => r.RaceUid == store.Rows<RelPersonRace>().Where(x => x.PersonUid == person?.PersonUid).OrderBy(x => x.DisplayOrder).FirstOrDefault()?.RaceUid);
+            var ethnicity = store.Rows<Ethnicity>().FirstOrDefault(e => e.EthnicityUid == store.Rows<RelPersonEthnicity>().Where(x => x.PersonUid == person?.PersonUid).OrderBy(x => x.DisplayOrder).FirstOrDefault()?.EthnicityUid);
+            var account = store.Rows<Account>().FirstOrDefault(a => a.PersonUid == person?.PersonUid && a.IsMain);
+            var plan = store.Rows<PersonInsurancePlan>().Where(p => p.AccountUid == account?.AccountUid && (p.EffectiveDate == null || p.EffectiveDate <= end) && (p.ExpirationDate == null || p.ExpirationDate >= start))
+                .OrderBy(p => p.Rank).FirstOrDefault();
+            var payer = store.Rows<InsurancePlan>().FirstOrDefault(i => i.InsurancePlanUid == plan?.InsurancePlanUid);
+            var carrier = store.Rows<InsuranceCarrier>().FirstOrDefault(c => c.InsuranceCarrierUid == payer?.InsuranceCarrierUid);
+            return new Dictionary<string, object>
+            {
+                ["GenderUid"] = gender?.ListGenderUid, ["GenderName"] = gender?.Name, ["GenderANSICode"] = gender?.ANSICode, ["GenderExternalID"] = gender?.ExternalID,
+                ["RaceUid"] = race?.RaceUid, ["RaceName"] = race?.Name, ["RaceANSICode"] = race?.ANSICode, ["RaceExternalID"] = race?.ExternalID,
+                ["EthnicityUid"] = ethnicity?.EthnicityUid, ["EthnicityName"] = ethnicity?.Name, ["EthnicityANSICode"] = ethnicity?.ANSICode, ["EthnicityExternalID"] = ethnicity?.ExternalID,
+                ["PayerUid"] = payer?.InsurancePlanUid, ["PayerName"] = payer?.Name,
+                ["PayerID"] = store.Rows<ElectronicPayer>().FirstOrDefault(e => e.ElectronicPayerUid == carrier?.ElectronicPayerUid)?.PayerOrgID,
+                ["Zip"] = store.Rows<Address>().FirstOrDefault(a => a.AddressUid == person?.Address1Uid)?.Zip
+            };
+        }
+    }
+
+    /// <summary>A patient that the practice marks as a test patient; the aggregate reports count it only when asked to.</summary>
+    public partial class Patient
+    {
+        public bool IsTestPatient { get => Get<bool>(); set => Set(value); }
+    }
+
+    public partial class ListGender
+    {
+        public string ExternalID { get => Get<string>(); set => Set(value); }
+    }
+
+    public partial class Race
+    {
+        public string ExternalID { get => Get<string>(); set => Set(value); }
+    }
+
+    public partial class Ethnicity
+    {
+        public string ExternalID { get => Get<string>(); set => Set(value); }
     }
 }
