@@ -139,6 +139,7 @@ namespace Tests
             Assert.Equal("2106-3", rows.Single(p => (string)p.Attribute("Title") == "4" && (string)p.Attribute("SubHeading") == "White").Attribute("AnsiCode").Value);
             var html = PQRSClientUtil.GetAggregateHmtl(client, uid);
             Assert.Contains("<td>Numerator: Female (F)</td>", html);
+            Assert.Matches("<population code=\"NUMER\"[^>]*>\\s*<supplemental kind=\"2\" name=\"Female\" code=\"F\"", Batch(store, uid).SummaryReportExportXml);
             var link = System.Text.RegularExpressions.Regex.Match(html, "href=\"Parse.htm/prmLinkTotals\\?([^\"]*SubTitle=5[^\"]*SubHeading=Aetna[^\"]*)\"").Groups[1].Value.Replace("&amp;", "&");
             Assert.Contains("Title=1&", link);
             Assert.True(PQRSClientUtil.HandleHyperlinkClicked(client, "Parse.htm/prmLinkTotals", link, out html));

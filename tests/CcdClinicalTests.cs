@@ -161,12 +161,14 @@ namespace Tests
             Assert.Single(Hint(Create("USCDI"), "Vital").Elements("Visit"));
         }
 
-        [Fact]
-        public void BloodPressureShowsBothValues()
+        [Theory]
+        [InlineData("CCDA")]
+        [InlineData("USCDI")]
+        public void BloodPressureShowsBothValues(string rule)
         {
-            var document = Create("USCDI", "<ObservationValue ObservationOrderUid='#712' VisitUid='#302' Name='Blood pressure' MetricValue1='138' MetricValue2='86' IsVitals='true' DisplayOrder='4' />");
+            var document = Create(rule, "<ObservationValue ObservationOrderUid='#712' VisitUid='#302' Name='Blood pressure' MetricValue1='138' MetricValue2='86' IsVitals='true' DisplayOrder='4' />");
 
-            Assert.Contains("<hl7:text>Blood pressure</hl7:text>\n                  <hl7:value value=\"138\" />\n                  <hl7:value value=\"86\" />", document.Document.Replace("\r", ""));
+            Assert.Matches("<hl7:text>Blood pressure</hl7:text>\\s*<hl7:value value=\"138\" />\\s*<hl7:value value=\"86\" />", document.Document);
         }
 
         [Fact]
