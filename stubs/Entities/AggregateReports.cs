@@ -194,10 +194,10 @@ namespace cyviRix.Prm.BusinessObject
         {
             var started = DateTime.Now;
             var batchUid = (Guid)DataStore.ConvertTo(args["DocumentBatchUid"], typeof(Guid));
-            var measureUids = Uids(args["MeasureUid"]);
+            var measureUids = DataStore.Uids(args["MeasureUid"]);
             var measures = store.Rows<ListCQM>().Where(m => measureUids.Contains(m.CQMUid)).OrderBy(m => m.ExternalID).ToList();
             if (!store.Rows<ViewDocumentBatchPatientMeasure>().Any(v => v.DocumentBatchUid == batchUid))
-                PutPatientsIn(store, batchUid, measures.Select(m => m.ExternalID).ToList(), Uids(args["ProviderUid"]),
+                PutPatientsIn(store, batchUid, measures.Select(m => m.ExternalID).ToList(), DataStore.Uids(args["ProviderUid"]),
                     (DateTime)DataStore.ConvertTo(args[program + "_StartDate"], typeof(DateTime)), (DateTime)DataStore.ConvertTo(args[program + "_EndDate"], typeof(DateTime)),
                     (bool)DataStore.ConvertTo(args["includetestpatient"], typeof(bool)));
 
@@ -232,9 +232,6 @@ namespace cyviRix.Prm.BusinessObject
             batch["Aggregate_Duration"] = (int)(DateTime.Now - started).TotalSeconds;
             return table;
         }
-
-        private static List<Guid> Uids(object csv) =>
-            Convert.ToString(csv).Split(',').Select(u => u.Trim().Trim('\'')).Where(u => Guid.TryParse(u, out _)).Select(Guid.Parse).ToList();
 
         /// <summary>
         /// One DocumentBatchPatient per patient (its hint names the patient and the visits) and one measure view row per result,

@@ -40,7 +40,7 @@ namespace cyviRix.Prm.BusinessObject
         /// <summary>The ExternalIDs (or names) of the ListCQM rows whose uids are in the CSV @MeasureUid, as CSV.</summary>
         private static object Measures(DataStore store, System.Collections.Generic.Dictionary<string, object> args, Func<ListCQM, string> value)
         {
-            var uids = Convert.ToString(args["MeasureUid"]).Split(',').Where(u => Guid.TryParse(u.Trim().Trim('\''), out _)).Select(u => Guid.Parse(u.Trim().Trim('\''))).ToList();
+            var uids = DataStore.Uids(args["MeasureUid"]);
             return string.Join(",", store.Rows<ListCQM>().Where(m => uids.Contains(m.CQMUid)).Select(value));
         }
     }

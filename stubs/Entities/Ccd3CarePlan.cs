@@ -8,6 +8,7 @@ using AppService.Core.Models.CarePlan;
 using cyviRix.FrameworkBO.Interfaces.CarePlan;
 using cyviRix.Prm.BusinessObject;
 using Neo.Core;
+using Neo.Database;
 
 namespace cyviRix.Prm.BusinessObject
 {
@@ -16,8 +17,6 @@ namespace cyviRix.Prm.BusinessObject
     {
         public bool IsDelete { get => Get<bool>(); set => Set(value); }
     }
-
-
 
     /// <summary>A goal of a care plan. Author: 1 care team, 2 patient, 3 both.</summary>
     public partial class PatientCP_GoalHistory : EntityObject
@@ -78,9 +77,6 @@ namespace cyviRix.Prm.BusinessObject
         public string RelatedGoalUids { get => Get<string>(); set => Set(value); }
     }
 
-
-
-
     [PrimaryKey("HistoryGroupUid")]
     public partial class ListHistoryGroup : EntityObject
     {
@@ -99,7 +95,6 @@ namespace cyviRix.Prm.BusinessObject
     {
         public string Notes { get => Get<string>(); set => Set(value); }
     }
-
 
     public enum GoalValueOperator { none, less_than, less_than_or_equal_to, equal_to, greater_than_or_equal_to, greater_than }
 }
@@ -146,7 +141,7 @@ namespace cyviRix.FrameworkBO.CarePlan
                     CompletedDate = i.CompletedDate,
                     Inactive = i.Inactive,
                     IsDelete = i.IsDelete,
-                    RelatedGoalGroupingUids = Uids(i.RelatedGoalUids)
+                    RelatedGoalGroupingUids = DataStore.Uids(i.RelatedGoalUids)
                 }).ToList()
             };
         }
@@ -196,7 +191,7 @@ namespace cyviRix.FrameworkBO.CarePlan
                     SnomedConceptId = item.SnomedConceptID,
                     LonicCode = item.LOINC?.Name
                 },
-                RelatedHealthConcernGroupingUids = Uids(g.RelatedHealthConcernUids),
+                RelatedHealthConcernGroupingUids = DataStore.Uids(g.RelatedHealthConcernUids),
                 Reviews = new EntityFactory<PatientCP_GoalReview>(objectContext).Find("GoalGroupingUid = {0}", grouping)
                     .Select(r => new GoalReviewDto { ReviewUid = r.PatientCP_GoalReviewUid, GoalGroupingUid = r.GoalGroupingUid, Achieved = r.Achieved, Comments = r.Comments, CreatedDateTime = r.CreatedDateTime }).ToList()
             };
@@ -209,9 +204,9 @@ namespace cyviRix.FrameworkBO.CarePlan
             ActiveDate = c.ActiveDate,
             Inactive = c.Inactive,
             IsDelete = c.IsDelete,
-            RelatedPatientProblemDiagnoses = Uids(c.RelatedProblemUids).Select(u => objectContext.GetObjectFromTable<PatientProblemDiagnosisHistory>(u)).Where(p => p != null)
+            RelatedPatientProblemDiagnoses = DataStore.Uids(c.RelatedProblemUids).Select(u => objectContext.GetObjectFromTable<PatientProblemDiagnosisHistory>(u)).Where(p => p != null)
                 .Select(p => new PatientProblemDiagnosisItemDto { PatientProblemDiagnosisHistoryUid = p.PatientProblemDiagnosisHistoryUid, Name = p.Name, ActiveDate = p.ActiveDate, Code9 = p.Code9, Code10 = p.Code10 }).ToList(),
-            RelatedPatientHistory = Uids(c.RelatedHistoryDetailUids).Select(u => objectContext.GetObjectFromTable<PatientHistoryDetail>(u)).Where(d => d != null)
+            RelatedPatientHistory = DataStore.Uids(c.RelatedHistoryDetailUids).Select(u => objectContext.GetObjectFromTable<PatientHistoryDetail>(u)).Where(d => d != null)
                 .Select(d => new PatientHistoryItemDto
                 {
                     PatientHistoryId = d.PatientHistoryUid,
@@ -220,7 +215,7 @@ namespace cyviRix.FrameworkBO.CarePlan
                     AnswerValue = d.AnswerName,
                     ActiveDate = d.PatientHistory?.ActiveDate
                 }).ToList(),
-            PatientObservationItems = Uids(c.RelatedObservationItemUids).Select(u => objectContext.GetObjectFromTable<ObservationItem>(u)).Where(i => i != null).Select(i =>
+            PatientObservationItems = DataStore.Uids(c.RelatedObservationItemUids).Select(u => objectContext.GetObjectFromTable<ObservationItem>(u)).Where(i => i != null).Select(i =>
             {
                 var latest = Values(objectContext, patientUid, i.ObservationItemUid).LastOrDefault();
                 return new SearchResultPatientObservationDto
@@ -240,9 +235,6 @@ namespace cyviRix.FrameworkBO.CarePlan
         };
 
         private static Guid Grouping(Guid groupingUid, Guid rowUid) => groupingUid == Guid.Empty ? rowUid : groupingUid;
-
-        private static List<Guid> Uids(string text) =>
-            (text ?? "").Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(Guid.Parse).ToList();
     }
 }
 

@@ -1,6 +1,6 @@
 // Stand-in for the host's business objects (cyviRix.Prm.BusinessObject) of the plan of care: referrals and
 // the patient's providers, visit procedures and their orders, education forms, appointments, plan
-// diagnoses, planned medications, persistent problem notes; the eRSD trigger codes; fixed system uids.
+// diagnoses; the attachment types of results.
 using System;
 using System.Linq;
 using Neo.Core;
@@ -29,17 +29,12 @@ namespace cyviRix.Prm.BusinessObject
         public IEntityObjectList<ObservationOrder> ObservationOrderVisit => Children<ObservationOrder>();
     }
 
-
     public partial class ObservationOrder
     {
         public short? ResultStatusIDNull { get => Get<short?>("ResultStatusID"); set => Set(value); }
         public Guid AttachmentTypeUid { get => Get<Guid>(); set => Set(value); }
         public string Notes { get => Get<string>(); set => Set(value); }
     }
-
-
-
-
 
     public partial class PatientProviderRelationship : EntityObject
     {
@@ -75,7 +70,6 @@ namespace cyviRix.Prm.BusinessObject
     {
         public string Name { get => Get<string>(); set => Set(value); }
     }
-
 
     /// <summary>A procedure ordered or done in a visit; its rendering provider falls back to the visit's.</summary>
     public partial class VisitProcedure
@@ -132,13 +126,4 @@ namespace cyviRix.Prm.BusinessObject
         public Visit Visit => Parent<Visit>();
         public VisitDiagnosis VisitDiagnosis => Parent<VisitDiagnosis>();
     }
-
-
-
-
-
-
-
-    // The procedure history, whose codes can be eRSD trigger codes.
-
 }

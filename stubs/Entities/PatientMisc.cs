@@ -33,7 +33,6 @@ namespace cyviRix.Prm.BusinessObject
         public int DisplayOrder { get => Get<int>(); set => Set(value); }
     }
 
-
     public partial class ObservationOrder
     {
         public Guid? ObservationUid { get => Get<Guid?>(); set => Set(value); }

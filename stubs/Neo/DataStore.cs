@@ -100,6 +100,10 @@ namespace Neo.Database
             }
         }
 
+        /// <summary>The uids of a list as text (comma or space separated, quotes allowed), as Guids.</summary>
+        public static List<Guid> Uids(object list) => Convert.ToString(list).Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries)
+            .Select(u => u.Trim('\'')).Where(u => Guid.TryParse(u, out _)).Select(Guid.Parse).ToList();
+
         /// <summary>Converts a value to a column type (text, numbers, Guid, dates, bool).</summary>
         public static object ConvertTo(object value, Type type)
         {

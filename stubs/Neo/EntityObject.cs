@@ -151,7 +151,7 @@ namespace Neo.Core
         }
 
         /// <summary>A column's stored value (null when unset), or else the property's value.</summary>
-        internal object Value(string name)
+        internal object ColumnValue(string name)
         {
             if (Map.HasColumn(name)) return Row.TryGetValue(Map.Column(name).Name, out var raw) ? raw : null;
             var property = GetType().GetProperty(name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);

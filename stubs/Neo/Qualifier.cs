@@ -135,7 +135,7 @@ namespace Neo.Core
                 {
                     if (item == null) { next.Add(null); continue; }
                     object value;
-                    if (item is EntityObject entity) value = entity.Value(part);
+                    if (item is EntityObject entity) value = entity.ColumnValue(part);
                     else
                     {
                         var property = item.GetType().GetProperty(part, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
