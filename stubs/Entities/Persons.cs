@@ -1,6 +1,6 @@
-// Stand-in for the host's business objects (cyviRix.Prm.BusinessObject) that the CCD header and payer
-// sections read: a person's details, race, ethnicity, contacts and guarantors, care management, practice
-// settings, product parameters, chart access, attachment groups and insurance, with the stored query
+// Stand-in for the host's business objects (cyviRix.Prm.BusinessObject) of persons: a person's details,
+// addresses and address history, race, ethnicity, contacts and guarantors, care management, the provider views,
+// practice settings, product parameters, chart access, attachment groups and insurance, with the stored query
 // LoadCCDAPatientInsurance.
 using System;
 using System.Collections.Generic;
@@ -281,5 +281,52 @@ namespace cyviRix.Prm.BusinessObject
                 return new EntityObjectList<ViewAccountPersonInsurancePlan>(rows);
             });
         }
+    }
+
+    public partial class Address : EntityObject
+    {
+        public Guid AddressUid { get => Get<Guid>(); set => Set(value); }
+        public string Address1 { get => Get<string>(); set => Set(value); }
+        public string Address2 { get => Get<string>(); set => Set(value); }
+        public string City { get => Get<string>(); set => Set(value); }
+        public string State { get => Get<string>(); set => Set(value); }
+        public string Zip { get => Get<string>(); set => Set(value); }
+
+        public string FullAddress =>
+            string.Join(", ", new[] { Address1, Address2, City, ((State ?? "") + " " + (Zip ?? "")).Trim() }.Where(p => !string.IsNullOrWhiteSpace(p)));
+
+        public string FullAddressSingleLine => FullAddress;
+    }
+
+    public partial class AddressHistory : EntityObject
+    {
+        public Guid AddressHistoryUid { get => Get<Guid>(); set => Set(value); }
+        public Guid PersonUid { get => Get<Guid>(); set => Set(value); }
+        public Guid? Address1Uid { get => Get<Guid?>(); set => Set(value); }
+        public DateTime? StartDateTime { get => Get<DateTime?>(); set => Set(value); }
+        public DateTime? EndDateTime { get => Get<DateTime?>(); set => Set(value); }
+        public Address Address1 => Parent<Address>();
+    }
+
+    /// <summary>The provider view: a provider with the name, NPI and addresses of its person.</summary>
+    [PrimaryKey("ProviderUid")]
+    public partial class ViewProvider : EntityObject
+    {
+        public Guid ProviderUid { get => Get<Guid>(); set => Set(value); }
+        public string NPI { get => Get<string>(); set => Set(value); }
+        public string FirstName { get => Get<string>(); set => Set(value); }
+        public string LastName { get => Get<string>(); set => Set(value); }
+        public Guid? Address1Uid { get => Get<Guid?>(); set => Set(value); }
+        public Guid? Address2Uid { get => Get<Guid?>(); set => Set(value); }
+        public string FullName => (FirstName + " " + LastName).Trim();
+        public Address Address1 => Parent<Address>();
+        public Address Address2 => Parent<Address>();
+    }
+
+    public partial class Visit
+    {
+        public Guid ProviderUid { get => Get<Guid>(); set => Set(value); }
+        public Guid RenderingProviderUid { get => Get<Guid>(); set => Set(value); }
+        public Guid SupervisingProviderUid { get => Get<Guid>(); set => Set(value); }
     }
 }
