@@ -31,6 +31,13 @@ namespace Tests
 
         public static IClientRuntimeContext Client(DataStore store) => new ClientRuntimeContext(new ApplicationServer(new DBContext(store)));
 
+        public static Guid StartPatientReports(IClientRuntimeContext client, Guid batchUid)
+        {
+            PQRSClientUtil.GeneratePatientReports(client, batchUid);
+            for (var i = 0; i < 200 && PQRSClientUtil.FindRunningService(client, batchUid) == Guid.Empty; i++) System.Threading.Thread.Sleep(10);
+            return PQRSClientUtil.FindRunningService(client, batchUid);
+        }
+
         private static DocumentBatch Reload(DataStore store) => new DocumentBatchFactory(new ObjectContext(store)).FindObject(BatchUid);
 
         private static IEntityObjectList<DocumentBatchPatient> Patients(DataStore store) => new DocumentBatchPatientFactory(new ObjectContext(store)).Find("DocumentBatchUid = {0}", BatchUid);
@@ -113,13 +120,9 @@ namespace Tests
         {
             var store = TestData.Store(TestData.Patient + Batch);
             var client = Client(store);
-            Guid taskUid;
             lock (store.SyncRoot)
             {
-                ServiceTaskManagerClient.StartPollingTask(client, "cyviRix.PQRS.ServerUtil.DocumentBatchIndividual,PQRSUtil", new object[] { BatchUid });
-                var waited = 0;
-                while ((taskUid = PQRSClientUtil.FindRunningService(client, BatchUid)) == Guid.Empty && waited++ < 200) System.Threading.Thread.Sleep(10);
-                Assert.NotEqual(Guid.Empty, taskUid);
+                Assert.NotEqual(Guid.Empty, StartPatientReports(client, BatchUid));
                 Assert.True(PQRSClientUtil.StopBatch(client, BatchUid));
             }
             ServiceTaskManager.WaitAll();

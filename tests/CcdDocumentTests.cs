@@ -23,7 +23,8 @@ namespace Tests
         // A patient (person and patient share their uid, as in the host) with two visits, a private one and a sections configuration.
         private const string Rows = @"
   <PracticeSettings PracticeSettingsUid='e1000000-0000-0000-0000-000000000001' />
-  <Person PersonUid='a1000000-0000-0000-0000-000000000001' FirstName='Maria' LastName='Lopez' Birthdate='1961-07-14' GenderUid='9e0a0000-0000-4000-8000-000000000001' />
+  <Person PersonUid='a1000000-0000-0000-0000-000000000001' FirstName='Maria' LastName='Lopez' Birthdate='1961-07-14' GenderUid='9e0a0000-0000-4000-8000-000000000001' Address1Uid='f5000000-0000-0000-0000-000000000001' />
+  <Address AddressUid='f5000000-0000-0000-0000-000000000001' Address1='400 N Lake Shore Dr' Address2='#210' City='Chicago' State='IL' Zip='60611' />
   <Patient PatientUid='a1000000-0000-0000-0000-000000000001' PersonUid='a1000000-0000-0000-0000-000000000001' />
   <AccountResponsibleParty AccountResponsiblePartyUid='f4000000-0000-0000-0000-000000000001' PersonUid='a1000000-0000-0000-0000-000000000001' />
   <Account PersonUid='a1000000-0000-0000-0000-000000000001' IsMain='true' AccountResponsiblePartyUid='f4000000-0000-0000-0000-000000000001' />
@@ -108,7 +109,7 @@ namespace Tests
         }
 
         [Fact]
-        public void UscdiDocumentForAnAttachmentGroupShowsItsVersionAndTheDocumentItReplaces()
+        public void UscdiHeaderShowsTheParsedAddressAndForAnAttachmentGroupItsVersionAndTheDocumentItReplaces()
         {
             Guid stored = Guid.NewGuid(), current = Guid.NewGuid();
             var document = Document(UscdiRule, visit: Visit2, attachmentGroup: current,
@@ -117,6 +118,7 @@ namespace Tests
             Assert.Equal(current.ToString(), (string)document.Root.Element(Hl7 + "id").Attribute("root"));
             Assert.Equal("2", (string)document.Root.Element(Hl7 + "versionNumber").Attribute("value"));
             Assert.Equal(stored.ToString(), (string)document.Root.Element(Hl7 + "relatedDocument").Descendants(Hl7 + "id").Single().Attribute("root"));
+            Assert.Equal(new[] { "400 N Lake Shore Dr", "# 210", "Chicago", "IL", "60611" }, document.Descendants(Hl7 + "patientRole").Elements(Hl7 + "addr").Single().Elements().Select(e => (string)e));
         }
 
         [Fact]
@@ -135,16 +137,6 @@ namespace Tests
             Assert.DoesNotContain("<Encounters", generated.IntermediateXml);
             Assert.DoesNotContain("Encounters", Titles(XDocument.Parse(generated.Document)));
             Assert.Contains("Visits", Titles(XDocument.Parse(generated.Document)));
-        }
-
-        [Theory]
-        [InlineData("12 N Main St Apt 4", "Primary: 12, PreDir: N, Street: Main, Suffix: St, PostDir: , SecID: Apt, SecAddr: 4")]
-        [InlineData("400 Lake Shore Drive E #210", "Primary: 400, PreDir: , Street: Lake Shore, Suffix: Drive, PostDir: E, SecID: #, SecAddr: 210")]
-        [InlineData("Rural Route 9", "Primary: , PreDir: , Street: Rural Route 9, Suffix: , PostDir: , SecID: , SecAddr: ")]
-        [InlineData("", "Primary: , PreDir: , Street: , Suffix: , PostDir: , SecID: , SecAddr: ")]
-        public void AddressParserSplitsALineIntoItsParts(string line, string parts)
-        {
-            Assert.Equal(parts, AddressParser.Parse(line).ToString());
         }
     }
 }

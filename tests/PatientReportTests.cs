@@ -90,9 +90,7 @@ namespace Tests
 
             lock (store.SyncRoot)
             {
-                var client = BatchControlTests.Client(store);
-                PQRSClientUtil.GeneratePatientReports(client, BatchUid);
-                for (var i = 0; i < 200 && PQRSClientUtil.FindRunningService(client, BatchUid) == Guid.Empty; i++) System.Threading.Thread.Sleep(10);
+                BatchControlTests.StartPatientReports(BatchControlTests.Client(store), BatchUid);
                 Assert.Equal("Running", new DocumentBatchAggregateModel(new DBContext(store), BatchUid).Running);
             }
             ServiceTaskManager.WaitAll();
