@@ -28,6 +28,11 @@ namespace Tests
             string.Concat(new[] { "236", "165", "1001" }.SelectMany(rule => new[] { "InDenominator='1' InNumerator='1'", "InDenominator='1'", "InDenominator='1' InExclusion='1'", "", "InDenominator='1' InNumerator='1'" }.Select((flags, i) =>
                 $"<PatientMeasure RuleNumber='{rule}' PatientUid='d0000000-0000-0000-0000-00000000000{i}' ProviderUid='{Provider}' EncounterDate='{(i == 4 ? 2023 : 2024)}-03-01' PopulationNumber='1' NumeratorNumber='1' {flags} />"))) + extra;
 
+        /// <summary>Flo, patient 6, in the numerator and excluded from it: she counts in the denominator, and in neither the numerator nor the rate's.</summary>
+        private static readonly string NumeratorExclusion =
+            "<Person PersonUid='c0000000-0000-0000-0000-000000000005' FirstName='Flo' LastName='Lee' /><Patient PatientUid='d0000000-0000-0000-0000-000000000005' PersonUid='c0000000-0000-0000-0000-000000000005' />" +
+            string.Concat(new[] { "236", "165", "1001" }.Select(rule => $"<PatientMeasure RuleNumber='{rule}' PatientUid='d0000000-0000-0000-0000-000000000005' ProviderUid='{Provider}' EncounterDate='2024-04-01' PopulationNumber='1' NumeratorNumber='1' InDenominator='1' InNumerator='1' InNumeratorExclusion='1' />"));
+
         private static NameValueCollection Parameters(string text)
         {
             var parameters = new NameValueCollection();
@@ -46,18 +51,20 @@ namespace Tests
 
         [Theory]
         [InlineData("PQRS", Pqrs, "PQRS aggregate report")]
-        [InlineData("CQM2000", "StartDate=2024-01-01 EndDate=2024-12-31 MeasureUid=6a2c1d20-0000-4000-8000-000000000003 ProviderUid=" + Provider + " CQMVersion=2024", "performance rate 50.00, decile 5")]
+        [InlineData("CQM2000", "StartDate=2024-01-01 EndDate=2024-12-31 MeasureUid=6a2c1d20-0000-4000-8000-000000000003 ProviderUid=" + Provider + " CQMVersion=2024", "performance rate 33.33, decile 4")]
         [InlineData("HEDIS", "HEDIS_StartDate=2024-01-01 HEDIS_EndDate=2024-12-31 MeasureUid=6a2c1d20-0000-4000-8000-000000000005 ProviderUid=" + Provider, "HEDIS aggregate report")]
         public void EachGeneratorsSummaryCountsThePopulations(string batchType, string parameters, string shown)
         {
-            var store = TestData.Store(Rows());
+            var store = TestData.Store(Rows(NumeratorExclusion));
             var uid = Generate(store, batchType, parameters);
 
             var html = PQRSClientUtil.GetAggregateHmtl(BatchControlTests.Client(store), uid);
             Assert.Contains(shown, html);
-            Assert.Contains("Title=5&amp;SubTitle=1&amp;PopulationSelector=1&amp;InstanceSelector=1&amp;SubHeading=Numerator&amp;AnsiCode=NUMER\">1</a>", html);
+            Assert.Contains("Title=5&amp;SubTitle=1&amp;PopulationSelector=1&amp;InstanceSelector=1&amp;SubHeading=Numerator&amp;AnsiCode=NUMER\">2</a>", html);
+            Assert.Contains("<td>NumeratorExclusions</td>", html);
+            Assert.DoesNotContain("&amp;Title=8&amp;", html);
             var totals = XElement.Parse(Batch(store, uid).SummaryReportXml).Descendants("Population").Where(p => (string)p.Attribute("SubTitle") == "1").ToDictionary(p => (string)p.Attribute("AnsiCode"), p => (string)p.Attribute("Totals"));
-            Assert.Equal("IPOP=4 DENOM=3 NUMER=1 DENEX=1 DENEXCEP=0 NUMEX=0 PR=0.5", string.Join(" ", totals.Select(t => t.Key + "=" + t.Value)));
+            Assert.Equal("IPOP=5 DENOM=4 NUMER=2 DENEX=1 DENEXCEP=0 NUMEX=1 PR=0.3333", string.Join(" ", totals.Select(t => t.Key + "=" + t.Value)));
             Assert.Contains("<provider npi=\"1234567893\"", Batch(store, uid).SummaryReportExportXml);
             Assert.Contains("<setting code=\"TIN\" value=\"361234567\"", Batch(store, uid).SummaryReportExportXml);
         }

@@ -215,7 +215,7 @@ namespace cyviRix.Prm.BusinessObject
                         table.Rows.Add(measure.ExternalID, heading.Title, "1", heading.Code, heading.Heading, heading.Heading, Count(Array.IndexOf(Headings, heading)),
                             population.Key.PopulationNumber, population.Key.NumeratorNumber, measure.Name, program);
                     var eligible = Count(1) - Count(3) - Count(4);
-                    table.Rows.Add(measure.ExternalID, "9", "1", "PR", "PerformanceRate", "PerformanceRate", eligible == 0 ? "0" : (Count(2) / (decimal)eligible).ToString("0.####", CultureInfo.InvariantCulture),
+                    table.Rows.Add(measure.ExternalID, "9", "1", "PR", "PerformanceRate", "PerformanceRate", eligible == 0 ? "0" : ((Count(2) - Count(5)) / (decimal)eligible).ToString("0.####", CultureInfo.InvariantCulture),
                         population.Key.PopulationNumber, population.Key.NumeratorNumber, measure.Name, program);
                     foreach (var heading in Headings)
                         foreach (var breakdown in Breakdowns)
