@@ -168,6 +168,26 @@ namespace Tests
             var batch = Batch(store, Generate(store, batchType, parameters));
             Assert.StartsWith(error, batch.Aggregate_Error);
             Assert.Null(batch.SummaryReportXml);
+            Assert.StartsWith(error, new DocumentBatchAggregate().GenerateDocumentBatchAggregateAsync(BatchControlTests.Client(store).Server.DBContext, batch.DocumentBatchUid).Result);
+        }
+
+        /// <summary>The reported provider picked by NPI from the measures' code mappings, with or without a chosen provider; its tax id leaf names no business object.</summary>
+        [Theory]
+        [InlineData("PQRS", Pqrs)]
+        [InlineData("CQM2000", "StartDate=2024-01-01 EndDate=2024-12-31 MeasureUid=6a2c1d20-0000-4000-8000-000000000003 CQMVersion=2024")]
+        [InlineData("HEDIS", "StartDate=2024-01-01 EndDate=2024-12-31 MeasureUid=6a2c1d20-0000-4000-8000-000000000005")]
+        public void AProviderMappedByNpiIsReportedWithOrWithoutAChosenProvider(string batchType, string parameters)
+        {
+            var store = TestData.Store(Rows("<PQRS_InterfaceDataMapping QRDASection='Provider' ExternalID='236' PRMCode='1234567893' />" +
+                string.Concat(new[] { "165", "1001" }.Select(id => $"<MU2_InterfaceDataMapping QRDASection='Provider' DisplayOrder='{id}' PRMCode='1234567893' />"))));
+            var context = new ObjectContext(store);
+            var rule = new ListRuleMeasureFactory(context).FindFirst("Name = {0}", batchType);
+            rule.Cat3_FieldMapping = rule.Cat3_FieldMapping.Replace("ProviderFilter=", "Field=\"NPI\" ProviderFilter=").Replace("<taxId BusinessObject=\"Provider\"", "<taxId");
+            context.SaveChanges();
+
+            var batch = Batch(store, Generate(store, batchType, parameters));
+            Assert.Null(batch.Aggregate_Error);
+            Assert.Contains("<Provider NPI=\"1234567893\" TaxID=\"\" Name=\"Grace Hopper\"", batch.SummaryReportXml);
         }
     }
 }

@@ -459,7 +459,7 @@ namespace cyviRix.PQRS.ServerUtil
                 // alone.
                 return "";
             }
-            catch (AggregateException exc)
+            catch (Exception exc)
             {
                 return exc.Message;
             }

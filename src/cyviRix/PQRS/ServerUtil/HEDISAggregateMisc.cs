@@ -322,12 +322,12 @@ namespace cyviRix.PQRS.ServerUtil
                                 }
                             }
                             // Provider terms are ANDed with the field filter. If providerUids is
-                            // empty, providerString stays empty and the result contains "()".
-                            if (sql.Length > 0)
+                            // empty, providerString stays empty and the field filter stays alone.
+                            if (sql.Length > 0 && providerString.Length > 0)
                             {
                                 sql = "(" + sql + ") AND (" + providerString + ")";
                             }
-                            else
+                            else if (sql.Length == 0)
                             {
                                 sql = providerString;
                             }
@@ -463,8 +463,8 @@ namespace cyviRix.PQRS.ServerUtil
 
         /// <summary>
         /// Writes one leaf element. PHI nodes are always written empty, and Constant nodes write
-        /// their literal value. Any other node must carry both BusinessObject and Field, because
-        /// both are read even when only one of them is present.
+        /// their literal value. Any other node is written only when it carries both BusinessObject
+        /// and Field.
         /// </summary>
         private void assignValues(XmlNode childNode, IEntityObject entityObject)
         {
@@ -482,7 +482,7 @@ namespace cyviRix.PQRS.ServerUtil
                 return;
             }
 
-            if (childNode.Attributes["BusinessObject"] != null || childNode.Attributes["Field"] != null)
+            if (childNode.Attributes["BusinessObject"] != null && childNode.Attributes["Field"] != null)
             {
                 string businessObject = childNode.Attributes["BusinessObject"].Value;
                 string fieldName = childNode.Attributes["Field"].Value;

@@ -323,8 +323,8 @@ namespace cyviRix.PQRS.ServerUtil
                         if (childNode.Attributes["ProviderFilter"] != null)
                         {
                             string PratcitionerQualfier = "";
-                            // When no providers were selected, the provider part stays an empty
-                            // string.
+                            // When no providers were selected, the provider part stays empty and
+                            // adds no term.
                             if (providerUids != null && providerUids.Length != 0)
                             {
                                 foreach( Guid providerUid in providerUids)
@@ -336,13 +336,13 @@ namespace cyviRix.PQRS.ServerUtil
                                     PratcitionerQualfier = PratcitionerQualfier.Substring(0, PratcitionerQualfier.Length - 3);
                                 }
                             }
-                            if (loopObjectQualifier.Length > 0)
+                            if (loopObjectQualifier.Length > 0 && PratcitionerQualfier.Length > 0)
                             {
                                 // The provider terms are joined with AND to the measure-mapping
                                 // terms, so an object must match both.
                                 loopObjectQualifier = "(" + loopObjectQualifier + ") AND (" + PratcitionerQualfier + ")";
                             }
-                            else
+                            else if (loopObjectQualifier.Length == 0)
                             {
                                 loopObjectQualifier = PratcitionerQualfier;
                             }
@@ -483,7 +483,7 @@ namespace cyviRix.PQRS.ServerUtil
                 xmlCCD += CreateNode(childNode.Name, "Element", "string", childNode.Attributes["Constant"].Value);
 
             }
-            else if (childNode.Attributes["BusinessObject"] != null || (childNode.Attributes["Field"] != null))
+            else if (childNode.Attributes["BusinessObject"] != null && (childNode.Attributes["Field"] != null))
             {
                 String businessObject = childNode.Attributes["BusinessObject"].Value;
                 String fieldName = childNode.Attributes["Field"].Value;

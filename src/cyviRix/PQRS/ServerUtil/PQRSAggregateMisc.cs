@@ -1089,10 +1089,8 @@ namespace cyviRix.PQRS.ServerUtil
 
             // Otherwise get the business object and property name (the attributes of the child nodes)
             // and use them to retreive the data from the object table.
-            else if (childNode.Attributes["BusinessObject"] != null || childNode.Attributes["Field"] != null)
+            else if (childNode.Attributes["BusinessObject"] != null && childNode.Attributes["Field"] != null)
             {
-                // Both BusinessObject and Field must be present here, although the test above
-                // accepts either one.
                 string theBusinessObject = childNode.Attributes["BusinessObject"].Value;
                 string theFieldName = childNode.Attributes["Field"].Value;
                 string theValue = null;
