@@ -188,7 +188,7 @@ namespace cyviRix.Prm.BusinessObject
 
         /// <summary>
         /// Puts the batch's patients in (once) from the results of its measures, providers and period, then counts
-        /// them per measure, population and heading, with the performance rate, after a header row.
+        /// them per measure, population and heading, with the performance rate.
         /// </summary>
         private static DataTable Aggregate(DataStore store, Dictionary<string, object> args, string program)
         {
@@ -204,7 +204,6 @@ namespace cyviRix.Prm.BusinessObject
             var table = new DataTable();
             foreach (var column in new[] { "Rulenumber", "Title", "Subtitle", "Ansicode", "Heading", "SubHeading", "Totals", "sortorder", "NumeratorSlNo", "PQRIName", "PQRIGroup" })
                 table.Columns.Add(column);
-            table.Rows.Add(table.Columns.Cast<DataColumn>().Select(c => (object)c.ColumnName).ToArray());
             var rows = store.Rows<ViewDocumentBatchPatientMeasure>().Where(v => v.DocumentBatchUid == batchUid).ToList();
             foreach (var measure in measures)
                 foreach (var population in rows.Where(v => Convert.ToString(v.RuleNumber) == measure.ExternalID)

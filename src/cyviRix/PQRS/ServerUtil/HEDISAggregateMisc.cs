@@ -1018,10 +1018,7 @@ namespace cyviRix.PQRS.ServerUtil
                 {
                     if (dt.Tables.Count > 0)
                     {
-                        // Row 0 of the first table is always skipped; only rows from index 1 on
-                        // become Measure elements, so a result with a single row yields an empty
-                        // measureDetails.
-                        for (int i = 1; i < dt.Tables[0].Rows.Count; i++)
+                        for (int i = 0; i < dt.Tables[0].Rows.Count; i++)
                         {
                             measureDetails.Append(OpenParentNode("Measure", "Component"));
                             measureDetails.Append(CreateNode("Rulenumber", "Element", "string", dt.Tables[0].Rows[i]["Rulenumber"].ToString()));

@@ -1154,7 +1154,7 @@ namespace cyviRix.PQRS.ServerUtil
                 {
                     if (ds.Tables.Count > 0)
                     {
-                        for (int i = 1; i < ds.Tables[0].Rows.Count; i++)
+                        for (int i = 0; i < ds.Tables[0].Rows.Count; i++)
                         {
                             CQMRule cqm = new CQMRule();
                             measurexml.Append(OpenParentNode("Measure", "Component"));

@@ -179,9 +179,7 @@ namespace cyviRix.PQRS.ServerUtil
             {
                 if (ds.Tables.Count > 0)
                 {
-                    // The loop starts at row 1, so the first row of the first result table is
-                    // never written as a measure.
-                    for (int i = 1; i < ds.Tables[0].Rows.Count; i++)
+                    for (int i = 0; i < ds.Tables[0].Rows.Count; i++)
                     {
                         xmlMeasureDetails += (OpenParentNode("Measure", "Component")
                                             + CreateNode("Rulenumber", "Element", "string", ds.Tables[0].Rows[i]["Rulenumber"].ToString())
