@@ -1040,8 +1040,7 @@ namespace cyviRix.PQRS.ServerUtil
             catch (Exception ex)
             {
                 // A failure of the totals query is recorded on the batch through a sibling context
-                // and is not rethrown, so document generation continues. measureDetails then lacks
-                // its closing tag because the append that closes it sits inside the try.
+                // and rethrown.
                 using (ObjectContext siblingContext = objectContext.CreateSiblingContext())
                 {
                     // The batch is reloaded in the sibling context so that saving the error does
@@ -1054,6 +1053,7 @@ namespace cyviRix.PQRS.ServerUtil
                     batch.Aggregate_Error = cyviRix.Framework.Exceptions.ErrorMessage.FullErrorMessage(ex);
                     siblingContext.SaveChanges(true, 30, null, null);
                 }
+                throw;
             }
 
             // The rule configuration is read with ListUserDefinedData unloaded from the context

@@ -1210,16 +1210,14 @@ namespace cyviRix.PQRS.ServerUtil
                             measurexml.Append(CloseParentNode("Measure"));
 
                         }
-                        measurexml.Append("</measureDetails>");
                     }
                 }
-                
+                measurexml.Append("</measureDetails>");
             }
             catch (Exception ex)
             {
                 // On failure, the error is written to the batch record through a sibling context,
-                // so that save is kept apart from this context. The exception is not rethrown, and
-                // the decile summary below is still built from whatever rows were collected.
+                // so that save is kept apart from this context, and the exception is rethrown.
                 using (ObjectContext pmContext = objectContext.CreateSiblingContext())
                 {
                     DocumentBatch sibDb = pmContext.GetObjectFromTable<DocumentBatch>(documentBatchUid);
@@ -1230,6 +1228,7 @@ namespace cyviRix.PQRS.ServerUtil
                     sibDb.Aggregate_Error = ErrorMessage.FullErrorMessage(ex);
                     pmContext.SaveChanges();
                 }
+                throw;
             }
             using (new ObjectContextUnloadType(objectContext, typeof(ListUserDefinedData)))
             {
