@@ -875,13 +875,11 @@ namespace cyviRix.PQRS.ServerUtil
                 case "##ETIN##":
                     ret = value;
                     break;
-                // These two formats call the lookups with the opposite names: DISEASE_NAME returns
-                // the code and DISEASE_DIAG_CODE9 returns the description.
                 case "##DISEASE_NAME##":
-                    ret = getDiseaseCode(value);
+                    ret = getDiseaseName(value);
                     break;
                 case "##DISEASE_DIAG_CODE9##":
-                    ret = getDiseaseName(value);
+                    ret = getDiseaseCode(value);
                     break;
                 case "##SMOKINGCESSATION##":
                     ret = getSmokingCessation(value.ToString());

@@ -979,11 +979,11 @@ namespace cyviRix.PQRS.ServerUtil
                         break;
 
                     case "##DISEASE_NAME##":
-                        result = getDiseaseCode(value);
+                        result = getDiseaseName(value);
                         break;
 
                     case "##DISEASE_DIAG_CODE9##":
-                        result = getDiseaseName(value);
+                        result = getDiseaseCode(value);
                         break;
                     case "##SMOKINGCESSATION##":
                         result = getSmokingCessation(value.ToString());

@@ -1596,14 +1596,12 @@ namespace cyviRix.PQRS.ServerUtil
                         }
                     case "##DISEASE_NAME##":
                         {
-                            // DISEASE_NAME returns the diagnosis code and DISEASE_DIAG_CODE9
-                            // returns the description, as the stored procedures are called here.
-                            theValue = getDiseaseCode(value);
+                            theValue = getDiseaseName(value);
                             break;
                         }
                     case "##DISEASE_DIAG_CODE9##":
                         {
-                            theValue = getDiseaseName(value);
+                            theValue = getDiseaseCode(value);
                             break;
                         }
 
