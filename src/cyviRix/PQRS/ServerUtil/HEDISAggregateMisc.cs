@@ -661,7 +661,7 @@ namespace cyviRix.PQRS.ServerUtil
         /// <summary>
         /// Reads the Answer of the first Control whose name starts with "Route" and resolves it to
         /// a list entry name. That name is then mapped to a code through MU2_InterfaceDataMapping.
-        /// If either node is missing, SelectSingleNode returns null and this throws.
+        /// A missing or empty answer, or a name with no mapping row, gives "".
         /// </summary>
         private string getRoute(string strUserDefinedProcedureNoteXML)
         {
@@ -670,16 +670,16 @@ namespace cyviRix.PQRS.ServerUtil
 
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.LoadXml(strUserDefinedProcedureNoteXML);
-            val = xmlDoc.DocumentElement.SelectSingleNode("//Control[starts-with(Name, 'Route')]").SelectSingleNode("./Answer").InnerText;
+            val = xmlDoc.DocumentElement.SelectSingleNode("//Control[starts-with(Name, 'Route')]")?.SelectSingleNode("./Answer")?.InnerText;
 
-            if (val != null)
+            if (!string.IsNullOrEmpty(val))
             {
                 value = new ListUserDefinedDataFactory(objectContext).FindObject(new Guid(val)).Name;
             }
 
             if (!string.IsNullOrEmpty(value))
             {
-                value = new MU2_InterfaceDataMappingFactory(objectContext).FindFirst("Rootid={0} and PRMCode={1}", "2.16.840.1.113883.5.112", value).CCDCode;
+                value = new MU2_InterfaceDataMappingFactory(objectContext).FindFirst("Rootid={0} and PRMCode={1}", "2.16.840.1.113883.5.112", value)?.CCDCode ?? "";
             }
 
             return value;

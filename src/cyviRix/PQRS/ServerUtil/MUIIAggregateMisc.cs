@@ -702,8 +702,8 @@ namespace cyviRix.PQRS.ServerUtil
             XMLDoc.LoadXml(strUserDefinedProcedureNoteXML);
             // The Answer of the first Control whose Name starts with "Route" is read as a
             // ListUserDefinedData uid. That entry's Name is then mapped to its CCDCode.
-            strRouteUid = XMLDoc.DocumentElement.SelectSingleNode("//Control[starts-with(Name, 'Route')]").SelectSingleNode("./Answer").InnerText;
-            if (strRouteUid != null)
+            strRouteUid = XMLDoc.DocumentElement.SelectSingleNode("//Control[starts-with(Name, 'Route')]")?.SelectSingleNode("./Answer")?.InnerText;
+            if (!string.IsNullOrEmpty(strRouteUid))
             {
                 ListUserDefinedData loobjUserDefData = (ListUserDefinedData)(new ListUserDefinedDataFactory(objectContext).FindObject(new Guid(strRouteUid)));
                 strRetVal = loobjUserDefData.Name;
@@ -712,7 +712,7 @@ namespace cyviRix.PQRS.ServerUtil
             if (!string.IsNullOrEmpty(strRetVal))
             {
                 MU2_InterfaceDataMapping objMapping = (MU2_InterfaceDataMapping)new MU2_InterfaceDataMappingFactory(objectContext).FindFirst("Rootid={0} and PRMCode={1}", "2.16.840.1.113883.5.112", strRetVal);
-                strRetVal = objMapping.CCDCode;
+                strRetVal = objMapping == null ? "" : objMapping.CCDCode;
             }
 
             return strRetVal;
@@ -1262,7 +1262,7 @@ namespace cyviRix.PQRS.ServerUtil
                     if (childEl == null || string.IsNullOrEmpty(childEl.OuterXml))
                     {
                         ListCQM cqm1 = new ListCQMFactory(objectContext).FindFirst("ExternalID = {0} AND Inactive = 0", measureId);
-                        String emptyNode = "<Rule MeasureNumber='" + measureId + "' IsEmpty='True' CMSNumber='" + cqm1.CMS + "' />";
+                        String emptyNode = "<Rule MeasureNumber='" + measureId + "' IsEmpty='True' CMSNumber='" + cqm1?.CMS + "' />";
                         XmlDocument doc = new XmlDocument();
                         doc.LoadXml(emptyNode);
                         childEl = doc.DocumentElement;

@@ -288,35 +288,35 @@ namespace cyviRix.PQRS.ServerUtil
             StringBuilder errMsg = new StringBuilder();
             NameValueCollection queryStringParam = HttpUtility.ParseQueryString(sQueryString);
 
-            string sDocumentBatchUid = queryStringParam["DocumentBatchUid"].ToString().Replace("'", "");
+            string sDocumentBatchUid = queryStringParam["DocumentBatchUid"]?.Replace("'", "");
             if (string.IsNullOrEmpty(sDocumentBatchUid))
                 errMsg.AppendFormat("DocumentBatchUid is not defined.  ");
 
-            string sRuleNumber = queryStringParam["RuleNumber"].ToString().Replace("'", "");
+            string sRuleNumber = queryStringParam["RuleNumber"]?.Replace("'", "");
             if (string.IsNullOrEmpty(sRuleNumber))
                 errMsg.AppendFormat("sRuleNumber is not defined.  ");
 
-            string sTitle = queryStringParam["Title"].ToString().Replace("'", "");
+            string sTitle = queryStringParam["Title"]?.Replace("'", "");
             if (string.IsNullOrEmpty(sTitle))
                 errMsg.AppendFormat("sTitle is not defined.  ");
 
-            string sSubTitle = queryStringParam["SubTitle"].ToString().Replace("'", "");
+            string sSubTitle = queryStringParam["SubTitle"]?.Replace("'", "");
             if (string.IsNullOrEmpty(sSubTitle))
                 errMsg.AppendFormat("sSubTitle is not defined.  ");
 
-            string sPopulationSelector = queryStringParam["PopulationSelector"].ToString().Replace("'", "");
+            string sPopulationSelector = queryStringParam["PopulationSelector"]?.Replace("'", "");
             if (string.IsNullOrEmpty(sPopulationSelector))
                 errMsg.AppendFormat("sPopulationSelector is not defined.  ");
 
-            string sInstanceSelector = queryStringParam["InstanceSelector"].ToString().Replace("'", "");
+            string sInstanceSelector = queryStringParam["InstanceSelector"]?.Replace("'", "");
             if (string.IsNullOrEmpty(sInstanceSelector))
                 errMsg.AppendFormat("sInstanceSelector is not defined.  ");
 
-            string sSubHeading = queryStringParam["SubHeading"].ToString().Replace("'", "");
+            string sSubHeading = queryStringParam["SubHeading"]?.Replace("'", "");
             if (string.IsNullOrEmpty(sSubHeading))
                 errMsg.AppendFormat("sSubHeading is not defined.  ");
 
-            string sAnsiCode = queryStringParam["AnsiCode"].ToString().Replace("'", "");
+            string sAnsiCode = queryStringParam["AnsiCode"]?.Replace("'", "");
             if (string.IsNullOrEmpty(sAnsiCode))
                 errMsg.AppendFormat("sAnsiCode is not defined.  ");
 
@@ -1298,8 +1298,8 @@ namespace cyviRix.PQRS.ServerUtil
 
             // The route is the answer of the first control whose name starts with "Route". That
             // answer is read as a ListCQM uid and then mapped to its CCD code.
-            routeName = xmlUserDefinedProcedureNote.DocumentElement.SelectSingleNode("//Control[starts-with(Name, 'Route')]").SelectSingleNode("./Answer").InnerText;
-            if (routeName != null)
+            routeName = xmlUserDefinedProcedureNote.DocumentElement.SelectSingleNode("//Control[starts-with(Name, 'Route')]")?.SelectSingleNode("./Answer")?.InnerText;
+            if (!string.IsNullOrEmpty(routeName))
             {
                 ListCQMFactory objectFactory = new ListCQMFactory(this.objectContext);
                 ListCQM theUserDefinedProcedureTypeObject = (ListCQM)objectFactory.FindObject(new Guid(routeName));
@@ -1312,7 +1312,7 @@ namespace cyviRix.PQRS.ServerUtil
                 PQRS_InterfaceDataMappingFactory dataMappingFactory;
                 dataMappingFactory = new PQRS_InterfaceDataMappingFactory(this.objectContext);
                 PQRS_InterfaceDataMapping dataMapping = dataMappingFactory.FindFirst("Rootid={0} and PRMCode={1}", "2.16.840.1.113883.5.112", result);
-                result = dataMapping.CCDCode;
+                result = dataMapping == null ? "" : dataMapping.CCDCode;
             }
 
             return result;
