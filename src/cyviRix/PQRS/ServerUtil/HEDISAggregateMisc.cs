@@ -322,12 +322,12 @@ namespace cyviRix.PQRS.ServerUtil
                                 }
                             }
                             // Provider terms are ANDed with the field filter. If providerUids is
-                            // empty, providerString stays empty and the result contains "()".
-                            if (sql.Length > 0)
+                            // empty, providerString stays empty and the field filter stays alone.
+                            if (sql.Length > 0 && providerString.Length > 0)
                             {
                                 sql = "(" + sql + ") AND (" + providerString + ")";
                             }
-                            else
+                            else if (sql.Length == 0)
                             {
                                 sql = providerString;
                             }
@@ -463,8 +463,8 @@ namespace cyviRix.PQRS.ServerUtil
 
         /// <summary>
         /// Writes one leaf element. PHI nodes are always written empty, and Constant nodes write
-        /// their literal value. Any other node must carry both BusinessObject and Field, because
-        /// both are read even when only one of them is present.
+        /// their literal value. Any other node is written only when it carries both BusinessObject
+        /// and Field.
         /// </summary>
         private void assignValues(XmlNode childNode, IEntityObject entityObject)
         {
@@ -482,7 +482,7 @@ namespace cyviRix.PQRS.ServerUtil
                 return;
             }
 
-            if (childNode.Attributes["BusinessObject"] != null || childNode.Attributes["Field"] != null)
+            if (childNode.Attributes["BusinessObject"] != null && childNode.Attributes["Field"] != null)
             {
                 string businessObject = childNode.Attributes["BusinessObject"].Value;
                 string fieldName = childNode.Attributes["Field"].Value;
@@ -661,7 +661,7 @@ namespace cyviRix.PQRS.ServerUtil
         /// <summary>
         /// Reads the Answer of the first Control whose name starts with "Route" and resolves it to
         /// a list entry name. That name is then mapped to a code through MU2_InterfaceDataMapping.
-        /// If either node is missing, SelectSingleNode returns null and this throws.
+        /// A missing or empty answer, or a name with no mapping row, gives "".
         /// </summary>
         private string getRoute(string strUserDefinedProcedureNoteXML)
         {
@@ -670,16 +670,16 @@ namespace cyviRix.PQRS.ServerUtil
 
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.LoadXml(strUserDefinedProcedureNoteXML);
-            val = xmlDoc.DocumentElement.SelectSingleNode("//Control[starts-with(Name, 'Route')]").SelectSingleNode("./Answer").InnerText;
+            val = xmlDoc.DocumentElement.SelectSingleNode("//Control[starts-with(Name, 'Route')]")?.SelectSingleNode("./Answer")?.InnerText;
 
-            if (val != null)
+            if (!string.IsNullOrEmpty(val))
             {
                 value = new ListUserDefinedDataFactory(objectContext).FindObject(new Guid(val)).Name;
             }
 
             if (!string.IsNullOrEmpty(value))
             {
-                value = new MU2_InterfaceDataMappingFactory(objectContext).FindFirst("Rootid={0} and PRMCode={1}", "2.16.840.1.113883.5.112", value).CCDCode;
+                value = new MU2_InterfaceDataMappingFactory(objectContext).FindFirst("Rootid={0} and PRMCode={1}", "2.16.840.1.113883.5.112", value)?.CCDCode ?? "";
             }
 
             return value;
@@ -875,13 +875,11 @@ namespace cyviRix.PQRS.ServerUtil
                 case "##ETIN##":
                     ret = value;
                     break;
-                // These two formats call the lookups with the opposite names: DISEASE_NAME returns
-                // the code and DISEASE_DIAG_CODE9 returns the description.
                 case "##DISEASE_NAME##":
-                    ret = getDiseaseCode(value);
+                    ret = getDiseaseName(value);
                     break;
                 case "##DISEASE_DIAG_CODE9##":
-                    ret = getDiseaseName(value);
+                    ret = getDiseaseCode(value);
                     break;
                 case "##SMOKINGCESSATION##":
                     ret = getSmokingCessation(value.ToString());
@@ -1018,10 +1016,7 @@ namespace cyviRix.PQRS.ServerUtil
                 {
                     if (dt.Tables.Count > 0)
                     {
-                        // Row 0 of the first table is always skipped; only rows from index 1 on
-                        // become Measure elements, so a result with a single row yields an empty
-                        // measureDetails.
-                        for (int i = 1; i < dt.Tables[0].Rows.Count; i++)
+                        for (int i = 0; i < dt.Tables[0].Rows.Count; i++)
                         {
                             measureDetails.Append(OpenParentNode("Measure", "Component"));
                             measureDetails.Append(CreateNode("Rulenumber", "Element", "string", dt.Tables[0].Rows[i]["Rulenumber"].ToString()));
@@ -1043,8 +1038,7 @@ namespace cyviRix.PQRS.ServerUtil
             catch (Exception ex)
             {
                 // A failure of the totals query is recorded on the batch through a sibling context
-                // and is not rethrown, so document generation continues. measureDetails then lacks
-                // its closing tag because the append that closes it sits inside the try.
+                // and rethrown.
                 using (ObjectContext siblingContext = objectContext.CreateSiblingContext())
                 {
                     // The batch is reloaded in the sibling context so that saving the error does
@@ -1057,6 +1051,7 @@ namespace cyviRix.PQRS.ServerUtil
                     batch.Aggregate_Error = cyviRix.Framework.Exceptions.ErrorMessage.FullErrorMessage(ex);
                     siblingContext.SaveChanges(true, 30, null, null);
                 }
+                throw;
             }
 
             // The rule configuration is read with ListUserDefinedData unloaded from the context

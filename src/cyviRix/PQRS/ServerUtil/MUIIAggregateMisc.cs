@@ -323,8 +323,8 @@ namespace cyviRix.PQRS.ServerUtil
                         if (childNode.Attributes["ProviderFilter"] != null)
                         {
                             string PratcitionerQualfier = "";
-                            // When no providers were selected, the provider part stays an empty
-                            // string.
+                            // When no providers were selected, the provider part stays empty and
+                            // adds no term.
                             if (providerUids != null && providerUids.Length != 0)
                             {
                                 foreach( Guid providerUid in providerUids)
@@ -336,13 +336,13 @@ namespace cyviRix.PQRS.ServerUtil
                                     PratcitionerQualfier = PratcitionerQualfier.Substring(0, PratcitionerQualfier.Length - 3);
                                 }
                             }
-                            if (loopObjectQualifier.Length > 0)
+                            if (loopObjectQualifier.Length > 0 && PratcitionerQualfier.Length > 0)
                             {
                                 // The provider terms are joined with AND to the measure-mapping
                                 // terms, so an object must match both.
                                 loopObjectQualifier = "(" + loopObjectQualifier + ") AND (" + PratcitionerQualfier + ")";
                             }
-                            else
+                            else if (loopObjectQualifier.Length == 0)
                             {
                                 loopObjectQualifier = PratcitionerQualfier;
                             }
@@ -483,7 +483,7 @@ namespace cyviRix.PQRS.ServerUtil
                 xmlCCD += CreateNode(childNode.Name, "Element", "string", childNode.Attributes["Constant"].Value);
 
             }
-            else if (childNode.Attributes["BusinessObject"] != null || (childNode.Attributes["Field"] != null))
+            else if (childNode.Attributes["BusinessObject"] != null && (childNode.Attributes["Field"] != null))
             {
                 String businessObject = childNode.Attributes["BusinessObject"].Value;
                 String fieldName = childNode.Attributes["Field"].Value;
@@ -702,8 +702,8 @@ namespace cyviRix.PQRS.ServerUtil
             XMLDoc.LoadXml(strUserDefinedProcedureNoteXML);
             // The Answer of the first Control whose Name starts with "Route" is read as a
             // ListUserDefinedData uid. That entry's Name is then mapped to its CCDCode.
-            strRouteUid = XMLDoc.DocumentElement.SelectSingleNode("//Control[starts-with(Name, 'Route')]").SelectSingleNode("./Answer").InnerText;
-            if (strRouteUid != null)
+            strRouteUid = XMLDoc.DocumentElement.SelectSingleNode("//Control[starts-with(Name, 'Route')]")?.SelectSingleNode("./Answer")?.InnerText;
+            if (!string.IsNullOrEmpty(strRouteUid))
             {
                 ListUserDefinedData loobjUserDefData = (ListUserDefinedData)(new ListUserDefinedDataFactory(objectContext).FindObject(new Guid(strRouteUid)));
                 strRetVal = loobjUserDefData.Name;
@@ -712,7 +712,7 @@ namespace cyviRix.PQRS.ServerUtil
             if (!string.IsNullOrEmpty(strRetVal))
             {
                 MU2_InterfaceDataMapping objMapping = (MU2_InterfaceDataMapping)new MU2_InterfaceDataMappingFactory(objectContext).FindFirst("Rootid={0} and PRMCode={1}", "2.16.840.1.113883.5.112", strRetVal);
-                strRetVal = objMapping.CCDCode;
+                strRetVal = objMapping == null ? "" : objMapping.CCDCode;
             }
 
             return strRetVal;
@@ -979,11 +979,11 @@ namespace cyviRix.PQRS.ServerUtil
                         break;
 
                     case "##DISEASE_NAME##":
-                        result = getDiseaseCode(value);
+                        result = getDiseaseName(value);
                         break;
 
                     case "##DISEASE_DIAG_CODE9##":
-                        result = getDiseaseName(value);
+                        result = getDiseaseCode(value);
                         break;
                     case "##SMOKINGCESSATION##":
                         result = getSmokingCessation(value.ToString());
@@ -1154,7 +1154,7 @@ namespace cyviRix.PQRS.ServerUtil
                 {
                     if (ds.Tables.Count > 0)
                     {
-                        for (int i = 1; i < ds.Tables[0].Rows.Count; i++)
+                        for (int i = 0; i < ds.Tables[0].Rows.Count; i++)
                         {
                             CQMRule cqm = new CQMRule();
                             measurexml.Append(OpenParentNode("Measure", "Component"));
@@ -1210,16 +1210,14 @@ namespace cyviRix.PQRS.ServerUtil
                             measurexml.Append(CloseParentNode("Measure"));
 
                         }
-                        measurexml.Append("</measureDetails>");
                     }
                 }
-                
+                measurexml.Append("</measureDetails>");
             }
             catch (Exception ex)
             {
                 // On failure, the error is written to the batch record through a sibling context,
-                // so that save is kept apart from this context. The exception is not rethrown, and
-                // the decile summary below is still built from whatever rows were collected.
+                // so that save is kept apart from this context, and the exception is rethrown.
                 using (ObjectContext pmContext = objectContext.CreateSiblingContext())
                 {
                     DocumentBatch sibDb = pmContext.GetObjectFromTable<DocumentBatch>(documentBatchUid);
@@ -1230,6 +1228,7 @@ namespace cyviRix.PQRS.ServerUtil
                     sibDb.Aggregate_Error = ErrorMessage.FullErrorMessage(ex);
                     pmContext.SaveChanges();
                 }
+                throw;
             }
             using (new ObjectContextUnloadType(objectContext, typeof(ListUserDefinedData)))
             {
@@ -1263,7 +1262,7 @@ namespace cyviRix.PQRS.ServerUtil
                     if (childEl == null || string.IsNullOrEmpty(childEl.OuterXml))
                     {
                         ListCQM cqm1 = new ListCQMFactory(objectContext).FindFirst("ExternalID = {0} AND Inactive = 0", measureId);
-                        String emptyNode = "<Rule MeasureNumber='" + measureId + "' IsEmpty='True' CMSNumber='" + cqm1.CMS + "' />";
+                        String emptyNode = "<Rule MeasureNumber='" + measureId + "' IsEmpty='True' CMSNumber='" + cqm1?.CMS + "' />";
                         XmlDocument doc = new XmlDocument();
                         doc.LoadXml(emptyNode);
                         childEl = doc.DocumentElement;
