@@ -63,6 +63,12 @@ namespace Tests
             Assert.Equal("<kept />", Row(store, "Ann").PatientReportXml);
             Assert.Contains("<hl7:given>Bob</hl7:given>", Row(store, "Bob").PatientReportXml);
             Assert.Null(Row(store, "Bob").Error);
+
+            store = TestData.Store(TestData.Patient + Batch().Replace("ProviderUid", "Provider"));
+            PQRSClientUtil.GeneratePatientReports(BatchControlTests.Client(store), BatchUid);
+            ServiceTaskManager.WaitAll();
+            Assert.Null(Row(store, "Ann").PatientReportXml);
+            Assert.Null(new DocumentBatchFactory(new ObjectContext(store)).FindObject(BatchUid).Individual_StartDateTimeNull);
         }
 
         [Fact]

@@ -78,18 +78,23 @@ namespace cyviRix.PQRS.ServerUtil
                 documentBatch.Individual_StartDateTime = DateTime.Now;
                 documentBatch.Context.SaveChanges();
 
-                // Old errors are cleared first. Otherwise an error from an earlier run would stay
-                // on a patient that now succeeds.
-                ClearBatchErrors(DBContext, DocumentBatchUid);
-                GenerateCat1DocumentForBatchPatients(documentBatch.BatchType);
-
-                // Clearing the start time and calling Complete are skipped if the loop throws.
-                // Complete is still reached after a cancel, because the loop simply returns.
-                documentBatch.Individual_StartDateTimeNull = null;
-                objectContext.SaveChanges();
+                try
+                {
+                    // Old errors are cleared first. Otherwise an error from an earlier run would stay
+                    // on a patient that now succeeds.
+                    ClearBatchErrors(DBContext, DocumentBatchUid);
+                    GenerateCat1DocumentForBatchPatients(documentBatch.BatchType);
+                }
+                finally
+                {
+                    // The start time is cleared and Complete called also when the loop throws (bad
+                    // report parameters) or returns after a cancel.
+                    documentBatch.Individual_StartDateTimeNull = null;
+                    objectContext.SaveChanges();
+                    // Mark done
+                    ServiceTaskManager.Complete(this);
+                }
             }
-            // Mark done
-            ServiceTaskManager.Complete(this);
         }
 
         public string GenerateFinalPatientReportXml(ObjectContext oc, string intermediateXml, string batchType)
