@@ -102,7 +102,7 @@ namespace Tests
         [Fact]
         public void ExportPatientsZipsOneEntryPerReport()
         {
-            var store = TestData.Store(Batch);
+            var store = TestData.Store(Batch.Replace("&lt;Report&gt;Ann", "&lt;Report&gt;Zoë"));
             var file = Path.GetTempFileName();
             Assert.Equal(2, PQRSClientUtil.ExportPatientReports(new ObjectContext(store), BatchUid, file));
             using (var zip = new ZipFile(file))
@@ -111,7 +111,7 @@ namespace Tests
                 Assert.Equal(2, names.Count);
                 Assert.Contains("Lee_Ann.xml", names);
                 Assert.Single(names, n => n.StartsWith("PatientReport_"));
-                Assert.Equal("<Report>Ann</Report>", new StreamReader(zip.GetInputStream(zip.GetEntry("Lee_Ann.xml"))).ReadToEnd());
+                Assert.Equal("<Report>Zoë</Report>", new StreamReader(zip.GetInputStream(zip.GetEntry("Lee_Ann.xml"))).ReadToEnd());
             }
         }
 

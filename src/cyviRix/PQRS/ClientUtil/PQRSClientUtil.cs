@@ -328,9 +328,8 @@ namespace cyviRix.PQRS.ClientUtil
                 foreach (DocumentBatchPatient patient in new DocumentBatchPatientFactory(objectContext).Find(
                     "PatientReportXml != {0} and DocumentBatchUid = {1}", new object[] { null, documentBatchUid }))
                 {
-                    // The XML is encoded as ASCII, so any character outside ASCII is written as
-                    // '?'.
-                    using (MemoryStream patientXml = new MemoryStream(Encoding.ASCII.GetBytes(patient.PatientReportXml)))
+                    // The XML is encoded as UTF-8 (no byte order mark), as the summary export is.
+                    using (MemoryStream patientXml = new MemoryStream(Encoding.UTF8.GetBytes(patient.PatientReportXml)))
                     {
                         string entryFilename = "";
 
