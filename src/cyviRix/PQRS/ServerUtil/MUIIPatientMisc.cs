@@ -222,11 +222,11 @@ namespace cyviRix.PQRS.ServerUtil
 
             #region Insurance, Problems, Care Cases
             // Only the account period with no ExpirationDate is used; the insurance query below
-            // reads its AccountPeriodUid.
+            // reads its AccountPeriodUid (with no such period it loads no insurance).
             AccountPeriod accountPeriod = patient.Person.MainAccount.AccountPeriodAccount.FindFirst("ExpirationDate = {0}", null);
 
             fs = new FetchSpecification(ObjectContext.EntityMapFactory.GetMap("AccountInsurance"));
-            fs.Qualifier = Qualifier.Format("AccountPeriodUid = {0}", accountPeriod.AccountPeriodUid);
+            fs.Qualifier = Qualifier.Format("AccountPeriodUid = {0}", accountPeriod?.AccountPeriodUid);
             fs.SortOrderings = new PropertyComparer[] { new PropertyComparer("DisplayOrder") };
             objectContext.ReplaceObjects(fs);
 
@@ -339,7 +339,7 @@ namespace cyviRix.PQRS.ServerUtil
                 // The result is discarded; the call is made only so the first active non-problem
                 // row for this code lands in objectContext.
                 new PatientProblemDiagnosisHistoryFactory(objectContext).
-                    FindFirst("IsPatientProblem = 0 AND PatientUid = {0}  And Code = {1} And (InactiveDate = null or InactiveDate > {2})", patient.PersonUid, code.ToString(), NeoDate.Today);
+                    FindFirst("IsPatientProblem = 0 AND PatientUid = {0}  And Code9 = {1} And (InactiveDate = null or InactiveDate > {2})", patient.PersonUid, code.ToString(), NeoDate.Today);
             }
             objectContext.MarkAsLoaded(typeof(PatientProblemDiagnosisHistory));
 
@@ -603,9 +603,9 @@ namespace cyviRix.PQRS.ServerUtil
                 }
                 else
                 {
-                    // An empty repeat with a Required attribute is recorded as missing. The value
-                    // of the attribute is not checked here, and errMessage must be present.
-                    if (childNode.Attributes["Required"] != null)
+                    // An empty repeat with Required="true" is recorded as missing; errMessage must
+                    // be present.
+                    if (childNode.Attributes["Required"] != null && Convert.ToBoolean(childNode.Attributes["Required"].Value))
                     {
                         missingValueCount++;
                         string msg = childNode.Attributes["errMessage"].Value;
@@ -748,9 +748,7 @@ namespace cyviRix.PQRS.ServerUtil
                     if (string.IsNullOrEmpty(value))
                     {
                         missingValueCount++;
-                        string msg = childNode.Attributes["errMessage"].Value;
-                      
-                        msg = msg.Replace("[0]", oldvalue);
+                        string msg = errMessage.Replace("[0]", oldvalue);
                         // If errMessage is empty, the fallback names the field as
                         // "BusinessObject.Field".
                         if (string.IsNullOrEmpty(msg))
@@ -912,7 +910,7 @@ namespace cyviRix.PQRS.ServerUtil
             }
             if (!String.IsNullOrEmpty(value))
             {
-                value = new MU2_InterfaceDataMappingFactory(objectContext).FindFirst("Rootid={0} and PRMCode={1}", "2.16.840.1.113883.5.112", value).CCDCode;
+                value = new MU2_InterfaceDataMappingFactory(objectContext).FindFirst("Rootid={0} and PRMCode={1}", "2.16.840.1.113883.5.112", value)?.CCDCode;
             }
 
             return value; 
@@ -1154,13 +1152,11 @@ namespace cyviRix.PQRS.ServerUtil
                     case "##ETIN##":
                         retValue = value;
                         break;
-                    // This format case calls getDiseaseCode, and the next one calls
-                    // getDiseaseName.
                     case "##DISEASE_NAME##":
-                        retValue = getDiseaseCode(value);
+                        retValue = getDiseaseName(value);
                         break;
                     case "##DISEASE_DIAG_CODE9##":
-                        retValue = getDiseaseName(value);
+                        retValue = getDiseaseCode(value);
                         break;
                     case "##SMOKINGCESSATION##":
                         retValue = getSmokingCessation(value.ToString());

@@ -241,7 +241,7 @@ namespace cyviRix.PQRS.ServerUtil
             // Account Insurance
             AccountPeriod objAccountPeriod = (AccountPeriod)patient.Person.MainAccount.AccountPeriodAccount.FindFirst("ExpirationDate = {0}", null);
             fs = new FetchSpecification(ObjectContext.EntityMapFactory.GetMap("AccountInsurance"));
-            fs.Qualifier = Qualifier.Format("AccountPeriodUid = {0}", new Object[] { objAccountPeriod.AccountPeriodUid });
+            fs.Qualifier = Qualifier.Format("AccountPeriodUid = {0}", new Object[] { objAccountPeriod?.AccountPeriodUid });
             fs.SortOrderings = new PropertyComparer[] { new PropertyComparer("DisplayOrder", SortDirection.Ascending) };
             objectContext.ReplaceObjects(fs);
 
@@ -356,7 +356,7 @@ namespace cyviRix.PQRS.ServerUtil
             {
                 PatientProblemDiagnosisHistoryFactory problemDiagnosisHistoryFactory = new PatientProblemDiagnosisHistoryFactory(objectContext);
                 problemDiagnosisHistoryFactory.FindFirst
-                    ("IsPatientProblem = 0 AND PatientUid = {0}  And Code = {1} And (InactiveDate = null or InactiveDate > {2})",
+                    ("IsPatientProblem = 0 AND PatientUid = {0}  And Code9 = {1} And (InactiveDate = null or InactiveDate > {2})",
                     patient.PersonUid, objectId.ToString(), DateTime.Now);
             }
             objectContext.MarkAsLoaded(typeof(PatientProblemDiagnosisHistory));
@@ -642,8 +642,8 @@ namespace cyviRix.PQRS.ServerUtil
                     objectList = objectContext.ObjectTable.GetObjects(childNode.Attributes["RepeatBusinessObject"].Value);
 
                 }
-                // An empty result with Required set records the node's errMessage as missing and
-                // emits nothing for the section; without Required the node is silently omitted.
+                // An empty result with Required="true" records the node's errMessage as missing and
+                // emits nothing for the section; otherwise the node is silently omitted.
                 if (objectList != null && objectList.Count > 0)
                 {
                     foreach (var obj in objectList)
@@ -659,7 +659,7 @@ namespace cyviRix.PQRS.ServerUtil
                         xmlCCD += CloseParentNode(childNode.Name);
                     }
                 }
-                else if (childNode.Attributes["Required"] != null)
+                else if (childNode.Attributes["Required"] != null && Convert.ToBoolean(childNode.Attributes["Required"].Value))
                 {
                     missingValueCount++;
                     string errMessage = childNode.Attributes["errMessage"].Value;
@@ -769,8 +769,7 @@ namespace cyviRix.PQRS.ServerUtil
                     if (String.IsNullOrEmpty(value))
                     {
                         missingValueCount++;
-                        string errMessage1 = childNode.Attributes["errMessage"].Value;
-                        errMessage1 = errMessage1.Replace("[0]", format);
+                        string errMessage1 = errMessage.Replace("[0]", format);
                         if (String.IsNullOrEmpty(errMessage1))
                         {
                             errMessage1 = string.Format("{0}.{1}", businessObject, fieldName);
@@ -883,7 +882,7 @@ namespace cyviRix.PQRS.ServerUtil
 
             if (!string.IsNullOrEmpty(retValue))
             {
-                retValue = ((PQRS_InterfaceDataMapping)new PQRS_InterfaceDataMappingFactory(objectContext).FindFirst("Rootid={0} and PRMCode={1}", new object[] { "2.16.840.1.113883.5.112", retValue })).CCDCode;
+                retValue = ((PQRS_InterfaceDataMapping)new PQRS_InterfaceDataMappingFactory(objectContext).FindFirst("Rootid={0} and PRMCode={1}", new object[] { "2.16.840.1.113883.5.112", retValue }))?.CCDCode;
             }
 
             return retValue;
@@ -1114,10 +1113,10 @@ namespace cyviRix.PQRS.ServerUtil
                         retVal = value;
                         break;
                     case "##DISEASE_NAME##":
-                        retVal = getDiseaseCode(value);
+                        retVal = getDiseaseName(value);
                         break;
                     case "##DISEASE_DIAG_CODE9##":
-                        retVal = getDiseaseName(value);
+                        retVal = getDiseaseCode(value);
                         break;
                     case "##SMOKINGCESSATION##":
                         retVal = getSmokingCessation(value.ToString());
