@@ -89,8 +89,17 @@ namespace PQRSUtil
                 LoadRuleDescription(documentBatchUid, ruleNumber)
             );
 
-            // wait for all tasks to complete
-            Task.WaitAll(doLoad, doLoadRule);
+            // wait for all tasks to complete; if one throws, the context is released here, since no
+            // caller holds this instance to dispose
+            try
+            {
+                Task.WaitAll(doLoad, doLoadRule);
+            }
+            catch
+            {
+                Dispose();
+                throw;
+            }
         }
 
         /// <summary>
