@@ -186,5 +186,25 @@ namespace Tests
             Assert.Equal(new[] { Uid("711").ToString() }, Hint(document, "Result").Elements("ObservationOrder").Select(o => (string)o.Attribute("Uid")));
             Assert.Equal(3, Hint(document, "Vital").Element("Visit").Elements("ObservationValue").Count());
         }
+
+        [Fact]
+        public void UscdiDocumentWithoutEndDateNamesPerformersWithoutPhone()
+        {
+            var store = Store(@"
+  <Person PersonUid='#210' FirstName='Sam' LastName='Park' />
+  <Provider ProviderUid='#211' PersonUid='#210' NPI='1588667638' />
+  <ViewProvider ProviderUid='#211' FirstName='Sam' LastName='Park' NPI='1588667638' />
+  <Visit VisitUid='#303' PatientUid='#100' VisitDate='2024-09-02' IsCompleted='true' ProviderUid='#211' />
+  <VisitProcedure VisitProcedureUid='#613' VisitUid='#303' ProcedureUid='#603' Name='Flu vaccine' Code='90686' />
+  <PatientProcedureHistory PatientUid='#100' VisitUid='#303' ProcedureUid='#601' Code='45378' ShortDescription='Colonoscopy' IsCurrentHistoryRow='true' ActiveDate='2024-09-02' />
+  <ImmunizationHistory IsDelete='false' PatientUid='#100' VaccineName='Flu shot 2024' TypeofVaccineUid='#802' VisitProcedureUid='#613' AdministeredDateTime='2024-09-02' />");
+            var document = PQRSClientUtil.CreateCat1Document(BatchControlTests.Client(store), "CCD", new ListCDASection(), Ann, Guid.Empty,
+                new Guid("6a2c1d10-0000-4000-8000-000000000011"), Guid.Empty, Guid.Empty, new DateTime(2024, 1, 1), new Neo.Core.NeoDate());
+            Assert.True(string.IsNullOrEmpty(document.Errors), document.Errors);
+
+            Assert.Contains("Metformin 500 mg tablet", Hint(document, "Medication").ToString());
+            Assert.Equal("Park", (string)Hint(document, "Immunizations").Descendants("Performer").Single().Attribute("lastName"));
+            Assert.Contains("Park", Hint(document, "Procedure").Descendants("Performer").Select(p => (string)p.Attribute("lastName")));
+        }
     }
 }

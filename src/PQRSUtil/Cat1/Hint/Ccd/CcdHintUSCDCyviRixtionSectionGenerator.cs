@@ -214,9 +214,8 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             // An empty filter uid is passed when no Medication section filter is configured.
             PatientMedicationHxSortCriteria sort_crit = new PatientMedicationHxSortCriteria(GetFilterUid(hintConfiguration), hintConfiguration.ObjectContext);
 
-            // EndDate.Value throws when EndDate has no value, although the fetch above treats
-            // EndDate as optional; callers reaching the sort must supply an end date.
-            PatientMedicationHxSortCollection pmhsc = new PatientMedicationHxSortCollection(hintConfiguration.EndDate.Value, sort_crit.SortGroup0, sort_crit.SortGroup1, sort_crit.SortGroup2, sort_crit.FilterActive, sort_crit.FilterMaintenance);
+            // Without an end date, as the fetch above allows, sorting is judged as of today.
+            PatientMedicationHxSortCollection pmhsc = new PatientMedicationHxSortCollection(hintConfiguration.EndDate.HasValue ? hintConfiguration.EndDate.Value : DateTime.Now.Date, sort_crit.SortGroup0, sort_crit.SortGroup1, sort_crit.SortGroup2, sort_crit.FilterActive, sort_crit.FilterMaintenance);
 
             // Sorts the groups before medications are added, so the output follows group order;
             // within a group, medications keep the order Add gave them.

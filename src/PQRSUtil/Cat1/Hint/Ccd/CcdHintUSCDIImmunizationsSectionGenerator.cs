@@ -53,8 +53,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                     ccdHintCode.AddCvxCode(patImmunizationElement, code, originalText);
 
                     // A performer is added only for rows linked to a visit procedure;
-                    // GeneratePerformer then assumes the visit, provider, person and phone are all
-                    // present.
+                    // GeneratePerformer then assumes the visit, provider and person are present.
                     if (immunizationHistory.VisitProcedureUid != Guid.Empty)
                     {
                         XElement patImmunizationProviderElement = GeneratePerformer(immunizationHistory);
@@ -161,9 +160,8 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             performerElement.SetAttributeValue("addressCity", ih.VisitProcedure.Visit.Provider.Person.Address1?.City);
             performerElement.SetAttributeValue("addressState", ih.VisitProcedure.Visit.Provider.Person.Address1?.State);
             performerElement.SetAttributeValue("addressZip", ih.VisitProcedure.Visit.Provider.Person.Address1?.Zip);
-            // Address fields use null-conditional access, but Phone1 does not, so a provider
-            // without Phone1 throws here.
-            performerElement.SetAttributeValue("phone", ih.VisitProcedure.Visit.Provider.Person.Phone1.PhoneNumber);
+            // A provider without Phone1, like one without an address, gets no phone attribute.
+            performerElement.SetAttributeValue("phone", ih.VisitProcedure.Visit.Provider.Person.Phone1?.PhoneNumber);
             performerElement.SetAttributeValue("Repeatable", true);
 
             // Street parts are parsed only when a first address line exists; Address2 is appended

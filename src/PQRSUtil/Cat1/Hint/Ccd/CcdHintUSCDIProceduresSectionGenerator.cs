@@ -452,7 +452,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
         {
             XElement ePerformer = new XElement("Performer");
             // The Performer element copies the raw address fields. The ?. operators keep a missing
-            // Address1 from throwing; those attributes are then simply omitted, because
+            // Address1 or Phone1 from throwing; those attributes are then simply omitted, because
             // SetAttributeValue with null removes the attribute.
             ePerformer.SetAttributeValue("Uid", visit.ProviderUid);
             ePerformer.SetAttributeValue("lastName", visit.Provider.Person.LastName);
@@ -464,7 +464,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             ePerformer.SetAttributeValue("addressCity", visit.Provider.Person.Address1?.City);
             ePerformer.SetAttributeValue("addressState", visit.Provider.Person.Address1?.State);
             ePerformer.SetAttributeValue("addressZip", visit.Provider.Person.Address1?.Zip);
-            ePerformer.SetAttributeValue("phone", visit.Provider.Person.Phone1.PhoneNumber);
+            ePerformer.SetAttributeValue("phone", visit.Provider.Person.Phone1?.PhoneNumber);
             // Repeatable is always written as true on every Performer.
             ePerformer.SetAttributeValue("Repeatable", true);
 
