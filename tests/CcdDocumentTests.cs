@@ -138,5 +138,17 @@ namespace Tests
             Assert.DoesNotContain("Encounters", Titles(XDocument.Parse(generated.Document)));
             Assert.Contains("Visits", Titles(XDocument.Parse(generated.Document)));
         }
+
+        [Fact]
+        public void UscdiHeaderNamesAContactAndAGuarantorWithoutPhone()
+        {
+            var document = Document(UscdiRule, rows: Rows + @"
+  <ContactRelationship ContactRelationshipUid='f6000000-0000-0000-0000-000000000001' ExternalID='SIS' Name='Sister' />
+  <PersonContact PersonUid='a1000000-0000-0000-0000-000000000001' ContactPersonUid='b1000000-0000-0000-0000-000000000002' ContactRelationshipUid='f6000000-0000-0000-0000-000000000001' />
+  <AccountResponsibleParty AccountResponsiblePartyUid='f4000000-0000-0000-0000-000000000002' PersonUid='b1000000-0000-0000-0000-000000000001' />
+  <Account PersonUid='a1000000-0000-0000-0000-000000000001' AccountResponsiblePartyUid='f4000000-0000-0000-0000-000000000002' />");
+
+            Assert.Equal(new[] { "SIS Wei", "GUAR Elena" }, document.Root.Elements(Hl7 + "participant").Select(p => (string)p.Descendants(Hl7 + "code").Single().Attribute("code") + " " + (string)p.Descendants(Hl7 + "given").Single()));
+        }
     }
 }

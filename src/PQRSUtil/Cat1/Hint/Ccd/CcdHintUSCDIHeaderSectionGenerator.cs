@@ -483,11 +483,11 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                         eRelatedPerson.SetAttributeValue("state", personContact.ContactPerson.Address1.State);
                         eRelatedPerson.SetAttributeValue("zip", personContact.ContactPerson.Address1.Zip);
                     }
-                    // Phone and email are read whether or not an address exists, so a contact
-                    // person without a Phone1 object fails here.
-                    eRelatedPerson.SetAttributeValue("contactPersonPhoneNumber", personContact.ContactPerson.Phone1.PhoneNumber);
-                    eRelatedPerson.SetAttributeValue("contactPersonPhoneType", personContact.ContactPerson.Phone1.PhoneType);
-                    eRelatedPerson.SetAttributeValue("contactPersonPhoneType", personContact.ContactPerson.Phone1.PhoneType);
+                    // Phone and email are read whether or not an address exists; a contact
+                    // person without a Phone1 object gets no phone attributes.
+                    eRelatedPerson.SetAttributeValue("contactPersonPhoneNumber", personContact.ContactPerson.Phone1?.PhoneNumber);
+                    eRelatedPerson.SetAttributeValue("contactPersonPhoneType", personContact.ContactPerson.Phone1?.PhoneType);
+                    eRelatedPerson.SetAttributeValue("contactPersonPhoneType", personContact.ContactPerson.Phone1?.PhoneType);
                     eRelatedPerson.SetAttributeValue("contactPersonEmail", personContact.ContactPerson.Email1);
                     ePatient.Add(eRelatedPerson);
                 }
@@ -546,9 +546,9 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                             eRelated.SetAttributeValue("zip", account.AccountResponsibleParty.Person.Address1.Zip);
                         }
 
-                        eRelated.SetAttributeValue("contactPersonPhoneNumber", account.AccountResponsibleParty.Person.Phone1.PhoneNumber);
-                        eRelated.SetAttributeValue("contactPersonPhoneType", account.AccountResponsibleParty.Person.Phone1.PhoneType);
-                        eRelated.SetAttributeValue("contactPersonPhoneType", account.AccountResponsibleParty.Person.Phone1.PhoneType);
+                        eRelated.SetAttributeValue("contactPersonPhoneNumber", account.AccountResponsibleParty.Person.Phone1?.PhoneNumber);
+                        eRelated.SetAttributeValue("contactPersonPhoneType", account.AccountResponsibleParty.Person.Phone1?.PhoneType);
+                        eRelated.SetAttributeValue("contactPersonPhoneType", account.AccountResponsibleParty.Person.Phone1?.PhoneType);
                         eRelated.SetAttributeValue("contactPersonEmail", account.AccountResponsibleParty.Person.Email1);
                     }
                     else if (account.AccountResponsibleParty.Corporation != null)
@@ -577,9 +577,9 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                             eRelated.SetAttributeValue("zip", account.AccountResponsibleParty.Corporation.Address.Zip);
                         }
 
-                        eRelated.SetAttributeValue("contactPersonPhoneNumber", account.AccountResponsibleParty.Corporation.Phone1.PhoneNumber);
-                        eRelated.SetAttributeValue("contactPersonPhoneType", account.AccountResponsibleParty.Corporation.Phone1.PhoneType);
-                        eRelated.SetAttributeValue("contactPersonPhoneType", account.AccountResponsibleParty.Corporation.Phone1.PhoneType);
+                        eRelated.SetAttributeValue("contactPersonPhoneNumber", account.AccountResponsibleParty.Corporation.Phone1?.PhoneNumber);
+                        eRelated.SetAttributeValue("contactPersonPhoneType", account.AccountResponsibleParty.Corporation.Phone1?.PhoneType);
+                        eRelated.SetAttributeValue("contactPersonPhoneType", account.AccountResponsibleParty.Corporation.Phone1?.PhoneType);
                         eRelated.SetAttributeValue("contactPersonEmail", account.AccountResponsibleParty.Corporation.Email1);
                     }
                     // A guarantor with neither a person nor a corporation is still written, with
