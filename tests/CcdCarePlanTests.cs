@@ -147,5 +147,16 @@ namespace Tests
             Assert.DoesNotContain("Sugars high", filtered);
             Assert.DoesNotContain("HbA1c drawn fasting", filtered);
         }
+
+        [Fact]
+        public void UscdiCareTeamMemberWithoutPhoneAndEveryStepOfAPlanAreShown()
+        {
+            var document = Document(Uscdi, Rows + @"
+  <PatientCP_CareTeam PatientCP_CarePlanUid='f0000000-0000-0000-0000-000000000002' PersonUid='11111111-0000-0000-0000-000000000002' ProviderUid='b0000000-0000-0000-0000-000000000001' />
+  <VisitPlanDiagnosis VisitUid='33333333-0000-0000-0000-000000000001'><DataXML>&lt;Dpn&gt;&lt;Node Level='0' Name='Diet'&gt;&lt;Node Name='Low salt' /&gt;&lt;Node Name='Low fat' /&gt;&lt;/Node&gt;&lt;/Dpn&gt;</DataXML></VisitPlanDiagnosis>");
+
+            Assert.Contains("<hl7:td>Hypertension plan</hl7:td><hl7:td>Meredith Grey</hl7:td>", Regex.Replace(document, ">\\s+<", "><"));
+            Assert.Contains("<hl7:text>Diet: Low salt, Low fat;</hl7:text>", Section(document, "Assessment and Plan of Treatment"));
+        }
     }
 }

@@ -68,8 +68,8 @@ namespace PQRSUtil.Cat1.Hint.Ccd
         private bool WasVisitDiaganosisAlreadyAdded(XElement eVisit, VisitDiagnosis visitDiagnosis)
         {
             // The match reads the attributes written by CreateVisitDiagnosisElement. Code10 is
-            // only written when non-empty, so a missing attribute reads back as null here.
-            return eVisit.Elements("VisitDiagnosis").Any(e => (string)e.Attribute("Code9") == visitDiagnosis.Code9 && (string)e.Attribute("Code10") == visitDiagnosis.Code10);
+            // only written when non-empty, so a missing attribute matches a null or empty code.
+            return eVisit.Elements("VisitDiagnosis").Any(e => (string)e.Attribute("Code9") == visitDiagnosis.Code9 && ((string)e.Attribute("Code10") ?? "") == (visitDiagnosis.Code10 ?? ""));
         }
 
         private XElement CreateVisitDiagnosisElement(VisitDiagnosis visitDiagnosis, IEntityObjectList<PatientPersistentNoteHistory> noteList, IEntityObjectList<PatientProblemDiagnosisHistory> problemList)
@@ -581,12 +581,11 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                     if (planNode.HasElements)
                     {
                         childNodes = planNode.Descendants("Node").ToList();
-                        // Each pass overwrites descendant, so only the last nested node's name
-                        // survives. For example, a node Diet with children Low salt and Low fat
-                        // yields "Diet: Low fat;".
+                        // The nested nodes' names are joined in order. For example, a node Diet
+                        // with children Low salt and Low fat yields "Diet: Low salt, Low fat;".
                         foreach (var childNode in childNodes)
                         {
-                            descendant = childNode.Attribute("Name")?.Value.ToString();
+                            descendant += (descendant == "" ? "" : ", ") + childNode.Attribute("Name")?.Value.ToString();
                         }
                     }
                     else
@@ -650,9 +649,9 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             // example "<b>Hi</b> there" becomes "Hi there".
             htmlString = Regex.Replace(htmlString, "<.*?>", string.Empty); //find any left over tags.  Remove them, I just want raw text.
 
-            // The entity is deleted outright, not turned into a space, so words joined only by it
-            // run together. Other entities are left encoded.
-            htmlString = htmlString.Replace("&nbsp;", string.Empty);// remove space characters from the text. Preserve any line breaks(\r\n), to maintain readability.
+            // The entity is turned into a plain space, so words joined only by it stay apart.
+            // Other entities are left encoded.
+            htmlString = htmlString.Replace("&nbsp;", " ");// replace space characters in the text. Preserve any line breaks(\r\n), to maintain readability.
 
             return htmlString;
         }

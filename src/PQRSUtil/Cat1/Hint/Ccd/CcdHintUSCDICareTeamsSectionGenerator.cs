@@ -78,10 +78,9 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                     eCareTeamMember.SetAttributeValue(XName.Get("LastName"), team.Person.LastName);
                     eCareTeamMember.SetAttributeValue(XName.Get("Suffix"), team.Person.Suffix);
 
-                    // The null check applies only to the address; Phone1 on the next line is read
-                    // without one.
+                    // A missing address or phone leaves its attribute out.
                     eCareTeamMember.SetAttributeValue(XName.Get("Address"), team.Person.Address1?.FullAddress);
-                    eCareTeamMember.SetAttributeValue(XName.Get("Phone"), team.Person.Phone1.PhoneNumber);
+                    eCareTeamMember.SetAttributeValue(XName.Get("Phone"), team.Person.Phone1?.PhoneNumber);
                     eCareTeamMember.SetAttributeValue(XName.Get("Email"), team.Person.Email1);
 
                     if (team.Provider.Specialty != null)
