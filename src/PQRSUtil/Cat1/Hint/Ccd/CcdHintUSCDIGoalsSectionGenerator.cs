@@ -3,6 +3,7 @@ using cyviRix.FrameworkBO.Interfaces.CarePlan;
 using cyviRix.Prm.BusinessObject;
 using Neo.Core;
 using System;
+using System.Collections.Generic;
 using System.Xml.Linq;
 
 namespace PQRSUtil.Cat1.Hint.Ccd
@@ -46,10 +47,9 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             {
                 var carePlans = this.pcpData.GetCarePlanList(hintConfiguration.ObjectContext,
                         hintConfiguration.PatientUid,
-                        null)?.CarePlans;
+                        null)?.CarePlans ?? new List<AppService.Core.Models.CarePlan.CarePlanListItemDto>();
 
-                // If GetCarePlanList returns null, the null-conditional makes carePlans null and
-                // this loop throws.
+                // If GetCarePlanList returns null, no plan is walked and Goals stays empty.
                 foreach (var carePlan in carePlans)
                 {
                     carePlanDto = this.pcpData.GetCarePlan(hintConfiguration.ObjectContext,

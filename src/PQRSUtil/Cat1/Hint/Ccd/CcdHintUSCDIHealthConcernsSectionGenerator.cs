@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Xml.Linq;
 using cyviRix.FrameworkBO.Interfaces.CarePlan;
 using Neo.Core;
@@ -44,10 +45,9 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             {
                 var carePlans = this.pcpData.GetCarePlanList(hintConfiguration.ObjectContext,
                                     hintConfiguration.PatientUid,
-                                    null)?.CarePlans;
+                                    null)?.CarePlans ?? new List<CarePlanListItemDto>();
 
-                // As in the goals section, a null plan list becomes null here and this loop
-                // throws.
+                // As in the goals section, a null plan list is walked as an empty one.
                 foreach (var carePlan in carePlans)
                 {
                     var carePlanDto = this.pcpData.GetCarePlan(hintConfiguration.ObjectContext,
