@@ -145,5 +145,13 @@ namespace Tests
             var error = Assert.Throws<DeveloperException>(() => new Cat1DocumentCreator().GenerateCat1Document(TestData.Context(rows), Arguments(TestRule), TestData.Hint));
             Assert.Equal("Null creationArguments.Cat1Xslt", error.Message);
         }
+
+        [Fact]
+        public void ObjectsRepeatedFromTheDatabaseAreSiblings()
+        {
+            var patient = Generate("<visit RepeatBusinessObjectFromDatabase='Visit' DBCondition=\"PatientUid='{0}'\" BaseColumn='PatientUid' Sort='VisitDate'><date Field='VisitDate' Format='##DATE_ONLY##' /></visit>")
+                .Descendants("patient").Single();
+            Assert.Equal(new[] { "20240305", "20240610" }, patient.Elements("visit").Select(v => (string)v.Element("date")));
+        }
     }
 }

@@ -141,7 +141,7 @@ namespace PQRSUtil.Cat1.Document
             IList entityObjects = null;
 
             var baseColumn = xmlParameters.FieldMapping.Attribute("BaseColumn");
-            if (condition.Value.Contains("{") && baseColumn != null && !string.IsNullOrEmpty(baseColumn.Value))
+            if (condition != null && condition.Value.Contains("{") && baseColumn != null && !string.IsNullOrEmpty(baseColumn.Value))
             {
                 var baseColumnValue = boParameters.EntityObject.GetPropertyPath(baseColumn.Value, false);
                 if (baseColumnValue != null)
@@ -164,9 +164,6 @@ namespace PQRSUtil.Cat1.Document
                 var childElement = XmlElementBuilder.CreateParent(xmlParameters.FieldMapping.Name.LocalName, "Component");
 
                 xmlParameters.Current.Add(childElement);
-                // Current is reassigned on the shared parameters, so each later output element is
-                // added inside the previous one rather than beside it.
-                xmlParameters.Current = childElement;
 
                 this.WalkFieldMappingChildren(entityObject, boParameters, xmlParameters, businessObjectName, null, childElement);
             }
