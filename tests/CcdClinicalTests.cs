@@ -159,6 +159,10 @@ namespace Tests
             Assert.Equal(new[] { Uid("711").ToString() }, Hint(document, "Result").Elements("ObservationOrder").Select(o => (string)o.Attribute("Uid")));
             Assert.Empty(Hint(document, "Vital").Elements());
             Assert.Single(Hint(Create("USCDI"), "Vital").Elements("Visit"));
+
+            // A visit on the timespan's first and last day is in it.
+            var fifth = march.Replace("2024-03-01", "2024-03-05").Replace("2024-03-31", "2024-03-05");
+            Assert.Single(Hint(Create("CCDA", fifth, Uid("f02")), "Result").Elements("ObservationOrder"));
         }
 
         [Theory]
@@ -185,6 +189,30 @@ namespace Tests
 
             Assert.Equal(new[] { Uid("711").ToString() }, Hint(document, "Result").Elements("ObservationOrder").Select(o => (string)o.Attribute("Uid")));
             Assert.Equal(3, Hint(document, "Vital").Element("Visit").Elements("ObservationValue").Count());
+        }
+
+        [Fact]
+        public void CcdaHintKeepsPendingOrdersAndLeavesOutInactiveProblemsRepeatedDiagnosesAndDeletedDeviceProcedures()
+        {
+            var document = Create("CCDA", @"
+  <VisitDiagnosis VisitUid='#301' Name='Obesity' Code9='278.00' Code10='' />
+  <VisitDiagnosis VisitUid='#302' Name='Obesity' Code9='278.00' Code10='' />
+  <ProblemStatus ProblemStatusUid='#50a' Name='Inactive' />
+  <PatientProblemDiagnosisHistory PatientUid='#100' Name='Asthma' Code10='J45.909' ProblemStatusUid='#50a' IsCurrentHistoryRow='true' ActiveDate='2024-01-02' />
+  <Observation ObservationUid='bcd748de-2da8-453f-b154-325cbc671957' Name='Hunger vital sign' />
+  <ObservationItem ObservationItemUid='75a4aa84-3648-42f4-bfae-98b0a0dd02c3' Name='Worried food would run out' />
+  <ObservationOrder ObservationOrderUid='#713' PatientUid='#100' ObservationUid='bcd748de-2da8-453f-b154-325cbc671957' OrderDate='2024-11-01' />
+  <ObservationValue ObservationOrderUid='#713' ObservationItemUid='75a4aa84-3648-42f4-bfae-98b0a0dd02c3' ObservationValue='Often True' />
+  <ProcedureCodeType ProcedureCodeTypeUid='#605' ExternalID='MEDDEV' />
+  <Procedure ProcedureUid='#606' Code='33206' ShortDescription='Pacemaker insertion' ProcedureCodeTypeUid='#605' />
+  <PatientProcedureHistory PatientUid='#100' VisitUid='#301' ProcedureUid='#606' Code='33206' ShortDescription='Pacemaker insertion' ActiveDate='2024-03-05' />
+  <PatientProcedureHistory PatientUid='#100' VisitUid='#301' ProcedureUid='#606' Code='33206' ShortDescription='Entered in error' ActiveDate='2024-03-05' IsDelete='true' />");
+
+            Assert.Single(Hint(document, "Assessment").Elements("VisitDiagnosis"), d => (string)d.Attribute("Name") == "Obesity");
+            Assert.DoesNotContain("Asthma", Hint(document, "Problem").ToString());
+            Assert.Equal(Uid("713").ToString(), (string)Hint(document, "FunctionalStatus").Element("ObservationOrder").Attribute("Uid"));
+            Assert.Equal(new[] { "Pacemaker insertion" },
+                Hint(document, "PatientMedicalDeviceHistories").Descendants("PatientProcedureHistory").Select(p => (string)p.Attribute("OriginalText")));
         }
     }
 }

@@ -45,10 +45,9 @@ namespace PQRSUtil.Cat1.Hint.Ccd {
         /// <param name="visitDiagnosis">The visit diagnosis.</param>
         /// <returns>True if vd already added, false if not.</returns>
         private bool WasVisitDiaganosisAlreadyAdded( XElement eAssessment, VisitDiagnosis visitDiagnosis ) {
-            // Code10 is written only when non-empty, so an entry with an empty Code10 has no
-            // attribute, and its cast gives null. A later diagnosis with an empty, non-null Code10
-            // therefore does not match it and may be added again.
-            return eAssessment.Elements( "VisitDiagnosis" ).Any( e => (string)e.Attribute( "Code9" ) == visitDiagnosis.Code9 && (string)e.Attribute( "Code10" ) == visitDiagnosis.Code10 );
+            // Code10 is written only when non-empty, so a missing attribute stands for an empty or
+            // null Code10 and matches either.
+            return eAssessment.Elements( "VisitDiagnosis" ).Any( e => (string)e.Attribute( "Code9" ) == visitDiagnosis.Code9 && ((string?)e.Attribute( "Code10" ) ?? "") == (visitDiagnosis.Code10 ?? "") );
         }
 
         /// <summary>

@@ -68,14 +68,14 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             return eCancerDiagnosis;
         }
         /// <summary>
-        /// Two diagnoses count as the same when both Code9 and Code10 match. A missing attribute
-        /// casts to null, so it matches only a null code.
+        /// Two diagnoses count as the same when both Code9 and Code10 match. A missing Code10
+        /// attribute stands for an empty or null code and matches either.
         /// </summary>
         private bool WasVisitDiaganosisAlreadyAdded(XElement eCancerDiagnosis, VisitDiagnosis visitDiagnosis)
         {
             var diagnosesAdded = from v in eCancerDiagnosis.Elements("VisitDiagnosis")
                                  where (string)v.Attribute("Code9") == visitDiagnosis.Code9
-                                 && (string)v.Attribute("Code10") == visitDiagnosis.Code10
+                                 && ((string)v.Attribute("Code10") ?? "") == (visitDiagnosis.Code10 ?? "")
                                  select v;
             return diagnosesAdded.Any();
         }

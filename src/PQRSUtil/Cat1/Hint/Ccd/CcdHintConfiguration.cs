@@ -360,13 +360,13 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             }
             dq.EndGroupCondition();
 
-            // With an end date, an order must have been placed by EndDate and resulted after it,
-            // so orders still pending at that date are selected. Without an end date, no date
-            // condition is applied.
+            // With an end date, an order must have been placed by EndDate and resulted after it or
+            // not yet, so orders still pending at that date are selected. Without an end date, no
+            // date condition is applied.
             if (EndDate.HasValue)
             {
                 dq.AppendCondition("OrderDate", DynamicQualifier.ComparisonType.LessThanOrEqual, EndDate);
-                dq.AppendCondition("ResultDate", DynamicQualifier.ComparisonType.GreaterThan, EndDate);
+                dq.AppendConditionOrNull("ResultDate", DynamicQualifier.ComparisonType.GreaterThan, EndDate);
             }
 
             fsp.Qualifier = dq.Qualifer;

@@ -47,8 +47,9 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             var procWithMedDevCodeDqf = new DynamicQualifier();
             procWithMedDevCodeDqf.AppendCondition("PatientUid", hintConfiguration.PatientUid);
             // Only procedures whose code type has the external id "MEDDEV" count as device
-            // procedures.
+            // procedures, and deleted ones are left out.
             procWithMedDevCodeDqf.AppendCondition("Procedure.ProcedureCodeType.ExternalID", "MEDDEV");
+            procWithMedDevCodeDqf.AppendCondition("IsDelete", false);
 
             if (hintConfiguration.StartDate != null)
                 procWithMedDevCodeDqf.AppendConditionOrNull("ActiveDate", DynamicQualifier.ComparisonType.GreaterThanOrEqual, hintConfiguration.StartDate);

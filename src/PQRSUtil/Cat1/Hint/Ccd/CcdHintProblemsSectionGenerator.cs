@@ -32,7 +32,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                 // The status name is read only when a status id is set, so problems without a
                 // status never touch ProblemStatus.
                 bool problemInactiveOrDeleted =
-                    (problem.ProblemStatusUid != Guid.Empty && problem.ProblemStatus.Name == "Deleted");
+                    (problem.ProblemStatusUid != Guid.Empty && (problem.ProblemStatus.Name == "Inactive" || problem.ProblemStatus.Name == "Deleted"));
                 if (problemInactiveOrDeleted || problem.IsDelete)
                 {
                     continue;

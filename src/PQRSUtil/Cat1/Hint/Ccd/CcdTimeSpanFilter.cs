@@ -46,10 +46,9 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                     // Only completed visits are returned on this path, unlike the unfiltered
                     // fallback.
                     dq.AppendCondition("IsCompleted", true);
-                    // Both bounds are strict comparisons against short date strings, so visits on
-                    // the start or end date itself can be excluded.
-                    dq.AppendCondition("VisitDate", DynamicQualifier.ComparisonType.Greater, startDate.ToShortDateString());
-                    dq.AppendCondition("VisitDate", DynamicQualifier.ComparisonType.Lower, endDate.ToShortDateString());
+                    // Both bounds are inclusive, so visits on the start or end date itself are kept.
+                    dq.AppendCondition("VisitDate", DynamicQualifier.ComparisonType.GreaterEqual, startDate.ToShortDateString());
+                    dq.AppendCondition("VisitDate", DynamicQualifier.ComparisonType.LessEqual, endDate.ToShortDateString());
                     
                     var fs = this.CreateFetchSpecificationForVisits(hintConfiguration, dq);
 
