@@ -138,5 +138,23 @@ namespace Tests
             Assert.DoesNotContain("Encounters", Titles(XDocument.Parse(generated.Document)));
             Assert.Contains("Visits", Titles(XDocument.Parse(generated.Document)));
         }
+
+        [Fact]
+        public void VisitWithoutProviderHasNoLegalAuthenticator()
+        {
+            var visit = new Guid("d1000000-0000-0000-0000-000000000004");
+            var store = TestData.Store(Rows + $"<Visit VisitUid='{visit}' PatientUid='{Patient}' VisitDate='2024-09-01' IsCompleted='true' />");
+            var context = new ObjectContext(store);
+            var rule = new ListRuleMeasureFactory(context).FindObject(CcdaRule);
+            // The notes of a visit need its provider.
+            rule.Cat1_HintSectionGeneratorMethods = rule.Cat1_HintSectionGeneratorMethods.Replace("class=\"CcdHintUSCDINotesSectionGenerator\"", "class=\"CcdHintUSCDINotesSectionGenerator\" inactive=\"true\"");
+            context.SaveChanges();
+            var arguments = new Cat1DocumentCreationArguments(CcdaRule, "CCD", true, true) { PatientUid = Patient, VisitUid = visit, StartDate = new DateTime(2024, 1, 1), EndDate = new DateTime(2024, 12, 31) };
+
+            var document = XDocument.Parse(new Cat1DocumentCreatorUsingIdbContext().GenerateCat1Document(new DBContext(store), arguments, null).Document);
+
+            Assert.Equal(new[] { "20240901" }, Column(document, "Visits"));
+            Assert.Null(document.Root.Element(Hl7 + "legalAuthenticator"));
+        }
     }
 }

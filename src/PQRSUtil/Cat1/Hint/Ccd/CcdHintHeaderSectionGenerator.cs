@@ -443,12 +443,16 @@ namespace PQRSUtil.Cat1.Hint.Ccd
         {
             var eLegalAuthenticator = new XElement("LegalAuthenticator");
             // The LegalAuthenticator element is always written. It stays empty when there is no
-            // visit.
+            // visit or the visit has no provider.
             eHeader.Add(eLegalAuthenticator);
 
             if (hintConfiguration.VisitUid != Guid.Empty)
             {
                 var visit = hintConfiguration.ObjectContext.GetObjectFromTable<Visit>(hintConfiguration.VisitUid);
+                if (visit.ProviderUid == Guid.Empty)
+                {
+                    return;
+                }
 
                 var eViewProvider = new XElement("ViewProvider");
                 eLegalAuthenticator.Add(eViewProvider);
