@@ -147,5 +147,25 @@ namespace Tests
             Assert.DoesNotContain("Sugars high", filtered);
             Assert.DoesNotContain("HbA1c drawn fasting", filtered);
         }
+
+        [Fact]
+        public void CarePlanHintMarksEachPlansTriggerCodesAndHoldsEveryReviewAndEachAppointmentOnce()
+        {
+            var store = TestData.Store(Rows + @"
+  <MasterSnomedDescription MasterSnomedDescriptionUid='f3000000-0000-0000-0000-000000000001' conceptId='840539006' />
+  <CP_CarePlan CP_CarePlanUid='f3000000-0000-0000-0000-000000000002' DescriptionUid='f3000000-0000-0000-0000-000000000001' />
+  <eRSDTriggerCodes Code='840539006' LastModifiedDate='2024-01-01'><Notes>{""ResourceId"":""2.16.840.1.113762.1.4.1146.6"",""TriggerCodes"":[{""Version"":""2023-10-06""}]}</Notes></eRSDTriggerCodes>
+  <PatientCP_CarePlan PatientCP_CarePlanUid='f3000000-0000-0000-0000-000000000003' PatientUid='22222222-0000-0000-0000-000000000001' CP_CarePlanUid='f3000000-0000-0000-0000-000000000002' Name='COVID-19 plan' />
+  <PatientCP_InterventionHistory PatientCP_CarePlanUid='f3000000-0000-0000-0000-000000000003' Description='Isolation at home' ActiveDate='2024-06-10' />
+  <PatientCP_GoalReview GoalGroupingUid='f0000000-0000-0000-0000-000000000011' CreatedDateTime='2024-09-01' />");
+            var generated = PQRSClientUtil.CreateCat1Document(BatchControlTests.Client(store), "CCD", new ListCDASection(), TestData.PatientUid, Guid.Empty, Ccda,
+                Guid.Empty, Guid.Empty, new DateTime(2024, 1, 1), new DateTime(2024, 12, 31));
+            Assert.True(string.IsNullOrEmpty(generated.Errors), generated.Errors);
+            var hint = System.Xml.Linq.XElement.Parse(generated.Hint);
+
+            Assert.Equal("840539006", (string)hint.Element("Interventions").Descendants().Single(i => (string)i.Attribute("Name") == "Isolation at home").Attribute("containsTriggerCode"));
+            Assert.Equal(new[] { "Down from 8.1", "" }, hint.Element("HealthOutcomes").Descendants("PatientCP_HealthEvaluation").Select(e => (string)e.Attribute("description")));
+            Assert.Single(hint.Element("PlanOfCare").Elements("Appointment"));
+        }
     }
 }

@@ -146,18 +146,18 @@ namespace cyviRix.FrameworkBO.CarePlan
             };
         }
 
-        /// <summary>The patient's recorded values of one observation item, oldest first; text members are "" when the record has none.</summary>
+        /// <summary>The patient's recorded values of one observation item, oldest first; text members are null when the record has none.</summary>
         public IEnumerable<PatientObservationValueDto> GetRecordedPatientObservationHistory(ObjectContext objectContext, Guid patientUid, Guid observationItemUid, object options) =>
             Values(objectContext, patientUid, observationItemUid).Select(v => new PatientObservationValueDto
             {
                 ObservationItemUid = v.ObservationItemUid.GetValueOrDefault(),
                 ObservationOrderUid = v.ObservationOrderUid.GetValueOrDefault(),
-                Name = v.Name ?? v.ObservationItem?.Name ?? "",
+                Name = v.Name ?? v.ObservationItem?.Name,
                 PerformDate = v.ObservationOrder.PerformDateTime,
-                Value = v.ObservationValue ?? "",
-                Value1 = v.MetricValue1Null?.ToString() ?? "",
-                Value2 = v.MetricValue2Null?.ToString() ?? "",
-                UnitOfMeasure = v.ObservationItem?.UnitOfMeasure ?? "",
+                Value = v.ObservationValue,
+                Value1 = v.MetricValue1Null?.ToString(),
+                Value2 = v.MetricValue2Null?.ToString(),
+                UnitOfMeasure = v.ObservationItem?.UnitOfMeasure,
                 IsBloodPressure = v.ObservationItem?.IsBloodPressure ?? false
             }).ToList();
 

@@ -30,7 +30,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             }
             else
             {
-                var carePlans = pcpData.GetCarePlanList(hintConfiguration.ObjectContext, hintConfiguration.PatientUid)?.CarePlans;
+                var carePlans = pcpData.GetCarePlanList(hintConfiguration.ObjectContext, hintConfiguration.PatientUid)?.CarePlans ?? new();
                 foreach (var carePlan in carePlans)
                 {
                     // Reloads the field for each plan so goals are not taken from the plan loaded

@@ -36,9 +36,8 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             }
             else
             {
-                // The null-conditional only guards the list result; a null CarePlans still reaches
-                // foreach and throws.
-                var carePlanList = pcpData.GetCarePlanList(hintConfiguration.ObjectContext, hintConfiguration.PatientUid, null)?.CarePlans;
+                // A null list or a list with null CarePlans yields an empty section.
+                var carePlanList = pcpData.GetCarePlanList(hintConfiguration.ObjectContext, hintConfiguration.PatientUid, null)?.CarePlans ?? new();
                 foreach (CarePlanListItemDto carePlanList_Item in carePlanList)
                 {
                     var cp = pcpData.GetCarePlan(hintConfiguration.ObjectContext, hintConfiguration.PatientUid, carePlanList_Item.PatientCarePlanUid);

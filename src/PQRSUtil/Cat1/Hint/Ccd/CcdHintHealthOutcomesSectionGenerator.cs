@@ -40,7 +40,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             }
             else
             {
-                var carePlanList = pcpData.GetCarePlanList(hintConfiguration.ObjectContext, hintConfiguration.PatientUid, null)?.CarePlans;
+                var carePlanList = pcpData.GetCarePlanList(hintConfiguration.ObjectContext, hintConfiguration.PatientUid, null)?.CarePlans ?? new();
                 foreach (CarePlanListItemDto carePlanList_Item in carePlanList)
                 {
                     carePlanDto = pcpData.GetCarePlan(hintConfiguration.ObjectContext,
@@ -98,18 +98,18 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                                 {
                                     obsValunit.PerformDate = DateTime.MinValue;
                                 }
-                                // Unlike the concerns section, these strings are not null-guarded;
-                                // a null Name, Value or units makes XAttribute throw.
+                                // As in the concerns section, a null Name, value or units is
+                                // written as "", since XAttribute does not take null.
                                 XElement obsVal = new XElement("PatientCP_HealthOutcomeObservation",
                                     new XAttribute("obsUid", obsValunit.ObservationItemUid),
                                     new XAttribute("obsOUid", obsValunit.ObservationOrderUid),
                                     new XAttribute("goalUid", goal.GroupingUid),
-                                    new XAttribute("Name", obsValunit.Name),
+                                    new XAttribute("Name", obsValunit.Name ?? ""),
                                     new XAttribute("PerformedDate", obsValunit.PerformDate),
-                                    new XAttribute("value", obsValunit.Value),
-                                    new XAttribute("metricValue1", obsValunit.Value1),
-                                    new XAttribute("metricValue2",obsValunit.Value2),
-                                    new XAttribute("units", obsValunit.UnitOfMeasure),
+                                    new XAttribute("value", obsValunit.Value ?? ""),
+                                    new XAttribute("metricValue1", obsValunit.Value1 ?? ""),
+                                    new XAttribute("metricValue2",obsValunit.Value2 ?? ""),
+                                    new XAttribute("units", obsValunit.UnitOfMeasure ?? ""),
                                     new XAttribute("isBloodPressure", obsValunit.IsBloodPressure));
                                 healthEvelutaionElem.Add(obsVal);
                             }
@@ -121,9 +121,9 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                             XElement carePlanReview = new XElement("PatientCP_HealthEvaluation",
                                 new XAttribute("reviewUid", review.ReviewUid),
                                 new XAttribute("goalUid", review.GoalGroupingUid),
-                                new XAttribute("goalName", goal.Name),
+                                new XAttribute("goalName", goal.Name ?? ""),
                                 new XAttribute("achieved", review.Achieved),
-                                new XAttribute("description", review.Comments),
+                                new XAttribute("description", review.Comments ?? ""),
                                 new XAttribute("createdDate", review.CreatedDateTime));
 
                             healthEvelutaionElem.Add(carePlanReview);

@@ -106,9 +106,8 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                                     new XAttribute("Uid", groupId)));
                             }
                         }
-                        // Trigger codes are looked up by hintConfiguration.CarePlanUid, not by the
-                        // plan being built, so in the all-plans branch this uid is Guid.Empty.
-                        AddTriggerCodes(patientIntervention, hintConfiguration, interventionElement);
+                        // Trigger codes are looked up by the plan being built.
+                        AddTriggerCodes(patientIntervention, hintConfiguration, interventionElement, carePlanUid);
                         //Add it to the main intervention node
                         intervention.Add(interventionElement);
                     }
@@ -125,7 +124,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                                     new XAttribute("Uid", groupId)));
                             }
                         }
-                        AddTriggerCodes(patientIntervention, hintConfiguration, interventionElement);
+                        AddTriggerCodes(patientIntervention, hintConfiguration, interventionElement, carePlanUid);
                         //Add it to the main intervention node
                         intervention.Add(interventionElement);
                     }
@@ -177,14 +176,15 @@ namespace PQRSUtil.Cat1.Hint.Ccd
         /// <param name="intervention"></param>
         /// <param name="hintConfiguration"></param>
         /// <param name="interventionElement"></param>
+        /// <param name="carePlanUid"></param>
         /// <returns></returns>
 
         private XElement AddTriggerCodes(InterventionDto intervention, IHintConfiguration hintConfiguration,
-            XElement interventionElement)
+            XElement interventionElement, Guid carePlanUid)
         {
             // This query runs once per intervention, so a plan with 10 interventions repeats the
             // same lookup 10 times.
-            var carePlan = new PatientCP_CarePlanFactory(hintConfiguration.ObjectContext).FindFirst("PatientCP_CarePlanUid = {0}", hintConfiguration.CarePlanUid);
+            var carePlan = new PatientCP_CarePlanFactory(hintConfiguration.ObjectContext).FindFirst("PatientCP_CarePlanUid = {0}", carePlanUid);
             if (carePlan != null && carePlan.CP_CarePlan != null)
             {
                 var carePlanDescriptionUid = carePlan.CP_CarePlan.DescriptionUid;

@@ -16,21 +16,20 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             var planOfCare = new XElement("PlanOfCare");
 
             CreatePatientReferralElements(hintConfiguration.ObjectContext, hintConfiguration.PatientUid, planOfCare);
+            // Appointments are loaded per patient, not per visit, so they are added once.
+            CreateAppointmentElements(hintConfiguration, planOfCare);
 
             foreach (var visit in hintConfiguration.GetVisits())
             {
                 CreateVisitProcedureElements(visit, planOfCare, hintConfiguration.ObjectContext);
                 CreateVisitEduFormElements(visit, planOfCare);
-                // Appointments are loaded per patient, not per visit, so with several visits the
-                // same appointments are added once for each visit.
-                CreateAppointmentElements(hintConfiguration, planOfCare);
                 CreateVisitPlanDiagElements(visit, planOfCare);
                 CreatePlannedMedicationElements(hintConfiguration, visit, planOfCare);
             }
 
             // Sibling order is by element name only; OrderBy is stable, so elements sharing a
-            // table name keep the order they were added in (referrals, then per visit: procedures,
-            // education forms, appointments, plan diagnoses, medications).
+            // table name keep the order they were added in (referrals, appointments, then per visit:
+            // procedures, education forms, plan diagnoses, medications).
             planOfCare.ReplaceNodes(planOfCare.Elements().OrderBy(child => child.Name.LocalName));
 
             return planOfCare;
