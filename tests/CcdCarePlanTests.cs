@@ -157,6 +157,7 @@ namespace Tests
 
             Assert.Contains("<hl7:td>Hypertension plan</hl7:td><hl7:td>Meredith Grey</hl7:td>", Regex.Replace(document, ">\\s+<", "><"));
             Assert.Contains("<hl7:text>Diet: Low salt, Low fat;</hl7:text>", Section(document, "Assessment and Plan of Treatment"));
+            Assert.Contains("Diet: Low salt, Low fat;", Section(document, "Plan of Treatment"));
         }
 
         [Fact]

@@ -434,11 +434,11 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                     string notes = "";
                     if (m.HasElements)
                     {
-                        // When a node has children, the last descendant Node's Name wins as the
-                        // note; earlier ones are overwritten.
+                        // When a node has children, the descendant Nodes' Names are joined in
+                        // order as the note.
                         foreach (XElement e in m.Descendants("Node").ToList())
                         {
-                            notes = e.Attribute("Name")?.Value.ToString();
+                            notes += (notes == "" ? "" : ", ") + e.Attribute("Name")?.Value.ToString();
                         }
                     }
                     else
