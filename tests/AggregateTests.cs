@@ -162,13 +162,13 @@ namespace Tests
         [InlineData("PQRS", "StartDate=2024-01-01 EndDate=2024-12-31 MeasureUid=6a2c1d20-0000-4000-8000-0000000000aa ProviderUid=" + Provider, "No configuration data was found for rule number '999'")]
         [InlineData("CQM2000", "StartDate=2024-01-01 EndDate=2024-12-31 MeasureUid=6a2c1d20-0000-4000-8000-000000000003 ProviderUid=" + Provider, "The master MUII QRDA Aggregate configuration document does not exist")]
         [InlineData("CQM2001", "StartDate=2024-01-01", "No aggregate report GeneratorAQN found in ListRuleMeasure for batch of type 'CQM2001'")]
-        public void AFailedAggregateStoresItsError(string batchType, string parameters, string error)
+        public async System.Threading.Tasks.Task AFailedAggregateStoresItsError(string batchType, string parameters, string error)
         {
             var store = TestData.Store(Rows("<ListCQM CQMUid='6a2c1d20-0000-4000-8000-0000000000aa' ExternalID='999' Name='Unconfigured' />"));
             var batch = Batch(store, Generate(store, batchType, parameters));
             Assert.StartsWith(error, batch.Aggregate_Error);
             Assert.Null(batch.SummaryReportXml);
-            Assert.StartsWith(error, new DocumentBatchAggregate().GenerateDocumentBatchAggregateAsync(BatchControlTests.Client(store).Server.DBContext, batch.DocumentBatchUid).Result);
+            Assert.StartsWith(error, await new DocumentBatchAggregate().GenerateDocumentBatchAggregateAsync(BatchControlTests.Client(store).Server.DBContext, batch.DocumentBatchUid));
         }
 
         /// <summary>The reported provider picked by NPI from the measures' code mappings, with or without a chosen provider; its tax id leaf names no business object.</summary>
