@@ -646,10 +646,8 @@ namespace cyviRix.PQRS.ServerUtil
             {
                 xmlCCD += CreateNode(childNode.Name, "Element", "string", childNode.Attributes["Constant"].Value);
             }
-            else if (childNode.Attributes["BusinessObject"] != null || childNode.Attributes["Field"] != null)
+            else if (childNode.Attributes["BusinessObject"] != null && childNode.Attributes["Field"] != null)
             {
-                // The else-if admits a node with only one of BusinessObject or Field, but both
-                // attributes are read here.
                 string businessObject = childNode.Attributes["BusinessObject"].Value;
                 string fieldName = childNode.Attributes["Field"].Value;
 

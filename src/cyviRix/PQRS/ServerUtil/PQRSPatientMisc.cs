@@ -702,11 +702,9 @@ namespace cyviRix.PQRS.ServerUtil
                 xmlCCD += CreateNode(childNode.Name, "Element", "string", childNode.Attributes["Constant"].Value);
                 return;
             }
-            else if (childNode.Attributes["BusinessObject"] != null || childNode.Attributes["Field"] != null)
+            else if (childNode.Attributes["BusinessObject"] != null && childNode.Attributes["Field"] != null)
             {
 
-                // Both BusinessObject and Field are read unconditionally, so a template node must
-                // declare both even though either one alone enters this branch.
                 string businessObject = childNode.Attributes["BusinessObject"].Value;
                 string fieldName = childNode.Attributes["Field"].Value;
                 string value = null;
