@@ -3,7 +3,6 @@ using cyviRix.FrameworkBO.Interfaces.CarePlan;
 using cyviRix.Prm.BusinessObject;
 using Neo.Core;
 using System;
-using System.Collections.Generic;
 using System.Xml.Linq;
 
 namespace PQRSUtil.Cat1.Hint.Ccd
@@ -47,7 +46,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             {
                 var carePlans = this.pcpData.GetCarePlanList(hintConfiguration.ObjectContext,
                         hintConfiguration.PatientUid,
-                        null)?.CarePlans ?? new List<AppService.Core.Models.CarePlan.CarePlanListItemDto>();
+                        null)?.CarePlans ?? new();
 
                 // If GetCarePlanList returns null, no plan is walked and Goals stays empty.
                 foreach (var carePlan in carePlans)

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Xml.Linq;
 using cyviRix.FrameworkBO.Interfaces.CarePlan;
 using Neo.Core;
@@ -45,7 +44,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             {
                 var carePlans = this.pcpData.GetCarePlanList(hintConfiguration.ObjectContext,
                                     hintConfiguration.PatientUid,
-                                    null)?.CarePlans ?? new List<CarePlanListItemDto>();
+                                    null)?.CarePlans ?? new();
 
                 // As in the goals section, a null plan list is walked as an empty one.
                 foreach (var carePlan in carePlans)
