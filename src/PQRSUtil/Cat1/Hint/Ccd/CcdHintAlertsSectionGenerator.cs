@@ -27,7 +27,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd {
                 XElement phEntryElement = CreatePatientHistoryElement( ph );
                 eAlerts.Add( phEntryElement );
 
-                foreach ( XElement phdEntryElement in ( from PatientHistoryDetail phd in phds.Cast<PatientHistoryDetail>( )
+                foreach ( XElement phdEntryElement in ( from PatientHistoryDetail phd in phds
                                                         select CreatePatientHistoryDetailElement( hintConfiguration, phd ) ) ) {
                     phEntryElement.Add( phdEntryElement );
                 }

@@ -27,8 +27,8 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             // value limits output to that single plan.
             if (hintConfiguration.CarePlanUid != Guid.Empty)
             {
-                var cp = pcpData.GetCarePlan(hintConfiguration.ObjectContext, hintConfiguration.PatientUid, (Guid)hintConfiguration.CarePlanUid);
-                XElement carePlanElement = CreateHealthConcernElement(hintConfiguration.PatientUid, (Guid)hintConfiguration.CarePlanUid, cp);
+                var cp = pcpData.GetCarePlan(hintConfiguration.ObjectContext, hintConfiguration.PatientUid, hintConfiguration.CarePlanUid);
+                XElement carePlanElement = CreateHealthConcernElement(hintConfiguration.PatientUid, hintConfiguration.CarePlanUid, cp);
                 if (carePlanElement != null)
                 {
                     secElem.Add(carePlanElement);

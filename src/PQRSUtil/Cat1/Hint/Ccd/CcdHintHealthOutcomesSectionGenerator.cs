@@ -28,10 +28,10 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             if (hintConfiguration.CarePlanUid != Guid.Empty)
             {
                 carePlanDto = pcpData.GetCarePlan(hintConfiguration.ObjectContext,
-                                                                hintConfiguration.PatientUid, (Guid)hintConfiguration.CarePlanUid);
+                                                                hintConfiguration.PatientUid, hintConfiguration.CarePlanUid);
 
                 XElement carePlanElement = CreateHealthOutcomeElement(hintConfiguration.ObjectContext,
-                                                                                hintConfiguration.PatientUid, (Guid)hintConfiguration.CarePlanUid);
+                                                                                hintConfiguration.PatientUid, hintConfiguration.CarePlanUid);
 
                 if (carePlanElement != null)
                 {
