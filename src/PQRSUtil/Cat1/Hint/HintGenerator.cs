@@ -73,12 +73,10 @@ namespace PQRSUtil.Cat1.Hint
 
             // Matches on the simple type name only, so two generator classes with the same name in
             // different namespaces resolve to whichever is found first.
-            var hintSectionGenerator = GetLisOfClassesDerivedFromIHintSectionGenerator()
+            return GetLisOfClassesDerivedFromIHintSectionGenerator()
                 .Where(type => iHintSectionGenerator.IsAssignableFrom(type) && !type.IsInterface && !type.IsAbstract && !type.IsGenericType && type.IsClass && type.Name == className)
                 .Select(type => (IHintSectionGenerator)Activator.CreateInstance(type))
                 .FirstOrDefault();
-
-            return hintSectionGenerator;
         }
 
         private IEnumerable<Type> GetLisOfClassesDerivedFromIHintSectionGenerator()

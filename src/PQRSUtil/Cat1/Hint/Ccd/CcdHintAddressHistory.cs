@@ -36,8 +36,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
 
             fs.Qualifier = dqual.Qualifer;
 
-            var addressHistories = fs.GetObjects();
-            return addressHistories;
+            return fs.GetObjects();
         }
 
         XElement CreateAddressEntry(AddressHistory ah)

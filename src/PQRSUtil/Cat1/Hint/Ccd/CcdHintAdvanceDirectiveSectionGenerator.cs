@@ -59,8 +59,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             FetchSpecification oFetchSpec = new FetchSpecification(typeof(ViewFindAttachments));
             oFetchSpec.Qualifier = dqual.Qualifer;
 
-            var viewFindAttachments = hintConfiguration.ObjectContext.GetObjects<ViewFindAttachments>(oFetchSpec);
-            return viewFindAttachments;
+            return hintConfiguration.ObjectContext.GetObjects<ViewFindAttachments>(oFetchSpec);
         }
     }
 }

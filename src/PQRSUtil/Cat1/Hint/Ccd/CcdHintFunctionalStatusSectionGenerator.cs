@@ -89,9 +89,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             // are turned into elements.
             fs.Qualifier = Qualifier.Format("PatientHistoryUid={0} AND AnswerUid != null", ph.PatientHistoryUid);
 
-            var entityList = (IEntityObjectList<PatientHistoryDetail>)hintConfiguration.ObjectContext.GetObjects(fs, false, GetObjectsRules.All, -1);
-
-            return entityList;
+            return (IEntityObjectList<PatientHistoryDetail>)hintConfiguration.ObjectContext.GetObjects(fs, false, GetObjectsRules.All, -1);
         }
 
         private IEntityObjectList<ObservationValue> GetObservationValuesForObservationOrder(IHintConfiguration hintConfiguration, ObservationOrder oo)
@@ -104,9 +102,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                                             "75A4AA84-3648-42F4-BFAE-98B0A0DD02C3",
                                             "3EA467FE-2AAA-486C-A716-E330E6D03E00");
 
-            var entityList = (IEntityObjectList<ObservationValue>)hintConfiguration.ObjectContext.GetObjects(fs, false, GetObjectsRules.All, -1);
-
-            return entityList;
+            return (IEntityObjectList<ObservationValue>)hintConfiguration.ObjectContext.GetObjects(fs, false, GetObjectsRules.All, -1);
         }
 
         private XElement CreatePatientHistoryDetailElement(IHintConfiguration hintConfiguration, PatientHistoryDetail phd)
@@ -266,9 +262,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             var fs = new FetchSpecification(typeof(PatientHistoryDetail));
             fs.Qualifier = Qualifier.Format("PatientHistoryUid={0} AND AnswerUid != null", ph.PatientHistoryUid);
 
-            var entityList = (IEntityObjectList<PatientHistoryDetail>)hintConfiguration.ObjectContext.GetObjects(fs, false, GetObjectsRules.All, -1);
-
-            return entityList;
+            return (IEntityObjectList<PatientHistoryDetail>)hintConfiguration.ObjectContext.GetObjects(fs, false, GetObjectsRules.All, -1);
         }
 
         private XElement CreateEntryRelationshipPatientHistoryDetailElement(IHintConfiguration hintConfiguration, PatientHistoryDetail erphd)

@@ -130,20 +130,19 @@ namespace PQRSUtil.Cat1.Hint.Ccd
         {
             // Same null rules as diagnoses: empty strings for text, DateTime.MinValue for a
             // missing date.
-            XElement phElem = new XElement("RelPatientCP_HealthConcern_PatientHistory",
+            return new XElement("RelPatientCP_HealthConcern_PatientHistory",
                   new XAttribute("uid", phid.PatientHistoryId),
                   new XAttribute("historygroupname", phid.HistoryGroupName != null ? phid.HistoryGroupName : ""),
                   new XAttribute("question", phid.QuestionValue != null ? phid.QuestionValue : ""),
                   new XAttribute("answer", phid.AnswerValue != null ? phid.AnswerValue : ""),
                   new XAttribute("date", phid.ActiveDate.HasValue ? phid.ActiveDate : DateTime.MinValue));
-            return phElem;
         }
 
         public XElement CreateHealthConcern_ObservationItemElement(SearchResultPatientObservationDto ooDto)
         {
             // Blood pressure readings carry their two parts in MetricValue1 and MetricValue2;
             // IsBloodPressure tells readers to use those.
-            XElement ooElem = new XElement("RelPatientCP_HealthConcern_ObservationItem",
+            return new XElement("RelPatientCP_HealthConcern_ObservationItem",
                               new XAttribute("Name", ooDto.Name != null ? ooDto.Name : ""),
                               new XAttribute("ooUid", ooDto.ObservationOrderUid),
                               new XAttribute("oiUid", ooDto.ObservationItemUid),
@@ -154,8 +153,6 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                               new XAttribute("IsBloodPressure", ooDto.IsBloodPressure),
                               new XAttribute("IsVitals", ooDto.IsVitals),
                               new XAttribute("units", ooDto.UnitOfMeasure != null ? ooDto.UnitOfMeasure : ""));
-
-            return ooElem;
         }
 
     }

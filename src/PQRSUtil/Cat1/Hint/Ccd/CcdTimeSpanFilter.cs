@@ -54,8 +54,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
 
                     // The result comes back ordered by VisitDate ascending from the fetch
                     // specification.
-                    var listFiltered = fs.GetObjects(false);
-                    return listFiltered;
+                    return fs.GetObjects(false);
                 }
                 else
                 {
