@@ -124,7 +124,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             if (relAttachmentGroups != null && relAttachmentGroups.Count > 0)
             {
                 //sort by last modified
-                relAttachmentGroups.Sort("LastModifiedDate", Neo.Core.SortDirection.Descending);
+                relAttachmentGroups.Sort("LastModifiedDate", SortDirection.Descending);
 
                 //add previous document to header
                 XElement ePreviousRelAttachmentGroup = new XElement("PreviousRelAttachmentGroup");
@@ -165,7 +165,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             if (patient.Person.RelPersonRacePerson != null)
             {
                 foreach (RelPersonRace relPersonRace in
-                         patient.Person.RelPersonRacePerson.GetSortedList("DisplayOrder", Neo.Core.SortDirection.Ascending))
+                         patient.Person.RelPersonRacePerson.GetSortedList("DisplayOrder", SortDirection.Ascending))
                 {
                     // Races with no race link or no name are skipped. The rest keep their
                     // DisplayOrder order.
@@ -189,7 +189,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             {
                 foreach (var relPersonEthnicity in
                          patient.Person.RelPersonEthnicityPerson.GetSortedList(
-                             "DisplayOrder", Neo.Core.SortDirection.Ascending))
+                             "DisplayOrder", SortDirection.Ascending))
                 {
                     if (relPersonEthnicity.EthnicityUid != Guid.Empty &&
                         !string.IsNullOrEmpty(relPersonEthnicity.Ethnicity.Name))
@@ -464,7 +464,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             }
         }
 
-        private Patient GetPatient(Neo.Core.ObjectContext objectContext, Guid patientUid)
+        private Patient GetPatient(ObjectContext objectContext, Guid patientUid)
         {
             var fs = new FetchSpecification<Patient>(objectContext);
             fs.Qualifier = Qualifier.Format("PersonUid={0}", patientUid);
