@@ -28,14 +28,14 @@ namespace PQRSUtil.Cat1.Hint.Ccd {
         /// Adds a LOINC code for an allergy/active ingredient.
         /// </summary>
         /// <param name="parentElement">The parent Xml node.</param>
-        /// <param name="snomedCode">The LOINC code.</param>
+        /// <param name="loincCode">The LOINC code.</param>
         /// <param name="displayName">The display name.</param>
-        public void AddLonicAllergyCode( XElement parentElement, string snomedCode, string? displayName = null ) {
+        public void AddLonicAllergyCode( XElement parentElement, string loincCode, string? displayName = null ) {
             // The value given here is written as the LOINC code; the code system identifier and
             // name mark it as LOINC.
-            XElement snomedAllergyCodeElement = CreateAllergyCodeElement( snomedCode, "2.16.840.1.113883.6.1", "LOINC", displayName );
-            if ( snomedAllergyCodeElement is not null ) {
-                parentElement.Add( snomedAllergyCodeElement );
+            XElement loincAllergyCodeElement = CreateAllergyCodeElement( loincCode, "2.16.840.1.113883.6.1", "LOINC", displayName );
+            if ( loincAllergyCodeElement is not null ) {
+                parentElement.Add( loincAllergyCodeElement );
             }
         }
 

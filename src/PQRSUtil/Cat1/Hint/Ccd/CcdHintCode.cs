@@ -11,13 +11,13 @@ namespace PQRSUtil.Cat1.Hint.Ccd
     internal class CcdHintCode
     {
         /// <summary>
-        /// Despite the parameter name, the value is written under the CPT system. The CodeSystem
+        /// The value is written under the CPT system. The CodeSystem
         /// and CodeSystemName attributes are always set. The code value and display name are left
         /// off when they are null or empty.
         /// </summary>
-        public void AddCptCode(XElement parentElement, string rxNormCode, string displayName = null)
+        public void AddCptCode(XElement parentElement, string cptCode, string displayName = null)
         {
-            XElement codeElement = CreateCodeElement(rxNormCode, CcdHintCodeSystems.Cpt, CcdHintCodeSystems.CptCodeSystemName, displayName);
+            XElement codeElement = CreateCodeElement(cptCode, CcdHintCodeSystems.Cpt, CcdHintCodeSystems.CptCodeSystemName, displayName);
 
             if (codeElement != null)
             {
@@ -25,9 +25,9 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             }
         }
 
-        public void AddCvxCode(XElement parentElement, string rxNormCode, string displayName = null)
+        public void AddCvxCode(XElement parentElement, string cvxCode, string displayName = null)
         {
-            XElement codeElement = CreateCodeElement(rxNormCode, CcdHintCodeSystems.Cvx, CcdHintCodeSystems.CvxCodeSystemName, displayName);
+            XElement codeElement = CreateCodeElement(cvxCode, CcdHintCodeSystems.Cvx, CcdHintCodeSystems.CvxCodeSystemName, displayName);
 
             if (codeElement != null)
             {
@@ -78,9 +78,9 @@ namespace PQRSUtil.Cat1.Hint.Ccd
         /// The LOINC name is passed as a literal. It must stay equal to LoincCodeSystemName so that
         /// readers see the same name either way.
         /// </summary>
-        public void AddLoincCode(XElement parentElement, string snomedCode, string displayName = null)
+        public void AddLoincCode(XElement parentElement, string loincCode, string displayName = null)
         {
-            XElement codeElement = CreateCodeElement(snomedCode, CcdHintCodeSystems.Loinc, "LOINC", displayName);
+            XElement codeElement = CreateCodeElement(loincCode, CcdHintCodeSystems.Loinc, "LOINC", displayName);
 
             if (codeElement != null)
             {
