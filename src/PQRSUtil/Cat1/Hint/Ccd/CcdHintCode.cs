@@ -75,12 +75,12 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             }
         }
         /// <summary>
-        /// The LOINC name is passed as a literal. It must stay equal to LoincCodeSystemName so that
-        /// readers see the same name either way.
+        /// The LOINC name comes from LoincCodeSystemName, as the other Add methods take their names
+        /// from CcdHintCodeSystems.
         /// </summary>
         public void AddLoincCode(XElement parentElement, string loincCode, string displayName = null)
         {
-            XElement codeElement = CreateCodeElement(loincCode, CcdHintCodeSystems.Loinc, "LOINC", displayName);
+            XElement codeElement = CreateCodeElement(loincCode, CcdHintCodeSystems.Loinc, CcdHintCodeSystems.LoincCodeSystemName, displayName);
 
             if (codeElement != null)
             {
