@@ -109,10 +109,10 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                     {
                         // Each related health concern grouping uid becomes its own
                         // RelatedHealthConcern child element.
-                        foreach (var RelatedhealthOuter in GoalOuter.RelatedHealthConcernGroupingUids)
+                        foreach (var relatedHealthConcernUid in GoalOuter.RelatedHealthConcernGroupingUids)
                         {
                             goalElement.Add(new XElement("RelatedHealthConcern",
-                                new XAttribute("Uid", RelatedhealthOuter)));
+                                new XAttribute("Uid", relatedHealthConcernUid)));
                         }
                     }
 

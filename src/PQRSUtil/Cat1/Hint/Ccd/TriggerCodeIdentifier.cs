@@ -246,9 +246,9 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                 return;
             try
             {
-                var o = Newtonsoft.Json.Linq.JObject.Parse(noteToParse);
-                resourceId = o["ResourceId"]?.ToString();
-                var arr = o["TriggerCodes"] as Newtonsoft.Json.Linq.JArray;
+                var notes = Newtonsoft.Json.Linq.JObject.Parse(noteToParse);
+                resourceId = notes["ResourceId"]?.ToString();
+                var arr = notes["TriggerCodes"] as Newtonsoft.Json.Linq.JArray;
                 if (arr != null && arr.Count > 0)
                 {
                     version = arr[0]["Version"]?.ToString();
