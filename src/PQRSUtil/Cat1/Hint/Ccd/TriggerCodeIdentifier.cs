@@ -105,7 +105,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                 var ERSDTriggerCodes = eRSDTriggerCodesFactory.Find("Code = {0}", retVal.Code);
                 if (ERSDTriggerCodes != null && ERSDTriggerCodes.Count > 0)
                 {
-                    var snomedCode = ERSDTriggerCodes.FirstOrDefault()?.Code;
+                    var rxNormCode = ERSDTriggerCodes.FirstOrDefault()?.Code;
                 }
             }
 
@@ -118,7 +118,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                 var ERSDTriggerCodes = eRSDTriggerCodesFactory.Find("Code = {0}", retVal.Code);
                 if (ERSDTriggerCodes != null && ERSDTriggerCodes.Count > 0)
                 {
-                    var snomedCode = ERSDTriggerCodes.FirstOrDefault()?.Code;
+                    var cvxCode = ERSDTriggerCodes.FirstOrDefault()?.Code;
                 }
             }
 
@@ -149,7 +149,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                             var ERSDTriggerCodes = eRSDTriggerCodesFactory.Find("Code = {0}", retVal.Code);
                             if (ERSDTriggerCodes != null && ERSDTriggerCodes.Count > 0)
                             {
-                                var snomedCode2 = ERSDTriggerCodes.FirstOrDefault()?.Code;
+                                var loincCode = ERSDTriggerCodes.FirstOrDefault()?.Code;
                             }
                         }
                     }
@@ -179,7 +179,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                             var ERSDTriggerCodes = eRSDTriggerCodesFactory.Find("Code = {0}", retVal.Code);
                             if (ERSDTriggerCodes != null && ERSDTriggerCodes.Count > 0)
                             {
-                                var snomedCode4 = ERSDTriggerCodes.FirstOrDefault()?.Code;
+                                var loincCode = ERSDTriggerCodes.FirstOrDefault()?.Code;
                             }
                         }
                     }
