@@ -85,7 +85,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
 
             // Keeps rows with no visit, or with a visit whose type is unset or not the private or
             // strike-out type.
-            Neo.Core.Qualifiers.DynamicQualifier tempQuery = new DynamicQualifier();
+            DynamicQualifier tempQuery = new DynamicQualifier();
             tempQuery.AppendCondition("PatientUid", hintConfiguration.PatientUid);
 
             tempQuery.AppendCondition("PatientUid", hintConfiguration.PatientUid);

@@ -163,7 +163,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
 			dq.AppendCondition("PatientUid", hintConfiguration.PatientUid);
 			// Keeps only medications whose SIG has at least one dosage direction, so every written
 			// medication has a SIG detail child.
-			dq.AppendCondition("MedicationSIG.SIGDetailMedicationSIG.SIGDetailUid", Qualifiers.DynamicQualifier.ComparisonType.NotEqual, System.Guid.Empty);
+			dq.AppendCondition("MedicationSIG.SIGDetailMedicationSIG.SIGDetailUid", Qualifiers.DynamicQualifier.ComparisonType.NotEqual, Guid.Empty);
 
 			//Exclude Lab Order Visits or Strikeouts
 			dq.BeginGroupCondition(Qualifiers.DynamicQualifier.ConjunctorType.OR);
@@ -173,8 +173,8 @@ namespace PQRSUtil.Cat1.Hint.Ccd
 			dq.BeginGroupCondition(Qualifiers.DynamicQualifier.ConjunctorType.OR);
 			dq.AppendCondition("RelVisitMedication.Visit.VisitTypeUid", null);
 			dq.BeginGroupCondition(Qualifiers.DynamicQualifier.ConjunctorType.AND);
-			dq.AppendCondition("RelVisitMedication.Visit.VisitTypeUid", Qualifiers.DynamicQualifier.ComparisonType.NotEqual, cyviRix.Prm.BusinessObject.SystemGuid.VisitType_Private);
-			dq.AppendCondition("RelVisitMedication.Visit.VisitTypeUid", Qualifiers.DynamicQualifier.ComparisonType.NotEqual, cyviRix.Prm.BusinessObject.SystemGuid.VisitType_StrikeOut);
+			dq.AppendCondition("RelVisitMedication.Visit.VisitTypeUid", Qualifiers.DynamicQualifier.ComparisonType.NotEqual, SystemGuid.VisitType_Private);
+			dq.AppendCondition("RelVisitMedication.Visit.VisitTypeUid", Qualifiers.DynamicQualifier.ComparisonType.NotEqual, SystemGuid.VisitType_StrikeOut);
 			dq.EndGroupCondition();
 			dq.EndGroupCondition();
 			dq.EndGroupCondition();

@@ -41,7 +41,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                 // Problems on private or strike-out visits are left out of the summary. Problems
                 // with no visit are kept.
                 if ((problem.Visit != null) &&
-                    (problem.Visit.VisitTypeUid == cyviRix.Prm.BusinessObject.SystemGuid.VisitType_Private || problem.Visit.VisitTypeUid == cyviRix.Prm.BusinessObject.SystemGuid.VisitType_StrikeOut))
+                    (problem.Visit.VisitTypeUid == SystemGuid.VisitType_Private || problem.Visit.VisitTypeUid == SystemGuid.VisitType_StrikeOut))
                 {
                     continue;
                 }

@@ -286,7 +286,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             // from unsaved edits in the same context are not seen.
             FetchSpecification fsPatientHistoryDetail = new FetchSpecification(typeof(PatientHistoryDetail))
             {
-                Qualifier = Neo.Core.Qualifier.Format("PatientHistoryUid={0}" + 
+                Qualifier = Qualifier.Format("PatientHistoryUid={0}" + 
                     " AND AnswerUid != null", patientHistoryUid)
             };
 
@@ -442,7 +442,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
         {
             FetchSpecification<ChcListHomelessStatus> fsChcListHomelessStatus =
                 new FetchSpecification<ChcListHomelessStatus>(objectContext);
-            fsChcListHomelessStatus.Qualifier = Neo.Core.Qualifier.Format("HomelessStatusUid={0}",
+            fsChcListHomelessStatus.Qualifier = Qualifier.Format("HomelessStatusUid={0}",
                 homelessStatusUiid);
             return fsChcListHomelessStatus.GetObject();
         }
@@ -471,7 +471,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
         private Patient GetPatient(ObjectContext objectContext, Guid patientUid)
         {
             FetchSpecification<Patient> fsPatient = new FetchSpecification<Patient>(objectContext);
-            fsPatient.Qualifier = Neo.Core.Qualifier.Format("PersonUid={0}", patientUid);
+            fsPatient.Qualifier = Qualifier.Format("PersonUid={0}", patientUid);
             Patient patient = fsPatient.GetObject();
             if (patient == null)
             {
@@ -488,7 +488,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
         private ChcPatient GetChcPatient(ObjectContext objectContext, Guid patientUid)
         {
             FetchSpecification<ChcPatient> fsChcPatient = new FetchSpecification<ChcPatient>(objectContext);
-            fsChcPatient.Qualifier = Neo.Core.Qualifier.Format("PatientUid={0}", patientUid);
+            fsChcPatient.Qualifier = Qualifier.Format("PatientUid={0}", patientUid);
             return fsChcPatient.GetObject();
         }
 

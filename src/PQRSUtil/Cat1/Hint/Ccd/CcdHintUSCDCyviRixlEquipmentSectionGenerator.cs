@@ -51,7 +51,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             medDevFS.Qualifier = MedDevqualifier.Qualifer;
             // Sorting by GroupingUid then newest ActiveDate first puts each group's latest entry
             // at its head, which the grouping loop below depends on.
-            medDevFS.SortOrderings = new PropertyComparer[] { new PropertyComparer("GroupingUid", Neo.Core.SortDirection.Ascending), new PropertyComparer("ActiveDate", Neo.Core.SortDirection.Descending) };
+            medDevFS.SortOrderings = new PropertyComparer[] { new PropertyComparer("GroupingUid", SortDirection.Ascending), new PropertyComparer("ActiveDate", SortDirection.Descending) };
             IEntityObjectList<PatientMedicalDeviceHistory> medDevLst = hintConfiguration.ObjectContext.GetObjects<PatientMedicalDeviceHistory>(medDevFS);
 
             Neo.Core.Qualifiers.DynamicQualifier ProcHistQualifier = new Neo.Core.Qualifiers.DynamicQualifier();
@@ -75,7 +75,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             procHisFS.Qualifier = ProcHistQualifier.Qualifer;
 
 
-            procHisFS.SortOrderings = new PropertyComparer[] { new PropertyComparer("GroupingUid", Neo.Core.SortDirection.Ascending), new PropertyComparer("ActiveDate", Neo.Core.SortDirection.Descending) };
+            procHisFS.SortOrderings = new PropertyComparer[] { new PropertyComparer("GroupingUid", SortDirection.Ascending), new PropertyComparer("ActiveDate", SortDirection.Descending) };
 
             IEntityObjectList<PatientProcedureHistory> medProcLst = hintConfiguration.ObjectContext.GetObjects<PatientProcedureHistory>(procHisFS);
 
