@@ -31,7 +31,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
       // Deleted entries and those missing a symptom, system or description name yield null instead
       // of a partial element.
       if (visitPe.IsDelete || string.IsNullOrEmpty(visitPe.PESymptomName) || (string.IsNullOrEmpty(visitPe.PESystemName) || string.IsNullOrEmpty(visitPe.PEDescriptionName)))
-        return (XElement) null;
+        return null;
       XElement xelement = new XElement(visitPe.EntityMap.TableName);
       xelement.SetAttributeValue("Uid", visitPe.VisitPEUid);
       xelement.SetAttributeValue("Name", visitPe.PEDescriptionName);

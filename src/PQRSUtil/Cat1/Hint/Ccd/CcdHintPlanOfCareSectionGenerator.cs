@@ -312,15 +312,15 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             {
                 if (vef.EduFormUid != Guid.Empty)
                 {
-                    name = (vef.EduForm as ListEduForm).Name;
+                    name = vef.EduForm.Name;
                 }
                 else if (vef.ReportUid != Guid.Empty)
                 {
-                    name = (vef.Report as ListReport).Name;
+                    name = vef.Report.Name;
                 }
                 else if (vef.MedicationSIGUid != Guid.Empty)
                 {
-                    name = (vef.MedicationSIG as MedicationSIG).Name;
+                    name = vef.MedicationSIG.Name;
                 }
             }
 
