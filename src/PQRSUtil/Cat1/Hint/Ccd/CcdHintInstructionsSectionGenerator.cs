@@ -46,8 +46,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
 
             if (visits.Count > 0)
             {
-                IEnumerable<Visit> visitItems = visits;
-                foreach (Visit visit in visitItems)
+                foreach (Visit visit in visits)
                 {
                     if (visit.VisitCommentVisit != null && visit.VisitCommentVisit.Count > 0)
                     {
@@ -55,8 +54,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                         // Sorting changes the visit's own relation in place, not a copy.
                         comments.Sort("DisplayOrder", SortDirection.Ascending);
 
-                        IEnumerable<VisitComment> commentItems = comments;
-                        VisitComment firstComment = commentItems.First();
+                        VisitComment firstComment = comments.First();
                         if (firstComment != null)
                         {
                             firstComments.Add(firstComment);

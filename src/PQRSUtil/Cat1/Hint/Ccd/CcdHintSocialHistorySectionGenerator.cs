@@ -203,8 +203,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             }
 
             fsPatient.Qualifier = q.Qualifer;
-            IEntityObjectList<PersonEmployer> patientPersonEmployers = fsPatient.GetObjects();
-            return patientPersonEmployers;
+            return fsPatient.GetObjects();
         }
 
         private XElement CreatePersonEmployerEntry(PersonEmployer pe, IHintConfiguration hintConfiguration)
@@ -290,11 +289,9 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                     " AND AnswerUid != null", patientHistoryUid)
             };
 
-            IEntityObjectList<PatientHistoryDetail> patientHistoryDetails =
+            return
                 (IEntityObjectList<PatientHistoryDetail>)hintConfiguration.ObjectContext.GetObjects(
                     fsPatientHistoryDetail, false, GetObjectsRules.FromDatabase);
-
-            return patientHistoryDetails;
         }
 
         private XElement CreatePatientHistoryDetailElement(PatientHistoryDetail phd)
@@ -377,11 +374,10 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                 // This may be null or empty for answers that have no concept ID. It is passed to
                 // AddSnomedCode as it is.
                 string codeText = phd.PatientHistoryDetail_AnswerSnomedConceptID;
-                Guid sh_tobacco_history = SystemGuid.SocialHistory_TobaccoHistory;
                 // A tobacco-history row is labelled with its answer text when there is one. Any
                 // other row, or a tobacco row with an empty answer, is labelled with the question
                 // text. Both cases use the answer's SNOMED concept ID as the code.
-                if (!string.IsNullOrEmpty(phd.AnswerName) && phd.QuestionUid == sh_tobacco_history)
+                if (!string.IsNullOrEmpty(phd.AnswerName) && phd.QuestionUid == SystemGuid.SocialHistory_TobaccoHistory)
                 {
                     ccdHintCode.AddSnomedCode(
                         ePatientHistoryDetail, codeText, phd.AnswerName);

@@ -141,8 +141,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
         private IEntityObjectList<RelPatientMedication> GetSortedMedications(IHintConfiguration hintConfiguration)
         {
             var rpmlist = GetRelPatientMedicationObjects(hintConfiguration);
-            var result = SortRelPatientMedication(hintConfiguration, rpmlist);
-            return result;
+            return SortRelPatientMedication(hintConfiguration, rpmlist);
         }
 
         /// <summary>
