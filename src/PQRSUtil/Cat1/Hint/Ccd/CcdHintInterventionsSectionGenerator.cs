@@ -187,7 +187,6 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             var carePlan = new PatientCP_CarePlanFactory(hintConfiguration.ObjectContext).FindFirst("PatientCP_CarePlanUid = {0}", carePlanUid);
             if (carePlan != null && carePlan.CP_CarePlan != null)
             {
-                var carePlanDescriptionUid = carePlan.CP_CarePlan.DescriptionUid;
                 var triggerCode = TriggerCodeIdentifier.TryGetTriggerCode(carePlan, hintConfiguration.ObjectContext);
                 // Attributes are added only when a trigger code is found; otherwise the element is
                 // left unchanged.

@@ -69,7 +69,6 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             ePhd.SetAttributeValue("Value", phd.AnswerName);
             ePhd.SetAttributeValue("PatientHistoryUid", phd.PatientHistoryUid);
             var snomedVal = phd.PatientHistoryDetail_AnswerSnomedConceptID;
-            var questionUid = phd.QuestionUid;
             // For tobacco history with an answer, the SNOMED display text is the answer name;
             // otherwise it is the question name. The code value is always the answer's SNOMED
             // concept id.

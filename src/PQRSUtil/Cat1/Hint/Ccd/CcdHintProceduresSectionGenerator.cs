@@ -115,7 +115,6 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                                 // LoadXml throws on malformed DpnXml, and that exception stops the
                                 // whole section.
                                 dpnXMLDocument.LoadXml(ppHistory.PerformVisitProcedure.DpnXml);
-                                var root = dpnXMLDocument.DocumentElement;
 
                                 // The site is read from the first level-1 child of the "Site of
                                 // procedure" node. If that child is missing, ParseXMLValue returns
@@ -152,7 +151,6 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                                 eProcedure.Add(AddAdditionalTextElement(hintConfiguration, ppHistory.OrderedVisitProcedure));
 
                                 dpnXMLDocument.LoadXml(ppHistory.OrderedVisitProcedure.DpnXml);
-                                var root = dpnXMLDocument.DocumentElement;
 
                                 if (dpnXMLDocument.SelectSingleNode("//Dpn/Node[@Id='Site of procedure']") != null)
                                 {
@@ -254,7 +252,6 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                         if (vp.DpnXml != null)
                         {
                             dpnXMLDocument.LoadXml(vp.DpnXml);
-                            var root = dpnXMLDocument.DocumentElement;
 
                             if (dpnXMLDocument.SelectSingleNode("//Dpn/Node[@Id='Site of procedure']") != null)
                             {

@@ -42,9 +42,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             // attributes are absent otherwise.
             if (v.AppointmentUid != Guid.Empty)
             {
-                var startDateTime = v.Appointment.StartDateTime;
                 eVisit.SetAttributeValue("startDateTime", v.Appointment.StartDateTime);
-                var endDateTime = v.Appointment.EndDateTime;
                 // The attribute name is spelled "endtDateTime"; consumers of this XML read that
                 // exact name.
                 eVisit.SetAttributeValue("endtDateTime", v.Appointment.EndDateTime);
