@@ -88,7 +88,6 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             DynamicQualifier tempQuery = new DynamicQualifier();
             tempQuery.AppendCondition("PatientUid", hintConfiguration.PatientUid);
 
-            tempQuery.AppendCondition("PatientUid", hintConfiguration.PatientUid);
             tempQuery.BeginGroupCondition(DynamicQualifier.ConjunctorType.Or);
             tempQuery.AppendCondition("VisitUid", null);
             tempQuery.BeginGroupCondition(DynamicQualifier.ConjunctorType.And);
