@@ -77,7 +77,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             }
         }
 
-        private void CreateRelMedicationDiagnosisChildElement(IHintConfiguration hintConfiguration, Guid medicationSigUid, XElement eRpm)
+        private void CreateRelMedicationDiagnosisChildElement(IHintConfiguration hintConfiguration, Guid medicationSigUid, XElement eRvm)
         {
             // Candidate diagnoses come from the default visits even when the medication list used
             // a filter, and are rebuilt for every medication.
@@ -102,7 +102,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             foreach (var relMedDiag in relMedDiags)
             {
                 var eRelMedDiag = new XElement(relMedDiag.EntityMap.TableName);
-                eRpm.Add(eRelMedDiag);
+                eRvm.Add(eRelMedDiag);
                 eRelMedDiag.SetAttributeValue("Uid", relMedDiag.RelMedicationDiagnosisUid);
                 eRelMedDiag.SetAttributeValue("Name", relMedDiag.CodeDescription);
                 eRelMedDiag.SetAttributeValue("Code9", relMedDiag.Code9);

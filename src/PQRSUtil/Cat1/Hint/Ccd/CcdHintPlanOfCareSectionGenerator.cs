@@ -214,12 +214,12 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             }
         }
 
-        private XElement CreateRvmElement(RelVisitMedication rpm)
+        private XElement CreateRvmElement(RelVisitMedication rvm)
         {
-            var element = new XElement(rpm.EntityMap.TableName);
-            element.SetAttributeValue("Uid", rpm.RelVisitMedicationUid);
-            element.SetAttributeValue("Name", rpm.MedicationSIG.Name);
-            element.SetAttributeValue("RXNorm", rpm.MedicationSIG.RXNORMCode);
+            var element = new XElement(rvm.EntityMap.TableName);
+            element.SetAttributeValue("Uid", rvm.RelVisitMedicationUid);
+            element.SetAttributeValue("Name", rvm.MedicationSIG.Name);
+            element.SetAttributeValue("RXNorm", rvm.MedicationSIG.RXNORMCode);
             return element;
         }
 
