@@ -234,21 +234,21 @@ namespace PQRSUtil.Cat1.Hint.Ccd
 			}
 
 			//Gathering Criteria for Sorting
-			var fpms= new PatientMedicationHxSortCriteria(GetFilterUid(hintConfiguration), hintConfiguration.ObjectContext);
-			var p = new PatientMedicationHxSortCollection(sortingForDate, fpms.SortGroup0, fpms.SortGroup1, fpms.SortGroup2, fpms.FilterActive, fpms.FilterMaintenance);
+			var sortCriteria= new PatientMedicationHxSortCriteria(GetFilterUid(hintConfiguration), hintConfiguration.ObjectContext);
+			var sortCollection = new PatientMedicationHxSortCollection(sortingForDate, sortCriteria.SortGroup0, sortCriteria.SortGroup1, sortCriteria.SortGroup2, sortCriteria.FilterActive, sortCriteria.FilterMaintenance);
 			// The groups are sorted before any medication is added. Output order is group order
 			// first, then the order of each group's list.
-			p.drugGroup.Sort(new PatientMedicationHxSortGroup());
+			sortCollection.drugGroup.Sort(new PatientMedicationHxSortGroup());
 
 				foreach (RelPatientMedication rpm in rpml)
 				{
 					// Every fetched medication is handed to the collection. Only medications
 					// placed in some group reach the result.
-					p.Add(rpm, false);
+					sortCollection.Add(rpm, false);
 				}
 
 					IEntityObjectList<RelPatientMedication> sortedRpm = ObjectContext.EntityMapFactory.CreateEntityList<RelPatientMedication>();
-					foreach (PatientMedicationHxSortGroup group in p.drugGroup)
+					foreach (PatientMedicationHxSortGroup group in sortCollection.drugGroup)
 					{
 						foreach (RelPatientMedication rpm in group.patientMedicationList)
 						{
