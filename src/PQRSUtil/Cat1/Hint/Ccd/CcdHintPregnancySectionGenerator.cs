@@ -163,7 +163,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                     var eddLMPDate = dom.SelectSingleNode("//Control[@Name = 'findDateBoxLMP']");
                     var gaBasis = dom.SelectSingleNode("//Control[@Name = 'findTextControlGABasis']");
                     var gaDate = dom.SelectSingleNode("//Control[@Name = 'prmTextGADateOfCalc']");
-                    int weekNum = 0;
+                    int gaDays = 0;
 
                     var UsDays = dom.SelectSingleNode("//Control[@Name = 'prmNumericUpDownUS1Days']");
                     var UsWeeks = dom.SelectSingleNode("//Control[@Name = 'prmNumericUpDownUS1Weeks']");
@@ -282,61 +282,61 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                         ((int.Parse(UsWeeks3.Attributes["Value"].Value) != 0) ||
                             ((UsDays3 != null) && (!string.IsNullOrEmpty(UsDays3.Attributes["Value"].Value)) && (int.Parse(UsDays3.Attributes["Value"].Value) != 0))))
                     {
-                        // The result is in days, despite the name: weeks * 7 + days. For example
+                        // The result is in days: weeks * 7 + days. For example
                         // 12 weeks 4 days gives 84 + 4 = 88. A non-numeric value makes int.Parse
                         // throw, which aborts the whole element.
-                        weekNum = (int.Parse(UsWeeks3.Attributes["Value"].Value) * 7);
+                        gaDays = (int.Parse(UsWeeks3.Attributes["Value"].Value) * 7);
                         if ((UsDays3 != null) && (!string.IsNullOrEmpty(UsDays3.Attributes["Value"].Value)))
                         {
-                            weekNum = weekNum + int.Parse(UsDays3.Attributes["Value"].Value);
+                            gaDays = gaDays + int.Parse(UsDays3.Attributes["Value"].Value);
                         }
                     }
                     else if (UsWeeks2 != null && !string.IsNullOrEmpty(UsWeeks2.Attributes["Value"].Value) &&
                         ((int.Parse(UsWeeks2.Attributes["Value"].Value) != 0) ||
                             ((UsDays2 != null) && (!string.IsNullOrEmpty(UsDays2.Attributes["Value"].Value)) && (int.Parse(UsDays2.Attributes["Value"].Value) != 0))))
                     {
-                        weekNum = (int.Parse(UsWeeks2.Attributes["Value"].Value) * 7);
+                        gaDays = (int.Parse(UsWeeks2.Attributes["Value"].Value) * 7);
                         if ((UsDays2 != null) && (!string.IsNullOrEmpty(UsDays2.Attributes["Value"].Value)))
                         {
-                            weekNum = weekNum + int.Parse(UsDays2.Attributes["Value"].Value);
+                            gaDays = gaDays + int.Parse(UsDays2.Attributes["Value"].Value);
                         }
                     }
                     else if (UsWeeks != null && !string.IsNullOrEmpty(UsWeeks.Attributes["Value"].Value) &&
                         ((int.Parse(UsWeeks.Attributes["Value"].Value) != 0) ||
                             ((UsDays != null) && (!string.IsNullOrEmpty(UsDays.Attributes["Value"].Value)) && (int.Parse(UsDays.Attributes["Value"].Value) != 0))))
                     {
-                        weekNum = (int.Parse(UsWeeks.Attributes["Value"].Value) * 7);
+                        gaDays = (int.Parse(UsWeeks.Attributes["Value"].Value) * 7);
                         if ((UsDays != null) && (!string.IsNullOrEmpty(UsDays.Attributes["Value"].Value)))
                         {
-                            weekNum = weekNum + int.Parse(UsDays.Attributes["Value"].Value);
+                            gaDays = gaDays + int.Parse(UsDays.Attributes["Value"].Value);
                         }
                     }
                     else if (LmpWeeks != null && !string.IsNullOrEmpty(LmpWeeks.Attributes["Value"].Value) &&
                         ((int.Parse(LmpWeeks.Attributes["Value"].Value) != 0) ||
                            ((LmpDays != null) && (!string.IsNullOrEmpty(LmpDays.Attributes["Value"].Value)) && (int.Parse(LmpDays.Attributes["Value"].Value) != 0))))
                     {
-                        weekNum = (int.Parse(LmpWeeks.Attributes["Value"].Value) * 7);
+                        gaDays = (int.Parse(LmpWeeks.Attributes["Value"].Value) * 7);
                         if ((LmpDays != null) && (!string.IsNullOrEmpty(LmpDays.Attributes["Value"].Value)))
                         {
-                            weekNum = weekNum + int.Parse(LmpDays.Attributes["Value"].Value);
+                            gaDays = gaDays + int.Parse(LmpDays.Attributes["Value"].Value);
                         }
                     }
                     else if (IeWeeks != null && !string.IsNullOrEmpty(IeWeeks.Attributes["Value"].Value) &&
                         ((int.Parse(IeWeeks.Attributes["Value"].Value) != 0) ||
                            ((IeDays != null) && (!string.IsNullOrEmpty(IeDays.Attributes["Value"].Value)) && (int.Parse(IeDays.Attributes["Value"].Value) != 0))))
                     {
-                        weekNum = (int.Parse(IeWeeks.Attributes["Value"].Value) * 7);
+                        gaDays = (int.Parse(IeWeeks.Attributes["Value"].Value) * 7);
                         if ((IeDays != null) && (!string.IsNullOrEmpty(IeDays.Attributes["Value"].Value)))
                         {
-                            weekNum = weekNum + int.Parse(IeDays.Attributes["Value"].Value);
+                            gaDays = gaDays + int.Parse(IeDays.Attributes["Value"].Value);
                         }
                     }
 
                     // gaCalc is written only for a positive day count. When no pair qualified it
                     // stays 0 and the attribute is omitted.
-                    if (weekNum > 0)
+                    if (gaDays > 0)
                     {
-                        ePcmd.SetAttributeValue("gaCalc", weekNum);
+                        ePcmd.SetAttributeValue("gaCalc", gaDays);
                     }
                 }
             }
