@@ -88,7 +88,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             var problemElement = new XElement(ppdh.EntityMap.TableName);
             problemElement.SetAttributeValue("Uid", ppdh.PatientProblemDiagnosisHistoryUid);
             problemElement.SetAttributeValue("Name", ppdh.Name);
-            var problemName = "";
+            var snomedCode = "";
 
 
             // A problem linked to a disease is typed "Problem" and given only a SNOMED code. A
@@ -104,13 +104,13 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                 // only when it is empty.
                 if (!string.IsNullOrEmpty(ppdh.Disease.SnomedConceptID))
                 {
-                    problemName = ppdh.Disease.SnomedConceptID;
-                    ccdHintCode.AddSnomedCode(problemElement, problemName);
+                    snomedCode = ppdh.Disease.SnomedConceptID;
+                    ccdHintCode.AddSnomedCode(problemElement, snomedCode);
                 }
                 else if (ppdh.Disease.Description?.conceptId.ToString() != null)
                 {
-                    problemName = ppdh.Disease.Description.conceptId.ToString();
-                    ccdHintCode.AddSnomedCode(problemElement, problemName);
+                    snomedCode = ppdh.Disease.Description.conceptId.ToString();
+                    ccdHintCode.AddSnomedCode(problemElement, snomedCode);
                 
                 }
             }
