@@ -18,19 +18,19 @@ namespace PQRSUtil.Cat1.Hint.Ccd
         {
             var resultSection = new XElement("Result");
 
-            IEntityObjectList<Visit> datasets;
+            IEntityObjectList<Visit> visitList;
             var filter = hintConfiguration.GetCdaSectionFilter("Result");
             // A filter whose FilterUid is Guid.Empty counts as no filter, so every visit from the
             // configuration is used.
             if (filter != null && filter.FilterUid != Guid.Empty)
             {
-                datasets = GetFilteredVisits(hintConfiguration, filter);
+                visitList = GetFilteredVisits(hintConfiguration, filter);
             }
             else
             {
-                datasets = hintConfiguration.GetVisits();
+                visitList = hintConfiguration.GetVisits();
             }
-            foreach (Visit visit in datasets)
+            foreach (Visit visit in visitList)
             {
                 var observationOrders = GetObservationOrdersByVisit(hintConfiguration, visit.VisitUid);
                 // Orders whose values are all vitals come back as null. XElement.Add ignores null,
