@@ -183,7 +183,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             // Employment is the only section here that is limited by the reporting period. History
             // answers and the home environment are not limited by it, and pregnancies depend on
             // which visits GetVisits returns.
-            FetchSpecification<PersonEmployer> fsPatient = new FetchSpecification<PersonEmployer>(hintConfiguration.ObjectContext);
+            FetchSpecification<PersonEmployer> fsPersonEmployer = new FetchSpecification<PersonEmployer>(hintConfiguration.ObjectContext);
             DynamicQualifier q = new DynamicQualifier();
             q.AppendCondition("PersonUid", hintConfiguration.PatientUid);
             if (hintConfiguration.StartDate != null)
@@ -202,8 +202,8 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                     hintConfiguration.EndDate);
             }
 
-            fsPatient.Qualifier = q.Qualifer;
-            return fsPatient.GetObjects();
+            fsPersonEmployer.Qualifier = q.Qualifer;
+            return fsPersonEmployer.GetObjects();
         }
 
         private XElement CreatePersonEmployerEntry(PersonEmployer pe, IHintConfiguration hintConfiguration)
@@ -506,14 +506,14 @@ namespace PQRSUtil.Cat1.Hint.Ccd
         /// Returns the first match. The home-status UIDs in the table are distinct, so any match is
         /// the only one.
         /// </summary>
-        public string GetHsItemCodeFromGuid(List<HomelessStatusItem> dList, Guid quesUid)
+        public string GetHsItemCodeFromGuid(List<HomelessStatusItem> hsList, Guid statusUid)
         {
-            return dList.FirstOrDefault(m => m.homelessStatusUid.Equals(quesUid))?.Code;
+            return hsList.FirstOrDefault(m => m.homelessStatusUid.Equals(statusUid))?.Code;
         }
 
-        public string GetHsItemDescFromGuid(List<HomelessStatusItem> dList, Guid quesUid)
+        public string GetHsItemDescFromGuid(List<HomelessStatusItem> hsList, Guid statusUid)
         {
-            return dList.FirstOrDefault(m => m.homelessStatusUid.Equals(quesUid))?.Name;
+            return hsList.FirstOrDefault(m => m.homelessStatusUid.Equals(statusUid))?.Name;
         }
     }
 }
