@@ -32,16 +32,16 @@ namespace PQRSUtil.Cat1.Hint.Ccd
       // of a partial element.
       if (visitPe.IsDelete || string.IsNullOrEmpty(visitPe.PESymptomName) || (string.IsNullOrEmpty(visitPe.PESystemName) || string.IsNullOrEmpty(visitPe.PEDescriptionName)))
         return null;
-      XElement xelement = new XElement(visitPe.EntityMap.TableName);
-      xelement.SetAttributeValue("Uid", visitPe.VisitPEUid);
-      xelement.SetAttributeValue("Name", visitPe.PEDescriptionName);
-      xelement.SetAttributeValue("SystemName", visitPe.PESystemName);
-      xelement.SetAttributeValue("SymptomName", visitPe.PESymptomName);
-      xelement.SetAttributeValue("ParentSystemName", visitPe.PEParentSystemName);
+      XElement peElement = new XElement(visitPe.EntityMap.TableName);
+      peElement.SetAttributeValue("Uid", visitPe.VisitPEUid);
+      peElement.SetAttributeValue("Name", visitPe.PEDescriptionName);
+      peElement.SetAttributeValue("SystemName", visitPe.PESystemName);
+      peElement.SetAttributeValue("SymptomName", visitPe.PESymptomName);
+      peElement.SetAttributeValue("ParentSystemName", visitPe.PEParentSystemName);
       // The attribute name is kept exactly as spelled, since readers of this XML match it
       // literally.
-      xelement.SetAttributeValue("TempalteName", visitPe.PETemplateName);
-      return xelement;
+      peElement.SetAttributeValue("TempalteName", visitPe.PETemplateName);
+      return peElement;
     }
   }
 }
