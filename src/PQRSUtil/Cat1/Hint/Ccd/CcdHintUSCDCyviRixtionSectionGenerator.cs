@@ -150,43 +150,43 @@ namespace PQRSUtil.Cat1.Hint.Ccd
         private IEntityObjectList<RelPatientMedication> GetRelPatientMedicationObjects(IHintConfiguration hintConfiguration)
         {
             var fetch = new FetchSpecification<RelPatientMedication>(hintConfiguration.ObjectContext);
-            var op = new DynamicQualifier();
-            op.AppendCondition("PatientUid", hintConfiguration.PatientUid);
+            var dq = new DynamicQualifier();
+            dq.AppendCondition("PatientUid", hintConfiguration.PatientUid);
             // Requiring a non-empty SIGDetailUid through the SIG keeps only medications that have
             // at least one direction.
-            op.AppendCondition(RelPatientMedication.Key.MedicationSIG + "." + MedicationSIG.Key.SIGDetailMedicationSIG + "." + SIGDetail.Key.SIGDetailUid , DynamicQualifier.ComparisonType.NotEquals, Guid.Empty);
+            dq.AppendCondition(RelPatientMedication.Key.MedicationSIG + "." + MedicationSIG.Key.SIGDetailMedicationSIG + "." + SIGDetail.Key.SIGDetailUid , DynamicQualifier.ComparisonType.NotEquals, Guid.Empty);
 
             // Keeps medications not tied to a visit, and visit-linked ones whose visit has no type
             // or a type other than private or struck-out.
-            op.BeginGroupCondition(DynamicQualifier.ConjunctorType.Or); //OR
-                op.AppendCondition(RelPatientMedication.Key.RelVisitMedicationUid, null);
-                op.BeginGroupCondition(DynamicQualifier.ConjunctorType.And);
-                    op.AppendCondition(RelPatientMedication.Key.RelVisitMedicationUid, DynamicQualifier.ComparisonType.NotEquals, null); //AND BEGIN
-                    op.BeginGroupCondition(DynamicQualifier.ConjunctorType.Or); //OR
-                        op.AppendCondition(RelPatientMedication.Key.RelVisitMedication + "." + RelVisitMedication.Key.Visit + "." + Visit.Key.VisitTypeUid, null);
-                        op.BeginGroupCondition(DynamicQualifier.ConjunctorType.And);
-                            op.AppendCondition(RelPatientMedication.Key.RelVisitMedication + "." + RelVisitMedication.Key.Visit + "." + Visit.Key.VisitTypeUid, DynamicQualifier.ComparisonType.NotEquals, SystemGuid.VisitType_Private);
-                            op.AppendCondition(RelPatientMedication.Key.RelVisitMedication + "." + RelVisitMedication.Key.Visit + "." + Visit.Key.VisitTypeUid, DynamicQualifier.ComparisonType.NotEquals, SystemGuid.VisitType_StrikeOut);
-                        op.EndGroupCondition();
-                    op.EndGroupCondition(); //OR END
-                op.EndGroupCondition(); //AND END
-            op.EndGroupCondition(); //OR END
+            dq.BeginGroupCondition(DynamicQualifier.ConjunctorType.Or); //OR
+                dq.AppendCondition(RelPatientMedication.Key.RelVisitMedicationUid, null);
+                dq.BeginGroupCondition(DynamicQualifier.ConjunctorType.And);
+                    dq.AppendCondition(RelPatientMedication.Key.RelVisitMedicationUid, DynamicQualifier.ComparisonType.NotEquals, null); //AND BEGIN
+                    dq.BeginGroupCondition(DynamicQualifier.ConjunctorType.Or); //OR
+                        dq.AppendCondition(RelPatientMedication.Key.RelVisitMedication + "." + RelVisitMedication.Key.Visit + "." + Visit.Key.VisitTypeUid, null);
+                        dq.BeginGroupCondition(DynamicQualifier.ConjunctorType.And);
+                            dq.AppendCondition(RelPatientMedication.Key.RelVisitMedication + "." + RelVisitMedication.Key.Visit + "." + Visit.Key.VisitTypeUid, DynamicQualifier.ComparisonType.NotEquals, SystemGuid.VisitType_Private);
+                            dq.AppendCondition(RelPatientMedication.Key.RelVisitMedication + "." + RelVisitMedication.Key.Visit + "." + Visit.Key.VisitTypeUid, DynamicQualifier.ComparisonType.NotEquals, SystemGuid.VisitType_StrikeOut);
+                        dq.EndGroupCondition();
+                    dq.EndGroupCondition(); //OR END
+                dq.EndGroupCondition(); //AND END
+            dq.EndGroupCondition(); //OR END
 
             // With an end date, a medication qualifies only if it was active by that date and did
             // not become inactive on or before it; a null inactive date means still active.
             if (hintConfiguration.EndDate.HasValue)
             {
-                op.AppendCondition(RelPatientMedication.Key.ActiveDate, DynamicQualifier.ComparisonType.LessThanEquals, hintConfiguration.EndDate);
-                op.BeginGroupCondition(DynamicQualifier.ConjunctorType.Or);
-                    op.AppendCondition(RelPatientMedication.Key.InactiveDate, DynamicQualifier.ComparisonType.GreaterThan, hintConfiguration.EndDate);
-                    op.AppendCondition(RelPatientMedication.Key.InactiveDate, null);
-                op.EndGroupCondition();
+                dq.AppendCondition(RelPatientMedication.Key.ActiveDate, DynamicQualifier.ComparisonType.LessThanEquals, hintConfiguration.EndDate);
+                dq.BeginGroupCondition(DynamicQualifier.ConjunctorType.Or);
+                    dq.AppendCondition(RelPatientMedication.Key.InactiveDate, DynamicQualifier.ComparisonType.GreaterThan, hintConfiguration.EndDate);
+                    dq.AppendCondition(RelPatientMedication.Key.InactiveDate, null);
+                dq.EndGroupCondition();
             }
             if (hintConfiguration.StartDate.HasValue)
             {
                 // With a start date, a medication qualifies if it became inactive on or after that
                 // date, or if it has no inactive date at all.
-                op.AppendConditionOrNull(RelPatientMedication.Key.InactiveDate, DynamicQualifier.ComparisonType.GreaterThanEquals, hintConfiguration.StartDate);
+                dq.AppendConditionOrNull(RelPatientMedication.Key.InactiveDate, DynamicQualifier.ComparisonType.GreaterThanEquals, hintConfiguration.StartDate);
             }
             // Spans load the related objects with the medications, so the Name and RXNorm reads
             // and the visit medication checks find them already loaded.
@@ -203,7 +203,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                 "RelVisitMedication.MedicationSIG.RelMedicationDiagnosisMedicationSIG",
                 "RelVisitMedication.eRxOutboundRelVisitMedication"
             };
-            fetch.Qualifier = op.Qualifer;
+            fetch.Qualifier = dq.Qualifer;
             return fetch.GetObjects();
         }
 
@@ -243,10 +243,10 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             Guid filterUid = Guid.Empty;
             // Looks up the filter configured for the Medication section; with none, Guid.Empty is
             // returned.
-            var cda = hintConfiguration.GetCdaSectionFilter("Medication");
-            if (cda != null)
+            var filter = hintConfiguration.GetCdaSectionFilter("Medication");
+            if (filter != null)
             {
-                filterUid = cda.FilterUid;
+                filterUid = filter.FilterUid;
             }
             return filterUid;
         }
