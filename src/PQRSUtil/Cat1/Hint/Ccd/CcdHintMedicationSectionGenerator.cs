@@ -163,7 +163,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
 			dq.AppendCondition("PatientUid", hintConfiguration.PatientUid);
 			// Keeps only medications whose SIG has at least one dosage direction, so every written
 			// medication has a SIG detail child.
-			dq.AppendCondition("MedicationSIG.SIGDetailMedicationSIG.SIGDetailUid", Qualifiers.DynamicQualifier.ComparisonType.NotEqual, System.Guid.Empty);
+			dq.AppendCondition("MedicationSIG.SIGDetailMedicationSIG.SIGDetailUid", Qualifiers.DynamicQualifier.ComparisonType.NotEqual, Guid.Empty);
 
 			//Exclude Lab Order Visits or Strikeouts
 			dq.BeginGroupCondition(Qualifiers.DynamicQualifier.ConjunctorType.OR);
@@ -173,8 +173,8 @@ namespace PQRSUtil.Cat1.Hint.Ccd
 			dq.BeginGroupCondition(Qualifiers.DynamicQualifier.ConjunctorType.OR);
 			dq.AppendCondition("RelVisitMedication.Visit.VisitTypeUid", null);
 			dq.BeginGroupCondition(Qualifiers.DynamicQualifier.ConjunctorType.AND);
-			dq.AppendCondition("RelVisitMedication.Visit.VisitTypeUid", Qualifiers.DynamicQualifier.ComparisonType.NotEqual, cyviRix.Prm.BusinessObject.SystemGuid.VisitType_Private);
-			dq.AppendCondition("RelVisitMedication.Visit.VisitTypeUid", Qualifiers.DynamicQualifier.ComparisonType.NotEqual, cyviRix.Prm.BusinessObject.SystemGuid.VisitType_StrikeOut);
+			dq.AppendCondition("RelVisitMedication.Visit.VisitTypeUid", Qualifiers.DynamicQualifier.ComparisonType.NotEqual, SystemGuid.VisitType_Private);
+			dq.AppendCondition("RelVisitMedication.Visit.VisitTypeUid", Qualifiers.DynamicQualifier.ComparisonType.NotEqual, SystemGuid.VisitType_StrikeOut);
 			dq.EndGroupCondition();
 			dq.EndGroupCondition();
 			dq.EndGroupCondition();
@@ -234,21 +234,21 @@ namespace PQRSUtil.Cat1.Hint.Ccd
 			}
 
 			//Gathering Criteria for Sorting
-			var fpms= new PatientMedicationHxSortCriteria(GetFilterUid(hintConfiguration), hintConfiguration.ObjectContext);
-			var p = new PatientMedicationHxSortCollection(sortingForDate, fpms.SortGroup0, fpms.SortGroup1, fpms.SortGroup2, fpms.FilterActive, fpms.FilterMaintenance);
+			var sortCriteria= new PatientMedicationHxSortCriteria(GetFilterUid(hintConfiguration), hintConfiguration.ObjectContext);
+			var sortCollection = new PatientMedicationHxSortCollection(sortingForDate, sortCriteria.SortGroup0, sortCriteria.SortGroup1, sortCriteria.SortGroup2, sortCriteria.FilterActive, sortCriteria.FilterMaintenance);
 			// The groups are sorted before any medication is added. Output order is group order
 			// first, then the order of each group's list.
-			p.drugGroup.Sort(new PatientMedicationHxSortGroup());
+			sortCollection.drugGroup.Sort(new PatientMedicationHxSortGroup());
 
 				foreach (RelPatientMedication rpm in rpml)
 				{
 					// Every fetched medication is handed to the collection. Only medications
 					// placed in some group reach the result.
-					p.Add(rpm, false);
+					sortCollection.Add(rpm, false);
 				}
 
 					IEntityObjectList<RelPatientMedication> sortedRpm = ObjectContext.EntityMapFactory.CreateEntityList<RelPatientMedication>();
-					foreach (PatientMedicationHxSortGroup group in p.drugGroup)
+					foreach (PatientMedicationHxSortGroup group in sortCollection.drugGroup)
 					{
 						foreach (RelPatientMedication rpm in group.patientMedicationList)
 						{

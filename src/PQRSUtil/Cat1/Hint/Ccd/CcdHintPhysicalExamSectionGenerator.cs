@@ -31,17 +31,17 @@ namespace PQRSUtil.Cat1.Hint.Ccd
       // Deleted entries and those missing a symptom, system or description name yield null instead
       // of a partial element.
       if (visitPe.IsDelete || string.IsNullOrEmpty(visitPe.PESymptomName) || (string.IsNullOrEmpty(visitPe.PESystemName) || string.IsNullOrEmpty(visitPe.PEDescriptionName)))
-        return (XElement) null;
-      XElement xelement = new XElement(visitPe.EntityMap.TableName);
-      xelement.SetAttributeValue("Uid", visitPe.VisitPEUid);
-      xelement.SetAttributeValue("Name", visitPe.PEDescriptionName);
-      xelement.SetAttributeValue("SystemName", visitPe.PESystemName);
-      xelement.SetAttributeValue("SymptomName", visitPe.PESymptomName);
-      xelement.SetAttributeValue("ParentSystemName", visitPe.PEParentSystemName);
+        return null;
+      XElement peElement = new XElement(visitPe.EntityMap.TableName);
+      peElement.SetAttributeValue("Uid", visitPe.VisitPEUid);
+      peElement.SetAttributeValue("Name", visitPe.PEDescriptionName);
+      peElement.SetAttributeValue("SystemName", visitPe.PESystemName);
+      peElement.SetAttributeValue("SymptomName", visitPe.PESymptomName);
+      peElement.SetAttributeValue("ParentSystemName", visitPe.PEParentSystemName);
       // The attribute name is kept exactly as spelled, since readers of this XML match it
       // literally.
-      xelement.SetAttributeValue("TempalteName", visitPe.PETemplateName);
-      return xelement;
+      peElement.SetAttributeValue("TempalteName", visitPe.PETemplateName);
+      return peElement;
     }
   }
 }

@@ -183,7 +183,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             // Employment is the only section here that is limited by the reporting period. History
             // answers and the home environment are not limited by it, and pregnancies depend on
             // which visits GetVisits returns.
-            FetchSpecification<PersonEmployer> fsPatient = new FetchSpecification<PersonEmployer>(hintConfiguration.ObjectContext);
+            FetchSpecification<PersonEmployer> fsPersonEmployer = new FetchSpecification<PersonEmployer>(hintConfiguration.ObjectContext);
             DynamicQualifier q = new DynamicQualifier();
             q.AppendCondition("PersonUid", hintConfiguration.PatientUid);
             if (hintConfiguration.StartDate != null)
@@ -202,9 +202,8 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                     hintConfiguration.EndDate);
             }
 
-            fsPatient.Qualifier = q.Qualifer;
-            IEntityObjectList<PersonEmployer> patientPersonEmployers = fsPatient.GetObjects();
-            return patientPersonEmployers;
+            fsPersonEmployer.Qualifier = q.Qualifer;
+            return fsPersonEmployer.GetObjects();
         }
 
         private XElement CreatePersonEmployerEntry(PersonEmployer pe, IHintConfiguration hintConfiguration)
@@ -286,15 +285,13 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             // from unsaved edits in the same context are not seen.
             FetchSpecification fsPatientHistoryDetail = new FetchSpecification(typeof(PatientHistoryDetail))
             {
-                Qualifier = Neo.Core.Qualifier.Format("PatientHistoryUid={0}" + 
+                Qualifier = Qualifier.Format("PatientHistoryUid={0}" + 
                     " AND AnswerUid != null", patientHistoryUid)
             };
 
-            IEntityObjectList<PatientHistoryDetail> patientHistoryDetails =
+            return
                 (IEntityObjectList<PatientHistoryDetail>)hintConfiguration.ObjectContext.GetObjects(
                     fsPatientHistoryDetail, false, GetObjectsRules.FromDatabase);
-
-            return patientHistoryDetails;
         }
 
         private XElement CreatePatientHistoryDetailElement(PatientHistoryDetail phd)
@@ -377,11 +374,10 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                 // This may be null or empty for answers that have no concept ID. It is passed to
                 // AddSnomedCode as it is.
                 string codeText = phd.PatientHistoryDetail_AnswerSnomedConceptID;
-                Guid sh_tobacco_history = SystemGuid.SocialHistory_TobaccoHistory;
                 // A tobacco-history row is labelled with its answer text when there is one. Any
                 // other row, or a tobacco row with an empty answer, is labelled with the question
                 // text. Both cases use the answer's SNOMED concept ID as the code.
-                if (!string.IsNullOrEmpty(phd.AnswerName) && phd.QuestionUid == sh_tobacco_history)
+                if (!string.IsNullOrEmpty(phd.AnswerName) && phd.QuestionUid == SystemGuid.SocialHistory_TobaccoHistory)
                 {
                     ccdHintCode.AddSnomedCode(
                         ePatientHistoryDetail, codeText, phd.AnswerName);
@@ -442,7 +438,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
         {
             FetchSpecification<ChcListHomelessStatus> fsChcListHomelessStatus =
                 new FetchSpecification<ChcListHomelessStatus>(objectContext);
-            fsChcListHomelessStatus.Qualifier = Neo.Core.Qualifier.Format("HomelessStatusUid={0}",
+            fsChcListHomelessStatus.Qualifier = Qualifier.Format("HomelessStatusUid={0}",
                 homelessStatusUiid);
             return fsChcListHomelessStatus.GetObject();
         }
@@ -471,7 +467,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
         private Patient GetPatient(ObjectContext objectContext, Guid patientUid)
         {
             FetchSpecification<Patient> fsPatient = new FetchSpecification<Patient>(objectContext);
-            fsPatient.Qualifier = Neo.Core.Qualifier.Format("PersonUid={0}", patientUid);
+            fsPatient.Qualifier = Qualifier.Format("PersonUid={0}", patientUid);
             Patient patient = fsPatient.GetObject();
             if (patient == null)
             {
@@ -488,7 +484,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
         private ChcPatient GetChcPatient(ObjectContext objectContext, Guid patientUid)
         {
             FetchSpecification<ChcPatient> fsChcPatient = new FetchSpecification<ChcPatient>(objectContext);
-            fsChcPatient.Qualifier = Neo.Core.Qualifier.Format("PatientUid={0}", patientUid);
+            fsChcPatient.Qualifier = Qualifier.Format("PatientUid={0}", patientUid);
             return fsChcPatient.GetObject();
         }
 
@@ -510,14 +506,14 @@ namespace PQRSUtil.Cat1.Hint.Ccd
         /// Returns the first match. The home-status UIDs in the table are distinct, so any match is
         /// the only one.
         /// </summary>
-        public string GetHsItemCodeFromGuid(List<HomelessStatusItem> dList, Guid quesUid)
+        public string GetHsItemCodeFromGuid(List<HomelessStatusItem> hsList, Guid statusUid)
         {
-            return dList.FirstOrDefault(m => m.homelessStatusUid.Equals(quesUid))?.Code;
+            return hsList.FirstOrDefault(m => m.homelessStatusUid.Equals(statusUid))?.Code;
         }
 
-        public string GetHsItemDescFromGuid(List<HomelessStatusItem> dList, Guid quesUid)
+        public string GetHsItemDescFromGuid(List<HomelessStatusItem> hsList, Guid statusUid)
         {
-            return dList.FirstOrDefault(m => m.homelessStatusUid.Equals(quesUid))?.Name;
+            return hsList.FirstOrDefault(m => m.homelessStatusUid.Equals(statusUid))?.Name;
         }
     }
 }
