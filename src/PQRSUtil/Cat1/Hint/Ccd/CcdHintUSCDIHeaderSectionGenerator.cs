@@ -487,7 +487,6 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                     // person without a Phone1 object gets no phone attributes.
                     eRelatedPerson.SetAttributeValue("contactPersonPhoneNumber", personContact.ContactPerson.Phone1?.PhoneNumber);
                     eRelatedPerson.SetAttributeValue("contactPersonPhoneType", personContact.ContactPerson.Phone1?.PhoneType);
-                    eRelatedPerson.SetAttributeValue("contactPersonPhoneType", personContact.ContactPerson.Phone1?.PhoneType);
                     eRelatedPerson.SetAttributeValue("contactPersonEmail", personContact.ContactPerson.Email1);
                     ePatient.Add(eRelatedPerson);
                 }
@@ -548,7 +547,6 @@ namespace PQRSUtil.Cat1.Hint.Ccd
 
                         eRelated.SetAttributeValue("contactPersonPhoneNumber", account.AccountResponsibleParty.Person.Phone1?.PhoneNumber);
                         eRelated.SetAttributeValue("contactPersonPhoneType", account.AccountResponsibleParty.Person.Phone1?.PhoneType);
-                        eRelated.SetAttributeValue("contactPersonPhoneType", account.AccountResponsibleParty.Person.Phone1?.PhoneType);
                         eRelated.SetAttributeValue("contactPersonEmail", account.AccountResponsibleParty.Person.Email1);
                     }
                     else if (account.AccountResponsibleParty.Corporation != null)
@@ -578,7 +576,6 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                         }
 
                         eRelated.SetAttributeValue("contactPersonPhoneNumber", account.AccountResponsibleParty.Corporation.Phone1?.PhoneNumber);
-                        eRelated.SetAttributeValue("contactPersonPhoneType", account.AccountResponsibleParty.Corporation.Phone1?.PhoneType);
                         eRelated.SetAttributeValue("contactPersonPhoneType", account.AccountResponsibleParty.Corporation.Phone1?.PhoneType);
                         eRelated.SetAttributeValue("contactPersonEmail", account.AccountResponsibleParty.Corporation.Email1);
                     }

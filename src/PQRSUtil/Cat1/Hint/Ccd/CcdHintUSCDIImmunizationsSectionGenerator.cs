@@ -105,7 +105,6 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             FetchSpecification<ImmunizationHistory> fs = new FetchSpecification<ImmunizationHistory>(hintConfiguration.ObjectContext);
             Neo.Core.Qualifiers.DynamicQualifier qualifier = new Neo.Core.Qualifiers.DynamicQualifier();
             qualifier.AppendCondition("PatientUid", hintConfiguration.PatientUid);
-            qualifier.AppendCondition("PatientUid", hintConfiguration.PatientUid);
             // The nested Or/And groups must be closed by the four EndGroupCondition calls below;
             // adding a condition between them changes which group it joins.
             qualifier.BeginGroupCondition(Neo.Core.Qualifiers.DynamicQualifier.ConjunctorType.Or);
