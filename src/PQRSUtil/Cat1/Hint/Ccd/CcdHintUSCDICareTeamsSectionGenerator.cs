@@ -104,7 +104,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                         // The second line is joined with a single space so the parser sees one
                         // string, for example "12 N Main St" plus "Apt 4" becomes "12 N Main St
                         // Apt 4".
-                        if (!System.String.IsNullOrWhiteSpace(team.Person.Address1.Address2)) { 
+                        if (!String.IsNullOrWhiteSpace(team.Person.Address1.Address2)) { 
                             addr += " " + team.Person.Address1.Address2.ToString();
                         }
 

@@ -70,7 +70,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
         /// Reads goals from carePlanDto rather than from the ids passed in, so callers must load
         /// the matching plan first; personUid is not used.
         /// </summary>
-        public XElement CreateGoalElement(Neo.Core.ObjectContext objContext, Guid personUid, Guid carePlanUid)
+        public XElement CreateGoalElement(ObjectContext objContext, Guid personUid, Guid carePlanUid)
         {
             XElement eCarePlan = new XElement(XName.Get("PatientCP_CarePlan"),
                     new XAttribute(XName.Get("Uid"), carePlanUid));

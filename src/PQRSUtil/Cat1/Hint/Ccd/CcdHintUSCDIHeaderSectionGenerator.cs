@@ -43,7 +43,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             GenerateAddressHistory(hintConfiguration);
             // A care plan takes precedence over visits. With a CarePlanUid the authors are the
             // care-team members; otherwise they are the providers of the configured visits.
-            if (hintConfiguration.CarePlanUid != System.Guid.Empty)
+            if (hintConfiguration.CarePlanUid != Guid.Empty)
             {
                 GenerateCareTeamAuthor(hintConfiguration);
             }
@@ -57,7 +57,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
 
             // Attachment version history is keyed by patient and visit, so it is only produced for
             // a visit-scoped summary.
-            if (hintConfiguration.VisitUid != System.Guid.Empty)
+            if (hintConfiguration.VisitUid != Guid.Empty)
             {
                 GenerateRelAttachmentGroupList(hintConfiguration);
             }
@@ -157,7 +157,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
         /// </summary>
         private void GenerateRelAttachmentGroupList(IHintConfiguration hintConfiguration)
         {
-            if (hintConfiguration.RelAttachmentGroupUid != System.Guid.Empty)
+            if (hintConfiguration.RelAttachmentGroupUid != Guid.Empty)
             {
                 XElement eCurrent = new XElement("CurrentRelAttachmentGroup");
                 eHeader.Add(eCurrent);
@@ -220,7 +220,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                 foreach (var relPersonRace in patient.Person.RelPersonRacePerson.GetSortedList(
                     "DisplayOrder", SortDirection.Ascending))
                 {
-                    if (relPersonRace.RaceUid != System.Guid.Empty && !string.IsNullOrEmpty(
+                    if (relPersonRace.RaceUid != Guid.Empty && !string.IsNullOrEmpty(
                         relPersonRace.Race.Name))
                     {
                         // The element name comes from the entity's mapped table name, so renaming
@@ -241,7 +241,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                 foreach (var relPersonEthnicity in patient.Person.RelPersonEthnicityPerson.GetSortedList(
                     "DisplayOrder", SortDirection.Ascending))
                 {
-                    if (relPersonEthnicity.EthnicityUid != System.Guid.Empty && !string.IsNullOrEmpty(
+                    if (relPersonEthnicity.EthnicityUid != Guid.Empty && !string.IsNullOrEmpty(
                         relPersonEthnicity.Ethnicity.Name))
                     {
                         XElement eRelPersonEthnicity = new XElement(relPersonEthnicity.EntityMap.TableName);
@@ -353,7 +353,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             {
                 var pcmCollection = patient.PatientCareManagementPatient.Find(
                 "CareTypeUid = {0} AND EffectiveDate <= {1}",
-                    SystemGuid.ChronicCareManagementType, System.DateTime.UtcNow);
+                    SystemGuid.ChronicCareManagementType, DateTime.UtcNow);
                 var ngcPcmList = ObjectContext.EntityMapFactory.CreateEntityList<PatientCareManagement>();
                 if (pcmCollection.Count != 0)
                 {
@@ -594,7 +594,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
         {
             if (pcm.Status != null && pcm.Status.Name == "Accepted")
             {
-                if (pcm.ExpirationDate >= System.DateTime.Now || pcm.ExpirationDate == null)
+                if (pcm.ExpirationDate >= DateTime.Now || pcm.ExpirationDate == null)
                 {
                     return true;
                 }
@@ -611,7 +611,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             var visits = hintConfiguration.GetVisits();
             // Setting EndDate to the visit date is a side effect on the shared configuration. It
             // happens after GetVisits has already been called, so it cannot affect that list.
-            if (hintConfiguration.VisitUid != System.Guid.Empty)
+            if (hintConfiguration.VisitUid != Guid.Empty)
             {
                 var visit = hintConfiguration.ObjectContext.GetObjectFromTable<Visit>(
                                                     hintConfiguration.VisitUid, ObjectContext.LoadRules.Object);
@@ -831,7 +831,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             XElement eLegalAuth = new XElement("LegalAuthenticator");
             eHeader.Add(eLegalAuth);
 
-            if (hintConfiguration.VisitUid != System.Guid.Empty)
+            if (hintConfiguration.VisitUid != Guid.Empty)
             {
                 var visit = hintConfiguration.ObjectContext.GetObjectFromTable<Visit>(
                hintConfiguration.VisitUid, ObjectContext.LoadRules.Object);

@@ -121,7 +121,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
 
             return eCarePlan;
         }
-        public XElement CreateHealthConcern_DiagnosisElement(AppService.Core.Models.CarePlan.PatientProblemDiagnosisItemDto ppd)
+        public XElement CreateHealthConcern_DiagnosisElement(PatientProblemDiagnosisItemDto ppd)
         {
             XElement eRPPDHC =
                 new XElement(XName.Get("RelPatientCP_HealthConcern_PatientProblemDiagnosis"),
@@ -137,7 +137,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             return eRPPDHC;
         }
 
-        public XElement CreateHealthConcern_PatientHistoryElement(AppService.Core.Models.CarePlan.PatientHistoryItemDto phid)
+        public XElement CreateHealthConcern_PatientHistoryElement(PatientHistoryItemDto phid)
         {
             XElement eRPHHC =
                 new XElement(XName.Get("RelPatientCP_HealthConcern_PatientHistory"),
@@ -155,7 +155,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
         /// Null text fields become empty strings and a missing perform date becomes
         /// DateTime.MinValue, so every attribute is always written.
         /// </summary>
-        public XElement CreateHealthConcern_ObservationItemElement(AppService.Core.Models.CarePlan.SearchResultPatientObservationDto ooDto)
+        public XElement CreateHealthConcern_ObservationItemElement(SearchResultPatientObservationDto ooDto)
         {
             return
                 new XElement(XName.Get("RelPatientCP_HealthConcern_ObservationItem"),

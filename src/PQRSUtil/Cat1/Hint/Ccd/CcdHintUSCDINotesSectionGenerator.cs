@@ -109,7 +109,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             USCDI_NoteTypeService uscdiNoteService = new USCDI_NoteTypeService();
             var usct = new USCDI_GenerateTagSectionService(uscdiNoteService);
 
-            var tiv = new FrameworkBO.FormattingTemplates.TemplateInterpreter();
+            var tiv = new TemplateInterpreter();
             TemplateInterpreter.TemplateParameters parameters =
                 new TemplateInterpreter.TemplateParameters(new ListCustomNotePrint.CustomNoteParameters());
 
@@ -335,7 +335,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
 		                            // Each order note carries the visit's author, matching the
 		                            // section notes above.
 		                            var authorParticipant =
-			                            new Ccd.CcdHintAuthorParticipant(visit);
+			                            new CcdHintAuthorParticipant(visit);
 		                            eNote.Add(authorParticipant.Generate(hintConfiguration));
 		                        }
 		                    }

@@ -97,7 +97,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             hintConfiguration.ObjectContext.FetchEntityList("LoadPatientProblem", new object[] { "cacheEnabled", false, "PatientUid", hintConfiguration.PatientUid });
 
             // Without a "Problem" section filter, Guid.Empty is passed as the filter Uid.
-            Guid problemFilter = System.Guid.Empty;
+            Guid problemFilter = Guid.Empty;
             Filter cdaSectionFilter = hintConfiguration.GetCdaSectionFilter("Problem");
             if (cdaSectionFilter != null)
             {
@@ -303,7 +303,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                 patientCP.SetAttributeValue("identifier", pcphc.DiseaseUid);
                 // Disease is read only when DiseaseUid is set. An empty Guid still writes the
                 // identifier attribute, with no name or code.
-                if (pcphc.DiseaseUid != System.Guid.Empty)
+                if (pcphc.DiseaseUid != Guid.Empty)
                 {
                     patientCP.SetAttributeValue("identifierName", pcphc.Disease.Name);
                     patientCP.SetAttributeValue("identifierCode", pcphc.Disease.SnomedConceptID);
@@ -368,7 +368,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
         /// </summary>
         private void GenerateAuthor(PatientProblemDiagnosisHistory ppdh, XElement eAuthor)
         {
-            if (ppdh.ProviderUid != System.Guid.Empty && !UidExists(eAuthor, "ViewProvider", ppdh.Visit.ProviderUid))
+            if (ppdh.ProviderUid != Guid.Empty && !UidExists(eAuthor, "ViewProvider", ppdh.Visit.ProviderUid))
             {
                 XElement eProvider = new XElement("ViewProvider");
                 eAuthor.Add(eProvider);
@@ -379,7 +379,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             }
 
             // Rendering Provider
-            if (ppdh.Visit.RenderingProviderUid != System.Guid.Empty && !UidExists(eAuthor, "ViewProvider", ppdh.Visit.RenderingProviderUid))
+            if (ppdh.Visit.RenderingProviderUid != Guid.Empty && !UidExists(eAuthor, "ViewProvider", ppdh.Visit.RenderingProviderUid))
             {
                 XElement eProvider = new XElement("ViewProvider");
                 eAuthor.Add(eProvider);
@@ -390,7 +390,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             }
 
             // Supervising Provider
-            if (ppdh.Visit.SupervisingProviderUid != System.Guid.Empty && !UidExists(eAuthor, "ViewProvider", ppdh.Visit.SupervisingProviderUid, "type", "supervising"))
+            if (ppdh.Visit.SupervisingProviderUid != Guid.Empty && !UidExists(eAuthor, "ViewProvider", ppdh.Visit.SupervisingProviderUid, "type", "supervising"))
             {
                 XElement eProvider = new XElement("ViewProvider");
                 eAuthor.Add(eProvider);
