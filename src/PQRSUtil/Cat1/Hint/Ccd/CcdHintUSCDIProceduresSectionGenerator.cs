@@ -397,7 +397,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                 if (node.Attributes["FindTableUid"] != null)
                 {
 
-                    ListFindTable findTable = (ListFindTable)hintConfiguration.ObjectContext.GetObjectFromTable<ListFindTable>(node.Attributes["FindTableUid"].Value);
+                    ListFindTable findTable = hintConfiguration.ObjectContext.GetObjectFromTable<ListFindTable>(node.Attributes["FindTableUid"].Value);
 
                     if (findTable != null)
                     {
@@ -409,7 +409,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                         {
                             case "SNOMED Description":
 
-                                MasterSnomedDescription snomedDescription = (MasterSnomedDescription)hintConfiguration.ObjectContext.GetObjectFromTable<MasterSnomedDescription>(node.Attributes["FindUid"].Value);
+                                MasterSnomedDescription snomedDescription = hintConfiguration.ObjectContext.GetObjectFromTable<MasterSnomedDescription>(node.Attributes["FindUid"].Value);
 
                                 if (snomedDescription != null)
                                 {
@@ -425,7 +425,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                                 break;
                             default:
 
-                                ListUserDefinedData listUserDefinedData = (ListUserDefinedData)hintConfiguration.ObjectContext.GetObjectFromTable<ListUserDefinedData>(node.Attributes["FindUid"].Value);
+                                ListUserDefinedData listUserDefinedData = hintConfiguration.ObjectContext.GetObjectFromTable<ListUserDefinedData>(node.Attributes["FindUid"].Value);
 
                                 if (listUserDefinedData != null)
                                 {

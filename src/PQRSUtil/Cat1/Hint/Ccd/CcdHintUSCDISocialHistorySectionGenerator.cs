@@ -193,9 +193,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                 var pcmd = GetMostCurrenPatientCaseModuleData(visit);
                 if (pcmd != null)
                 {
-                    // The cast throws if VisitDate is null, so every visit whose case has a
-                    // matching value must carry a date.
-                    var ePcmd = CreatePatientCaseModuleDataElement(pcmd, (DateTime)visit.VisitDate);
+                    var ePcmd = CreatePatientCaseModuleDataElement(pcmd, visit.VisitDate);
                     eSocialHistories.Add(ePcmd);
                 }
             }
