@@ -134,12 +134,12 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             using (new ObjectContextUnloadType(hintConfiguration.ObjectContext,
               typeof(ListProductParameter)))
             {
-                var listProductParamater = new ListProductParameterFactory(
+                var listProductParameter = new ListProductParameterFactory(
                     hintConfiguration.ObjectContext).FindFirst(
                     "ParameterName = 'RegistrationCustomerNumber'");
-                if (listProductParamater != null)
+                if (listProductParameter != null)
                 {
-                    result = listProductParamater.StringValue;
+                    result = listProductParameter.StringValue;
                 }
             }
             // The literal value "test" is mapped to "99999" before output.

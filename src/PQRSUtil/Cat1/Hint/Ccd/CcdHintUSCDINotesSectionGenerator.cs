@@ -161,12 +161,12 @@ namespace PQRSUtil.Cat1.Hint.Ccd
 				                myFormattingTemplate.FormattingTemplateUid);
 		                if (containedTags.Count > 0)
 		                {
-			                var visiSections =
+			                var visitSections =
 				                usct.GetVisitSections(hintConfiguration.ObjectContext,
 					                myFormattingTemplate.FormattingTemplateUid,
 					                visit.VisitUid, parameters, containedTags);
 
-			                foreach (KeyValuePair<USCDI_NoteType, string> item in visiSections)
+			                foreach (KeyValuePair<USCDI_NoteType, string> item in visitSections)
 			                {
 				                // Reuses the NotesByLOINC group already holding this LOINC code,
 				                // or makes a new one, so each code appears once under Notes.

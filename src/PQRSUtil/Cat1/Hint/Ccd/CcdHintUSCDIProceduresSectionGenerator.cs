@@ -341,9 +341,9 @@ namespace PQRSUtil.Cat1.Hint.Ccd
         /// </summary>
         private XElement AddAdditionalTextElement(IHintConfiguration hintConfiguration, VisitProcedure vp)
         {
-            var qualifer = Qualifier.Format("VisitProcedureUid={0}", vp.VisitProcedureUid);
+            var qualifier = Qualifier.Format("VisitProcedureUid={0}", vp.VisitProcedureUid);
             var viewVisitProcedureDpn = new FetchSpecification(typeof(ViewVisitProcedureDpn));
-            viewVisitProcedureDpn.Qualifier = qualifer;
+            viewVisitProcedureDpn.Qualifier = qualifier;
             var visitProceduresDpn = (IEntityObjectList<ViewVisitProcedureDpn>)hintConfiguration.ObjectContext.GetObjects(viewVisitProcedureDpn);
 
             if (visitProceduresDpn.Count > 0)
