@@ -105,9 +105,9 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                     }
 
                     //  Observation Items 
-                    foreach (var ipd in healthconcern.PatientObservationItems)
+                    foreach (var observationItem in healthconcern.PatientObservationItems)
                     {
-                        XElement eObservationItem = this.CreateHealthConcern_ObservationItemElement(ipd);
+                        XElement eObservationItem = this.CreateHealthConcern_ObservationItemElement(observationItem);
                         if (eObservationItem != null)
                         {
                             eHealthConcern.Add(eObservationItem);

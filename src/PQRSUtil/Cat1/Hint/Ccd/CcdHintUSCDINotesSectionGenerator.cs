@@ -407,7 +407,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             List<String> LOINCCodesInDocument = new List<string>();
             List<USCDI_NoteType> notesForDoc = new List<USCDI_NoteType>();
 
-            USCDI_NoteTypeService s = new USCDI_NoteTypeService();
+            USCDI_NoteTypeService uscdiNoteService = new USCDI_NoteTypeService();
 
             // Every child of Notes must carry a LOINC attribute, or Value throws on the null
             // attribute.
@@ -435,7 +435,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
 	                notes.Where(o => o.Key == note).Single().Value);
 
                 // Name attribute
-                eNotesByLOINC.SetAttributeValue("Name", s.GetNameForNoteType(note));
+                eNotesByLOINC.SetAttributeValue("Name", uscdiNoteService.GetNameForNoteType(note));
             }
         }
         #endregion
