@@ -135,8 +135,8 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             Dictionary<string, (string codeSystem, string codeSystemName, string snomedCodeUid)> snomedUsCoreConcerns = new Dictionary<string, (string, string, string)>
             {
                 { "Health Concern", ("2.16.840.1.113883.6.238", "LOINC", "75310-3") },
-                { "Food Insecurity", ("2.16.840.1.113883.6.96", "SNOMED-CT", "733423003") },
-                { "Nutrition Impaired due to limited access to healthful food", ("2.16.840.1.113883.6.96", "SNOMED-CT", "44528100012410") },
+                { "Food Insecurity", (CcdHintCodeSystems.Snomed, "SNOMED-CT", "733423003") },
+                { "Nutrition Impaired due to limited access to healthful food", (CcdHintCodeSystems.Snomed, "SNOMED-CT", "44528100012410") },
             };
 
             string snomedCode = "";
@@ -214,8 +214,8 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                         if (!string.IsNullOrWhiteSpace(ppdh.Code10))
                         {
                             eCode.SetAttributeValue("CodeValue", ppdh.Code10);
-                            eCode.SetAttributeValue("CodeSystem", "2.16.840.1.113883.6.90");
-                            eCode.SetAttributeValue("CodeSystemName", "ICD-10");
+                            eCode.SetAttributeValue("CodeSystem", CcdHintCodeSystems.Icd10);
+                            eCode.SetAttributeValue("CodeSystemName", CcdHintCodeSystems.Icd10CodeSystemName);
                         }
                         else if (!string.IsNullOrWhiteSpace(ppdh.Code9))
                         {
@@ -289,8 +289,8 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             Dictionary<string, (string codeSystem, string codeSystemName, string snomedCodeUid)> careplanUsCoreConcerns = new Dictionary<string, (string, string, string)>
             {
                 { "Health Concern".ToUpper(), ("2.16.840.1.113883.6.238", "LOINC", "75310-3") },
-                { "Food Insecurity".ToUpper(), ("2.16.840.1.113883.6.96", "SNOMED-CT", "733423003") },
-                { "Nutrition Impaired due to limited access to healthful food".ToUpper(), ("2.16.840.1.113883.6.96", "SNOMED-CT", "44528100012410") },
+                { "Food Insecurity".ToUpper(), (CcdHintCodeSystems.Snomed, "SNOMED-CT", "733423003") },
+                { "Nutrition Impaired due to limited access to healthful food".ToUpper(), (CcdHintCodeSystems.Snomed, "SNOMED-CT", "44528100012410") },
             };
 
             
