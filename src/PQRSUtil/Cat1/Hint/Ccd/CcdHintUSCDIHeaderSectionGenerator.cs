@@ -43,7 +43,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             GenerateAddressHistory(hintConfiguration);
             // A care plan takes precedence over visits. With a CarePlanUid the authors are the
             // care-team members; otherwise they are the providers of the configured visits.
-            if (hintConfiguration.CarePlanUid != System.Guid.Empty)
+            if (hintConfiguration.CarePlanUid != Guid.Empty)
             {
                 GenerateCareTeamAuthor(hintConfiguration);
             }
@@ -57,7 +57,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
 
             // Attachment version history is keyed by patient and visit, so it is only produced for
             // a visit-scoped summary.
-            if (hintConfiguration.VisitUid != System.Guid.Empty)
+            if (hintConfiguration.VisitUid != Guid.Empty)
             {
                 GenerateRelAttachmentGroupList(hintConfiguration);
             }
@@ -134,12 +134,12 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             using (new ObjectContextUnloadType(hintConfiguration.ObjectContext,
               typeof(ListProductParameter)))
             {
-                var listProductParamater = new ListProductParameterFactory(
+                var listProductParameter = new ListProductParameterFactory(
                     hintConfiguration.ObjectContext).FindFirst(
                     "ParameterName = 'RegistrationCustomerNumber'");
-                if (listProductParamater != null)
+                if (listProductParameter != null)
                 {
-                    result = listProductParamater.StringValue;
+                    result = listProductParameter.StringValue;
                 }
             }
             // The literal value "test" is mapped to "99999" before output.
@@ -157,7 +157,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
         /// </summary>
         private void GenerateRelAttachmentGroupList(IHintConfiguration hintConfiguration)
         {
-            if (hintConfiguration.RelAttachmentGroupUid != System.Guid.Empty)
+            if (hintConfiguration.RelAttachmentGroupUid != Guid.Empty)
             {
                 XElement eCurrent = new XElement("CurrentRelAttachmentGroup");
                 eHeader.Add(eCurrent);
@@ -220,7 +220,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                 foreach (var relPersonRace in patient.Person.RelPersonRacePerson.GetSortedList(
                     "DisplayOrder", SortDirection.Ascending))
                 {
-                    if (relPersonRace.RaceUid != System.Guid.Empty && !string.IsNullOrEmpty(
+                    if (relPersonRace.RaceUid != Guid.Empty && !string.IsNullOrEmpty(
                         relPersonRace.Race.Name))
                     {
                         // The element name comes from the entity's mapped table name, so renaming
@@ -241,7 +241,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                 foreach (var relPersonEthnicity in patient.Person.RelPersonEthnicityPerson.GetSortedList(
                     "DisplayOrder", SortDirection.Ascending))
                 {
-                    if (relPersonEthnicity.EthnicityUid != System.Guid.Empty && !string.IsNullOrEmpty(
+                    if (relPersonEthnicity.EthnicityUid != Guid.Empty && !string.IsNullOrEmpty(
                         relPersonEthnicity.Ethnicity.Name))
                     {
                         XElement eRelPersonEthnicity = new XElement(relPersonEthnicity.EntityMap.TableName);
@@ -353,7 +353,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             {
                 var pcmCollection = patient.PatientCareManagementPatient.Find(
                 "CareTypeUid = {0} AND EffectiveDate <= {1}",
-                    SystemGuid.ChronicCareManagementType, System.DateTime.UtcNow);
+                    SystemGuid.ChronicCareManagementType, DateTime.UtcNow);
                 var ngcPcmList = ObjectContext.EntityMapFactory.CreateEntityList<PatientCareManagement>();
                 if (pcmCollection.Count != 0)
                 {
@@ -487,7 +487,6 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                     // person without a Phone1 object gets no phone attributes.
                     eRelatedPerson.SetAttributeValue("contactPersonPhoneNumber", personContact.ContactPerson.Phone1?.PhoneNumber);
                     eRelatedPerson.SetAttributeValue("contactPersonPhoneType", personContact.ContactPerson.Phone1?.PhoneType);
-                    eRelatedPerson.SetAttributeValue("contactPersonPhoneType", personContact.ContactPerson.Phone1?.PhoneType);
                     eRelatedPerson.SetAttributeValue("contactPersonEmail", personContact.ContactPerson.Email1);
                     ePatient.Add(eRelatedPerson);
                 }
@@ -548,7 +547,6 @@ namespace PQRSUtil.Cat1.Hint.Ccd
 
                         eRelated.SetAttributeValue("contactPersonPhoneNumber", account.AccountResponsibleParty.Person.Phone1?.PhoneNumber);
                         eRelated.SetAttributeValue("contactPersonPhoneType", account.AccountResponsibleParty.Person.Phone1?.PhoneType);
-                        eRelated.SetAttributeValue("contactPersonPhoneType", account.AccountResponsibleParty.Person.Phone1?.PhoneType);
                         eRelated.SetAttributeValue("contactPersonEmail", account.AccountResponsibleParty.Person.Email1);
                     }
                     else if (account.AccountResponsibleParty.Corporation != null)
@@ -579,7 +577,6 @@ namespace PQRSUtil.Cat1.Hint.Ccd
 
                         eRelated.SetAttributeValue("contactPersonPhoneNumber", account.AccountResponsibleParty.Corporation.Phone1?.PhoneNumber);
                         eRelated.SetAttributeValue("contactPersonPhoneType", account.AccountResponsibleParty.Corporation.Phone1?.PhoneType);
-                        eRelated.SetAttributeValue("contactPersonPhoneType", account.AccountResponsibleParty.Corporation.Phone1?.PhoneType);
                         eRelated.SetAttributeValue("contactPersonEmail", account.AccountResponsibleParty.Corporation.Email1);
                     }
                     // A guarantor with neither a person nor a corporation is still written, with
@@ -597,7 +594,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
         {
             if (pcm.Status != null && pcm.Status.Name == "Accepted")
             {
-                if (pcm.ExpirationDate >= System.DateTime.Now || pcm.ExpirationDate == null)
+                if (pcm.ExpirationDate >= DateTime.Now || pcm.ExpirationDate == null)
                 {
                     return true;
                 }
@@ -614,7 +611,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             var visits = hintConfiguration.GetVisits();
             // Setting EndDate to the visit date is a side effect on the shared configuration. It
             // happens after GetVisits has already been called, so it cannot affect that list.
-            if (hintConfiguration.VisitUid != System.Guid.Empty)
+            if (hintConfiguration.VisitUid != Guid.Empty)
             {
                 var visit = hintConfiguration.ObjectContext.GetObjectFromTable<Visit>(
                                                     hintConfiguration.VisitUid, ObjectContext.LoadRules.Object);
@@ -834,7 +831,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             XElement eLegalAuth = new XElement("LegalAuthenticator");
             eHeader.Add(eLegalAuth);
 
-            if (hintConfiguration.VisitUid != System.Guid.Empty)
+            if (hintConfiguration.VisitUid != Guid.Empty)
             {
                 var visit = hintConfiguration.ObjectContext.GetObjectFromTable<Visit>(
                hintConfiguration.VisitUid, ObjectContext.LoadRules.Object);

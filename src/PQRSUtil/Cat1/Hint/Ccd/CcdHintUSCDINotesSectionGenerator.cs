@@ -109,7 +109,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             USCDI_NoteTypeService uscdiNoteService = new USCDI_NoteTypeService();
             var usct = new USCDI_GenerateTagSectionService(uscdiNoteService);
 
-            var tiv = new FrameworkBO.FormattingTemplates.TemplateInterpreter();
+            var tiv = new TemplateInterpreter();
             TemplateInterpreter.TemplateParameters parameters =
                 new TemplateInterpreter.TemplateParameters(new ListCustomNotePrint.CustomNoteParameters());
 
@@ -161,12 +161,12 @@ namespace PQRSUtil.Cat1.Hint.Ccd
 				                myFormattingTemplate.FormattingTemplateUid);
 		                if (containedTags.Count > 0)
 		                {
-			                var visiSections =
+			                var visitSections =
 				                usct.GetVisitSections(hintConfiguration.ObjectContext,
 					                myFormattingTemplate.FormattingTemplateUid,
 					                visit.VisitUid, parameters, containedTags);
 
-			                foreach (KeyValuePair<USCDI_NoteType, string> item in visiSections)
+			                foreach (KeyValuePair<USCDI_NoteType, string> item in visitSections)
 			                {
 				                // Reuses the NotesByLOINC group already holding this LOINC code,
 				                // or makes a new one, so each code appears once under Notes.
@@ -335,7 +335,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
 		                            // Each order note carries the visit's author, matching the
 		                            // section notes above.
 		                            var authorParticipant =
-			                            new Ccd.CcdHintAuthorParticipant(visit);
+			                            new CcdHintAuthorParticipant(visit);
 		                            eNote.Add(authorParticipant.Generate(hintConfiguration));
 		                        }
 		                    }
@@ -407,7 +407,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
             List<String> LOINCCodesInDocument = new List<string>();
             List<USCDI_NoteType> notesForDoc = new List<USCDI_NoteType>();
 
-            USCDI_NoteTypeService s = new USCDI_NoteTypeService();
+            USCDI_NoteTypeService uscdiNoteService = new USCDI_NoteTypeService();
 
             // Every child of Notes must carry a LOINC attribute, or Value throws on the null
             // attribute.
@@ -435,7 +435,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
 	                notes.Where(o => o.Key == note).Single().Value);
 
                 // Name attribute
-                eNotesByLOINC.SetAttributeValue("Name", s.GetNameForNoteType(note));
+                eNotesByLOINC.SetAttributeValue("Name", uscdiNoteService.GetNameForNoteType(note));
             }
         }
         #endregion

@@ -341,9 +341,9 @@ namespace PQRSUtil.Cat1.Hint.Ccd
         /// </summary>
         private XElement AddAdditionalTextElement(IHintConfiguration hintConfiguration, VisitProcedure vp)
         {
-            var qualifer = Qualifier.Format("VisitProcedureUid={0}", vp.VisitProcedureUid);
+            var qualifier = Qualifier.Format("VisitProcedureUid={0}", vp.VisitProcedureUid);
             var viewVisitProcedureDpn = new FetchSpecification(typeof(ViewVisitProcedureDpn));
-            viewVisitProcedureDpn.Qualifier = qualifer;
+            viewVisitProcedureDpn.Qualifier = qualifier;
             var visitProceduresDpn = (IEntityObjectList<ViewVisitProcedureDpn>)hintConfiguration.ObjectContext.GetObjects(viewVisitProcedureDpn);
 
             if (visitProceduresDpn.Count > 0)
@@ -397,7 +397,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                 if (node.Attributes["FindTableUid"] != null)
                 {
 
-                    ListFindTable findTable = (ListFindTable)hintConfiguration.ObjectContext.GetObjectFromTable<ListFindTable>(node.Attributes["FindTableUid"].Value);
+                    ListFindTable findTable = hintConfiguration.ObjectContext.GetObjectFromTable<ListFindTable>(node.Attributes["FindTableUid"].Value);
 
                     if (findTable != null)
                     {
@@ -409,7 +409,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                         {
                             case "SNOMED Description":
 
-                                MasterSnomedDescription snomedDescription = (MasterSnomedDescription)hintConfiguration.ObjectContext.GetObjectFromTable<MasterSnomedDescription>(node.Attributes["FindUid"].Value);
+                                MasterSnomedDescription snomedDescription = hintConfiguration.ObjectContext.GetObjectFromTable<MasterSnomedDescription>(node.Attributes["FindUid"].Value);
 
                                 if (snomedDescription != null)
                                 {
@@ -425,7 +425,7 @@ namespace PQRSUtil.Cat1.Hint.Ccd
                                 break;
                             default:
 
-                                ListUserDefinedData listUserDefinedData = (ListUserDefinedData)hintConfiguration.ObjectContext.GetObjectFromTable<ListUserDefinedData>(node.Attributes["FindUid"].Value);
+                                ListUserDefinedData listUserDefinedData = hintConfiguration.ObjectContext.GetObjectFromTable<ListUserDefinedData>(node.Attributes["FindUid"].Value);
 
                                 if (listUserDefinedData != null)
                                 {
