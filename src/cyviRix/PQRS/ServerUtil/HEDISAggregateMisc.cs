@@ -130,7 +130,7 @@ namespace cyviRix.PQRS.ServerUtil
 
             // The raw report parameters are copied into the document so the output carries the
             // inputs it was built from.
-            xmlCCD += rptparameter.InnerXml.ToString();
+            xmlCCD += rptparameter.InnerXml;
 
             for (int j = 0; j < sectionNodes.Count; j++)
             {
@@ -403,7 +403,7 @@ namespace cyviRix.PQRS.ServerUtil
                         {
                             // With no Filter and no Condition, every object of that type already
                             // in the local object table is repeated.
-                            businessObjectList = ((IObjectStore)objectContext).ObjectTable.GetObjects(childNode.Attributes["RepeatBusinessObject"].Value);
+                            businessObjectList = objectContext.ObjectTable.GetObjects(childNode.Attributes["RepeatBusinessObject"].Value);
                         }
                     }
 
@@ -882,7 +882,7 @@ namespace cyviRix.PQRS.ServerUtil
                     ret = getDiseaseCode(value);
                     break;
                 case "##SMOKINGCESSATION##":
-                    ret = getSmokingCessation(value.ToString());
+                    ret = getSmokingCessation(value);
                     break;
                 case "##SIG_COUNT##":
                     ret = GetSIGCount(value);
@@ -908,7 +908,7 @@ namespace cyviRix.PQRS.ServerUtil
             object value;
             if (entityObject == null)
             {
-                IList objectList = ((IObjectStore)objectContext).ObjectTable.GetObjects(businessObject);
+                IList objectList = objectContext.ObjectTable.GetObjects(businessObject);
                 if (objectList.Count > 0)
                 {
                     entityObject = (IEntityObject)objectList[0];

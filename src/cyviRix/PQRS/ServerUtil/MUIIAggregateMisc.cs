@@ -147,7 +147,7 @@ namespace cyviRix.PQRS.ServerUtil
             xmlCCD += CreateNode("DocumentBatchUid", "Element", "string", documentBatchUid.ToString());
             // The report parameters document is copied into the output as is, including its own
             // root element.
-            xmlCCD += reportParameterDoc.InnerXml.ToString();
+            xmlCCD += reportParameterDoc.InnerXml;
             for (int i = 0; i < sectionList.Count; i++)
             {
                 xmlCCD += OpenParentNode(sectionList[i].Attributes["type"].Value, "Component");
@@ -300,9 +300,9 @@ namespace cyviRix.PQRS.ServerUtil
 
                             // Accumulate the guids of these mapped entities inorder to query the child table.
 
-                            foreach (MU2_InterfaceDataMapping entity in (IEnumerable<MU2_InterfaceDataMapping>)objects)
+                            foreach (MU2_InterfaceDataMapping entity in objects)
                             {
-                                loopObjectQualifier += String.Format("{0} = '{1}' OR ", childNode.Attributes["Field"].Value, (entity as MU2_InterfaceDataMapping).PRMCode);
+                                loopObjectQualifier += String.Format("{0} = '{1}' OR ", childNode.Attributes["Field"].Value, entity.PRMCode);
                             }
                             if (loopObjectQualifier.Length <= 3)
                             {
@@ -427,7 +427,7 @@ namespace cyviRix.PQRS.ServerUtil
                     {
                         // With no Filter or Condition, every object of the type already in the
                         // context is used.
-                        loopObjects = ((IObjectStore)objectContext).ObjectTable.GetObjects(childNode.Attributes["RepeatBusinessObject"].Value);
+                        loopObjects = objectContext.ObjectTable.GetObjects(childNode.Attributes["RepeatBusinessObject"].Value);
                     }
 
                     // If records were found, iterate through the list and create a nodefor each elements.
@@ -705,13 +705,13 @@ namespace cyviRix.PQRS.ServerUtil
             strRouteUid = XMLDoc.DocumentElement.SelectSingleNode("//Control[starts-with(Name, 'Route')]")?.SelectSingleNode("./Answer")?.InnerText;
             if (!string.IsNullOrEmpty(strRouteUid))
             {
-                ListUserDefinedData loobjUserDefData = (ListUserDefinedData)(new ListUserDefinedDataFactory(objectContext).FindObject(new Guid(strRouteUid)));
+                ListUserDefinedData loobjUserDefData = new ListUserDefinedDataFactory(objectContext).FindObject(new Guid(strRouteUid));
                 strRetVal = loobjUserDefData.Name;
             }
 
             if (!string.IsNullOrEmpty(strRetVal))
             {
-                MU2_InterfaceDataMapping objMapping = (MU2_InterfaceDataMapping)new MU2_InterfaceDataMappingFactory(objectContext).FindFirst("Rootid={0} and PRMCode={1}", "2.16.840.1.113883.5.112", strRetVal);
+                MU2_InterfaceDataMapping objMapping = new MU2_InterfaceDataMappingFactory(objectContext).FindFirst("Rootid={0} and PRMCode={1}", "2.16.840.1.113883.5.112", strRetVal);
                 strRetVal = objMapping == null ? "" : objMapping.CCDCode;
             }
 
@@ -935,7 +935,7 @@ namespace cyviRix.PQRS.ServerUtil
 
                     case "##CVXCODE##":
                         // When no vaccine of that name is found, the result is "".
-                        ListTypeofVaccine objVaccine = (ListTypeofVaccine)(new ListTypeofVaccineFactory(objectContext).FindFirst("Name={0}", value));
+                        ListTypeofVaccine objVaccine = new ListTypeofVaccineFactory(objectContext).FindFirst("Name={0}", value);
                         if (objVaccine == null)
                         {
                             break;
@@ -986,7 +986,7 @@ namespace cyviRix.PQRS.ServerUtil
                         result = getDiseaseCode(value);
                         break;
                     case "##SMOKINGCESSATION##":
-                        result = getSmokingCessation(value.ToString());
+                        result = getSmokingCessation(value);
                         break;
                     case "##SIG_COUNT##":
                         result = GetSIGCount(value);
@@ -1015,7 +1015,7 @@ namespace cyviRix.PQRS.ServerUtil
             // When there is none, the value is "".
             if (entityObject == null)
             {
-                IList objects = ((IObjectStore)objectContext).ObjectTable.GetObjects(businessObject);
+                IList objects = objectContext.ObjectTable.GetObjects(businessObject);
                 if (objects.Count > 0)
                 {
                     entityObject = (IEntityObject)objects[0];
@@ -1055,8 +1055,8 @@ namespace cyviRix.PQRS.ServerUtil
             {
                 return value;
             }
-            displayName = (dataMapping as MU2_InterfaceDataMapping).CCDPrintName;
-            return (dataMapping as MU2_InterfaceDataMapping).CCDCode;
+            displayName = dataMapping.CCDPrintName;
+            return dataMapping.CCDCode;
         }
 
         /// <summary>
@@ -1361,7 +1361,7 @@ namespace cyviRix.PQRS.ServerUtil
                             string range = "";
                             if (decile != null)
                             {
-                                decimal temppr = Math.Round(Convert.ToDecimal(performaceRateFinal), 2);
+                                decimal temppr = Math.Round(performaceRateFinal, 2);
                                 // When the averaged denominator is zero, the decile is reported as
                                 // 0 with a zero range, whatever the rate is.
                                 if (sumDenominatorFinal == 0)
@@ -1471,7 +1471,7 @@ namespace cyviRix.PQRS.ServerUtil
                             }
                             cqmsummary.Append(CreateNode("CMSNumber", "Element", "string", CMSId));
                             cqmsummary.Append(CreateNode("PopCount", "Element", "string", Convert.ToString(populationCount)));
-                            cqmsummary.Append(CreateNode("PerformanceRateFinal", "Element", "string", Convert.ToDecimal(performaceRateFinal).ToString("0.00")));
+                            cqmsummary.Append(CreateNode("PerformanceRateFinal", "Element", "string", performaceRateFinal.ToString("0.00")));
                             cqmsummary.Append(CreateNode("DenominatorTotal", "Element", "string", sumDenominatorFinal.ToString("0.00")));
                             cqmsummary.Append(CreateNode("DenominatorExclusionTotal", "Element", "string", sumDenExclusionFinal.ToString("0.00")));
                             cqmsummary.Append(CreateNode("NumeratorTotal", "Element", "string", sumNumeratorFinal.ToString("0.00")));
@@ -1506,7 +1506,7 @@ namespace cyviRix.PQRS.ServerUtil
                             cqmsummary.Append(CreateNode("DecileRange", "Element", "string", "0"));
                             cqmsummary.Append(CreateNode("CMSNumber", "Element", "string", CMSId));
                             cqmsummary.Append(CreateNode("PopCount", "Element", "string", Convert.ToString(populationCount)));
-                            cqmsummary.Append(CreateNode("PerformanceRateFinal", "Element", "string", Convert.ToDecimal(performaceRateFinal).ToString("0.00")));
+                            cqmsummary.Append(CreateNode("PerformanceRateFinal", "Element", "string", performaceRateFinal.ToString("0.00")));
                             cqmsummary.Append(CreateNode("DenominatorTotal", "Element", "string", sumDenominatorFinal.ToString("0.00")));
                             cqmsummary.Append(CreateNode("DenominatorExclusionTotal", "Element", "string", sumDenExclusionFinal.ToString("0.00")));
                             cqmsummary.Append(CreateNode("NumeratorTotal", "Element", "string", sumNumeratorFinal.ToString("0.00")));

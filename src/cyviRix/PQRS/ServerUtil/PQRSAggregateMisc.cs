@@ -111,7 +111,7 @@ namespace cyviRix.PQRS.ServerUtil
             xmlCCD += CreateNode("messageStartDate", "Element", "string", startDate.ToString(PQRSAggregateMisc.STANDARD_DATE_ONLY_FORMAT));
             xmlCCD += CreateNode("messageEndDate", "Element", "string", endDate.ToString(PQRSAggregateMisc.STANDARD_DATE_ONLY_FORMAT));
             xmlCCD += CreateNode("DocumentBatchUid", "Element", "string", documentBatchUid.ToString());
-            xmlCCD += xmlDoc.InnerXml.ToString();
+            xmlCCD += xmlDoc.InnerXml;
             for (int i = 0; i < sectionNodes.Count; i++)
             {
                 xmlCCD += OpenParentNode(sectionNodes[i].Attributes["type"].Value, "Component");
@@ -1302,7 +1302,7 @@ namespace cyviRix.PQRS.ServerUtil
             if (!string.IsNullOrEmpty(routeName))
             {
                 ListCQMFactory objectFactory = new ListCQMFactory(this.objectContext);
-                ListCQM theUserDefinedProcedureTypeObject = (ListCQM)objectFactory.FindObject(new Guid(routeName));
+                ListCQM theUserDefinedProcedureTypeObject = objectFactory.FindObject(new Guid(routeName));
 
 
                 result = theUserDefinedProcedureTypeObject.Name;
@@ -1608,7 +1608,7 @@ namespace cyviRix.PQRS.ServerUtil
                     //Since Rule 1 is also one of the 'NQF 0028' measure, we leave the SmokingCessation as it is!
                     case "##SMOKINGCESSATION##":
                         {
-                            theValue = this.getSmokingCessation(value.ToString());
+                            theValue = this.getSmokingCessation(value);
                             break;
                         }
                     case "##SIG_COUNT##":
