@@ -154,8 +154,6 @@ namespace cyviRix.PQRS.ServerUtil
 
             xmlCCD += "</CCD>";
 
-            string ret = null;
-
             // Missing or invalid fields are only gathered while the document is built. They are
             // reported together in one exception, so no partial document is ever returned.
             if (!string.IsNullOrEmpty(missingRequiredfields) || !string.IsNullOrEmpty(errors))
@@ -186,8 +184,7 @@ namespace cyviRix.PQRS.ServerUtil
                 throw new Exception(sb.ToString());
             }
 
-            ret = xmlCCD;
-            return ret;
+            return xmlCCD;
         }
 
         /// <summary>

@@ -169,7 +169,6 @@ namespace cyviRix.PQRS.ServerUtil
 
 
 
-            string xml = null;
             // Check erorrs and missing required fields.
             if (!String.IsNullOrEmpty(missingRequiredfields) || !String.IsNullOrEmpty(errors))
             {
@@ -194,8 +193,7 @@ namespace cyviRix.PQRS.ServerUtil
                 }
                 throw new Exception(errorMessage.ToString());
             }
-            xml = xmlCCD;
-            return xml;
+            return xmlCCD;
         }
 
         /// <summary>
@@ -858,8 +856,7 @@ namespace cyviRix.PQRS.ServerUtil
                         else if (!string.IsNullOrEmpty(values[2]))
                         {
                             // For example, 2023-03-15 plus ten months is 2024-01-15.
-                            DateTime timeStamp = DateTime.Parse(values[2]).AddMonths(10);
-                            DateTime eddDate = timeStamp;
+                            DateTime eddDate = DateTime.Parse(values[2]).AddMonths(10);
                             if (eddDate.CompareTo(DateTime.Today) < 0)
                             {
                                 break;
@@ -1524,8 +1521,7 @@ namespace cyviRix.PQRS.ServerUtil
                     }
                     else
                     {
-                        string cqmsummary = "<Summary />";
-                        cqmSummaries.AppendFormat(cqmsummary.ToString());
+                        cqmSummaries.AppendFormat("<Summary />");
                     }
                 }
                 cqmSummaries.AppendFormat("</rulenumberDetails>");
