@@ -60,7 +60,7 @@ namespace cyviRix.PQRS.ServerUtil
             DocumentBatch batch = new DocumentBatchFactory(objectContext).FindObject(documentBatchUid);
 
             // Get report parameters. rptparameter
-            System.Xml.XmlDocument rptparameter = new XmlDocument();
+            XmlDocument rptparameter = new XmlDocument();
             rptparameter.LoadXml(batch.ReportParametersXml);
 
             measureStartDate = DocumentBatchAggregate.GetXmlValue<DateTime>(rptparameter, "/parameters/HEDIS_StartDate", DateTime.MinValue);
@@ -937,7 +937,7 @@ namespace cyviRix.PQRS.ServerUtil
                 {
                     date = DateTime.Parse(value);
                 }
-                catch (System.Exception)
+                catch (Exception)
                 {
                     errorCount++;
                     errors += string.Format("<tr bgcolor='#FFFFFF'><td halign='center'>{0}</td><td> {1} </td><td>{2}</td></tr>", errorCount, errMsg, value);

@@ -472,7 +472,7 @@ namespace cyviRix.PQRS.ServerUtil
         private void assignValues(XmlNode childNode, IEntityObject entityObject)
         {
             // Fields flagged as PHI are always written empty.
-            if (childNode.Attributes["PHI"] != null && System.Convert.ToBoolean(childNode.Attributes["PHI"].Value) == true)
+            if (childNode.Attributes["PHI"] != null && Convert.ToBoolean(childNode.Attributes["PHI"].Value) == true)
             {
                 xmlCCD += CreateNode(childNode.Name, "Element", "string", "");
             }
@@ -549,7 +549,7 @@ namespace cyviRix.PQRS.ServerUtil
                 xmlCCD += CreateNode(childNode.Name, "Element", "string", value);
 
                 // If the value is tagged as "Required", then check is value is empty, and log error.
-                if (childNode.Attributes["Required"] != null && System.Convert.ToBoolean(childNode.Attributes["Required"].Value) == true && string.IsNullOrEmpty(value))
+                if (childNode.Attributes["Required"] != null && Convert.ToBoolean(childNode.Attributes["Required"].Value) == true && string.IsNullOrEmpty(value))
                 {
                     // The Required check looks at the final value, after formatting and code
                     // mapping.
@@ -835,7 +835,7 @@ namespace cyviRix.PQRS.ServerUtil
                         }
                         else if (!string.IsNullOrEmpty(values[0]))
                         {
-                            System.Xml.XmlDocument xmlParser = new System.Xml.XmlDocument();
+                            XmlDocument xmlParser = new XmlDocument();
                             xmlParser.LoadXml(values[0]);
                             string val = xmlParser.SelectSingleNode("//CaseTypeModule/Control[@Name='prmTextBoxFinalEDD']").Attributes["Value"].Value;
                             if (String.Compare(val, "Undetermined", true) == 0)
@@ -884,18 +884,18 @@ namespace cyviRix.PQRS.ServerUtil
                         {
                             endDate = DateTime.Parse(values[1]);
                         }
-                        if (startDate.CompareTo(System.DateTime.Today) > 0 && endDate == DateTime.MinValue)
+                        if (startDate.CompareTo(DateTime.Today) > 0 && endDate == DateTime.MinValue)
                         {
                             result = "No longer Active";
                             break;
                         }
-                        else if (startDate == DateTime.MinValue && endDate != DateTime.MinValue && endDate.CompareTo(System.DateTime.Today) < 0)
+                        else if (startDate == DateTime.MinValue && endDate != DateTime.MinValue && endDate.CompareTo(DateTime.Today) < 0)
                         {
                             result = "No longer Active";
                             break;
                         }
-                        else if ((startDate != DateTime.MinValue && startDate.CompareTo(System.DateTime.Today) > 0)
-                            || (endDate != DateTime.MinValue && endDate.CompareTo(System.DateTime.Today) < 0))
+                        else if ((startDate != DateTime.MinValue && startDate.CompareTo(DateTime.Today) > 0)
+                            || (endDate != DateTime.MinValue && endDate.CompareTo(DateTime.Today) < 0))
                         {
                             result = "No longer Active";
                             break;
@@ -1242,7 +1242,7 @@ namespace cyviRix.PQRS.ServerUtil
                 }
                 else
                 {
-                    throw new System.ApplicationException("The master MUII QRDA Aggregate configuration document does not exist in the ListRuleMeasure db table.");
+                    throw new ApplicationException("The master MUII QRDA Aggregate configuration document does not exist in the ListRuleMeasure db table.");
                 }
                 StringBuilder cqmSummaries = new StringBuilder();
                 cqmSummaries.AppendFormat("<rulenumberDetails>");

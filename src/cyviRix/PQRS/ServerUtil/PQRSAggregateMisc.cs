@@ -33,8 +33,8 @@ namespace cyviRix.PQRS.ServerUtil
         private const string STANDARD_DATE_ONLY_FORMAT = "yyyyMMdd";
 
         String NodeFilter = null;
-        System.DateTime measureStartDate = System.DateTime.MinValue;
-        System.DateTime measureEndDate = System.DateTime.MinValue;
+        DateTime measureStartDate = DateTime.MinValue;
+        DateTime measureEndDate = DateTime.MinValue;
         String measureIDs = null;
         String providerUid = null;
 
@@ -105,9 +105,9 @@ namespace cyviRix.PQRS.ServerUtil
             // sections, and finally the measure details appended by LoadMeasures.
             xmlCCD = "<CCD>";
             xmlCCD += CreateNode("purpose", "Element", "string", "");
-            xmlCCD += CreateNode("messageuid", "Element", "string", System.Guid.NewGuid().ToString());
+            xmlCCD += CreateNode("messageuid", "Element", "string", Guid.NewGuid().ToString());
             xmlCCD += CreateNode("messagename", "Element", "string", "HITSP C32 document using CCD R2");
-            xmlCCD += CreateNode("DocumentDateTime", "Element", "string", System.DateTime.Now.ToString(PQRSAggregateMisc.STANDARD_DATE_FORMAT));
+            xmlCCD += CreateNode("DocumentDateTime", "Element", "string", DateTime.Now.ToString(PQRSAggregateMisc.STANDARD_DATE_FORMAT));
             xmlCCD += CreateNode("messageStartDate", "Element", "string", startDate.ToString(PQRSAggregateMisc.STANDARD_DATE_ONLY_FORMAT));
             xmlCCD += CreateNode("messageEndDate", "Element", "string", endDate.ToString(PQRSAggregateMisc.STANDARD_DATE_ONLY_FORMAT));
             xmlCCD += CreateNode("DocumentBatchUid", "Element", "string", documentBatchUid.ToString());
@@ -119,7 +119,7 @@ namespace cyviRix.PQRS.ServerUtil
                 if (sectionNodes[i].Attributes["type"].Value.CompareTo("Header") == 0)
                 {
                     xmlCCD += CreateNode("DocumentDateTime", "Element", "string",
-                        System.DateTime.Now.ToString(PQRSAggregateMisc.STANDARD_DATE_ONLY_FORMAT));
+                        DateTime.Now.ToString(PQRSAggregateMisc.STANDARD_DATE_ONLY_FORMAT));
 
                 }
 
@@ -156,7 +156,7 @@ namespace cyviRix.PQRS.ServerUtil
             return xmlCCD;
         }
 
-        private String LoadMeasures(System.DateTime startDate, System.DateTime endDate, String measureUID, String provider, Guid documentBatchUid, Boolean includeTestPatient)
+        private String LoadMeasures(DateTime startDate, DateTime endDate, String measureUID, String provider, Guid documentBatchUid, Boolean includeTestPatient)
         {
             String xmlMeasureDetails = "<measureDetails>";
             DataSet ds = null;
@@ -208,7 +208,7 @@ namespace cyviRix.PQRS.ServerUtil
                 DynamicQualifier CQMqf = new DynamicQualifier();
                 CQMqf.AppendInCondition("CQMUid", measureList);
                 FetchSpecification<ListCQM> listCQMSpec = new FetchSpecification<ListCQM>(this.objectContext);
-                listCQMSpec.SortOrderings = new Neo.Core.PropertyComparer[] { new PropertyComparer("ExternalID") };
+                listCQMSpec.SortOrderings = new PropertyComparer[] { new PropertyComparer("ExternalID") };
 
                 listCQMSpec.Qualifier = CQMqf.Qualifer;
                 IEntityObjectList<ListCQM> listCQM = listCQMSpec.GetObjects();
@@ -232,7 +232,7 @@ namespace cyviRix.PQRS.ServerUtil
             }
             else
             {
-                throw new System.ApplicationException("The master MUII QRDA Aggregate configuration document does not exist in the ListRuleMeasure db table.");
+                throw new ApplicationException("The master MUII QRDA Aggregate configuration document does not exist in the ListRuleMeasure db table.");
             }
 
             StringBuilder ruleNumberBuilder = new StringBuilder();
@@ -248,7 +248,7 @@ namespace cyviRix.PQRS.ServerUtil
                 // document fails.
                 if (node == null || string.IsNullOrEmpty(node.OuterXml))
                 {
-                    throw new System.ApplicationException("No configuration data was found for rule number '"
+                    throw new ApplicationException("No configuration data was found for rule number '"
                                 + ruleNumber + "'.  Please update master MU II QRDA Aggregate configuration document in ListRuleMeasure db table.");
                 }
 
@@ -322,7 +322,7 @@ namespace cyviRix.PQRS.ServerUtil
 
             if (errMsg.Length > 0)
             {
-                throw new System.ApplicationException(errMsg.ToString()
+                throw new ApplicationException(errMsg.ToString()
                     + "DocumentBatchUid = "
                     + sDocumentBatchUid
                     + "  Please check the respective XSLT and XSL that are stored in ListRuleMeasure to make sure parameter is defined and has a value.");
@@ -373,7 +373,7 @@ namespace cyviRix.PQRS.ServerUtil
             DateTime endDate = DocumentBatchAggregate.GetXmlValue(xmlDoc, "/parameters/EndDate", DateTime.MinValue);
             if (startDate == DateTime.MinValue || endDate == DateTime.MinValue)
             {
-                throw new System.ApplicationException("Invalid report date range in ReportParametersXml. DocumentBatchUid = " + sDocumentBatchUid);
+                throw new ApplicationException("Invalid report date range in ReportParametersXml. DocumentBatchUid = " + sDocumentBatchUid);
             }
 
             String tMeasureUID = DocumentBatchAggregate.GetXmlValue(xmlDoc, "/parameters/MeasureUid", "");
@@ -384,7 +384,7 @@ namespace cyviRix.PQRS.ServerUtil
             // present in the parameters.
             if (tProvider == String.Empty || tProviderUid[0] == String.Empty)
             {
-                throw new System.ApplicationException("Invalid provider in ReportParametersXml. DocumentBatchUid = " + sDocumentBatchUid);
+                throw new ApplicationException("Invalid provider in ReportParametersXml. DocumentBatchUid = " + sDocumentBatchUid);
             }
 
             String tIds = "";
@@ -402,7 +402,7 @@ namespace cyviRix.PQRS.ServerUtil
             {
                 //get Listcqmuid
                 ExternalIDQualifier.AppendCondition("ExternalID",
-                  Neo.Core.Qualifiers.DynamicQualifier.ComparisonType.Equal,
+                  DynamicQualifier.ComparisonType.Equal,
                   sRuleNumber);
             }
             //Find ListCQM Object
@@ -412,7 +412,7 @@ namespace cyviRix.PQRS.ServerUtil
 
             if (cqmObjects == null || cqmObjects.Count <= 0)
             {
-                throw new System.ApplicationException("Could not retrieve measure information from ReportParametersXml. DocumentBatchUid = " + sDocumentBatchUid);
+                throw new ApplicationException("Could not retrieve measure information from ReportParametersXml. DocumentBatchUid = " + sDocumentBatchUid);
             }
 
             ListCQM theListCQM = cqmObjects[0];
@@ -420,14 +420,14 @@ namespace cyviRix.PQRS.ServerUtil
             FetchSpecification<ListRuleMeasure> theobjectSpecificationListRuleMeasure = new FetchSpecification<ListRuleMeasure>(this.objectContext);
             ExternalIDQualifier = new DynamicQualifier();
             ExternalIDQualifier.AppendCondition("Name",
-                          Neo.Core.Qualifiers.DynamicQualifier.ComparisonType.Equal,
+                          DynamicQualifier.ComparisonType.Equal,
                           documentBatch.BatchType);
             theobjectSpecificationListRuleMeasure.Qualifier = ExternalIDQualifier.Qualifer;
             IEntityObjectList<ListRuleMeasure> ListRuleMeasureObjects = theobjectSpecificationListRuleMeasure.GetObjects();
 
             if (ListRuleMeasureObjects == null || ListRuleMeasureObjects.Count <= 0)
             {
-                throw new System.ApplicationException("Could not retrieve ListRuleMeasure row. Name = " + documentBatch.BatchType);
+                throw new ApplicationException("Could not retrieve ListRuleMeasure row. Name = " + documentBatch.BatchType);
             }
 
             ListRuleMeasure theListRuleMeasure = ListRuleMeasureObjects[0];
@@ -452,9 +452,9 @@ namespace cyviRix.PQRS.ServerUtil
             // Iterate each section node
             this.xmlCCD = "<CCD>";
             this.xmlCCD += CreateNode("purpose", "Element", "string", "");
-            this.xmlCCD += CreateNode("messageuid", "Element", "string", System.Guid.NewGuid().ToString());
+            this.xmlCCD += CreateNode("messageuid", "Element", "string", Guid.NewGuid().ToString());
             this.xmlCCD += CreateNode("messagename", "Element", "string", "HITSP C32 document using CCD R2");
-            this.xmlCCD += CreateNode("DocumentDateTime", "Element", "string", System.DateTime.Now.ToString(PQRSAggregateMisc.STANDARD_DATE_FORMAT));
+            this.xmlCCD += CreateNode("DocumentDateTime", "Element", "string", DateTime.Now.ToString(PQRSAggregateMisc.STANDARD_DATE_FORMAT));
             this.xmlCCD += CreateNode("messageStartDate", "Element", "string", startDate.ToString(PQRSAggregateMisc.STANDARD_DATE_ONLY_FORMAT));
             this.xmlCCD += CreateNode("messageEndDate", "Element", "string", endDate.ToString(PQRSAggregateMisc.STANDARD_DATE_ONLY_FORMAT));
             this.xmlCCD += CreateNode("DocumentBatchUid", "Element", "string", sDocumentBatchUid);
@@ -476,7 +476,7 @@ namespace cyviRix.PQRS.ServerUtil
                 if (sectionNodes[i].Attributes["type"].Value.CompareTo("Header") == 0)
                 {
                     this.xmlCCD += CreateNode("DocumentDateTime", "Element", "string",
-                        System.DateTime.Now.ToString(PQRSAggregateMisc.STANDARD_DATE_ONLY_FORMAT));
+                        DateTime.Now.ToString(PQRSAggregateMisc.STANDARD_DATE_ONLY_FORMAT));
                 }
 
                 this.GenerateSection(sectionNodes[i]);
@@ -556,7 +556,7 @@ namespace cyviRix.PQRS.ServerUtil
             }
             else
             {
-                throw new System.ApplicationException("The master QRDA Aggregate configuration document does not exist in the ListRuleMeasure db table.");
+                throw new ApplicationException("The master QRDA Aggregate configuration document does not exist in the ListRuleMeasure db table.");
             }
             StringBuilder aggregateMeasure = new StringBuilder();
 
@@ -576,7 +576,7 @@ namespace cyviRix.PQRS.ServerUtil
 
                     if (node == null || string.IsNullOrEmpty(node.OuterXml))
                     {
-                        throw new System.ApplicationException("No configuration data was found for rule number '"
+                        throw new ApplicationException("No configuration data was found for rule number '"
                                     + ruleNumber + "'.  Please update master QRDA Aggregate configuration document in ListRuleMeasure db table.");
                     }
 
@@ -607,26 +607,26 @@ namespace cyviRix.PQRS.ServerUtil
             PatientBuilder.Append("<patientDetails>");
             DynamicQualifier theDynamicQualifier = new DynamicQualifier();
             theDynamicQualifier.AppendCondition("DocumentBatchUid",
-                                                Neo.Core.Qualifiers.DynamicQualifier.ComparisonType.Equal,
+                                                DynamicQualifier.ComparisonType.Equal,
                                                 sDocumentBatchUid);
 
             if (sDisplayPatientErrors == "1")
             {
                 theDynamicQualifier.AppendCondition("PatientReportStatus",
-                          Neo.Core.Qualifiers.DynamicQualifier.ComparisonType.Not_Equal,
+                          DynamicQualifier.ComparisonType.Not_Equal,
                           "Not Generated");
                 theDynamicQualifier.AppendCondition("PatientReportStatus",
-                          Neo.Core.Qualifiers.DynamicQualifier.ComparisonType.Not_Equal,
+                          DynamicQualifier.ComparisonType.Not_Equal,
                           "Generated Successfully");
             }
             else
             {
                 int itemInstanceSelector = -1;
                 theDynamicQualifier.AppendCondition("RuleNumber",
-                          Neo.Core.Qualifiers.DynamicQualifier.ComparisonType.Equal,
+                          DynamicQualifier.ComparisonType.Equal,
                           sRuleNumber);
                 theDynamicQualifier.AppendCondition("PopulationNumber",
-                          Neo.Core.Qualifiers.DynamicQualifier.ComparisonType.Equal,
+                          DynamicQualifier.ComparisonType.Equal,
                           sPopulationSelector);
 
                 // Title numbers select the population flag to filter on. Titles 1 to 3 add no
@@ -642,48 +642,48 @@ namespace cyviRix.PQRS.ServerUtil
                 {
                     //Numerator
                     theDynamicQualifier.AppendCondition("InDenominator",
-                          Neo.Core.Qualifiers.DynamicQualifier.ComparisonType.Greater_Than,
+                          DynamicQualifier.ComparisonType.Greater_Than,
                           0);
                     if (int.TryParse(sInstanceSelector, out itemInstanceSelector))
                     {
                         theDynamicQualifier.AppendCondition("NumeratorNumber",
-                         Neo.Core.Qualifiers.DynamicQualifier.ComparisonType.Equal,
+                         DynamicQualifier.ComparisonType.Equal,
                          itemInstanceSelector);
                     }
                 }
                 else if (sTitle == "5")
                 {
                     theDynamicQualifier.AppendCondition("InNumerator",
-                          Neo.Core.Qualifiers.DynamicQualifier.ComparisonType.Equal,
+                          DynamicQualifier.ComparisonType.Equal,
                           true);
                     if (int.TryParse(sInstanceSelector, out itemInstanceSelector))
                     {
                         theDynamicQualifier.AppendCondition("NumeratorNumber",
-                          Neo.Core.Qualifiers.DynamicQualifier.ComparisonType.Equal,
+                          DynamicQualifier.ComparisonType.Equal,
                           sInstanceSelector);
                     }
                 }
                 else if (sTitle == "6")//Exclusion
                 {
                     theDynamicQualifier.AppendCondition("InExclusion",
-                          Neo.Core.Qualifiers.DynamicQualifier.ComparisonType.Greater_Than,
+                          DynamicQualifier.ComparisonType.Greater_Than,
                           0);
                     if (int.TryParse(sInstanceSelector, out itemInstanceSelector))
                     {
                         theDynamicQualifier.AppendCondition("NumeratorNumber",
-                          Neo.Core.Qualifiers.DynamicQualifier.ComparisonType.Equal,
+                          DynamicQualifier.ComparisonType.Equal,
                           sInstanceSelector);
                     }
                 }
                 else if (sTitle == "7")
                 {
                     theDynamicQualifier.AppendCondition("InException",
-                          Neo.Core.Qualifiers.DynamicQualifier.ComparisonType.Equal,
+                          DynamicQualifier.ComparisonType.Equal,
                           true);
                     if (int.TryParse(sInstanceSelector, out itemInstanceSelector))
                     {
                         theDynamicQualifier.AppendCondition("NumeratorNumber",
-                          Neo.Core.Qualifiers.DynamicQualifier.ComparisonType.Equal,
+                          DynamicQualifier.ComparisonType.Equal,
                           sInstanceSelector);
                     }
                 }
@@ -697,38 +697,38 @@ namespace cyviRix.PQRS.ServerUtil
                 else if (sSubTitle == "2")
                 {
                     theDynamicQualifier.AppendCondition("GenderName",
-                         Neo.Core.Qualifiers.DynamicQualifier.ComparisonType.Equal,
+                         DynamicQualifier.ComparisonType.Equal,
                          sSubHeading);
                 }
                 else if (sSubTitle == "3")
                 {
                     theDynamicQualifier.AppendCondition("RaceName",
-                        Neo.Core.Qualifiers.DynamicQualifier.ComparisonType.Equal,
+                        DynamicQualifier.ComparisonType.Equal,
                         sSubHeading);
                 }
                 else if (sSubTitle == "4")
                 {
                     theDynamicQualifier.AppendCondition("EthnicityName",
-                        Neo.Core.Qualifiers.DynamicQualifier.ComparisonType.Equal,
+                        DynamicQualifier.ComparisonType.Equal,
                         sSubHeading);
                 }
                 else if (sSubTitle == "5")
                 {
                     theDynamicQualifier.AppendCondition("PayerName",
-                         Neo.Core.Qualifiers.DynamicQualifier.ComparisonType.Equal,
+                         DynamicQualifier.ComparisonType.Equal,
                         sSubHeading);
                 }
                 else if (sSubTitle == "6")
                 {
                     theDynamicQualifier.AppendCondition("Zip",//Zip Code
-                       Neo.Core.Qualifiers.DynamicQualifier.ComparisonType.Equal,
+                       DynamicQualifier.ComparisonType.Equal,
                        (string.IsNullOrEmpty(sSubHeading) || sSubHeading == "-" ? null : sSubHeading));
                 }
             }
             List<Guid> listPatientUids = new List<Guid>();
             FetchSpecification<ViewDocumentBatchPatientMeasure> objectSpecification = new FetchSpecification<ViewDocumentBatchPatientMeasure>(this.objectContext);
             objectSpecification.Qualifier = theDynamicQualifier.Qualifer;
-            objectSpecification.SortOrderings = new Neo.Core.PropertyComparer[] { new PropertyComparer("PatientLastName"), new PropertyComparer("PatientFirstName") };
+            objectSpecification.SortOrderings = new PropertyComparer[] { new PropertyComparer("PatientLastName"), new PropertyComparer("PatientFirstName") };
             IEntityObjectList<ViewDocumentBatchPatientMeasure> theListCQMPopulation = objectSpecification.GetObjects();
             foreach (ViewDocumentBatchPatientMeasure BatchPatient in theListCQMPopulation)
             {
