@@ -779,7 +779,7 @@ namespace cyviRix.PQRS.ServerUtil
                     // missing bound counts as open.
                     string[] date = value.Split('|');
                     DateTime startdate = DateTime.MinValue;
-                    DateTime enddate1 = DateTime.MinValue;
+                    DateTime enddateValue = DateTime.MinValue;
 
                     if (!string.IsNullOrEmpty(date[0]))
                     {
@@ -787,20 +787,20 @@ namespace cyviRix.PQRS.ServerUtil
                     }
                     if (!string.IsNullOrEmpty(date[1]))
                     {
-                        enddate1 = DateTime.Parse(date[1]);
+                        enddateValue = DateTime.Parse(date[1]);
                     }
 
-                    if (startdate.CompareTo(DateTime.Today) > 0 && enddate1 == DateTime.MinValue)
+                    if (startdate.CompareTo(DateTime.Today) > 0 && enddateValue == DateTime.MinValue)
                     {
                         ret = "No longer Active";
                         break;
                     }
-                    if (startdate == DateTime.MinValue && enddate1 != DateTime.MinValue && enddate1.CompareTo(DateTime.Today) < 0)
+                    if (startdate == DateTime.MinValue && enddateValue != DateTime.MinValue && enddateValue.CompareTo(DateTime.Today) < 0)
                     {
                         ret = "No longer Active";
                         break;
                     }
-                    if ((startdate != DateTime.MinValue && startdate.CompareTo(DateTime.Today) > 0) || (enddate1 != DateTime.MinValue && enddate1.CompareTo(DateTime.Today) < 0))
+                    if ((startdate != DateTime.MinValue && startdate.CompareTo(DateTime.Today) > 0) || (enddateValue != DateTime.MinValue && enddateValue.CompareTo(DateTime.Today) < 0))
                     {
                         ret = "No longer Active";
                         break;

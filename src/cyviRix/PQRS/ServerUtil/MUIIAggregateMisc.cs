@@ -458,11 +458,11 @@ namespace cyviRix.PQRS.ServerUtil
                 else
                 {
                     xmlCCD += OpenParentNode(childNode.Name, "Component");
-                    foreach (XmlNode childNode1 in childNode)
+                    foreach (XmlNode grandChildNode in childNode)
                     {
-                        if (String.Compare(childNode1.Name, "#comment", true) != 0)
+                        if (String.Compare(grandChildNode.Name, "#comment", true) != 0)
                         {
-                            FillValue(childNode1, entityObject);
+                            FillValue(grandChildNode, entityObject);
                         }
                     }
                     xmlCCD += CloseParentNode(childNode.Name);
@@ -489,7 +489,7 @@ namespace cyviRix.PQRS.ServerUtil
                 string value = null;
                 string value1 = null;
                 string value2 = null;
-                string value3 = null;
+                string unformattedValue = null;
 
                 value = getObjectValue(businessObject, fieldName, entityObject);
 
@@ -532,9 +532,9 @@ namespace cyviRix.PQRS.ServerUtil
                     {
                         value = string.Format("{0}|{1}", value, value2);
                     }
-                    // value3 keeps the combined value before formatting, so it can fill "[0]" in
+                    // unformattedValue keeps the combined value before formatting, so it can fill "[0]" in
                     // the missing-field message.
-                    value3 = value;
+                    unformattedValue = value;
                     value = ApplyFormatting(value, childNode.Attributes["Format"].Value);
                 }
 
@@ -556,7 +556,7 @@ namespace cyviRix.PQRS.ServerUtil
                     missingValueCount++;
                     string missingFieldErrMessage = childNode.Attributes["errMessage"].Value;
 
-                    missingFieldErrMessage = missingFieldErrMessage.Replace("[0]", value3);
+                    missingFieldErrMessage = missingFieldErrMessage.Replace("[0]", unformattedValue);
 
                     // When errMessage is empty, the message falls back to "BusinessObject.Field".
                     if (string.IsNullOrEmpty(missingFieldErrMessage))
@@ -579,11 +579,11 @@ namespace cyviRix.PQRS.ServerUtil
         {
             string Value = "";
 
-            DbObjectContextCommand dpostCmd1 = new DbObjectContextCommand("[IsSmokingCessationPrinted]");
-            dpostCmd1.AddParameter("@PatientUid", PatientUid);
-            dpostCmd1.AddParameter("@StartDate", measureStartDate);
-            dpostCmd1.AddParameter("@EndDate", measureEndDate);
-            object smokingCess = objectContext.ExecuteScalar(dpostCmd1);
+            DbObjectContextCommand dpostCmd = new DbObjectContextCommand("[IsSmokingCessationPrinted]");
+            dpostCmd.AddParameter("@PatientUid", PatientUid);
+            dpostCmd.AddParameter("@StartDate", measureStartDate);
+            dpostCmd.AddParameter("@EndDate", measureEndDate);
+            object smokingCess = objectContext.ExecuteScalar(dpostCmd);
             // Only a string result is used. DBNull or any other type gives "".
             if (smokingCess is string)
             {
@@ -1129,11 +1129,11 @@ namespace cyviRix.PQRS.ServerUtil
             measurexml.Append("<measureDetails>");
             DataSet ds = null;
             int timeOut = 3600;
-            // ttl is 0.9 and is added on top of the decile number for the high total only. Decile
+            // decileHighOffset is 0.9 and is added on top of the decile number for the high total only. Decile
             // 4 gives DecileLowTotal 4.0 and DecileHighTotal 4.9.
-            decimal ttl = 9 / 10M;
-            decimal ttlValue1;
-            decimal ttlValue2;
+            decimal decileHighOffset = 9 / 10M;
+            decimal decileLowTotal;
+            decimal decileHighTotal;
 
             // Get the timeout value for aggregate query.
             int tempTimeOut = 0;
@@ -1249,8 +1249,8 @@ namespace cyviRix.PQRS.ServerUtil
                 // for a givern measure IDs iterate through and achieve decile values from database
                 foreach (string measureId in measureDataIDs)
                 {
-                    ttlValue1 = default(decimal);
-                    ttlValue2 = default(decimal);
+                    decileLowTotal = default(decimal);
+                    decileHighTotal = default(decimal);
 
                     string node = "//rulenumberDetails//Rule[@Rulenumber=\"" + measureId + "\"]";
                     XmlNode childEl = parseConfig.SelectSingleNode(node);
@@ -1258,8 +1258,8 @@ namespace cyviRix.PQRS.ServerUtil
                     // IsEmpty. Its InnerXml is empty, so its summary becomes "<Summary />".
                     if (childEl == null || string.IsNullOrEmpty(childEl.OuterXml))
                     {
-                        ListCQM cqm1 = new ListCQMFactory(objectContext).FindFirst("ExternalID = {0} AND Inactive = 0", measureId);
-                        String emptyNode = "<Rule MeasureNumber='" + measureId + "' IsEmpty='True' CMSNumber='" + cqm1?.CMS + "' />";
+                        ListCQM emptyRuleCqm = new ListCQMFactory(objectContext).FindFirst("ExternalID = {0} AND Inactive = 0", measureId);
+                        String emptyNode = "<Rule MeasureNumber='" + measureId + "' IsEmpty='True' CMSNumber='" + emptyRuleCqm?.CMS + "' />";
                         XmlDocument doc = new XmlDocument();
                         doc.LoadXml(emptyNode);
                         childEl = doc.DocumentElement;
@@ -1445,18 +1445,18 @@ namespace cyviRix.PQRS.ServerUtil
                                 // and n + 0.9 to the high total.
                                 if (decileValue.Contains("<") || decileValue.Contains(">"))
                                 {
-                                    ttlValue1 += 1;
-                                    ttlValue2 += 1;
+                                    decileLowTotal += 1;
+                                    decileHighTotal += 1;
                                 }
                                 else if (decileValue == "0")
                                 {
-                                    ttlValue1 += decimal.Parse(decileValue);
-                                    ttlValue2 += decimal.Parse(decileValue);
+                                    decileLowTotal += decimal.Parse(decileValue);
+                                    decileHighTotal += decimal.Parse(decileValue);
                                 }
                                 else
                                 {
-                                    ttlValue1 += decimal.Parse(decileValue);
-                                    ttlValue2 += decimal.Parse(decileValue) + ttl;
+                                    decileLowTotal += decimal.Parse(decileValue);
+                                    decileHighTotal += decimal.Parse(decileValue) + decileHighOffset;
                                 }
                                 cqmsummary.Append(CreateNode("Decile", "Element", "string", decileValue));
                                 cqmsummary.Append(CreateNode("DecileRange", "Element", "string", range));
@@ -1474,11 +1474,11 @@ namespace cyviRix.PQRS.ServerUtil
                             cqmsummary.Append(CreateNode("NumeratorTotal", "Element", "string", sumNumeratorFinal.ToString("0.00")));
                             cqmsummary.Append(CreateNode("DenominatorExceptionTotal", "Element", "string", sumDenExceptionFinal.ToString("0.00")));
                             cqmsummary.Append(CreateNode("NumeratorExclusionTotal", "Element", "string", sumNumExclusionFinal.ToString("0.00")));
-                            cqmsummary.Append(CreateNode("DecileLowTotal", "Element", "string", ttlValue1.ToString("0.0")));
-                            cqmsummary.Append(CreateNode("DecileHighTotal", "Element", "string", ttlValue2.ToString("0.0")));
+                            cqmsummary.Append(CreateNode("DecileLowTotal", "Element", "string", decileLowTotal.ToString("0.0")));
+                            cqmsummary.Append(CreateNode("DecileHighTotal", "Element", "string", decileHighTotal.ToString("0.0")));
                             cqmsummary.Append(OpenParentNode("DecileTotals", "Component"));
-                            cqmsummary.Append(CreateNode("DecileLowTotal", "Element", "string", ttlValue1.ToString("0.0")));
-                            cqmsummary.Append(CreateNode("DecileHighTotal", "Element", "string", ttlValue2.ToString("0.0")));
+                            cqmsummary.Append(CreateNode("DecileLowTotal", "Element", "string", decileLowTotal.ToString("0.0")));
+                            cqmsummary.Append(CreateNode("DecileHighTotal", "Element", "string", decileHighTotal.ToString("0.0")));
                             cqmsummary.Append(CloseParentNode("DecileTotals"));
                             cqmsummary.Append("</Summary>");
                             cqmSummaries.AppendFormat(cqmsummary.ToString());
