@@ -599,12 +599,12 @@ namespace cyviRix.PQRS.ServerUtil
             return value;
         }
 
-        private string getDiseaseCode(string AnserUid)
+        private string getDiseaseCode(string AnswerUid)
         {
             string value = "";
 
             DbObjectContextCommand command = new DbObjectContextCommand("GetDiseaseDiagnosisCode");
-            command.AddParameter("@AnswerUid", AnserUid);
+            command.AddParameter("@AnswerUid", AnswerUid);
             object scalarObj = objectContext.ExecuteScalar(command);
             if (scalarObj is string)
             {
@@ -613,12 +613,12 @@ namespace cyviRix.PQRS.ServerUtil
             return value;
         }
 
-        private string getDiseaseName(string AnserUid)
+        private string getDiseaseName(string AnswerUid)
         {
             string value = "";
 
             DbObjectContextCommand command = new DbObjectContextCommand("GetDiseaseDiagnosisDesc");
-            command.AddParameter("@AnswerUid", AnserUid);
+            command.AddParameter("@AnswerUid", AnswerUid);
             object scalarObj = objectContext.ExecuteScalar(command);
             if (scalarObj is string)
             {

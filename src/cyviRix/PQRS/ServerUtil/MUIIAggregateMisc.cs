@@ -320,29 +320,29 @@ namespace cyviRix.PQRS.ServerUtil
                         }
                         if (childNode.Attributes["ProviderFilter"] != null)
                         {
-                            string PratcitionerQualfier = "";
+                            string PractitionerQualifier = "";
                             // When no providers were selected, the provider part stays empty and
                             // adds no term.
                             if (providerUids != null && providerUids.Length != 0)
                             {
                                 foreach( Guid providerUid in providerUids)
                                 {
-                                    PratcitionerQualfier += String.Format(" {0} = '{1}' OR ", childNode.Attributes["ProviderFilter"].Value, providerUid);
+                                    PractitionerQualifier += String.Format(" {0} = '{1}' OR ", childNode.Attributes["ProviderFilter"].Value, providerUid);
                                 }
-                                if (PratcitionerQualfier.Length > 3)
+                                if (PractitionerQualifier.Length > 3)
                                 {
-                                    PratcitionerQualfier = PratcitionerQualfier.Substring(0, PratcitionerQualfier.Length - 3);
+                                    PractitionerQualifier = PractitionerQualifier.Substring(0, PractitionerQualifier.Length - 3);
                                 }
                             }
-                            if (loopObjectQualifier.Length > 0 && PratcitionerQualfier.Length > 0)
+                            if (loopObjectQualifier.Length > 0 && PractitionerQualifier.Length > 0)
                             {
                                 // The provider terms are joined with AND to the measure-mapping
                                 // terms, so an object must match both.
-                                loopObjectQualifier = "(" + loopObjectQualifier + ") AND (" + PratcitionerQualfier + ")";
+                                loopObjectQualifier = "(" + loopObjectQualifier + ") AND (" + PractitionerQualifier + ")";
                             }
                             else if (loopObjectQualifier.Length == 0)
                             {
-                                loopObjectQualifier = PratcitionerQualfier;
+                                loopObjectQualifier = PractitionerQualifier;
                             }
                         }
                         // If further filter criteria needs to be applied then add the condition.
@@ -614,14 +614,14 @@ namespace cyviRix.PQRS.ServerUtil
         /// <summary>
         /// This method returns ICD9 Code.
         /// </summary>
-        /// <param name="AnserUid">Answer Guid</param>
+        /// <param name="AnswerUid">Answer Guid</param>
         /// <returns>ICD9 Diagnosis Code</returns>
-        private string getDiseaseCode(string AnserUid)
+        private string getDiseaseCode(string AnswerUid)
         {
             string Value = "";
 
             DbObjectContextCommand dpostCmd = new DbObjectContextCommand("GetDiseaseDiagnosisCode");
-            dpostCmd.AddParameter("@AnswerUid", AnserUid);
+            dpostCmd.AddParameter("@AnswerUid", AnswerUid);
             object codeVal = objectContext.ExecuteScalar(dpostCmd);
             if (codeVal is string)
             {
@@ -633,14 +633,14 @@ namespace cyviRix.PQRS.ServerUtil
         /// <summary>
         /// This method returns ICD9 Diagnosis Description.
         /// </summary>
-        /// <param name="AnserUid">Answer Guid</param>
+        /// <param name="AnswerUid">Answer Guid</param>
         /// <returns>ICD9 Diagnosis Description</returns>
-        private string getDiseaseName(string AnserUid)
+        private string getDiseaseName(string AnswerUid)
         {
             string Value = "";
 
             DbObjectContextCommand dpostCmd = new DbObjectContextCommand("GetDiseaseDiagnosisDesc");
-            dpostCmd.AddParameter("@AnswerUid", AnserUid);
+            dpostCmd.AddParameter("@AnswerUid", AnswerUid);
             object codeVal = objectContext.ExecuteScalar(dpostCmd);
             if (codeVal is string)
             {
@@ -1285,7 +1285,7 @@ namespace cyviRix.PQRS.ServerUtil
                             }
                         }
                         // Query Decile ranges and pull performance rates  
-                        decimal performaceRateFinal;
+                        decimal performanceRateFinal;
                         decimal sumDenominatorFinal;
                         decimal sumDenExclusionFinal;
                         decimal sumNumeratorFinal;
@@ -1318,7 +1318,7 @@ namespace cyviRix.PQRS.ServerUtil
                         // value stays 0 so nothing is divided by zero.
                         if (populationCount != 0)
                         {
-                            performaceRateFinal = performanceRate / populationCount;
+                            performanceRateFinal = performanceRate / populationCount;
                             sumDenominatorFinal = sumDenominator / populationCount;
                             sumDenExclusionFinal = sumDenExclusion / populationCount;
                             sumNumeratorFinal = sumNumerator / populationCount;
@@ -1327,7 +1327,7 @@ namespace cyviRix.PQRS.ServerUtil
                         }
                         else
                         {
-                            performaceRateFinal = default(decimal);
+                            performanceRateFinal = default(decimal);
                             sumDenominatorFinal = default(decimal);
                             sumDenExclusionFinal = default(decimal);
                             sumNumeratorFinal = default(decimal);
@@ -1358,7 +1358,7 @@ namespace cyviRix.PQRS.ServerUtil
                             string range = "";
                             if (decile != null)
                             {
-                                decimal temppr = Math.Round(performaceRateFinal, 2);
+                                decimal temppr = Math.Round(performanceRateFinal, 2);
                                 // When the averaged denominator is zero, the decile is reported as
                                 // 0 with a zero range, whatever the rate is.
                                 if (sumDenominatorFinal == 0)
@@ -1468,7 +1468,7 @@ namespace cyviRix.PQRS.ServerUtil
                             }
                             cqmsummary.Append(CreateNode("CMSNumber", "Element", "string", CMSId));
                             cqmsummary.Append(CreateNode("PopCount", "Element", "string", Convert.ToString(populationCount)));
-                            cqmsummary.Append(CreateNode("PerformanceRateFinal", "Element", "string", performaceRateFinal.ToString("0.00")));
+                            cqmsummary.Append(CreateNode("PerformanceRateFinal", "Element", "string", performanceRateFinal.ToString("0.00")));
                             cqmsummary.Append(CreateNode("DenominatorTotal", "Element", "string", sumDenominatorFinal.ToString("0.00")));
                             cqmsummary.Append(CreateNode("DenominatorExclusionTotal", "Element", "string", sumDenExclusionFinal.ToString("0.00")));
                             cqmsummary.Append(CreateNode("NumeratorTotal", "Element", "string", sumNumeratorFinal.ToString("0.00")));
@@ -1503,7 +1503,7 @@ namespace cyviRix.PQRS.ServerUtil
                             cqmsummary.Append(CreateNode("DecileRange", "Element", "string", "0"));
                             cqmsummary.Append(CreateNode("CMSNumber", "Element", "string", CMSId));
                             cqmsummary.Append(CreateNode("PopCount", "Element", "string", Convert.ToString(populationCount)));
-                            cqmsummary.Append(CreateNode("PerformanceRateFinal", "Element", "string", performaceRateFinal.ToString("0.00")));
+                            cqmsummary.Append(CreateNode("PerformanceRateFinal", "Element", "string", performanceRateFinal.ToString("0.00")));
                             cqmsummary.Append(CreateNode("DenominatorTotal", "Element", "string", sumDenominatorFinal.ToString("0.00")));
                             cqmsummary.Append(CreateNode("DenominatorExclusionTotal", "Element", "string", sumDenExclusionFinal.ToString("0.00")));
                             cqmsummary.Append(CreateNode("NumeratorTotal", "Element", "string", sumNumeratorFinal.ToString("0.00")));

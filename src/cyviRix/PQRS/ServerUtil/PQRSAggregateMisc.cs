@@ -1227,12 +1227,12 @@ namespace cyviRix.PQRS.ServerUtil
             return result;
 
         }
-        private string getDiseaseCode(string AnserUid)
+        private string getDiseaseCode(string AnswerUid)
         {
             string result = "";
 
             DbObjectContextCommand command = new DbObjectContextCommand("GetDiseaseDiagnosisCode");
-            command.AddParameter("@AnswerUid", AnserUid);
+            command.AddParameter("@AnswerUid", AnswerUid);
             object scalar = this.objectContext.ExecuteScalar(command);
 
             if (scalar is string)
@@ -1243,12 +1243,12 @@ namespace cyviRix.PQRS.ServerUtil
             return result;
 
         }
-        private string getDiseaseName(string AnserUid)
+        private string getDiseaseName(string AnswerUid)
         {
             string result = "";
 
             DbObjectContextCommand command = new DbObjectContextCommand("GetDiseaseDiagnosisDesc");
-            command.AddParameter("@AnswerUid", AnserUid);
+            command.AddParameter("@AnswerUid", AnswerUid);
             object scalar = this.objectContext.ExecuteScalar(command);
 
             if (scalar is string)
