@@ -60,7 +60,7 @@ namespace cyviRix.PQRS.ServerUtil
             DocumentBatch batch = new DocumentBatchFactory(objectContext).FindObject(documentBatchUid);
 
             // Get report parameters. rptparameter
-            System.Xml.XmlDocument rptparameter = new XmlDocument();
+            XmlDocument rptparameter = new XmlDocument();
             rptparameter.LoadXml(batch.ReportParametersXml);
 
             measureStartDate = DocumentBatchAggregate.GetXmlValue<DateTime>(rptparameter, "/parameters/HEDIS_StartDate", DateTime.MinValue);
@@ -130,7 +130,7 @@ namespace cyviRix.PQRS.ServerUtil
 
             // The raw report parameters are copied into the document so the output carries the
             // inputs it was built from.
-            xmlCCD += rptparameter.InnerXml.ToString();
+            xmlCCD += rptparameter.InnerXml;
 
             for (int j = 0; j < sectionNodes.Count; j++)
             {
@@ -153,8 +153,6 @@ namespace cyviRix.PQRS.ServerUtil
             LoadMeasures(measureStartDate, measureEndDate, measureUID, provider, documentBatchUid, includeTestPatient, measureIDs);
 
             xmlCCD += "</CCD>";
-
-            string ret = null;
 
             // Missing or invalid fields are only gathered while the document is built. They are
             // reported together in one exception, so no partial document is ever returned.
@@ -186,8 +184,7 @@ namespace cyviRix.PQRS.ServerUtil
                 throw new Exception(sb.ToString());
             }
 
-            ret = xmlCCD;
-            return ret;
+            return xmlCCD;
         }
 
         /// <summary>
@@ -403,7 +400,7 @@ namespace cyviRix.PQRS.ServerUtil
                         {
                             // With no Filter and no Condition, every object of that type already
                             // in the local object table is repeated.
-                            businessObjectList = ((IObjectStore)objectContext).ObjectTable.GetObjects(childNode.Attributes["RepeatBusinessObject"].Value);
+                            businessObjectList = objectContext.ObjectTable.GetObjects(childNode.Attributes["RepeatBusinessObject"].Value);
                         }
                     }
 
@@ -602,12 +599,12 @@ namespace cyviRix.PQRS.ServerUtil
             return value;
         }
 
-        private string getDiseaseCode(string AnserUid)
+        private string getDiseaseCode(string AnswerUid)
         {
             string value = "";
 
             DbObjectContextCommand command = new DbObjectContextCommand("GetDiseaseDiagnosisCode");
-            command.AddParameter("@AnswerUid", AnserUid);
+            command.AddParameter("@AnswerUid", AnswerUid);
             object scalarObj = objectContext.ExecuteScalar(command);
             if (scalarObj is string)
             {
@@ -616,12 +613,12 @@ namespace cyviRix.PQRS.ServerUtil
             return value;
         }
 
-        private string getDiseaseName(string AnserUid)
+        private string getDiseaseName(string AnswerUid)
         {
             string value = "";
 
             DbObjectContextCommand command = new DbObjectContextCommand("GetDiseaseDiagnosisDesc");
-            command.AddParameter("@AnswerUid", AnserUid);
+            command.AddParameter("@AnswerUid", AnswerUid);
             object scalarObj = objectContext.ExecuteScalar(command);
             if (scalarObj is string)
             {
@@ -782,7 +779,7 @@ namespace cyviRix.PQRS.ServerUtil
                     // missing bound counts as open.
                     string[] date = value.Split('|');
                     DateTime startdate = DateTime.MinValue;
-                    DateTime enddate1 = DateTime.MinValue;
+                    DateTime enddateValue = DateTime.MinValue;
 
                     if (!string.IsNullOrEmpty(date[0]))
                     {
@@ -790,20 +787,20 @@ namespace cyviRix.PQRS.ServerUtil
                     }
                     if (!string.IsNullOrEmpty(date[1]))
                     {
-                        enddate1 = DateTime.Parse(date[1]);
+                        enddateValue = DateTime.Parse(date[1]);
                     }
 
-                    if (startdate.CompareTo(DateTime.Today) > 0 && enddate1 == DateTime.MinValue)
+                    if (startdate.CompareTo(DateTime.Today) > 0 && enddateValue == DateTime.MinValue)
                     {
                         ret = "No longer Active";
                         break;
                     }
-                    if (startdate == DateTime.MinValue && enddate1 != DateTime.MinValue && enddate1.CompareTo(DateTime.Today) < 0)
+                    if (startdate == DateTime.MinValue && enddateValue != DateTime.MinValue && enddateValue.CompareTo(DateTime.Today) < 0)
                     {
                         ret = "No longer Active";
                         break;
                     }
-                    if ((startdate != DateTime.MinValue && startdate.CompareTo(DateTime.Today) > 0) || (enddate1 != DateTime.MinValue && enddate1.CompareTo(DateTime.Today) < 0))
+                    if ((startdate != DateTime.MinValue && startdate.CompareTo(DateTime.Today) > 0) || (enddateValue != DateTime.MinValue && enddateValue.CompareTo(DateTime.Today) < 0))
                     {
                         ret = "No longer Active";
                         break;
@@ -882,7 +879,7 @@ namespace cyviRix.PQRS.ServerUtil
                     ret = getDiseaseCode(value);
                     break;
                 case "##SMOKINGCESSATION##":
-                    ret = getSmokingCessation(value.ToString());
+                    ret = getSmokingCessation(value);
                     break;
                 case "##SIG_COUNT##":
                     ret = GetSIGCount(value);
@@ -908,7 +905,7 @@ namespace cyviRix.PQRS.ServerUtil
             object value;
             if (entityObject == null)
             {
-                IList objectList = ((IObjectStore)objectContext).ObjectTable.GetObjects(businessObject);
+                IList objectList = objectContext.ObjectTable.GetObjects(businessObject);
                 if (objectList.Count > 0)
                 {
                     entityObject = (IEntityObject)objectList[0];
@@ -940,7 +937,7 @@ namespace cyviRix.PQRS.ServerUtil
                 {
                     date = DateTime.Parse(value);
                 }
-                catch (System.Exception)
+                catch (Exception)
                 {
                     errorCount++;
                     errors += string.Format("<tr bgcolor='#FFFFFF'><td halign='center'>{0}</td><td> {1} </td><td>{2}</td></tr>", errorCount, errMsg, value);

@@ -147,7 +147,7 @@ namespace cyviRix.PQRS.ServerUtil
             xmlCCD += CreateNode("DocumentBatchUid", "Element", "string", documentBatchUid.ToString());
             // The report parameters document is copied into the output as is, including its own
             // root element.
-            xmlCCD += reportParameterDoc.InnerXml.ToString();
+            xmlCCD += reportParameterDoc.InnerXml;
             for (int i = 0; i < sectionList.Count; i++)
             {
                 xmlCCD += OpenParentNode(sectionList[i].Attributes["type"].Value, "Component");
@@ -169,7 +169,6 @@ namespace cyviRix.PQRS.ServerUtil
 
 
 
-            string xml = null;
             // Check erorrs and missing required fields.
             if (!String.IsNullOrEmpty(missingRequiredfields) || !String.IsNullOrEmpty(errors))
             {
@@ -194,8 +193,7 @@ namespace cyviRix.PQRS.ServerUtil
                 }
                 throw new Exception(errorMessage.ToString());
             }
-            xml = xmlCCD;
-            return xml;
+            return xmlCCD;
         }
 
         /// <summary>
@@ -300,9 +298,9 @@ namespace cyviRix.PQRS.ServerUtil
 
                             // Accumulate the guids of these mapped entities inorder to query the child table.
 
-                            foreach (MU2_InterfaceDataMapping entity in (IEnumerable<MU2_InterfaceDataMapping>)objects)
+                            foreach (MU2_InterfaceDataMapping entity in objects)
                             {
-                                loopObjectQualifier += String.Format("{0} = '{1}' OR ", childNode.Attributes["Field"].Value, (entity as MU2_InterfaceDataMapping).PRMCode);
+                                loopObjectQualifier += String.Format("{0} = '{1}' OR ", childNode.Attributes["Field"].Value, entity.PRMCode);
                             }
                             if (loopObjectQualifier.Length <= 3)
                             {
@@ -322,29 +320,29 @@ namespace cyviRix.PQRS.ServerUtil
                         }
                         if (childNode.Attributes["ProviderFilter"] != null)
                         {
-                            string PratcitionerQualfier = "";
+                            string PractitionerQualifier = "";
                             // When no providers were selected, the provider part stays empty and
                             // adds no term.
                             if (providerUids != null && providerUids.Length != 0)
                             {
                                 foreach( Guid providerUid in providerUids)
                                 {
-                                    PratcitionerQualfier += String.Format(" {0} = '{1}' OR ", childNode.Attributes["ProviderFilter"].Value, providerUid);
+                                    PractitionerQualifier += String.Format(" {0} = '{1}' OR ", childNode.Attributes["ProviderFilter"].Value, providerUid);
                                 }
-                                if (PratcitionerQualfier.Length > 3)
+                                if (PractitionerQualifier.Length > 3)
                                 {
-                                    PratcitionerQualfier = PratcitionerQualfier.Substring(0, PratcitionerQualfier.Length - 3);
+                                    PractitionerQualifier = PractitionerQualifier.Substring(0, PractitionerQualifier.Length - 3);
                                 }
                             }
-                            if (loopObjectQualifier.Length > 0 && PratcitionerQualfier.Length > 0)
+                            if (loopObjectQualifier.Length > 0 && PractitionerQualifier.Length > 0)
                             {
                                 // The provider terms are joined with AND to the measure-mapping
                                 // terms, so an object must match both.
-                                loopObjectQualifier = "(" + loopObjectQualifier + ") AND (" + PratcitionerQualfier + ")";
+                                loopObjectQualifier = "(" + loopObjectQualifier + ") AND (" + PractitionerQualifier + ")";
                             }
                             else if (loopObjectQualifier.Length == 0)
                             {
-                                loopObjectQualifier = PratcitionerQualfier;
+                                loopObjectQualifier = PractitionerQualifier;
                             }
                         }
                         // If further filter criteria needs to be applied then add the condition.
@@ -427,7 +425,7 @@ namespace cyviRix.PQRS.ServerUtil
                     {
                         // With no Filter or Condition, every object of the type already in the
                         // context is used.
-                        loopObjects = ((IObjectStore)objectContext).ObjectTable.GetObjects(childNode.Attributes["RepeatBusinessObject"].Value);
+                        loopObjects = objectContext.ObjectTable.GetObjects(childNode.Attributes["RepeatBusinessObject"].Value);
                     }
 
                     // If records were found, iterate through the list and create a nodefor each elements.
@@ -460,11 +458,11 @@ namespace cyviRix.PQRS.ServerUtil
                 else
                 {
                     xmlCCD += OpenParentNode(childNode.Name, "Component");
-                    foreach (XmlNode childNode1 in childNode)
+                    foreach (XmlNode grandChildNode in childNode)
                     {
-                        if (String.Compare(childNode1.Name, "#comment", true) != 0)
+                        if (String.Compare(grandChildNode.Name, "#comment", true) != 0)
                         {
-                            FillValue(childNode1, entityObject);
+                            FillValue(grandChildNode, entityObject);
                         }
                     }
                     xmlCCD += CloseParentNode(childNode.Name);
@@ -474,7 +472,7 @@ namespace cyviRix.PQRS.ServerUtil
         private void assignValues(XmlNode childNode, IEntityObject entityObject)
         {
             // Fields flagged as PHI are always written empty.
-            if (childNode.Attributes["PHI"] != null && System.Convert.ToBoolean(childNode.Attributes["PHI"].Value) == true)
+            if (childNode.Attributes["PHI"] != null && Convert.ToBoolean(childNode.Attributes["PHI"].Value) == true)
             {
                 xmlCCD += CreateNode(childNode.Name, "Element", "string", "");
             }
@@ -491,7 +489,7 @@ namespace cyviRix.PQRS.ServerUtil
                 string value = null;
                 string value1 = null;
                 string value2 = null;
-                string value3 = null;
+                string unformattedValue = null;
 
                 value = getObjectValue(businessObject, fieldName, entityObject);
 
@@ -534,9 +532,9 @@ namespace cyviRix.PQRS.ServerUtil
                     {
                         value = string.Format("{0}|{1}", value, value2);
                     }
-                    // value3 keeps the combined value before formatting, so it can fill "[0]" in
+                    // unformattedValue keeps the combined value before formatting, so it can fill "[0]" in
                     // the missing-field message.
-                    value3 = value;
+                    unformattedValue = value;
                     value = ApplyFormatting(value, childNode.Attributes["Format"].Value);
                 }
 
@@ -551,14 +549,14 @@ namespace cyviRix.PQRS.ServerUtil
                 xmlCCD += CreateNode(childNode.Name, "Element", "string", value);
 
                 // If the value is tagged as "Required", then check is value is empty, and log error.
-                if (childNode.Attributes["Required"] != null && System.Convert.ToBoolean(childNode.Attributes["Required"].Value) == true && string.IsNullOrEmpty(value))
+                if (childNode.Attributes["Required"] != null && Convert.ToBoolean(childNode.Attributes["Required"].Value) == true && string.IsNullOrEmpty(value))
                 {
                     // The Required check looks at the final value, after formatting and code
                     // mapping.
                     missingValueCount++;
                     string missingFieldErrMessage = childNode.Attributes["errMessage"].Value;
 
-                    missingFieldErrMessage = missingFieldErrMessage.Replace("[0]", value3);
+                    missingFieldErrMessage = missingFieldErrMessage.Replace("[0]", unformattedValue);
 
                     // When errMessage is empty, the message falls back to "BusinessObject.Field".
                     if (string.IsNullOrEmpty(missingFieldErrMessage))
@@ -581,11 +579,11 @@ namespace cyviRix.PQRS.ServerUtil
         {
             string Value = "";
 
-            DbObjectContextCommand dpostCmd1 = new DbObjectContextCommand("[IsSmokingCessationPrinted]");
-            dpostCmd1.AddParameter("@PatientUid", PatientUid);
-            dpostCmd1.AddParameter("@StartDate", measureStartDate);
-            dpostCmd1.AddParameter("@EndDate", measureEndDate);
-            object smokingCess = objectContext.ExecuteScalar(dpostCmd1);
+            DbObjectContextCommand dpostCmd = new DbObjectContextCommand("[IsSmokingCessationPrinted]");
+            dpostCmd.AddParameter("@PatientUid", PatientUid);
+            dpostCmd.AddParameter("@StartDate", measureStartDate);
+            dpostCmd.AddParameter("@EndDate", measureEndDate);
+            object smokingCess = objectContext.ExecuteScalar(dpostCmd);
             // Only a string result is used. DBNull or any other type gives "".
             if (smokingCess is string)
             {
@@ -616,14 +614,14 @@ namespace cyviRix.PQRS.ServerUtil
         /// <summary>
         /// This method returns ICD9 Code.
         /// </summary>
-        /// <param name="AnserUid">Answer Guid</param>
+        /// <param name="AnswerUid">Answer Guid</param>
         /// <returns>ICD9 Diagnosis Code</returns>
-        private string getDiseaseCode(string AnserUid)
+        private string getDiseaseCode(string AnswerUid)
         {
             string Value = "";
 
             DbObjectContextCommand dpostCmd = new DbObjectContextCommand("GetDiseaseDiagnosisCode");
-            dpostCmd.AddParameter("@AnswerUid", AnserUid);
+            dpostCmd.AddParameter("@AnswerUid", AnswerUid);
             object codeVal = objectContext.ExecuteScalar(dpostCmd);
             if (codeVal is string)
             {
@@ -635,14 +633,14 @@ namespace cyviRix.PQRS.ServerUtil
         /// <summary>
         /// This method returns ICD9 Diagnosis Description.
         /// </summary>
-        /// <param name="AnserUid">Answer Guid</param>
+        /// <param name="AnswerUid">Answer Guid</param>
         /// <returns>ICD9 Diagnosis Description</returns>
-        private string getDiseaseName(string AnserUid)
+        private string getDiseaseName(string AnswerUid)
         {
             string Value = "";
 
             DbObjectContextCommand dpostCmd = new DbObjectContextCommand("GetDiseaseDiagnosisDesc");
-            dpostCmd.AddParameter("@AnswerUid", AnserUid);
+            dpostCmd.AddParameter("@AnswerUid", AnswerUid);
             object codeVal = objectContext.ExecuteScalar(dpostCmd);
             if (codeVal is string)
             {
@@ -705,13 +703,13 @@ namespace cyviRix.PQRS.ServerUtil
             strRouteUid = XMLDoc.DocumentElement.SelectSingleNode("//Control[starts-with(Name, 'Route')]")?.SelectSingleNode("./Answer")?.InnerText;
             if (!string.IsNullOrEmpty(strRouteUid))
             {
-                ListUserDefinedData loobjUserDefData = (ListUserDefinedData)(new ListUserDefinedDataFactory(objectContext).FindObject(new Guid(strRouteUid)));
+                ListUserDefinedData loobjUserDefData = new ListUserDefinedDataFactory(objectContext).FindObject(new Guid(strRouteUid));
                 strRetVal = loobjUserDefData.Name;
             }
 
             if (!string.IsNullOrEmpty(strRetVal))
             {
-                MU2_InterfaceDataMapping objMapping = (MU2_InterfaceDataMapping)new MU2_InterfaceDataMappingFactory(objectContext).FindFirst("Rootid={0} and PRMCode={1}", "2.16.840.1.113883.5.112", strRetVal);
+                MU2_InterfaceDataMapping objMapping = new MU2_InterfaceDataMappingFactory(objectContext).FindFirst("Rootid={0} and PRMCode={1}", "2.16.840.1.113883.5.112", strRetVal);
                 strRetVal = objMapping == null ? "" : objMapping.CCDCode;
             }
 
@@ -837,7 +835,7 @@ namespace cyviRix.PQRS.ServerUtil
                         }
                         else if (!string.IsNullOrEmpty(values[0]))
                         {
-                            System.Xml.XmlDocument xmlParser = new System.Xml.XmlDocument();
+                            XmlDocument xmlParser = new XmlDocument();
                             xmlParser.LoadXml(values[0]);
                             string val = xmlParser.SelectSingleNode("//CaseTypeModule/Control[@Name='prmTextBoxFinalEDD']").Attributes["Value"].Value;
                             if (String.Compare(val, "Undetermined", true) == 0)
@@ -858,8 +856,7 @@ namespace cyviRix.PQRS.ServerUtil
                         else if (!string.IsNullOrEmpty(values[2]))
                         {
                             // For example, 2023-03-15 plus ten months is 2024-01-15.
-                            DateTime timeStamp = DateTime.Parse(values[2]).AddMonths(10);
-                            DateTime eddDate = timeStamp;
+                            DateTime eddDate = DateTime.Parse(values[2]).AddMonths(10);
                             if (eddDate.CompareTo(DateTime.Today) < 0)
                             {
                                 break;
@@ -887,18 +884,18 @@ namespace cyviRix.PQRS.ServerUtil
                         {
                             endDate = DateTime.Parse(values[1]);
                         }
-                        if (startDate.CompareTo(System.DateTime.Today) > 0 && endDate == DateTime.MinValue)
+                        if (startDate.CompareTo(DateTime.Today) > 0 && endDate == DateTime.MinValue)
                         {
                             result = "No longer Active";
                             break;
                         }
-                        else if (startDate == DateTime.MinValue && endDate != DateTime.MinValue && endDate.CompareTo(System.DateTime.Today) < 0)
+                        else if (startDate == DateTime.MinValue && endDate != DateTime.MinValue && endDate.CompareTo(DateTime.Today) < 0)
                         {
                             result = "No longer Active";
                             break;
                         }
-                        else if ((startDate != DateTime.MinValue && startDate.CompareTo(System.DateTime.Today) > 0)
-                            || (endDate != DateTime.MinValue && endDate.CompareTo(System.DateTime.Today) < 0))
+                        else if ((startDate != DateTime.MinValue && startDate.CompareTo(DateTime.Today) > 0)
+                            || (endDate != DateTime.MinValue && endDate.CompareTo(DateTime.Today) < 0))
                         {
                             result = "No longer Active";
                             break;
@@ -935,7 +932,7 @@ namespace cyviRix.PQRS.ServerUtil
 
                     case "##CVXCODE##":
                         // When no vaccine of that name is found, the result is "".
-                        ListTypeofVaccine objVaccine = (ListTypeofVaccine)(new ListTypeofVaccineFactory(objectContext).FindFirst("Name={0}", value));
+                        ListTypeofVaccine objVaccine = new ListTypeofVaccineFactory(objectContext).FindFirst("Name={0}", value);
                         if (objVaccine == null)
                         {
                             break;
@@ -986,7 +983,7 @@ namespace cyviRix.PQRS.ServerUtil
                         result = getDiseaseCode(value);
                         break;
                     case "##SMOKINGCESSATION##":
-                        result = getSmokingCessation(value.ToString());
+                        result = getSmokingCessation(value);
                         break;
                     case "##SIG_COUNT##":
                         result = GetSIGCount(value);
@@ -1015,7 +1012,7 @@ namespace cyviRix.PQRS.ServerUtil
             // When there is none, the value is "".
             if (entityObject == null)
             {
-                IList objects = ((IObjectStore)objectContext).ObjectTable.GetObjects(businessObject);
+                IList objects = objectContext.ObjectTable.GetObjects(businessObject);
                 if (objects.Count > 0)
                 {
                     entityObject = (IEntityObject)objects[0];
@@ -1055,8 +1052,8 @@ namespace cyviRix.PQRS.ServerUtil
             {
                 return value;
             }
-            displayName = (dataMapping as MU2_InterfaceDataMapping).CCDPrintName;
-            return (dataMapping as MU2_InterfaceDataMapping).CCDCode;
+            displayName = dataMapping.CCDPrintName;
+            return dataMapping.CCDCode;
         }
 
         /// <summary>
@@ -1132,11 +1129,11 @@ namespace cyviRix.PQRS.ServerUtil
             measurexml.Append("<measureDetails>");
             DataSet ds = null;
             int timeOut = 3600;
-            // ttl is 0.9 and is added on top of the decile number for the high total only. Decile
+            // decileHighOffset is 0.9 and is added on top of the decile number for the high total only. Decile
             // 4 gives DecileLowTotal 4.0 and DecileHighTotal 4.9.
-            decimal ttl = 9 / 10M;
-            decimal ttlValue1;
-            decimal ttlValue2;
+            decimal decileHighOffset = 9 / 10M;
+            decimal decileLowTotal;
+            decimal decileHighTotal;
 
             // Get the timeout value for aggregate query.
             int tempTimeOut = 0;
@@ -1245,15 +1242,15 @@ namespace cyviRix.PQRS.ServerUtil
                 }
                 else
                 {
-                    throw new System.ApplicationException("The master MUII QRDA Aggregate configuration document does not exist in the ListRuleMeasure db table.");
+                    throw new ApplicationException("The master MUII QRDA Aggregate configuration document does not exist in the ListRuleMeasure db table.");
                 }
                 StringBuilder cqmSummaries = new StringBuilder();
                 cqmSummaries.AppendFormat("<rulenumberDetails>");
                 // for a givern measure IDs iterate through and achieve decile values from database
                 foreach (string measureId in measureDataIDs)
                 {
-                    ttlValue1 = default(decimal);
-                    ttlValue2 = default(decimal);
+                    decileLowTotal = default(decimal);
+                    decileHighTotal = default(decimal);
 
                     string node = "//rulenumberDetails//Rule[@Rulenumber=\"" + measureId + "\"]";
                     XmlNode childEl = parseConfig.SelectSingleNode(node);
@@ -1261,8 +1258,8 @@ namespace cyviRix.PQRS.ServerUtil
                     // IsEmpty. Its InnerXml is empty, so its summary becomes "<Summary />".
                     if (childEl == null || string.IsNullOrEmpty(childEl.OuterXml))
                     {
-                        ListCQM cqm1 = new ListCQMFactory(objectContext).FindFirst("ExternalID = {0} AND Inactive = 0", measureId);
-                        String emptyNode = "<Rule MeasureNumber='" + measureId + "' IsEmpty='True' CMSNumber='" + cqm1?.CMS + "' />";
+                        ListCQM emptyRuleCqm = new ListCQMFactory(objectContext).FindFirst("ExternalID = {0} AND Inactive = 0", measureId);
+                        String emptyNode = "<Rule MeasureNumber='" + measureId + "' IsEmpty='True' CMSNumber='" + emptyRuleCqm?.CMS + "' />";
                         XmlDocument doc = new XmlDocument();
                         doc.LoadXml(emptyNode);
                         childEl = doc.DocumentElement;
@@ -1288,7 +1285,7 @@ namespace cyviRix.PQRS.ServerUtil
                             }
                         }
                         // Query Decile ranges and pull performance rates  
-                        decimal performaceRateFinal;
+                        decimal performanceRateFinal;
                         decimal sumDenominatorFinal;
                         decimal sumDenExclusionFinal;
                         decimal sumNumeratorFinal;
@@ -1321,7 +1318,7 @@ namespace cyviRix.PQRS.ServerUtil
                         // value stays 0 so nothing is divided by zero.
                         if (populationCount != 0)
                         {
-                            performaceRateFinal = performanceRate / populationCount;
+                            performanceRateFinal = performanceRate / populationCount;
                             sumDenominatorFinal = sumDenominator / populationCount;
                             sumDenExclusionFinal = sumDenExclusion / populationCount;
                             sumNumeratorFinal = sumNumerator / populationCount;
@@ -1330,7 +1327,7 @@ namespace cyviRix.PQRS.ServerUtil
                         }
                         else
                         {
-                            performaceRateFinal = default(decimal);
+                            performanceRateFinal = default(decimal);
                             sumDenominatorFinal = default(decimal);
                             sumDenExclusionFinal = default(decimal);
                             sumNumeratorFinal = default(decimal);
@@ -1361,7 +1358,7 @@ namespace cyviRix.PQRS.ServerUtil
                             string range = "";
                             if (decile != null)
                             {
-                                decimal temppr = Math.Round(Convert.ToDecimal(performaceRateFinal), 2);
+                                decimal temppr = Math.Round(performanceRateFinal, 2);
                                 // When the averaged denominator is zero, the decile is reported as
                                 // 0 with a zero range, whatever the rate is.
                                 if (sumDenominatorFinal == 0)
@@ -1448,18 +1445,18 @@ namespace cyviRix.PQRS.ServerUtil
                                 // and n + 0.9 to the high total.
                                 if (decileValue.Contains("<") || decileValue.Contains(">"))
                                 {
-                                    ttlValue1 += 1;
-                                    ttlValue2 += 1;
+                                    decileLowTotal += 1;
+                                    decileHighTotal += 1;
                                 }
                                 else if (decileValue == "0")
                                 {
-                                    ttlValue1 += decimal.Parse(decileValue);
-                                    ttlValue2 += decimal.Parse(decileValue);
+                                    decileLowTotal += decimal.Parse(decileValue);
+                                    decileHighTotal += decimal.Parse(decileValue);
                                 }
                                 else
                                 {
-                                    ttlValue1 += decimal.Parse(decileValue);
-                                    ttlValue2 += decimal.Parse(decileValue) + ttl;
+                                    decileLowTotal += decimal.Parse(decileValue);
+                                    decileHighTotal += decimal.Parse(decileValue) + decileHighOffset;
                                 }
                                 cqmsummary.Append(CreateNode("Decile", "Element", "string", decileValue));
                                 cqmsummary.Append(CreateNode("DecileRange", "Element", "string", range));
@@ -1471,17 +1468,17 @@ namespace cyviRix.PQRS.ServerUtil
                             }
                             cqmsummary.Append(CreateNode("CMSNumber", "Element", "string", CMSId));
                             cqmsummary.Append(CreateNode("PopCount", "Element", "string", Convert.ToString(populationCount)));
-                            cqmsummary.Append(CreateNode("PerformanceRateFinal", "Element", "string", Convert.ToDecimal(performaceRateFinal).ToString("0.00")));
+                            cqmsummary.Append(CreateNode("PerformanceRateFinal", "Element", "string", performanceRateFinal.ToString("0.00")));
                             cqmsummary.Append(CreateNode("DenominatorTotal", "Element", "string", sumDenominatorFinal.ToString("0.00")));
                             cqmsummary.Append(CreateNode("DenominatorExclusionTotal", "Element", "string", sumDenExclusionFinal.ToString("0.00")));
                             cqmsummary.Append(CreateNode("NumeratorTotal", "Element", "string", sumNumeratorFinal.ToString("0.00")));
                             cqmsummary.Append(CreateNode("DenominatorExceptionTotal", "Element", "string", sumDenExceptionFinal.ToString("0.00")));
                             cqmsummary.Append(CreateNode("NumeratorExclusionTotal", "Element", "string", sumNumExclusionFinal.ToString("0.00")));
-                            cqmsummary.Append(CreateNode("DecileLowTotal", "Element", "string", ttlValue1.ToString("0.0")));
-                            cqmsummary.Append(CreateNode("DecileHighTotal", "Element", "string", ttlValue2.ToString("0.0")));
+                            cqmsummary.Append(CreateNode("DecileLowTotal", "Element", "string", decileLowTotal.ToString("0.0")));
+                            cqmsummary.Append(CreateNode("DecileHighTotal", "Element", "string", decileHighTotal.ToString("0.0")));
                             cqmsummary.Append(OpenParentNode("DecileTotals", "Component"));
-                            cqmsummary.Append(CreateNode("DecileLowTotal", "Element", "string", ttlValue1.ToString("0.0")));
-                            cqmsummary.Append(CreateNode("DecileHighTotal", "Element", "string", ttlValue2.ToString("0.0")));
+                            cqmsummary.Append(CreateNode("DecileLowTotal", "Element", "string", decileLowTotal.ToString("0.0")));
+                            cqmsummary.Append(CreateNode("DecileHighTotal", "Element", "string", decileHighTotal.ToString("0.0")));
                             cqmsummary.Append(CloseParentNode("DecileTotals"));
                             cqmsummary.Append("</Summary>");
                             cqmSummaries.AppendFormat(cqmsummary.ToString());
@@ -1506,7 +1503,7 @@ namespace cyviRix.PQRS.ServerUtil
                             cqmsummary.Append(CreateNode("DecileRange", "Element", "string", "0"));
                             cqmsummary.Append(CreateNode("CMSNumber", "Element", "string", CMSId));
                             cqmsummary.Append(CreateNode("PopCount", "Element", "string", Convert.ToString(populationCount)));
-                            cqmsummary.Append(CreateNode("PerformanceRateFinal", "Element", "string", Convert.ToDecimal(performaceRateFinal).ToString("0.00")));
+                            cqmsummary.Append(CreateNode("PerformanceRateFinal", "Element", "string", performanceRateFinal.ToString("0.00")));
                             cqmsummary.Append(CreateNode("DenominatorTotal", "Element", "string", sumDenominatorFinal.ToString("0.00")));
                             cqmsummary.Append(CreateNode("DenominatorExclusionTotal", "Element", "string", sumDenExclusionFinal.ToString("0.00")));
                             cqmsummary.Append(CreateNode("NumeratorTotal", "Element", "string", sumNumeratorFinal.ToString("0.00")));
@@ -1524,8 +1521,7 @@ namespace cyviRix.PQRS.ServerUtil
                     }
                     else
                     {
-                        string cqmsummary = "<Summary />";
-                        cqmSummaries.AppendFormat(cqmsummary.ToString());
+                        cqmSummaries.AppendFormat("<Summary />");
                     }
                 }
                 cqmSummaries.AppendFormat("</rulenumberDetails>");
