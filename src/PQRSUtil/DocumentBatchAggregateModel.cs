@@ -29,10 +29,10 @@ namespace PQRSUtil
         {
             this.documentBatchUid = documentBatchUid;
             this.context = dbContext;
-            // The cast with "as" leaves vfdb null when the loaded object is not a
+            // vfdb is left null when the uid matches no
             // ViewFindDocumentBatch, which the getters below allow for.
             this.vfdb = dbContext.GetObjectContext("DocumentBatchAggregateStatus").GetObjectFromTable<ViewFindDocumentBatch>(
-                documentBatchUid, ObjectContext.LoadRules.LazyLoadChild | ObjectContext.LoadRules.LoadChild) as ViewFindDocumentBatch;
+                documentBatchUid, ObjectContext.LoadRules.LazyLoadChild | ObjectContext.LoadRules.LoadChild);
         }
 
         /// <summary>

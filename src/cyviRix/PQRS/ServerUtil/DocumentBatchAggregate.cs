@@ -605,7 +605,7 @@ namespace cyviRix.PQRS.ServerUtil
             XmlNode node = doc.SelectSingleNode(xPath);
             if (node != null && !string.IsNullOrEmpty(node.InnerText))
             {
-                result = ((T)(object)ObjectHelper.ConvertType(node.InnerText, typeof(T)));
+                result = ((T)ObjectHelper.ConvertType(node.InnerText, typeof(T)));
             }
             return result;
         }

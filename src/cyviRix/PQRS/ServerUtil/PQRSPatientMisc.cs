@@ -37,7 +37,7 @@ namespace cyviRix.PQRS.ServerUtil
         protected string GetFieldMapping(ObjectContext oc, string documentType)
         {
             ListRuleMeasureFactory factory1 = new ListRuleMeasureFactory(oc);
-            ListRuleMeasure listRuleMeasure = (ListRuleMeasure)factory1.FindFirst("Name = {0}", new object[] { documentType });
+            ListRuleMeasure listRuleMeasure = factory1.FindFirst("Name = {0}", new object[] { documentType });
             return listRuleMeasure.Cat1_FieldMapping;
         }
 
@@ -65,7 +65,7 @@ namespace cyviRix.PQRS.ServerUtil
             objectContext = dbContext.GetObjectContext("QRDA", true, null);
 
             PatientFactory patFactory = new PatientFactory(objectContext);
-            Patient patient = (Patient)patFactory.FindUnique("PersonUid = {0}", new object[] { patientUid });
+            Patient patient = patFactory.FindUnique("PersonUid = {0}", new object[] { patientUid });
 
             string measureType = GetFieldMapping(objectContext, "PQRS");
             _fieldMapping.LoadXml(measureType);
@@ -170,7 +170,7 @@ namespace cyviRix.PQRS.ServerUtil
             #endregion
             PracticeSettingsFactory prmSettingsFactory = new PracticeSettingsFactory(objectContext);
             // A null argument list is passed, so the first practice settings row is taken.
-            PracticeSettings prmSettings = (PracticeSettings)prmSettingsFactory.FindFirst("Name != {0}", null);
+            PracticeSettings prmSettings = prmSettingsFactory.FindFirst("Name != {0}", null);
 
             ObservationValueFactory tempObsvFactory9 = new ObservationValueFactory(objectContext);
             tempObsvFactory9.Find("Visit.Patient.PersonUid={0} AND (ObservationItemUid={1} OR ObservationItemUid={2} OR ObservationItemUid={3}  OR ObservationItemUid={4})", patient.PersonUid, "00000000-0000-0000-7777-100000000070", "00000000-0000-0000-7777-100000000071", "00000000-0000-0000-7777-100000000073", "00000000-0000-0000-7777-100000000007");
@@ -192,18 +192,18 @@ namespace cyviRix.PQRS.ServerUtil
             {
                 #region Add SIG
 
-                tempSIGDetail = (SIGDetail)tempSIGDetailFactory2.FindFirst("MedicationSIGUid = {0}", new object[] { objRPaMed.MedicationSIGUid });
+                tempSIGDetail = tempSIGDetailFactory2.FindFirst("MedicationSIGUid = {0}", new object[] { objRPaMed.MedicationSIGUid });
 
                 #endregion
 
                 #region Add ERX Outbound
 
                 visitMedicationFactory = new RelVisitMedicationFactory(objectContext);
-                tempRelationVisitMedication = (RelVisitMedication)visitMedicationFactory.FindFirst("RelVisitMedicationUid={0}", new object[] { objRPaMed.RelVisitMedicationUid });
+                tempRelationVisitMedication = visitMedicationFactory.FindFirst("RelVisitMedicationUid={0}", new object[] { objRPaMed.RelVisitMedicationUid });
                 if (tempRelationVisitMedication != null)
                 {
                     eRxOutboundFactory1 = new eRxOutboundFactory(objectContext);
-                    tempeRxOutbound = (eRxOutbound)eRxOutboundFactory1.FindFirst("RelVisitMedicationUid = {0}", new object[] { tempRelationVisitMedication.RelVisitMedicationUid });
+                    tempeRxOutbound = eRxOutboundFactory1.FindFirst("RelVisitMedicationUid = {0}", new object[] { tempRelationVisitMedication.RelVisitMedicationUid });
                 }
 
                 #endregion
@@ -239,7 +239,7 @@ namespace cyviRix.PQRS.ServerUtil
             objectContext.ReplaceObjects(fs);
 
             // Account Insurance
-            AccountPeriod objAccountPeriod = (AccountPeriod)patient.Person.MainAccount.AccountPeriodAccount.FindFirst("ExpirationDate = {0}", null);
+            AccountPeriod objAccountPeriod = patient.Person.MainAccount.AccountPeriodAccount.FindFirst("ExpirationDate = {0}", null);
             fs = new FetchSpecification(ObjectContext.EntityMapFactory.GetMap("AccountInsurance"));
             fs.Qualifier = Qualifier.Format("AccountPeriodUid = {0}", new Object[] { objAccountPeriod?.AccountPeriodUid });
             fs.SortOrderings = new PropertyComparer[] { new PropertyComparer("DisplayOrder", SortDirection.Ascending) };
@@ -713,9 +713,9 @@ namespace cyviRix.PQRS.ServerUtil
                 string format = null;
 
                 //Fetch the value
-                value = (String)getObjectValue(businessObject, fieldName, entityObject);
-                if (childNode.Attributes["Field1"] != null) value1 = (String)getObjectValue(businessObject, (string)childNode.Attributes["Field1"].Value, entityObject);
-                if (childNode.Attributes["Field2"] != null) value2 = (String)getObjectValue(businessObject, (string)childNode.Attributes["Field2"].Value, entityObject);
+                value = getObjectValue(businessObject, fieldName, entityObject);
+                if (childNode.Attributes["Field1"] != null) value1 = getObjectValue(businessObject, childNode.Attributes["Field1"].Value, entityObject);
+                if (childNode.Attributes["Field2"] != null) value2 = getObjectValue(businessObject, childNode.Attributes["Field2"].Value, entityObject);
 
                 //Apply Formatting today, yes ,value, no, etc
 
@@ -875,12 +875,12 @@ namespace cyviRix.PQRS.ServerUtil
 
             if (adminRouteUid != null)
             {
-                retValue = ((ListUserDefinedData)(new ListUserDefinedDataFactory(objectContext)).FindObject(new Guid(adminRouteUid))).Name;
+                retValue = new ListUserDefinedDataFactory(objectContext).FindObject(new Guid(adminRouteUid)).Name;
             }
 
             if (!string.IsNullOrEmpty(retValue))
             {
-                retValue = ((PQRS_InterfaceDataMapping)new PQRS_InterfaceDataMappingFactory(objectContext).FindFirst("Rootid={0} and PRMCode={1}", new object[] { "2.16.840.1.113883.5.112", retValue }))?.CCDCode;
+                retValue = new PQRS_InterfaceDataMappingFactory(objectContext).FindFirst("Rootid={0} and PRMCode={1}", new object[] { "2.16.840.1.113883.5.112", retValue })?.CCDCode;
             }
 
             return retValue;
@@ -1066,7 +1066,7 @@ namespace cyviRix.PQRS.ServerUtil
                     case "##CVXCODE##":
                         //Implementation of QRDA cat2 CVX Codes
                         ListTypeofVaccine tofVacc;
-                        tofVacc = (ListTypeofVaccine)(new ListTypeofVaccineFactory(objectContext)).FindFirst("Name={0}", value);
+                        tofVacc = new ListTypeofVaccineFactory(objectContext).FindFirst("Name={0}", value);
                         if (tofVacc != null)
                         {
                             retVal = tofVacc.CVXCode == null ? "" : tofVacc.CVXCode.Name;
@@ -1162,10 +1162,10 @@ namespace cyviRix.PQRS.ServerUtil
         /// </summary>
         private string getCodeSystemValue(string value, string codeSystem, ref string displayName)
         {
-            PQRS_InterfaceDataMapping interfaceData = (PQRS_InterfaceDataMapping)(new PQRS_InterfaceDataMappingFactory(objectContext)).FindFirst("Rootid={0} AND PRMCode={1} AND Name={2}", codeSystem, value, this.NodeFilter);
+            PQRS_InterfaceDataMapping interfaceData = new PQRS_InterfaceDataMappingFactory(objectContext).FindFirst("Rootid={0} AND PRMCode={1} AND Name={2}", codeSystem, value, this.NodeFilter);
             if (interfaceData == null)
             {
-                interfaceData = (PQRS_InterfaceDataMapping)(new PQRS_InterfaceDataMappingFactory(objectContext)).FindUnique("Rootid={0} AND IsDefault={1} AND Name={2}", codeSystem, true, this.NodeFilter);
+                interfaceData = new PQRS_InterfaceDataMappingFactory(objectContext).FindUnique("Rootid={0} AND IsDefault={1} AND Name={2}", codeSystem, true, this.NodeFilter);
             }
 
             if (interfaceData == null)
