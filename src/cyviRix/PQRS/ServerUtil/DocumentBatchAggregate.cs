@@ -118,7 +118,7 @@ namespace cyviRix.PQRS.ServerUtil
         /// Returns the summary as HTML, or the export XML shown as HTML when xml is true. The
         /// result is null when no summary has been generated yet. An unknown uid throws.
         /// </summary>
-        public string GetAggregateHmtl(IDBContext dbContext, IOwinContext context, System.Guid documentBatchUid, bool xml)
+        public string GetAggregateHmtl(IDBContext dbContext, IOwinContext context, Guid documentBatchUid, bool xml)
         {
             using (ObjectContext oc = dbContext.GetObjectContext("GetAggregateHmtlAsync", true))
             {
@@ -474,7 +474,7 @@ namespace cyviRix.PQRS.ServerUtil
                 DbObjectContextCommand cmd = new DbObjectContextCommand("[PQRSGetBatchStatus]");
                 cmd.AddParameter("@DocumentBatchUid", documentBatchUid);
                 object result = oc.ExecuteScalar(cmd);
-                if (result is System.String)
+                if (result is string)
                 {
                     batchDetails = result.ToString();
                 }
@@ -551,7 +551,7 @@ namespace cyviRix.PQRS.ServerUtil
             DbObjectContextCommand cmd = new DbObjectContextCommand(storedProcedureName);
             cmd.AddParameter("@MeasureUid", measureUids);
             object result = oc.ExecuteScalar(cmd);
-            if (result is System.String)
+            if (result is string)
             {
                 measureIDs = result.ToString();
             }
@@ -581,7 +581,7 @@ namespace cyviRix.PQRS.ServerUtil
             DbObjectContextCommand cmd = new DbObjectContextCommand(storedProcedureName);
             cmd.AddParameter("@MeasureUid", measureUids);
             object result = oc.ExecuteScalar(cmd);
-            if (result is System.String)
+            if (result is string)
             {
                 measureNames = result.ToString();
             }

@@ -397,7 +397,7 @@ namespace cyviRix.PQRS.ServerUtil
             objectContext.MarkAsLoaded(typeof(PatientHistoryDetail));
         }
 
-        private void GenerateSection(System.Xml.XmlNode sectionNode)
+        private void GenerateSection(XmlNode sectionNode)
         {
             foreach (XmlNode childNode in sectionNode.ChildNodes)
             {
@@ -766,7 +766,7 @@ namespace cyviRix.PQRS.ServerUtil
         /// TopicIndicator. It returns an empty list when BusinessObject, Filter or the value is
         /// missing.
         /// </summary>
-        private List<string> getTopicIndicatorList(System.Xml.XmlNode childNode, Neo.Core.IEntityObject entityObject, string value)
+        private List<string> getTopicIndicatorList(XmlNode childNode, IEntityObject entityObject, string value)
         {
             List<string> list = new List<string>();
             if (childNode.Attributes["BusinessObject"] == null)

@@ -331,7 +331,7 @@ namespace cyviRix.PQRS.ServerUtil
             //main query
             IEntityObjectList<PatientProblemDiagnosisHistory> mainList = new PatientProblemDiagnosisHistoryFactory(tempCtx).Find(
                 "IsPatientProblem = 0 AND PatientUid = {0}  And (InactiveDate = null or InactiveDate > {1})",
-                  patient.PersonUid, Neo.Core.NeoDate.Today);
+                  patient.PersonUid, NeoDate.Today);
 
             ArrayList uidVectorMain = new ArrayList();
 
