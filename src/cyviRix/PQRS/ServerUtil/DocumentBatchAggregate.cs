@@ -533,7 +533,6 @@ namespace cyviRix.PQRS.ServerUtil
         /// </summary>
         static public string GetMeasureIDs(ObjectContext oc, string measureUids, string batchType)
         {
-            PQRSClientUtil pqrsClient = new PQRSClientUtil();
             string storedProcedureName = "";
             switch (batchType)
             {

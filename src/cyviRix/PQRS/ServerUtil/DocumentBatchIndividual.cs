@@ -103,7 +103,6 @@ namespace cyviRix.PQRS.ServerUtil
             var doc = new XmlDocument();
             doc.LoadXml(intermediateXml);
 
-            var transform = new XslCompiledTransform();
             // Throws a null reference if no ListRuleMeasure matches the batch type.
             ListRuleMeasure lrm = new ListRuleMeasureFactory(oc).FindFirst("Name = {0}", batchType);
             return XmlTransform.Transform(intermediateXml, lrm.Cat1_XSLT);

@@ -102,7 +102,6 @@ namespace cyviRix.PQRS.ServerUtil
             }
             xmlCCD += "</CCD>";
 
-            string patientReportXml = null;
             // Missing fields and invalid data are only gathered during the walk; this is the
             // single point where they stop generation.
             if (!String.IsNullOrEmpty(missingRequiredfields) || !String.IsNullOrEmpty(errors))
@@ -118,9 +117,7 @@ namespace cyviRix.PQRS.ServerUtil
                 }
                 throw new Exception(sbErrorMsg.ToString());
             }
-            patientReportXml = xmlCCD;
-           
-            return patientReportXml;
+            return xmlCCD;
         }
 
         private void LoadObjects(ObjectContext objectContext, Patient patient, DateTime startDate, DateTime endDate)

@@ -101,8 +101,6 @@ namespace cyviRix.PQRS.ServerUtil
             }
             xmlCCD += "</CCD>";
 
-            object returnNode = null;
-
             // All missing fields and invalid dates are collected over the whole walk and reported
             // together in one exception; no XML is returned in that case.
             if (!string.IsNullOrEmpty(missingRequiredfields) || !string.IsNullOrEmpty(errors))
@@ -131,10 +129,8 @@ namespace cyviRix.PQRS.ServerUtil
             }
             else
             {
-                returnNode = xmlCCD;
+                return xmlCCD;
             }
-
-            return (string)returnNode;
         }
 
         private void LoadObjects(ObjectContext objectContext, Patient patient, DateTime startDate, DateTime endDate)
