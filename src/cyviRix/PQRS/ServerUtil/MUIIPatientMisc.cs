@@ -1154,7 +1154,7 @@ namespace cyviRix.PQRS.ServerUtil
                         retValue = getDiseaseCode(value);
                         break;
                     case "##SMOKINGCESSATION##":
-                        retValue = getSmokingCessation(value.ToString());
+                        retValue = getSmokingCessation(value);
                         break;
                     case "##SIG_COUNT##":
                         retValue = GetSIGCount(value);

@@ -1113,7 +1113,7 @@ namespace cyviRix.PQRS.ServerUtil
                         retVal = getDiseaseCode(value);
                         break;
                     case "##SMOKINGCESSATION##":
-                        retVal = getSmokingCessation(value.ToString());
+                        retVal = getSmokingCessation(value);
                         break;
                     case "##SIG_COUNT##":
                         retVal = GetSIGCount(value);
