@@ -115,14 +115,14 @@ namespace cyviRix.PQRS.ClientUtil
         {
             // Changes are saved in a sibling context so the caller's context stays unchanged. The
             // batch must be saved before the task starts, or the server will not find its Uid.
-            using (ObjectContext context2 = objectContext.CreateSiblingContext())
+            using (ObjectContext siblingContext = objectContext.CreateSiblingContext())
             {
-                DocumentBatch batch = DocumentBatch.Create(context2, batchType, parameters);
+                DocumentBatch batch = DocumentBatch.Create(siblingContext, batchType, parameters);
                 // A missing Provider or Measure key gives null to the default-name helpers.
                 batch.Description = batch.DefaultDescription(parameters["Provider"], parameters["Measure"]);
                 batch.SummaryReportExportFilename = batch.DefaultSummaryReportExportFilename(parameters["Provider"]);
 				batch.PatientReportBatchExportFilename = batch.DefaultPatientReportBatchExportFilename(parameters["Provider"]);
-                context2.SaveChanges();
+                siblingContext.SaveChanges();
                 GenerateAggregateAsync(context, new Guid[] { batch.DocumentBatchUid });
                 return batch.DocumentBatchUid;
             }
