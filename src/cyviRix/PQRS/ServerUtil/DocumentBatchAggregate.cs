@@ -88,9 +88,9 @@ namespace cyviRix.PQRS.ServerUtil
             try
             {
                 pqrss = new PQRSAggregateMisc();
-                string xml = pqrss.GenerateAggregateSummaryPatientDetailDocument(queryString);
-                string xml2 = this.GeneratePQRSSummaryPatientDetailReportXml(oc, xml, batchType);
-                string html = this.RenderSummaryPatientDetail(oc, xml2, batchType);
+                string intermediateXml = pqrss.GenerateAggregateSummaryPatientDetailDocument(queryString);
+                string reportXml = this.GeneratePQRSSummaryPatientDetailReportXml(oc, intermediateXml, batchType);
+                string html = this.RenderSummaryPatientDetail(oc, reportXml, batchType);
                 result[0] = true;
                 result[1] = html;
             }
