@@ -55,11 +55,11 @@ namespace cyviRix.PQRS.ServerUtil
             // Only tasks registered under this exact type are searched. A task whose Instance is
             // null, or is not a DocumentBatchService, is skipped or fails the cast check.
             IEnumerable<AsyncTask> taskList = ServiceTaskManager.GetAsyncTask(typeof(DocumentBatchService));
-            foreach (AsyncTask a in taskList)
+            foreach (AsyncTask task in taskList)
             {
-                if (a.Instance != null)
-                    if ((a.Instance as DocumentBatchService).DocumentBatchUid == documentBatchUid)
-                        return a.ID;
+                if (task.Instance != null)
+                    if ((task.Instance as DocumentBatchService).DocumentBatchUid == documentBatchUid)
+                        return task.ID;
             }
 
             // Guid.Empty means no running task was found for this batch. Callers test against it.
