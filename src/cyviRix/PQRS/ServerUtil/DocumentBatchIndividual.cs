@@ -27,9 +27,9 @@ namespace cyviRix.PQRS.ServerUtil
         #region Data Members
         private int _totalInBatch = 0;
         private int _totalCompleted = 0;
-        private class BatchParamters
+        private class BatchParameters
         {
-            public BatchParamters()
+            public BatchParameters()
             {
                 this.ReportStart = DateTime.MinValue;
                 this.ReportEnd = DateTime.MinValue;
@@ -193,9 +193,9 @@ namespace cyviRix.PQRS.ServerUtil
 
         //--------------------------------
         #region Private Methods
-        private BatchParamters GetBatchParameters(ObjectContext objectContext, IEntityObjectList<DocumentBatchPatient> batchPatientList, string batchType)
+        private BatchParameters GetBatchParameters(ObjectContext objectContext, IEntityObjectList<DocumentBatchPatient> batchPatientList, string batchType)
         {
-            var batchParameters = new BatchParamters();
+            var batchParameters = new BatchParameters();
             // An empty list skips parsing and validation. The loop then has nothing to do, so no
             // parameters are needed.
             if (batchPatientList.Count <= 0)
@@ -241,20 +241,20 @@ namespace cyviRix.PQRS.ServerUtil
             return factory.FindFirst("Name = {0}", name);
         }
 
-        private void ValidateBatchParameters(ObjectContext objectContext, BatchParamters batchBarameters)
+        private void ValidateBatchParameters(ObjectContext objectContext, BatchParameters batchParameters)
         {
-            if (batchBarameters.ListRuleMeasure == null)
-                throw new DeveloperException("Null or Invalid ListRuleMeasure record. BatchType = " + batchBarameters.BatchType);
+            if (batchParameters.ListRuleMeasure == null)
+                throw new DeveloperException("Null or Invalid ListRuleMeasure record. BatchType = " + batchParameters.BatchType);
 
             // MinValue is the default from GetXmlValue, so a missing or unparsable date is caught
             // here.
-            if (batchBarameters.ReportStart == DateTime.MinValue || batchBarameters.ReportEnd == DateTime.MinValue)
+            if (batchParameters.ReportStart == DateTime.MinValue || batchParameters.ReportEnd == DateTime.MinValue)
                 throw new DeveloperException("Invalid report date range in ReportParametersXml. DocumentBatchUid = " + DocumentBatchUid.ToString());
 
-            if (string.IsNullOrEmpty(batchBarameters.MeasureIds))
+            if (string.IsNullOrEmpty(batchParameters.MeasureIds))
                 throw new DeveloperException("Invalid measures in ReportParametersXml. DocumentBatchUid = " + DocumentBatchUid.ToString());
 
-            if (string.IsNullOrEmpty(batchBarameters.ProviderUid))
+            if (string.IsNullOrEmpty(batchParameters.ProviderUid))
                 throw new DeveloperException("Invalid provider in ReportParametersXml. DocumentBatchUid = " + DocumentBatchUid.ToString());
         }
 
@@ -266,7 +266,7 @@ namespace cyviRix.PQRS.ServerUtil
                 IEntityObjectList<DocumentBatchPatient> batchPatientList = LoadDocumentBatchPatientList(objectContext);
 
                 //  Retrieve report parameters from Document Batch for creating Cat 1
-                BatchParamters batchBarameters = GetBatchParameters(objectContext, batchPatientList, batchtype);
+                BatchParameters batchParameters = GetBatchParameters(objectContext, batchPatientList, batchtype);
 
                 // Counters are reset so StatusMessage and percent complete describe only this run.
                 _totalCompleted = 0;
@@ -287,7 +287,7 @@ namespace cyviRix.PQRS.ServerUtil
                     try
                     {
                         var cat1DocCreatorBase = new Cat1DocumentCreatorUsingDocumentBatch();
-                        cat1DocCreatorBase.GenerateCat1Document(DBContext, dbp.DocumentBatchPatientUid, batchBarameters.ReportStart, batchBarameters.ReportEnd, batchBarameters.ListRuleMeasure.RuleMeasureUid, "CCD");
+                        cat1DocCreatorBase.GenerateCat1Document(DBContext, dbp.DocumentBatchPatientUid, batchParameters.ReportStart, batchParameters.ReportEnd, batchParameters.ListRuleMeasure.RuleMeasureUid, "CCD");
                     }
                     catch (Exception e)
                     {
