@@ -36,8 +36,8 @@ namespace cyviRix.PQRS.ServerUtil
         #region PQRS CCD generation methods
         protected string GetFieldMapping(ObjectContext oc, string documentType)
         {
-            ListRuleMeasureFactory factory1 = new ListRuleMeasureFactory(oc);
-            ListRuleMeasure listRuleMeasure = factory1.FindFirst("Name = {0}", new object[] { documentType });
+            ListRuleMeasureFactory factory = new ListRuleMeasureFactory(oc);
+            ListRuleMeasure listRuleMeasure = factory.FindFirst("Name = {0}", new object[] { documentType });
             return listRuleMeasure.Cat1_FieldMapping;
         }
 
@@ -67,8 +67,8 @@ namespace cyviRix.PQRS.ServerUtil
             PatientFactory patFactory = new PatientFactory(objectContext);
             Patient patient = patFactory.FindUnique("PersonUid = {0}", new object[] { patientUid });
 
-            string measureType = GetFieldMapping(objectContext, "PQRS");
-            _fieldMapping.LoadXml(measureType);
+            string fieldMappingXml = GetFieldMapping(objectContext, "PQRS");
+            _fieldMapping.LoadXml(fieldMappingXml);
 
             LoadObjects(objectContext, patient, startDate, endDate);
 
@@ -168,17 +168,17 @@ namespace cyviRix.PQRS.ServerUtil
             // A null argument list is passed, so the first practice settings row is taken.
             PracticeSettings prmSettings = prmSettingsFactory.FindFirst("Name != {0}", null);
 
-            ObservationValueFactory tempObsvFactory9 = new ObservationValueFactory(objectContext);
-            tempObsvFactory9.Find("Visit.Patient.PersonUid={0} AND (ObservationItemUid={1} OR ObservationItemUid={2} OR ObservationItemUid={3}  OR ObservationItemUid={4})", patient.PersonUid, "00000000-0000-0000-7777-100000000070", "00000000-0000-0000-7777-100000000071", "00000000-0000-0000-7777-100000000073", "00000000-0000-0000-7777-100000000007");
+            ObservationValueFactory observationValueFactory = new ObservationValueFactory(objectContext);
+            observationValueFactory.Find("Visit.Patient.PersonUid={0} AND (ObservationItemUid={1} OR ObservationItemUid={2} OR ObservationItemUid={3}  OR ObservationItemUid={4})", patient.PersonUid, "00000000-0000-0000-7777-100000000070", "00000000-0000-0000-7777-100000000071", "00000000-0000-0000-7777-100000000073", "00000000-0000-0000-7777-100000000007");
 
             #region Medication
             RelPatientMedicationFactory tempPaMedFactory = new RelPatientMedicationFactory(objectContext);
 
-            SIGDetailFactory tempSIGDetailFactory2 = new SIGDetailFactory(objectContext);
+            SIGDetailFactory sigDetailFactory = new SIGDetailFactory(objectContext);
             SIGDetail tempSIGDetail = null;
             RelVisitMedication tempRelationVisitMedication;
             RelVisitMedicationFactory visitMedicationFactory;
-            eRxOutboundFactory eRxOutboundFactory1;
+            eRxOutboundFactory outboundFactory;
             eRxOutbound tempeRxOutbound;
 
             // Each medication's SIG detail and e-prescription rows are fetched so they are
@@ -188,7 +188,7 @@ namespace cyviRix.PQRS.ServerUtil
             {
                 #region Add SIG
 
-                tempSIGDetail = tempSIGDetailFactory2.FindFirst("MedicationSIGUid = {0}", new object[] { objRPaMed.MedicationSIGUid });
+                tempSIGDetail = sigDetailFactory.FindFirst("MedicationSIGUid = {0}", new object[] { objRPaMed.MedicationSIGUid });
 
                 #endregion
 
@@ -198,8 +198,8 @@ namespace cyviRix.PQRS.ServerUtil
                 tempRelationVisitMedication = visitMedicationFactory.FindFirst("RelVisitMedicationUid={0}", new object[] { objRPaMed.RelVisitMedicationUid });
                 if (tempRelationVisitMedication != null)
                 {
-                    eRxOutboundFactory1 = new eRxOutboundFactory(objectContext);
-                    tempeRxOutbound = eRxOutboundFactory1.FindFirst("RelVisitMedicationUid = {0}", new object[] { tempRelationVisitMedication.RelVisitMedicationUid });
+                    outboundFactory = new eRxOutboundFactory(objectContext);
+                    tempeRxOutbound = outboundFactory.FindFirst("RelVisitMedicationUid = {0}", new object[] { tempRelationVisitMedication.RelVisitMedicationUid });
                 }
 
                 #endregion
@@ -642,14 +642,14 @@ namespace cyviRix.PQRS.ServerUtil
                 // emits nothing for the section; otherwise the node is silently omitted.
                 if (objectList != null && objectList.Count > 0)
                 {
-                    foreach (var obj in objectList)
+                    foreach (var repeatedObject in objectList)
                     {
                         xmlCCD += OpenParentNode(childNode.Name, "Component");
                         foreach (XmlNode child in childNode)
                         {
                             if (string.Compare(child.Name, "#comment", true) != 0)
                             {
-                                FillValue(child, (IEntityObject)obj);
+                                FillValue(child, (IEntityObject)repeatedObject);
                             }
                         }
                         xmlCCD += CloseParentNode(childNode.Name);
