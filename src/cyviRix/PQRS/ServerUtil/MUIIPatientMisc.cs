@@ -426,7 +426,7 @@ namespace cyviRix.PQRS.ServerUtil
                     #region If Attribute Filter Not null
                     FetchSpecification fs = null;
                     fs = new FetchSpecification(ObjectContext.EntityMapFactory.GetMap(childNode.Attributes["RepeatBusinessObject"].Value));
-                    string qualifier3 = "";
+                    string qualifier = "";
                     // With Field set, the filter picks MU2_InterfaceDataMapping rows for this
                     // QRDASection and the report's measures. Their PRMCodes become an OR list on
                     // Field. Parameter {0} is the section name and {1}, {2}... are the measure
@@ -434,109 +434,109 @@ namespace cyviRix.PQRS.ServerUtil
                     // DisplayOrder = {1} OR  DisplayOrder = {2} )".
                     if (childNode.Attributes["Field"] != null)
                     {
-                        string strQualifier22="";
-                        string[] IDs22 = measureIDs.Split(new char[] { ',' });
-                        int iCounter22 = 1;
+                        string strDisplayOrder="";
+                        string[] IDs = measureIDs.Split(new char[] { ',' });
+                        int iCounter = 1;
                         List<object> measureArgs = new List<object>();
                         measureArgs.Add(childNode.Attributes["Filter"].Value);
                     
-                        foreach (string ID8 in IDs22)
+                        foreach (string ID in IDs)
                         {
-                            Console.WriteLine("Adding measure #" + iCounter22 + " out of " + IDs22.Length + " for " + childNode.Attributes["RepeatBusinessObject"].Value);
-                            iCounter22 = iCounter22 + 1;
-                            strQualifier22 += string.Format(" {0} = {{{1}}} OR ", "DisplayOrder", measureArgs.Count);
-                            measureArgs.Add(ID8);
+                            Console.WriteLine("Adding measure #" + iCounter + " out of " + IDs.Length + " for " + childNode.Attributes["RepeatBusinessObject"].Value);
+                            iCounter = iCounter + 1;
+                            strDisplayOrder += string.Format(" {0} = {{{1}}} OR ", "DisplayOrder", measureArgs.Count);
+                            measureArgs.Add(ID);
                         }
-                        if (strQualifier22.Length > 3)
+                        if (strDisplayOrder.Length > 3)
                         {
-                            strQualifier22 = strQualifier22.Substring(0, strQualifier22.Length - 3);
+                            strDisplayOrder = strDisplayOrder.Substring(0, strDisplayOrder.Length - 3);
                         }
 
-                        string strQualifier6 = string.Format("QRDASection = {{0}} AND ( {0} ) ", strQualifier22);
-                        IEntityObjectList<MU2_InterfaceDataMapping> measures = new MU2_InterfaceDataMappingFactory(objectContext).Find(strQualifier6, measureArgs.ToArray());
+                        string strMeasureQualifier = string.Format("QRDASection = {{0}} AND ( {0} ) ", strDisplayOrder);
+                        IEntityObjectList<MU2_InterfaceDataMapping> measures = new MU2_InterfaceDataMappingFactory(objectContext).Find(strMeasureQualifier, measureArgs.ToArray());
 
                         // NodeFilter is kept in a field so getCodeSystemValue, called while
                         // writing the leaves under this node, can match mappings by this section
                         // name. It stays set until the next Filter node with a Field attribute
                         // changes it.
                         NodeFilter = childNode.Attributes["Filter"].Value;
-                        iCounter22 = 1;
+                        iCounter = 1;
                         foreach (MU2_InterfaceDataMapping measure in measures)
                         {
-                            Console.WriteLine("Adding condition #" + iCounter22 + " out of " + measures.Count + " for " + childNode.Attributes["Filter"].Value);
-                            iCounter22 = iCounter22 + 1;
-                            qualifier3 += string.Format("{0} = '{1}' OR ", childNode.Attributes["Field"].Value, measure.PRMCode);
+                            Console.WriteLine("Adding condition #" + iCounter + " out of " + measures.Count + " for " + childNode.Attributes["Filter"].Value);
+                            iCounter = iCounter + 1;
+                            qualifier += string.Format("{0} = '{1}' OR ", childNode.Attributes["Field"].Value, measure.PRMCode);
                         }
                         // When no mapping row matches, the "QRDA Empty" marker makes the check
                         // further down skip the fetch. An empty Field filter therefore yields no
                         // objects, instead of falling through to an unfiltered query.
-                        if (qualifier3.Length <= 3)
+                        if (qualifier.Length <= 3)
                         {
-                            qualifier3 = string.Format("QRDA Empty OR ");
+                            qualifier = string.Format("QRDA Empty OR ");
                         }
                     }
                     // This strips the trailing "OR " (three characters) that is left after the
                     // last term.
-                    if (qualifier3.Length > 3)
+                    if (qualifier.Length > 3)
                     {
-                        qualifier3 = qualifier3.Substring(0, qualifier3.Length - 3);
+                        qualifier = qualifier.Substring(0, qualifier.Length - 3);
                     }
 
                     if (childNode.Attributes["ProviderFilter"] != null)
                     {
-                        string strQualifier9 = "";
+                        string strProviderQualifier = "";
                         // providerUid may hold several comma-separated IDs. Each is compared with
                         // the ProviderFilter column and the comparisons are joined with OR, then
                         // ANDed with the code filter.
-                        string[] IDs2 = providerUid.Split(new char[] { ',' });
-                        if (IDs2.Length > 0)
+                        string[] providerIDs = providerUid.Split(new char[] { ',' });
+                        if (providerIDs.Length > 0)
                         {
-                            foreach (string ID2 in IDs2)
+                            foreach (string providerID in providerIDs)
                             {
-                                strQualifier9 += string.Format(" {0} = '{1}' OR ", childNode.Attributes["ProviderFilter"].Value, ID2);
+                                strProviderQualifier += string.Format(" {0} = '{1}' OR ", childNode.Attributes["ProviderFilter"].Value, providerID);
                             }
-                            if (strQualifier9.Length > 3)
+                            if (strProviderQualifier.Length > 3)
                             {
-                                strQualifier9 = strQualifier9.Substring(0, strQualifier9.Length - 3);
+                                strProviderQualifier = strProviderQualifier.Substring(0, strProviderQualifier.Length - 3);
                             }
 
 
                         }
-                        if (qualifier3.Length > 0)
+                        if (qualifier.Length > 0)
                         {
-                            qualifier3 = "(" + qualifier3 + ") AND (" + strQualifier9 + ")";
+                            qualifier = "(" + qualifier + ") AND (" + strProviderQualifier + ")";
                         }
                         else
-                            qualifier3 = strQualifier9;
+                            qualifier = strProviderQualifier;
                     }
 
                     if (childNode.Attributes["Condition"] != null)
                     {
-                        if (qualifier3.Length > 0)
+                        if (qualifier.Length > 0)
                         {
-                            qualifier3 = "(" + qualifier3 + ") AND " + childNode.Attributes["Condition"].Value;
+                            qualifier = "(" + qualifier + ") AND " + childNode.Attributes["Condition"].Value;
                         }
                         else
-                            qualifier3 = childNode.Attributes["Condition"].Value;
+                            qualifier = childNode.Attributes["Condition"].Value;
                     }
                     // The marker is checked after ProviderFilter and Condition have been added, so
                     // it still suppresses the fetch when those are present.
-                    if (qualifier3.Contains("QRDA Empty"))
+                    if (qualifier.Contains("QRDA Empty"))
                     {
                         objects = null;
                     }
                     else
                     {
-                        if (qualifier3.Length > 0)
+                        if (qualifier.Length > 0)
                         {
                             // With BaseColumn set, the qualifier text is used as a format string
                             // and {0} is filled with that property of the parent object, which
                             // links child rows to their parent. This needs a non-null
                             // entityObject.
                             if (childNode.Attributes["BaseColumn"] != null)
-                                qualifier3 = string.Format(qualifier3, entityObject.GetPropertyPath(childNode.Attributes["BaseColumn"].Value));
+                                qualifier = string.Format(qualifier, entityObject.GetPropertyPath(childNode.Attributes["BaseColumn"].Value));
 
-                            fs.Qualifier = Qualifier.Format(qualifier3);
+                            fs.Qualifier = Qualifier.Format(qualifier);
                         }
                         try
                         {
@@ -555,18 +555,18 @@ namespace cyviRix.PQRS.ServerUtil
                 else if (childNode.Attributes["Condition"] != null)
                 {
                     #region If Condition is not null
-                    FetchSpecification fs1 = null;
-                    fs1 = new FetchSpecification(ObjectContext.EntityMapFactory.GetMap(childNode.Attributes["RepeatBusinessObject"].Value));
-                    string strQualifier1;
+                    FetchSpecification fs = null;
+                    fs = new FetchSpecification(ObjectContext.EntityMapFactory.GetMap(childNode.Attributes["RepeatBusinessObject"].Value));
+                    string strQualifier;
                     if (childNode.Attributes["BaseColumn"] != null)
-                        strQualifier1 = string.Format(childNode.Attributes["Condition"].Value, entityObject.GetPropertyPath(childNode.Attributes["BaseColumn"].Value));
+                        strQualifier = string.Format(childNode.Attributes["Condition"].Value, entityObject.GetPropertyPath(childNode.Attributes["BaseColumn"].Value));
                     else
-                        strQualifier1 = childNode.Attributes["Condition"].Value;
-                    if (strQualifier1.Length > 0)
+                        strQualifier = childNode.Attributes["Condition"].Value;
+                    if (strQualifier.Length > 0)
                     {
-                        fs1.Qualifier = Qualifier.Format(strQualifier1);
+                        fs.Qualifier = Qualifier.Format(strQualifier);
                     }
-                    objects = objectContext.GetLocalObjects(fs1);
+                    objects = objectContext.GetLocalObjects(fs);
                     #endregion If Condition is not null
                 }
                 else
@@ -580,7 +580,7 @@ namespace cyviRix.PQRS.ServerUtil
                 if (objects != null && objects.Count > 0)
                 {
                     #region If Objects Contain Value
-                    foreach (IEntityObject o in objects)
+                    foreach (IEntityObject repeatedObject in objects)
                     {
                         //Begin Generate Sub Tree for the Item
                         xmlCCD += OpenParentNode(childNode.Name, "Component");
@@ -589,7 +589,7 @@ namespace cyviRix.PQRS.ServerUtil
                         {
                             if (String.Compare(subChild.Name, "#comment", true) != 0)
                             {
-                                FillValue(subChild, o);
+                                FillValue(subChild, repeatedObject);
                             }
                         }
 
