@@ -815,11 +815,11 @@ namespace cyviRix.PQRS.ServerUtil
         string getSmokingCessation(string PatientUid)
         {
             string value = "";
-            DbObjectContextCommand getProgressNoteCPTCode = new DbObjectContextCommand("[IsSmokingCessationPrinted]");
-            getProgressNoteCPTCode.AddParameter("@PatientUid", PatientUid);
-            getProgressNoteCPTCode.AddParameter("@StartDate", measureStartDate);
-            getProgressNoteCPTCode.AddParameter("@EndDate", measureEndDate);
-            object result = objectContext.ExecuteScalar(getProgressNoteCPTCode);
+            DbObjectContextCommand command = new DbObjectContextCommand("[IsSmokingCessationPrinted]");
+            command.AddParameter("@PatientUid", PatientUid);
+            command.AddParameter("@StartDate", measureStartDate);
+            command.AddParameter("@EndDate", measureEndDate);
+            object result = objectContext.ExecuteScalar(command);
             if (result is string)
                 value = result.ToString();
             return value;
@@ -829,9 +829,9 @@ namespace cyviRix.PQRS.ServerUtil
         {
 
             string value = "";
-            DbObjectContextCommand getProgressNoteCPTCode = new DbObjectContextCommand("GetSNOMEDValue");
-            getProgressNoteCPTCode.AddParameter("@icd9", icd9);
-            object result = objectContext.ExecuteScalar(getProgressNoteCPTCode);
+            DbObjectContextCommand command = new DbObjectContextCommand("GetSNOMEDValue");
+            command.AddParameter("@icd9", icd9);
+            object result = objectContext.ExecuteScalar(command);
             if (result is string)
                 value = result.ToString();
             return value;
@@ -841,9 +841,9 @@ namespace cyviRix.PQRS.ServerUtil
         {
 
             string value = "";
-            DbObjectContextCommand getProgressNoteCPTCode = new DbObjectContextCommand("GetDiseaseDiagnosisCode");
-            getProgressNoteCPTCode.AddParameter("@AnswerUid", AnserUid);
-            object result = objectContext.ExecuteScalar(getProgressNoteCPTCode);
+            DbObjectContextCommand command = new DbObjectContextCommand("GetDiseaseDiagnosisCode");
+            command.AddParameter("@AnswerUid", AnserUid);
+            object result = objectContext.ExecuteScalar(command);
             if (result is string)
                 value = result.ToString();
             return value;
@@ -853,9 +853,9 @@ namespace cyviRix.PQRS.ServerUtil
         {
 
             string value = "";
-            DbObjectContextCommand getProgressNoteCPTCode = new DbObjectContextCommand("GetDiseaseDiagnosisDesc");
-            getProgressNoteCPTCode.AddParameter("@AnswerUid", AnserUid);
-            object result = objectContext.ExecuteScalar(getProgressNoteCPTCode);
+            DbObjectContextCommand command = new DbObjectContextCommand("GetDiseaseDiagnosisDesc");
+            command.AddParameter("@AnswerUid", AnserUid);
+            object result = objectContext.ExecuteScalar(command);
             if (result is string)
                 value = result.ToString();
             return value;
@@ -866,9 +866,9 @@ namespace cyviRix.PQRS.ServerUtil
         {
 
             string value = "";
-            DbObjectContextCommand getProgressNoteCPTCode = new DbObjectContextCommand("GetRxNormValue");
-            getProgressNoteCPTCode.AddParameter("@mnid", mnid);
-            object result = objectContext.ExecuteScalar(getProgressNoteCPTCode);
+            DbObjectContextCommand command = new DbObjectContextCommand("GetRxNormValue");
+            command.AddParameter("@mnid", mnid);
+            object result = objectContext.ExecuteScalar(command);
             if (result is string)
                 value = result.ToString();
             return value;
@@ -877,9 +877,9 @@ namespace cyviRix.PQRS.ServerUtil
         string getNDC(string medid)
         {
             string value = "";
-            DbObjectContextCommand getProgressNoteCPTCode = new DbObjectContextCommand("GetNdc");
-            getProgressNoteCPTCode.AddParameter("@FDB_MEDID", medid);
-            object result = objectContext.ExecuteScalar(getProgressNoteCPTCode);
+            DbObjectContextCommand command = new DbObjectContextCommand("GetNdc");
+            command.AddParameter("@FDB_MEDID", medid);
+            object result = objectContext.ExecuteScalar(command);
             if (result is string)
                 value = result.ToString();
             return value;
@@ -943,12 +943,12 @@ namespace cyviRix.PQRS.ServerUtil
         private string GetSIGCount(string patientuid)
         {
             string value = ""; 
-            DbObjectContextCommand getProgressNoteCPTCode = new DbObjectContextCommand("GetSIGCount");
+            DbObjectContextCommand command = new DbObjectContextCommand("GetSIGCount");
 
-            getProgressNoteCPTCode.AddParameter("@patientuid", patientuid);
-            getProgressNoteCPTCode.AddParameter("@StartDate", measureStartDate);
-            getProgressNoteCPTCode.AddParameter("@EndDate", measureEndDate);
-            object result = objectContext.ExecuteScalar(getProgressNoteCPTCode);
+            command.AddParameter("@patientuid", patientuid);
+            command.AddParameter("@StartDate", measureStartDate);
+            command.AddParameter("@EndDate", measureEndDate);
+            object result = objectContext.ExecuteScalar(command);
             if (result is int)
                 value = result.ToString();
             return value;
@@ -957,11 +957,11 @@ namespace cyviRix.PQRS.ServerUtil
         private string GetVisitSIGCount(string visituid)
         {
             string value = "";
-            DbObjectContextCommand getProgressNoteCPTCode = new DbObjectContextCommand("GetVisitSIGCount");
+            DbObjectContextCommand command = new DbObjectContextCommand("GetVisitSIGCount");
 
-            getProgressNoteCPTCode.AddParameter("@visituid", visituid);
+            command.AddParameter("@visituid", visituid);
 
-            object result = objectContext.ExecuteScalar(getProgressNoteCPTCode);
+            object result = objectContext.ExecuteScalar(command);
             if (result is int)
                 value = result.ToString();
             return value;
