@@ -88,9 +88,9 @@ namespace cyviRix.PQRS.ServerUtil
             try
             {
                 pqrss = new PQRSAggregateMisc();
-                string xml = pqrss.GenerateAggregateSummaryPatientDetailDocument(queryString);
-                string xml2 = this.GeneratePQRSSummaryPatientDetailReportXml(oc, xml, batchType);
-                string html = this.RenderSummaryPatientDetail(oc, xml2, batchType);
+                string intermediateXml = pqrss.GenerateAggregateSummaryPatientDetailDocument(queryString);
+                string reportXml = this.GeneratePQRSSummaryPatientDetailReportXml(oc, intermediateXml, batchType);
+                string html = this.RenderSummaryPatientDetail(oc, reportXml, batchType);
                 result[0] = true;
                 result[1] = html;
             }
@@ -118,7 +118,7 @@ namespace cyviRix.PQRS.ServerUtil
         /// Returns the summary as HTML, or the export XML shown as HTML when xml is true. The
         /// result is null when no summary has been generated yet. An unknown uid throws.
         /// </summary>
-        public string GetAggregateHmtl(IDBContext dbContext, IOwinContext context, System.Guid documentBatchUid, bool xml)
+        public string GetAggregateHmtl(IDBContext dbContext, IOwinContext context, Guid documentBatchUid, bool xml)
         {
             using (ObjectContext oc = dbContext.GetObjectContext("GetAggregateHmtlAsync", true))
             {
@@ -474,7 +474,7 @@ namespace cyviRix.PQRS.ServerUtil
                 DbObjectContextCommand cmd = new DbObjectContextCommand("[PQRSGetBatchStatus]");
                 cmd.AddParameter("@DocumentBatchUid", documentBatchUid);
                 object result = oc.ExecuteScalar(cmd);
-                if (result is System.String)
+                if (result is string)
                 {
                     batchDetails = result.ToString();
                 }
@@ -533,7 +533,6 @@ namespace cyviRix.PQRS.ServerUtil
         /// </summary>
         static public string GetMeasureIDs(ObjectContext oc, string measureUids, string batchType)
         {
-            PQRSClientUtil pqrsClient = new PQRSClientUtil();
             string storedProcedureName = "";
             switch (batchType)
             {
@@ -551,7 +550,7 @@ namespace cyviRix.PQRS.ServerUtil
             DbObjectContextCommand cmd = new DbObjectContextCommand(storedProcedureName);
             cmd.AddParameter("@MeasureUid", measureUids);
             object result = oc.ExecuteScalar(cmd);
-            if (result is System.String)
+            if (result is string)
             {
                 measureIDs = result.ToString();
             }
@@ -581,7 +580,7 @@ namespace cyviRix.PQRS.ServerUtil
             DbObjectContextCommand cmd = new DbObjectContextCommand(storedProcedureName);
             cmd.AddParameter("@MeasureUid", measureUids);
             object result = oc.ExecuteScalar(cmd);
-            if (result is System.String)
+            if (result is string)
             {
                 measureNames = result.ToString();
             }
@@ -605,7 +604,7 @@ namespace cyviRix.PQRS.ServerUtil
             XmlNode node = doc.SelectSingleNode(xPath);
             if (node != null && !string.IsNullOrEmpty(node.InnerText))
             {
-                result = ((T)(object)ObjectHelper.ConvertType(node.InnerText, typeof(T)));
+                result = ((T)ObjectHelper.ConvertType(node.InnerText, typeof(T)));
             }
             return result;
         }
