@@ -57,7 +57,7 @@ namespace PQRSUtil.Cat1
                 // The error document carries no XML parts and an empty last argument, so callers
                 // must check for the null XDocument.
                 cat1Document = new Cat1GeneratedDocument(
-                    string.Format("<html>\nFailed to generate Cat1 Document ListRuleMeasure: {0}. Exception:\n {1} \n</html>", creationArguments.RuleMeasureUid, cyviRix.Framework.Exceptions.ErrorMessage.FullErrorMessage(e)),
+                    string.Format("<html>\nFailed to generate Cat1 Document ListRuleMeasure: {0}. Exception:\n {1} \n</html>", creationArguments.RuleMeasureUid, ErrorMessage.FullErrorMessage(e)),
                     (XDocument)null,
                     (XElement)null,
                     "");

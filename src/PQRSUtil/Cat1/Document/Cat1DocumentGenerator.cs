@@ -276,7 +276,7 @@ namespace PQRSUtil.Cat1.Document
 
         private void SubscribeToEventHandlers()
         {
-            this.eventAggregator = new global::cyviRix.Framework.EventAggregator.EventAggregator();
+            this.eventAggregator = new EventAggregator();
             this.eventAggregator.Subscribe<FormatErrorEventMessage>(this.OnFormatErrorEventCallback);
             this.eventAggregator.Subscribe<MissingRequiredValueEventMessage>(this.OnMissingRequiredValueEventCallback);
             this.eventAggregator.Subscribe<LookupErrorEventMessage>(this.OnLookupErrorEventCallback);

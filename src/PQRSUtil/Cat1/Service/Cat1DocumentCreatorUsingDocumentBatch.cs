@@ -37,7 +37,7 @@ namespace PQRSUtil.Cat1.Service
             }
         }
 
-        private DocumentBatchPatient LoadDocumentBatchPatient(Neo.Core.ObjectContext objectContext, Guid documentBatchPatientUid)
+        private DocumentBatchPatient LoadDocumentBatchPatient(ObjectContext objectContext, Guid documentBatchPatientUid)
         {
             var loadSpec = new DocumentBatchPatientFactory(objectContext);
             return loadSpec.FindObject(documentBatchPatientUid);
@@ -66,7 +66,7 @@ namespace PQRSUtil.Cat1.Service
             }
         }
 
-        private void SaveGeneratedDocument(Neo.Core.ObjectContext objectContext, DocumentBatchPatient batchPatientToProcess, Cat1GeneratedDocument generatedDocument)
+        private void SaveGeneratedDocument(ObjectContext objectContext, DocumentBatchPatient batchPatientToProcess, Cat1GeneratedDocument generatedDocument)
         {
             // The intermediate XML is stored whether or not generation reported errors.
             batchPatientToProcess.PatientReportIntermediateXml = generatedDocument.IntermediateXml;

@@ -29,7 +29,7 @@ namespace PQRSUtil.Cat1.Document.Formatters
 
             // convert cms to english
             int feet, inches;
-            new cyviRix.Prm.BusinessObject.VitalInfo() { HeightCms = heightCms }.Height(out feet, out inches);
+            new VitalInfo() { HeightCms = heightCms }.Height(out feet, out inches);
 
             return (feet > 0 ? feet.ToString("#") + "'" : "") + (inches > 0 ? inches.ToString("#") + "\"" : "");
         }
