@@ -172,9 +172,9 @@ namespace PQRSUtil.Cat1.Document
 
             // Matches on the exact strings, so the name must equal the section type and "inactive"
             // must be lowercase "true".
-            return Convert.ToBoolean((from el in hintConfiguration.ObjectsToInclude.Descendants("section")
+            return (from el in hintConfiguration.ObjectsToInclude.Descendants("section")
                                       where (string)el.Attribute("name") == sectionType && (string)el.Attribute("inactive") == "true"
-                                      select el).Any());
+                                      select el).Any();
         }
 
         private IEnumerable<XElement> FieldMappingSections()

@@ -130,7 +130,7 @@ namespace PQRSUtil.Cat1.Utility
                 return;
             }
             
-            var cdaSection = objectContext.GetObjectFromTable<ListCDASection>(this.CdaSectionUid, ObjectContext.LoadRules.LazyLoadChild | ObjectContext.LoadRules.LoadChild) as ListCDASection;
+            var cdaSection = objectContext.GetObjectFromTable<ListCDASection>(this.CdaSectionUid, ObjectContext.LoadRules.LazyLoadChild | ObjectContext.LoadRules.LoadChild);
             if (cdaSection == null)
             {
                 throw new DeveloperException("The cda section " + this.CdaSectionUid + " could not be loaded");
