@@ -105,12 +105,12 @@ namespace PQRSUtil.Cat1.Document
             if (Cat1DocumentCreationRequest.CdaSections.CDASections != null)
             {
                 var xCat1XSLT = XDocument.Parse(DocumentConfiguration.Cat1Xslt);
-                TupleList<string, string> xslt = new TupleList<string, string>
+                TupleList<string, string> xsltNamespaces = new TupleList<string, string>
                 {
                     { "xsl", "http://www.w3.org/1999/XSL/Transform" },
                     { "hl7", "urn:hl7-org:v3" }
                 };
-                var xslnsManager = XUtil.CreateXmlNameSpaceManager(xCat1XSLT, xslt);
+                var xslnsManager = XUtil.CreateXmlNameSpaceManager(xCat1XSLT, xsltNamespaces);
 
                 // The path needs the xsl and hl7 prefixes registered above; if no node matches,
                 // xTemplates is null and the join below throws.

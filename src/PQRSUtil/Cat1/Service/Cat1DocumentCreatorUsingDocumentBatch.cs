@@ -39,8 +39,8 @@ namespace PQRSUtil.Cat1.Service
 
         private DocumentBatchPatient LoadDocumentBatchPatient(ObjectContext objectContext, Guid documentBatchPatientUid)
         {
-            var loadSpec = new DocumentBatchPatientFactory(objectContext);
-            return loadSpec.FindObject(documentBatchPatientUid);
+            var factory = new DocumentBatchPatientFactory(objectContext);
+            return factory.FindObject(documentBatchPatientUid);
         }
 
         private string GetHint(DocumentBatchPatient batchPatientToProcess)

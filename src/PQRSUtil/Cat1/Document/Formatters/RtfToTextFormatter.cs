@@ -23,19 +23,19 @@ namespace PQRSUtil.Cat1.Document.Formatters
                 return valueToFormat;
             }
 
-            string rtf = string.Empty;
+            string text = string.Empty;
             // RichTextBox needs an STA thread, so conversion runs on a new STA thread and the
             // caller blocks until it finishes.
             var t = new Thread(() =>
             {
-                rtf = this.FormatThread(valueToFormat);
+                text = this.FormatThread(valueToFormat);
             });
 
             t.SetApartmentState(ApartmentState.STA);
             t.Start();
             t.Join();
 
-            return rtf;
+            return text;
         }
 
         private string FormatThread(string valueToFormat)
